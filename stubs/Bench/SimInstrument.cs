@@ -11,7 +11,7 @@ namespace Agilent.Simulation
     /// A simulated instrument behind an <see cref="IDirectIO"/>: parses SCPI commands, dispatches them to handlers,
     /// keeps every other setting it is sent so it can be queried back, and keeps an error queue.
     /// </summary>
-    public abstract class SimInstrument : IDirectIO
+    public abstract partial class SimInstrument : IDirectIO
     {
         private class Handler
         {

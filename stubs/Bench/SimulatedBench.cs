@@ -16,6 +16,7 @@ namespace Agilent.Simulation
         {
             Dut = new SimulatedMxg(model, firmware, options);
             Devices["DUT"] = Dut;
+            Devices["SA"] = new SimulatedSpectrumAnalyzer(Dut);
             Devices["LF"] = new SimulatedPowerMeter("LF", Dut);
             Devices["MM"] = new SimulatedPowerMeter("MM", Dut);
         }

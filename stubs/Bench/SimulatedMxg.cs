@@ -181,6 +181,14 @@ namespace Agilent.Simulation
             CalArrays[name] = a;
         }
 
+        /// <summary>The tones at the RF output (frequency in Hz, power in dBm): the carrier, while the RF is on.</summary>
+        public virtual List<KeyValuePair<double, double>> Spectrum()
+        {
+            var tones = new List<KeyValuePair<double, double>>();
+            if (RFState) tones.Add(new KeyValuePair<double, double>(Frequency_Hz, OutputPower_dBm()));
+            return tones;
+        }
+
         /// <summary>The power that leaves the RF output at the set frequency, in dBm (-200 when the RF is off).</summary>
         public virtual double OutputPower_dBm()
         {

@@ -8,7 +8,7 @@ namespace Agilent.Simulation
     /// A simulated power meter with two channels, each with a sensor on the DUT's RF output. A sensor reads the DUT's
     /// output power plus the zero offset left since its last zero; zeroing with power present fails.
     /// </summary>
-    public class SimulatedPowerMeter : SimInstrument
+    public partial class SimulatedPowerMeter : SimInstrument
     {
         public readonly SimulatedMxg Source;
         public readonly double[] ZeroOffset_W = { 2e-9, 3e-9 };

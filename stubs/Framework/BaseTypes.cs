@@ -12,7 +12,7 @@ using Agilent.TMFramework.ComponentModel;
 namespace Agilent.CalTest.Common.BaseTypes
 {
     /// <summary>The base of every operation: lifecycle, services, progress, abort, results and calibration-array cache.</summary>
-    public abstract class TmrMeasurementModule : MeasurementModule
+    public abstract partial class TmrMeasurementModule : MeasurementModule
     {
         private readonly Dictionary<string, List<double>> mArrayCache = new Dictionary<string, List<double>>();
         private readonly List<string> mModifiedArrays = new List<string>();
@@ -173,7 +173,7 @@ namespace Agilent.CalTest.Common.BaseTypes
     }
 
     /// <summary>The CalTest module base with results adapters, panels, flags and the sub-module service.</summary>
-    public abstract class TmrCalTestModule : CalTestModule
+    public abstract partial class TmrCalTestModule : CalTestModule
     {
         public RunInfoService RunInfoService { get; } = new RunInfoService();
 

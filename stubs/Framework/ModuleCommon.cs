@@ -68,7 +68,7 @@ namespace Agilent.CalTest.ModuleCommon
     /// The CalTest module base: finds the operations by their attribute, hands out services and runs an operation
     /// through its assemble / setup / run / cleanup lifecycle.
     /// </summary>
-    public abstract class CalTestModule : IComponent
+    public abstract partial class CalTestModule : IComponent
     {
         protected Dictionary<int, TmrMeasurementModule> mAlgorithms = new Dictionary<int, TmrMeasurementModule>();
         private readonly Dictionary<Type, object> mServices = new Dictionary<Type, object>();
