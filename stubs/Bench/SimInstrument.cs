@@ -42,7 +42,7 @@ namespace Agilent.Simulation
         }
 
         /// <summary>Registers a command (set) and/or query handler for a SCPI header pattern such as "[SOURce]:FREQuency[:CW]".</summary>
-        protected void On(string pattern, Action<string> set, Func<string, string> query)
+        public void On(string pattern, Action<string> set, Func<string, string> query)
         {
             string[][] tokens = pattern.Replace("[:", ":[").Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(t =>

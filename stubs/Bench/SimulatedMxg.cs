@@ -60,6 +60,37 @@ namespace Agilent.Simulation
             return true;
         }
 
+        private static List<Action<SimulatedMxg>> sExtensions;
+        private static List<Action<SimulatedMxg>> Extensions => sExtensions ?? (sExtensions = new List<Action<SimulatedMxg>>());
+
+        /// <summary>Adds a part of the model: run on each new simulated MXG, e.g. to register its SCPI handlers.</summary>
+        protected static bool Extend(Action<SimulatedMxg> setup)
+        {
+            Extensions.Add(setup);
+            return true;
+        }
+
+        private static List<Func<SimulatedMxg, double>> sPowerTerms;
+        private static List<Func<SimulatedMxg, double>> PowerTerms => sPowerTerms ?? (sPowerTerms = new List<Func<SimulatedMxg, double>>());
+
+        /// <summary>Adds a term (dB) to the output power model, computed from the instrument's state.</summary>
+        protected static bool AddPowerTerm(Func<SimulatedMxg, double> term)
+        {
+            PowerTerms.Add(term);
+            return true;
+        }
+
+        private static List<Func<SimulatedMxg, IEnumerable<KeyValuePair<double, double>>>> sToneSources;
+        private static List<Func<SimulatedMxg, IEnumerable<KeyValuePair<double, double>>>> ToneSources =>
+            sToneSources ?? (sToneSources = new List<Func<SimulatedMxg, IEnumerable<KeyValuePair<double, double>>>>());
+
+        /// <summary>Adds a source of further tones at the RF output (spurs, sidebands), computed from the instrument's state.</summary>
+        protected static bool AddTones(Func<SimulatedMxg, IEnumerable<KeyValuePair<double, double>>> tones)
+        {
+            ToneSources.Add(tones);
+            return true;
+        }
+
         private static readonly bool sCoreLatches =
             DefineLatch("RF: ANALOG_FPGA_REVISION", 20) &&
             DefineLatch("RF: PCI_FPGA_REVISION", 0x0312) &&
@@ -96,6 +127,7 @@ namespace Agilent.Simulation
             On("DIAGnostic:CALibration:STORe", a => { foreach (var kv in CalArrays) StoredArrays[kv.Key] = kv.Value.ToList(); }, null);
             On("DIAGnostic:CALibration:REFResh", a => RefreshCount++, null);
             On("DIAGnostic:CALibration:BACKup", a => { BackupArrays.Clear(); foreach (var kv in StoredArrays) BackupArrays[kv.Key] = kv.Value.ToList(); }, null);
+            foreach (Action<SimulatedMxg> extend in Extensions) extend(this);
         }
 
         public override void WriteDevice(string command)
@@ -185,7 +217,9 @@ namespace Agilent.Simulation
         public virtual List<KeyValuePair<double, double>> Spectrum()
         {
             var tones = new List<KeyValuePair<double, double>>();
-            if (RFState) tones.Add(new KeyValuePair<double, double>(Frequency_Hz, OutputPower_dBm()));
+            if (!RFState) return tones;
+            tones.Add(new KeyValuePair<double, double>(Frequency_Hz, OutputPower_dBm()));
+            foreach (var source in ToneSources) tones.AddRange(source(this));
             return tones;
         }
 
@@ -193,7 +227,7 @@ namespace Agilent.Simulation
         public virtual double OutputPower_dBm()
         {
             if (!RFState) return -200;
-            return Amplitude_dBm;
+            return Amplitude_dBm + PowerTerms.Sum(term => term(this));
         }
     }
 }
