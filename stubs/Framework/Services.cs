@@ -108,25 +108,28 @@ namespace Agilent.CalTest.Common.Services
     /// <summary>The results manager: open record per measurement, published to every adapter.</summary>
     public class ResultsManager : Component, IResultsService
     {
-        private readonly Dictionary<object, ResultRecord> mOpen = new Dictionary<object, ResultRecord>();
+        private readonly Dictionary<object, Stack<ResultRecord>> mOpen = new Dictionary<object, Stack<ResultRecord>>();
         public List<TmrResultsAdapter> Adapters { get; } = new List<TmrResultsAdapter>();
 
+        /// <summary>Opens a record for the measurement; records opened while another is open nest inside it.</summary>
         public void Open(object measurement, string name, string type, object parent)
         {
-            mOpen[measurement] = new ResultRecord { Name = name, Type = type };
+            if (!mOpen.TryGetValue(measurement, out Stack<ResultRecord> open)) mOpen[measurement] = open = new Stack<ResultRecord>();
+            open.Push(new ResultRecord { Name = name, Type = type });
         }
 
         public void AddValue(object measurement, string name, object value)
         {
-            if (!mOpen.TryGetValue(measurement, out ResultRecord r))
+            if (!mOpen.TryGetValue(measurement, out Stack<ResultRecord> open) || open.Count == 0)
                 throw new InvalidOperationException("No result record is open for " + name);
-            r.Values.Add(new KeyValuePair<string, object>(name, value));
+            open.Peek().Values.Add(new KeyValuePair<string, object>(name, value));
         }
 
+        /// <summary>Publishes the innermost open record of the measurement to every adapter.</summary>
         public void Publish(object measurement)
         {
-            if (!mOpen.TryGetValue(measurement, out ResultRecord r)) return;
-            mOpen.Remove(measurement);
+            if (!mOpen.TryGetValue(measurement, out Stack<ResultRecord> open) || open.Count == 0) return;
+            ResultRecord r = open.Pop();
             foreach (TmrResultsAdapter a in Adapters) a.Write(r);
         }
     }

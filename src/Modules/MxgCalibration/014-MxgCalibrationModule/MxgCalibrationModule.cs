@@ -198,7 +198,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
                 performReset = true;
             }
 
-            string arg = ConfigurationService.WorkingDirectory + "\\Op" + operationID.ToString() + "Serial.csv";
+            string arg = ConfigurationService.WorkingDirectory + Path.DirectorySeparatorChar + "Op" + operationID.ToString() + "Serial.csv";
             if (File.Exists(arg) && performReset)
             {
                 StreamReader file = new StreamReader(arg);
