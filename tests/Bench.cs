@@ -6,9 +6,6 @@ using Agilent.CalTest.Common;
 using Agilent.Simulation;
 using MxgCalibration.Example;
 
-// The log writer and the simulated bench registrations are process-wide: tests run one at a time.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
 namespace MxgCalibration.Tests
 {
     /// <summary>The example's host on a fresh simulated bench, with the log captured and operator answers scripted.</summary>
