@@ -84,6 +84,7 @@ namespace Agilent.CalTest.Common.BaseTypes
         {
             State = TmComponentState.Running;
             Status = UserRun(vars ?? new object[0]);
+            CommitModifiedArrays();
             return Status;
         }
 

@@ -25,6 +25,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
     using Agilent.Apa.MfgTools.MxgUtils;
     using Agilent.Etms.MeasurementDrivers.SS.Standalone;
     using Agilent.Apa.MfgTools.MfgUtils;
+    using CommonTypes = Agilent.CalTest.Common.CommonTypes;
     
 
 

@@ -1,0 +1,42 @@
+// Stand-in for the CalTest Common measurement base: committing working calibration arrays to the DUT, the short
+// result forms and the return-upon-failure property.
+using System.Collections.Generic;
+using Agilent.TMFramework.ComponentModel;
+
+namespace Agilent.CalTest.Common.BaseTypes
+{
+    public abstract partial class TmrMeasurementModule
+    {
+        /// <summary>True: a failing operation stops at its first failure.</summary>
+        public bool ReturnImmediatelyUponFailure { get; set; }
+
+        /// <summary>Writes the working copy of a calibration array to the DUT's working memory.</summary>
+        protected void WriteModifiedArrayToDut(string calArrayName)
+        {
+            if (mArrayCache.TryGetValue(calArrayName, out List<double> a)) WriteCalArray(calArrayName, new List<double>(a));
+        }
+
+        /// <summary>When commit is true, writes the working copy of the array to the DUT and applies it.</summary>
+        protected void CommitModifiedArrayToDut(bool commit, string calArrayName)
+        {
+            if (!commit) return;
+            WriteModifiedArrayToDut(calArrayName);
+            ApplyCalArrays();
+        }
+
+        /// <summary>After a passing run: every array taken for writing goes to the DUT, is applied and stored.</summary>
+        private void CommitModifiedArrays()
+        {
+            if (AbortRequested || CalTestStatus.From(Status) != CalTestStatusEnum.Passed || mModifiedArrays.Count == 0) return;
+            foreach (string name in mModifiedArrays) WriteModifiedArrayToDut(name);
+            ApplyCalArrays();
+            PersistCalArrays();
+        }
+
+        protected void UpdateFrequencyIndexedResult(string arrayName, double frequency_MHz, double value, string valueUnits) =>
+            UpdateFrequencyIndexedResult(arrayName, frequency_MHz, value, valueUnits, double.PositiveInfinity, double.NegativeInfinity);
+
+        protected void UpdateIndexedResult(string arrayName, int calArrayIndex, double value, string valueUnits) =>
+            UpdateIndexedResult(arrayName, calArrayIndex, value, valueUnits, double.PositiveInfinity, double.NegativeInfinity);
+    }
+}
