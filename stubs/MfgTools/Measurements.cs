@@ -11,7 +11,7 @@ namespace Agilent.CalTest.Common.CommonTypes
     public abstract class Setting
     {
         public string Name { get; protected set; }
-        public string SettingName => Name;
+        public string SettingName { get => Name; set => Name = value; }
         public double SettingInitialValue { get; set; }
         public double SettingLowerLimit { get; set; }
         public double SettingUpperLimit { get; set; }
