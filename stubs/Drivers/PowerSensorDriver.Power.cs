@@ -10,7 +10,8 @@ namespace Agilent.Etms.MeasurementDrivers.Interfaces
         double Frequency_MHz { get; set; }
         string TriggerMode { get; set; }
         void SetAveragingToAuto();
-        int Resolution { get; set; }
+        double Resolution { get; set; }
+        void OperationComplete();
         int ReadingsPerSecond { get; set; }
         int NumAverages { get; set; }
         /// <summary>One power reading (dBm).</summary>
@@ -43,9 +44,11 @@ namespace Agilent.Etms.MeasurementDrivers.SS
 
         public void SetAveragingToAuto() => mIO.WriteDevice(Sens + ":AVER:COUN:AUTO ON");
 
-        public int Resolution
+        public void OperationComplete() => Query("*OPC?");
+
+        public double Resolution
         {
-            get => (int)Number("DISP:WIND" + ChannelNumber + ":RES?");
+            get => Number("DISP:WIND" + ChannelNumber + ":RES?");
             set => mIO.WriteDevice("DISP:WIND" + ChannelNumber + ":RES " + value);
         }
 

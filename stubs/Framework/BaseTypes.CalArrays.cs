@@ -10,6 +10,9 @@ namespace Agilent.CalTest.Common.BaseTypes
         /// <summary>True: a failing operation stops at its first failure.</summary>
         public bool ReturnImmediatelyUponFailure { get; set; }
 
+        /// <summary>Starts a section of the progress bar: the given steps fill the given percentage of it.</summary>
+        protected void SetProgressBarStepsForPercentage(int steps, int percentage) => SetProgressBarTotalSteps(steps);
+
         /// <summary>Writes the working copy of a calibration array to the DUT's working memory.</summary>
         protected void WriteModifiedArrayToDut(string calArrayName)
         {

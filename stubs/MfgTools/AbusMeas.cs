@@ -8,7 +8,7 @@ namespace Agilent.CalTest.Common.CommonTypes
     /// One ABUS node of the DUT: each <see cref="MakeMeas"/> waits the given delay (ms), then reads the node through the
     /// DUT's ABUS ADC (numSamples samples, numAverages readings averaged) and keeps the value in <see cref="MeasValue"/>.
     /// </summary>
-    public partial class AbusMeas
+    public partial class AbusMeas : Meas
     {
         protected readonly ISourceAdjustment mDut;
 
@@ -22,16 +22,12 @@ namespace Agilent.CalTest.Common.CommonTypes
             NumSamples = numSamples;
         }
 
-        /// <summary>The ABUS node name, e.g. "RF: POS_10VF".</summary>
-        public string MeasName { get; set; }
-        /// <summary>The last value read (V).</summary>
-        public double MeasValue { get; set; }
         public int Delay_ms { get; set; }
         public int NumAverages { get; set; }
         public int NumSamples { get; set; }
 
         /// <summary>Reads the node (V) and keeps the value.</summary>
-        public virtual double MakeMeas()
+        public override double MakeMeas()
         {
             MiscUtils.sleep(Delay_ms);
             MeasValue = mDut.ReadAbus(MeasName, NumSamples, Delay_ms, NumAverages < 1 ? 1 : NumAverages);

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 
-namespace Agilent.CalTest.Common.CommonTypes
+namespace Agilent.Apa.MfgTools.MfgUtils
 {
     /// <summary>A setting that can be applied to hardware and read back, kept inside its limits and resolution.</summary>
     public abstract class Setting
@@ -17,6 +17,7 @@ namespace Agilent.CalTest.Common.CommonTypes
         public double SettingUpperLimit { get; set; }
         public double SettingResolution { get; set; }
         public double CurrentSetting { get; protected set; }
+        public double SettingValue => CurrentSetting;
 
         /// <summary>The value clipped to the limits and rounded to the resolution.</summary>
         public double Legal(double value)
@@ -42,6 +43,101 @@ namespace Agilent.CalTest.Common.CommonTypes
         protected abstract double Read();
     }
 
+    /// <summary>A measurement that can be set up and made; MeasValue keeps the last result.</summary>
+    public abstract class Meas
+    {
+        public string MeasName { get; set; }
+        public double MeasValue { get; set; }
+
+        public virtual void SetupMeas() { }
+
+        public abstract double MakeMeas();
+    }
+
+    /// <summary>
+    /// A search for the setting at which a measurement is zero: (name, setting, measurement, first step (0: 1/64 of the
+    /// setting's range), last measured value, start setting, tolerance on the measurement, reserved, maximum iterations).
+    /// </summary>
+    public class MinimizeOffsetIteration
+    {
+        public string Name;
+        public Setting Setting;
+        public Meas Meas;
+        public double Step;
+        public double LastMeas;
+        public double Start;
+        public double Tolerance;
+        public double End;
+        public int MaxIterations;
+
+        public MinimizeOffsetIteration(string name, Setting setting, Meas meas, double step, double lastMeas, double start, double tolerance, double end, int maxIterations)
+        {
+            Name = name;
+            Setting = setting;
+            Meas = meas;
+            Step = step;
+            LastMeas = lastMeas;
+            Start = start;
+            Tolerance = tolerance;
+            End = end;
+            MaxIterations = maxIterations;
+        }
+    }
+
+    public static class IterationRoutines
+    {
+        /// <summary>
+        /// Secant search for the setting that makes the measurement zero. Converges when the measurement is within the
+        /// tolerance or when the next setting is one already tried (the setting's resolution is reached); the best setting
+        /// found is applied. Returns false when it does not converge within the maximum iterations.
+        /// </summary>
+        public static bool minimizeOffset(MinimizeOffsetIteration it, out int numErrors, out int numToConverge)
+        {
+            numErrors = 0;
+            Setting s = it.Setting;
+            double step = it.Step != 0 ? it.Step : Math.Max(s.SettingResolution, (s.SettingUpperLimit - s.SettingLowerLimit) / 64);
+            var tried = new Dictionary<double, double>();
+            double x0 = s.Legal(it.Start);
+            s.ApplySetting(x0);
+            double m0 = it.Meas.MakeMeas();
+            tried[s.CurrentSetting] = m0;
+            double x1 = s.Legal(x0 + step);
+            for (numToConverge = 1; numToConverge <= Math.Max(1, it.MaxIterations); numToConverge++)
+            {
+                if (Math.Abs(m0) <= it.Tolerance) break;
+                if (tried.ContainsKey(x1))
+                {
+                    ApplyBest(s, tried);
+                    return true;
+                }
+                s.ApplySetting(x1);
+                double m1 = it.Meas.MakeMeas();
+                tried[s.CurrentSetting] = m1;
+                double next = m1 == m0 ? x1 + (x1 - x0) : x1 - m1 * (x1 - x0) / (m1 - m0);
+                x0 = x1; m0 = m1;
+                x1 = s.Legal(next);
+            }
+            if (Math.Abs(m0) <= it.Tolerance)
+            {
+                it.LastMeas = m0;
+                return true;
+            }
+            ApplyBest(s, tried);
+            return false;
+        }
+
+        private static void ApplyBest(Setting s, Dictionary<double, double> tried)
+        {
+            double best = double.NaN, bestAbs = double.PositiveInfinity;
+            foreach (var kv in tried)
+                if (Math.Abs(kv.Value) < bestAbs) { bestAbs = Math.Abs(kv.Value); best = kv.Key; }
+            s.ApplySetting(best);
+        }
+    }
+}
+
+namespace Agilent.CalTest.Common.CommonTypes
+{
     /// <summary>A DAC (or other latch) of the MXG: (DUT, latch name, initial value, lower limit, upper limit, increment).</summary>
     public class DacSetting : Setting
     {
@@ -62,22 +158,32 @@ namespace Agilent.CalTest.Common.CommonTypes
         protected override double Read() => mDut.ReadLatch(Name);
     }
 
-    /// <summary>A measurement that can be set up and made; MeasValue keeps the last result.</summary>
-    public abstract class Meas
+    /// <summary>A signed DAC: the latch holds the value in two's complement of the given number of bits.</summary>
+    public class SignedDacSetting : Setting
     {
-        public string Name { get; protected set; }
-        public string MeasName => Name;
-        public double MeasValue { get; set; }
+        private readonly IMxgAdjustment mDut;
+        private readonly double mModulus;
 
-        public virtual void SetupMeas() { }
-
-        public double MakeMeas()
+        public SignedDacSetting(ISourceAdjustment dut, string latchName, double initialValue, double lowerLimit, double upperLimit, double increment, int bits)
         {
-            MeasValue = Measure();
-            return MeasValue;
+            mDut = (IMxgAdjustment)dut;
+            Name = latchName;
+            SettingInitialValue = initialValue;
+            SettingLowerLimit = lowerLimit;
+            SettingUpperLimit = Math.Min(upperLimit, Math.Pow(2, bits - 1) - 1);
+            SettingLowerLimit = Math.Max(lowerLimit, -Math.Pow(2, bits - 1));
+            SettingResolution = increment;
+            CurrentSetting = initialValue;
+            mModulus = Math.Pow(2, bits);
         }
 
-        protected abstract double Measure();
+        protected override void Write(double value) => mDut.WriteLatch(Name, value < 0 ? value + mModulus : value);
+
+        protected override double Read()
+        {
+            double raw = mDut.ReadLatch(Name);
+            return raw >= mModulus / 2 ? raw - mModulus : raw;
+        }
     }
 
     /// <summary>
@@ -94,7 +200,7 @@ namespace Agilent.CalTest.Common.CommonTypes
         public SpecAnalyzerMeas(ISpectrumAnalyzer sa, string name, double offset, int verbosity, int numAverages, bool preset, string markerFunction, string markerType)
         {
             mSA = sa;
-            Name = name;
+            MeasName = name;
             Offset = offset;
             mMarkerFunction = markerFunction;
             mMarkerType = markerType;
@@ -107,11 +213,12 @@ namespace Agilent.CalTest.Common.CommonTypes
             mSA.MarkerType = mMarkerType;
         }
 
-        protected override double Measure()
+        public override double MakeMeas()
         {
             SetupMeas();
             mSA.TakeSweep();
-            return mSA.MarkerRead() - Offset;
+            MeasValue = mSA.MarkerRead() - Offset;
+            return MeasValue;
         }
 
         /// <summary>Measures until two readings in a row agree within the tolerance (at most 10 readings).</summary>

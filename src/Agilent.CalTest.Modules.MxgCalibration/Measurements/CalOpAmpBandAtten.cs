@@ -11,6 +11,7 @@ using Agilent.Apa.MfgTools.MxgUtils;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 using Agilent.CalTest.Common;
 using Agilent.CalTest.ModuleCommon;
+using CommonTypes = Agilent.CalTest.Common.CommonTypes;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
