@@ -157,7 +157,7 @@ namespace Agilent.Simulation
             {
                 foreach (string opt in new[] { "540", "520", "506", "503", "501" })
                     if (Options != null && Options.ToUpperInvariant().Split(',').Contains(opt))
-                        return double.Parse(opt.Substring(1), CultureInfo.InvariantCulture) * 1e9 / 10;
+                        return double.Parse(opt.Substring(1), CultureInfo.InvariantCulture) * 1e9;
                 return 3e9;
             }
         }

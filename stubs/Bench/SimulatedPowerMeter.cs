@@ -27,6 +27,7 @@ namespace Agilent.Simulation
             On("FETCh", null, a => Fmt(Reading_dBm(Channel(CurrentHeader))));
             On("READ", null, a => Fmt(Reading_dBm(Channel(CurrentHeader))));
             On("MEASure", null, a => Fmt(Reading_dBm(Channel(CurrentHeader))));
+            foreach (Action<SimulatedPowerMeter> extend in Extensions) extend(this);
         }
 
         private static int Channel(string header) => Math.Max(0, Math.Min(1, Suffix(header) - 1));

@@ -169,7 +169,7 @@ namespace Agilent.CalTest.ModuleCommon
             catch (Exception ex)
             {
                 Agilent.Apa.MfgTools.MfgUtils.LoggingUtils.logErrorMessage(measurement.OperationName, (ex.InnerException ?? ex).Message);
-                outcome = PrimaryOutcome.Error;
+                outcome = ex is OperationCanceledException ? PrimaryOutcome.Aborted : PrimaryOutcome.Error;
             }
             if (measurement.AbortRequested && outcome != PrimaryOutcome.Error) outcome = PrimaryOutcome.Aborted;
             CalTestStatusEnum status = CalTestStatus.From(outcome);

@@ -12,7 +12,7 @@ using Agilent.CalTest.Modules.MxgCalibration.Dlg;
 
 namespace Agilent.CalTest.Modules.MxgCalibration
 {
-    [CalTestAlgorithm(ModuleNumber.ALCBandwidthEvalUsingPM, "ALC EVAL using Power Meter", OperationTypeEnum.NONE, OperationRecoverTypeEnum.NONE)]
+    [CalTestAlgorithm((int)MxgCalibrationEnums.DiagnosticsEnum.AlcEvalUsingPm, "ALC EVAL using Power Meter", OperationTypeEnum.NONE, OperationRecoverTypeEnum.NONE)]
     [DesignerCategory("Code")]
     class ALCEvalUsingPM : ALCEval
     {

@@ -10,7 +10,7 @@ using Agilent.TMFramework.ComponentModel;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
-    [CalTestAlgorithm(ModuleNumber.MXG_USERFLATNESS, "User Flatness Channel A cal", OperationTypeEnum.NONE, OperationRecoverTypeEnum.NONE)]
+    [CalTestAlgorithm((int)MxgCalibrationEnums.MiscAlignmentsEnum.UserFlatnessA, "User Flatness Channel A cal", OperationTypeEnum.NONE, OperationRecoverTypeEnum.NONE)]
     [DesignerCategory("Code")]
     public class UserFlatness : MxgAdjustmentBase
     {
@@ -121,7 +121,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             
         }
     }
-    [CalTestAlgorithm(ModuleNumber.MXG_USERFLEXBQARTER_USERFLAT, "User Flatness Channel B cal", OperationTypeEnum.NONE, OperationRecoverTypeEnum.NONE)]
+    [CalTestAlgorithm((int)MxgCalibrationEnums.MiscAlignmentsEnum.UserFlatnessB, "User Flatness Channel B cal", OperationTypeEnum.NONE, OperationRecoverTypeEnum.NONE)]
     [DesignerCategory("Code")]
     class UserFlatnessB : UserFlatness
     {

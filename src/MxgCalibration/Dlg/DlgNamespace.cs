@@ -1,0 +1,3 @@
+namespace Agilent.CalTest.Modules.MxgCalibration.Dlg
+{
+}
