@@ -22,6 +22,9 @@ namespace Agilent.Simulation
         public double FlatnessStepStop_Hz = double.NaN;
         public int FlatnessStepPoints = 30;
 
+        /// <summary>The lowest settable frequency: 100 kHz on the microwave models, 9 kHz on the others.</summary>
+        public double MinFrequency_Hz => ModelNumber.StartsWith("N5183") || ModelNumber.StartsWith("N5173") ? 100e3 : 9e3;
+
         /// <summary>The output path's response at a frequency (dB): within +-0.2 dB up to 6 GHz.</summary>
         public static double PathFlatness_dB(double frequency_Hz)
         {

@@ -111,7 +111,7 @@ namespace Agilent.Simulation
             foreach (var kv in DefaultLatches) Latches[kv.Key] = kv.Value;
 
             On("DIAGnostic:INFOrmation:OPTions", null, a => Options);
-            On("[SOURce]:FREQuency[:CW]", a => Frequency_Hz = Num(a), a => Fmt(Frequency_Hz));
+            On("[SOURce]:FREQuency[:CW]", a => Frequency_Hz = Num(a), a => Fmt(a.ToUpperInvariant().StartsWith("MAX") ? MaxFrequency_Hz : a.ToUpperInvariant().StartsWith("MIN") ? MinFrequency_Hz : Frequency_Hz));
             On("[SOURce]:POWer[:LEVel][:IMMediate][:AMPLitude]", a => Amplitude_dBm = Num(a), a => Fmt(Amplitude_dBm));
             On("OUTPut[:STATe]", a => RFState = Bool(a), a => RFState ? "1" : "0");
             On("OUTPut:MODulation[:STATe]", a => ModulationState = Bool(a), a => ModulationState ? "1" : "0");
