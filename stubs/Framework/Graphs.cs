@@ -5,7 +5,7 @@ using System.Drawing;
 namespace Agilent.Gondor.Base
 {
     public enum LedgendPosition { Auto, Top, Bottom, Left, Right, bottom_right }
-    public enum SymbolType { None, Square, SquareHollow, Circle, CircleHollow, Triangle, TriangleHollow, Diamond, DiamondHollow, Cross, Plus, star, EmptyTriangle }
+    public enum SymbolType { None, Square, SquareHollow, Circle, CircleHollow, Triangle, TriangleHollow, Diamond, DiamondHollow, Cross, Plus, star, EmptyTriangle, OPlus, XMark }
 
     public interface IXYGraphProperties
     {

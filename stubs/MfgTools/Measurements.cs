@@ -58,7 +58,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
     /// A search for the setting at which a measurement is zero: (name, setting, measurement, first step (0: 1/64 of the
     /// setting's range), last measured value, start setting, tolerance on the measurement, reserved, maximum iterations).
     /// </summary>
-    public class MinimizeOffsetIteration
+    public partial class MinimizeOffsetIteration
     {
         public string Name;
         public Setting Setting;
@@ -108,6 +108,8 @@ namespace Agilent.Apa.MfgTools.MfgUtils
                 if (tried.ContainsKey(x1))
                 {
                     ApplyBest(s, tried);
+                    it.LastMeas = tried[s.CurrentSetting];
+                    it.Start = s.CurrentSetting;
                     return true;
                 }
                 s.ApplySetting(x1);
@@ -120,9 +122,12 @@ namespace Agilent.Apa.MfgTools.MfgUtils
             if (Math.Abs(m0) <= it.Tolerance)
             {
                 it.LastMeas = m0;
+                it.Start = s.CurrentSetting;
                 return true;
             }
             ApplyBest(s, tried);
+            it.LastMeas = tried[s.CurrentSetting];
+            it.Start = s.CurrentSetting;
             return false;
         }
 

@@ -35,10 +35,11 @@ namespace Agilent.Apa.MfgTools.MfgUtils
             for (int i = 0; i < array.Count; i++) array[i] *= factor;
         }
 
-        /// <summary>Converts the first count elements of a frequency array from MHz to Hz, in place.</summary>
+        /// <summary>Converts the first count elements of a frequency array from kHz (as the DUT keeps its frequency index
+        /// arrays, e.g. "BB: RF FLATNESS BANDS FREQ KHZ") to Hz, in place.</summary>
         public static void convertFreqArrayToHz(List<double> array, int count)
         {
-            for (int i = 0; i < Math.Min(count, array.Count); i++) array[i] *= MegaHz;
+            for (int i = 0; i < Math.Min(count, array.Count); i++) array[i] *= 1e3;
         }
 
         /// <summary>The y on the line through (x1, y1) and (x2, y2) at x.</summary>

@@ -16,10 +16,25 @@ namespace Agilent.CalTest.Common.CommonTypes
             return MakeMeas();
         }
 
-        /// <summary>Reads the power (dBm) at the sensor's present frequency.</summary>
+        /// <summary>Two readings in a row within this tolerance (dB) count as settled; 0: one reading is taken.</summary>
+        public double SettlingTolerance_dB { get; set; }
+
+        /// <summary>The wait between the readings of a settled measurement (ms).</summary>
+        public int SettlingDelay_mS { get; set; }
+
+        /// <summary>Reads the power (dBm) at the sensor's present frequency; settled readings when a tolerance is set.</summary>
         public double MakeMeas()
         {
-            MeasValue = Math.Max(mMinPower_dBm, mSensor.ReadPower_dBm());
+            double reading = mSensor.ReadPower_dBm();
+            for (int i = 0; SettlingTolerance_dB > 0 && i < 10; i++)
+            {
+                Agilent.Apa.MfgTools.MfgUtils.MiscUtils.sleep(SettlingDelay_mS);
+                double next = mSensor.ReadPower_dBm();
+                bool settled = Math.Abs(next - reading) <= SettlingTolerance_dB;
+                reading = next;
+                if (settled) break;
+            }
+            MeasValue = Math.Max(mMinPower_dBm, reading);
             return MeasValue;
         }
     }
