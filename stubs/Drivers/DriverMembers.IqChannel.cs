@@ -1,5 +1,5 @@
 // Stand-in for the Agilent.Etms MXG adjustment and power sensor drivers: the members the I/Q channel calibrations call
-// (numeric queries, power-on preset, sensor identity, status and error queue).
+// (numeric queries, power-on preset, sensor time-out, status and error queue).
 using System;
 using System.Globalization;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
@@ -16,8 +16,6 @@ namespace Agilent.Etms.MeasurementDrivers.Interfaces
 
     public partial interface IPowerSensor
     {
-        string ModelNumber { get; }
-        bool IsDualRange { get; }
         int TimeOut_ms { get; set; }
         /// <summary>The next entry of the meter's error queue ("+0,No error" when empty).</summary>
         string GetError();
@@ -58,12 +56,6 @@ namespace Agilent.Etms.MeasurementDrivers.SS
 
     public partial class PowerSensorWithEPM
     {
-        /// <summary>The sensor model on this channel.</summary>
-        public string ModelNumber => Query("SERV:SENS" + ChannelNumber.ToString(CultureInfo.InvariantCulture) + ":TYPE?").Trim('"');
-
-        /// <summary>The E-series dual-range sensors (E9300 family).</summary>
-        public bool IsDualRange => ModelNumber.StartsWith("E93", StringComparison.OrdinalIgnoreCase);
-
         public int TimeOut_ms { get; set; } = 10000;
 
         public string GetError() => Query("SYST:ERR?");

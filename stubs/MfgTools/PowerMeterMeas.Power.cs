@@ -16,12 +16,6 @@ namespace Agilent.CalTest.Common.CommonTypes
             return MakeMeas();
         }
 
-        /// <summary>Two readings in a row within this tolerance (dB) count as settled; 0: one reading is taken.</summary>
-        public double SettlingTolerance_dB { get; set; }
-
-        /// <summary>The wait between the readings of a settled measurement (ms).</summary>
-        public int SettlingDelay_mS { get; set; }
-
         /// <summary>Reads the power (dBm) at the sensor's present frequency; settled readings when a tolerance is set.</summary>
         public double MakeMeas()
         {
