@@ -5,7 +5,7 @@ using System.Drawing;
 namespace Agilent.Gondor.Base
 {
     public enum LedgendPosition { Auto, Top, Bottom, Left, Right, bottom_right }
-    public enum SymbolType { None, Square, SquareHollow, Circle, CircleHollow, Triangle, TriangleHollow, Diamond, DiamondHollow, Cross, Plus, star, EmptyTriangle, OPlus, XMark }
+    public enum SymbolType { None, Square, SquareHollow, Circle, CircleHollow, Triangle, TriangleHollow, Diamond, DiamondHollow, Cross, Plus, star, EmptyTriangle, OPlus, XMark, SQUARE, Star5, SquareLarge, Star }
 
     public interface IXYGraphProperties
     {
@@ -15,6 +15,8 @@ namespace Agilent.Gondor.Base
         string YAxisLabel { get; set; }
         double XAxisMin { get; set; }
         double XAxisMax { get; set; }
+        double YAxisMin { get; set; }
+        double YAxisMax { get; set; }
         bool YAxisMaxAutoScale { get; set; }
         bool YAxisMinAutoScale { get; set; }
         bool CurveColorAutoMode { get; set; }
@@ -41,6 +43,8 @@ namespace Agilent.Gondor.Base
         public string YAxisLabel { get; set; }
         public double XAxisMin { get; set; }
         public double XAxisMax { get; set; }
+        public double YAxisMin { get; set; }
+        public double YAxisMax { get; set; }
         public bool YAxisMaxAutoScale { get; set; }
         public bool YAxisMinAutoScale { get; set; }
         public bool CurveColorAutoMode { get; set; }

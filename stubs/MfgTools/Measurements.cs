@@ -84,7 +84,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
         }
     }
 
-    public static class IterationRoutines
+    public static partial class IterationRoutines
     {
         /// <summary>
         /// Secant search for the setting that makes the measurement zero. Converges when the measurement is within the

@@ -46,8 +46,5 @@ namespace Agilent.Apa.MfgTools.MxgUtils
                 IndicatorToString(GetOffsetIndicatorValue(dut)), IndicatorToString(GetSumIndicatorValue(dut)),
                 GetFracnIndicatorValue(dut)));
         }
-
-        /// <summary>True for an RF (not microwave) instrument.</summary>
-        public static bool isRf(ISourceAdjustment dut) => !(dut is IMxgAdjustment m && m.IsuWave);
     }
 }
