@@ -8,9 +8,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
     public partial class MinimizeOffsetIteration
     {
         public string IterationName { get => Name; set => Name = value; }
-        public double MeasValue { get => LastMeas; set => LastMeas = value; }
         public int MeasDelay_ms { get; set; }
-        public double SettingValue { get => Setting.CurrentSetting; set => Start = value; }
         public double SettingLowerLimit { get => Setting.SettingLowerLimit; set => Setting.SettingLowerLimit = value; }
         public double SettingUpperLimit { get => Setting.SettingUpperLimit; set => Setting.SettingUpperLimit = value; }
     }
