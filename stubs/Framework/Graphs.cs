@@ -17,6 +17,8 @@ namespace Agilent.Gondor.Base
         double XAxisMax { get; set; }
         double YAxisMin { get; set; }
         double YAxisMax { get; set; }
+        bool XAxisMaxAutoScale { get; set; }
+        bool XAxisMinAutoScale { get; set; }
         bool YAxisMaxAutoScale { get; set; }
         bool YAxisMinAutoScale { get; set; }
         bool CurveColorAutoMode { get; set; }
@@ -45,6 +47,8 @@ namespace Agilent.Gondor.Base
         public double XAxisMax { get; set; }
         public double YAxisMin { get; set; }
         public double YAxisMax { get; set; }
+        public bool XAxisMaxAutoScale { get; set; }
+        public bool XAxisMinAutoScale { get; set; }
         public bool YAxisMaxAutoScale { get; set; }
         public bool YAxisMinAutoScale { get; set; }
         public bool CurveColorAutoMode { get; set; }
