@@ -68,7 +68,7 @@ namespace Agilent.Gondor.Base
     }
 
     /// <summary>The graphing service an operation plots its data with.</summary>
-    public class GraphingService
+    public partial class GraphingService
     {
         public IXYGraphProperties GetGraphProperties() => new XYGraphProperties();
         public IXYCurveProperties GetCurveProperties() => new XYCurveProperties();
