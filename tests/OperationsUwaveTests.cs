@@ -1,0 +1,84 @@
+using System.Linq;
+using Agilent.CalTest.Common;
+using Xunit;
+
+namespace MxgCalibration.Tests
+{
+    public class OperationsUwaveTests
+    {
+        private static Station Uwave(string options = "520") => new Station("N5183B", options: options);
+
+        [Fact]
+        public void MultPrelevelCalSetsTheMultiplierDacsToTheDetectorTargets()
+        {
+            var s = Uwave();
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(402));
+            // at 5 GHz (index 5) the input detector's target is 0.6133 V; at 15 GHz (index 15) the output detector's
+            // target with the stored gain DAC is -4.6153 V
+            s.Dut.Frequency_Hz = 5e9;
+            s.Dut.Latches["MW: MULT20_ATTEN1"] = s.Dut.StoredArrays["MW: MULT20 ATTEN1"][5];
+            Assert.InRange(s.Dut.ReadAbus("MW: MULT20_INP") - 0.6133, -0.0085, 0.0085);
+            Assert.Equal(new[] { "MW: MULT20 ATTEN1", "MW: MULT20 ATTEN2", "MW: MULT20 GAIN" }, s.Dut.WrittenArrays.OrderBy(n => n));
+        }
+
+        [Theory]
+        [InlineData("520", 21)]
+        [InlineData("540", 40)]
+        public void MultPrelevelCalCoversTheDutsFrequencyRange(string option, int lastIndex)
+        {
+            var s = Uwave(option);
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(402));
+            var gain = s.Dut.StoredArrays["MW: MULT20 GAIN"];
+            Assert.NotEqual(2048, gain[lastIndex]);
+            if (lastIndex + 1 < gain.Count) Assert.Equal(2048, gain[lastIndex + 1]);
+        }
+
+        [Fact]
+        public void MultPrelevelCalAbortedEndsAbortedWithoutWritingArrays()
+        {
+            var s = Uwave();
+            s.Dut.On("SYSTem:ERRor:QUEue", a => s.Host.Running.RequestAbort(), null);
+            Assert.Equal(CalTestStatusEnum.Aborted, s.Run(402));
+            Assert.Empty(s.Dut.WrittenArrays);
+        }
+
+        [Fact]
+        public void HighBandAbsolutePowerLevelsTheRefDacAndMeasuresTheAttenuatorStep()
+        {
+            var s = Uwave();
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(425));
+            // index 10 is 12 GHz
+            s.Dut.Frequency_Hz = 12e9;
+            s.Dut.RFState = true;
+            s.Dut.Latches["MW: ALC_LVL_DAC"] = s.Dut.StoredArrays["MW: ALC REF DAC MIDV ANALOG"][10];
+            Assert.Equal(10, s.Dut.OutputPower_dBm(), 2);
+            Assert.Equal(s.Dut.UwaveAttenError_dB(5), s.Dut.StoredArrays["MW: ATTEN 5DB"][10], 2);
+        }
+
+        [Fact]
+        public void HighBandAbsolutePowerFailsARefDacOutOfItsLimits()
+        {
+            var s = Uwave();
+            s.Dut.UwaveAmpLoss_dB = 25;
+            Assert.Equal(CalTestStatusEnum.Failed, s.Run(425));
+            Assert.Contains("is out of bounds --> FAIL", s.Log.ToString());
+        }
+
+        [Fact]
+        public void HighBandAbsolutePowerWithoutTheMmSensorEndsInError()
+        {
+            var s = Uwave();
+            s.Bench.Devices.Remove("MM");
+            Assert.Equal(CalTestStatusEnum.Error, s.Run(425));
+        }
+
+        [Theory]
+        [InlineData(402)]
+        [InlineData(425)]
+        public void MicrowaveOperationsAreNotOfferedForAnRfModel(int op)
+        {
+            var s = new Station("N5182B");
+            Assert.DoesNotContain(op, s.Host.Module.GetOperationsIDs());
+        }
+    }
+}
