@@ -1,6 +1,7 @@
 // Stand-in for the dual-channel power meter and its sensors ("LF", "MM"): simulated, reading the simulated DUT's output.
 using System;
 using System.Globalization;
+using System.Linq;
 
 namespace Agilent.Simulation
 {
@@ -45,10 +46,10 @@ namespace Agilent.Simulation
             ZeroCount++;
         }
 
-        /// <summary>The power read on a channel: the DUT's output power plus the zero offset, in dBm.</summary>
+        /// <summary>The power read on a channel: the total power of the DUT's output spectrum plus the zero offset, in dBm.</summary>
         public double Reading_dBm(int channel)
         {
-            double w = Math.Pow(10, (Source.OutputPower_dBm() - 30) / 10) + ZeroOffset_W[channel];
+            double w = Source.Spectrum().Sum(t => Math.Pow(10, (t.Value - 30) / 10)) + ZeroOffset_W[channel];
             return 10 * Math.Log10(w) + 30;
         }
     }
