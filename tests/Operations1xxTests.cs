@@ -29,5 +29,44 @@ namespace MxgCalibration.Tests
             Assert.Equal(CalTestStatusEnum.Failed, s.Run(100));
             Assert.Contains("***** FAIL", s.Log.ToString());
         }
+
+        [Fact]
+        public void RefVcoTankDacCalPeaksTheDetectorInsideTheOscillationWindow()
+        {
+            var s = new Station();
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(101));
+            Assert.InRange(s.Dut.StoredArrays["RF: REF MISC"][0], 1435, 1445);
+        }
+
+        [Theory]
+        [InlineData(2300, 3900, "Status=Fail")]
+        [InlineData(5000, 6000, "Cannot peak the 100 MHz Reference VCO signal")]
+        public void RefVcoTankDacCalFailsWhenThePeakIsOutOfLimitsOrMissing(double low, double high, string message)
+        {
+            var s = new Station();
+            s.Dut.RefTankLow = low;
+            s.Dut.RefTankHigh = high;
+            Assert.Equal(CalTestStatusEnum.Failed, s.Run(101));
+            Assert.Contains(message, s.Log.ToString());
+            Assert.Equal(1500, s.Dut.StoredArrays["RF: REF MISC"][0]);
+        }
+
+        [Fact]
+        public void RefVcoKvCalFitsTheTuneVoltageAgainstFrequency()
+        {
+            var s = new Station();
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(103));
+            Assert.InRange(s.Dut.StoredArrays["RF: REF MISC"][2], 225, 235);
+        }
+
+        [Fact]
+        public void RefVcoKvCalFailsAKvOutOfRange()
+        {
+            var s = new Station();
+            s.Dut.RefVcoKv_HzPerV = 30;
+            Assert.Equal(CalTestStatusEnum.Failed, s.Run(103));
+            Assert.Contains("Ref VCO Kv value out of range", s.Log.ToString());
+            Assert.Equal(250, s.Dut.StoredArrays["RF: REF MISC"][2]);
+        }
     }
 }

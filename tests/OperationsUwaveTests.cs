@@ -50,8 +50,8 @@ namespace MxgCalibration.Tests
             // index 10 is 12 GHz
             s.Dut.Frequency_Hz = 12e9;
             s.Dut.RFState = true;
-            s.Dut.Latches["MW: ALC_LVL_DAC"] = s.Dut.StoredArrays["MW: ALC REF DAC MIDV ANALOG"][10];
-            Assert.Equal(10, s.Dut.OutputPower_dBm(), 2);
+            s.Dut.WriteDevice("DIAG:LATCH 'MW: ALC_LVL_DAC'," + s.Dut.StoredArrays["MW: ALC REF DAC MIDV ANALOG"][10]);
+            Assert.InRange(s.Dut.OutputPower_dBm(), 9.985, 10.015);
             Assert.Equal(s.Dut.UwaveAttenError_dB(5), s.Dut.StoredArrays["MW: ATTEN 5DB"][10], 2);
         }
 

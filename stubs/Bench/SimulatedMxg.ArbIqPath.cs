@@ -88,7 +88,6 @@ namespace Agilent.Simulation
             DefineArray("BB: ASYMMETRIC IQ SKEW CORRECTION", 0.0, 0.0) &&
             DefineRfFlatnessArrays() &&
             DefineLatch("RF: ALC_MOD_OFFSET_DAC", 2048) &&
-            DefineAbus("RF: ALC_LOOP_INT", 1, m => m.AlcLoopIntegrator_V()) &&
             AddPowerTerm(m => m.ArbCarrierTerm_dB()) &&
             AddTones(m => m.ArbSidebandTones()) &&
             OnReset(m =>

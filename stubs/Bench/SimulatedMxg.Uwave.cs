@@ -10,9 +10,9 @@ namespace Agilent.Simulation
     /// <summary>
     /// The microwave model. The multiplier board's input detector (MW: MULT20_INP) follows its first attenuator DAC, its
     /// output detector (MW: MULT20_OUTP, a negative voltage) the second attenuator and the gain DAC, each with a small
-    /// frequency ripple that the "MW: MULT20 ..." arrays calibrate out. While the microwave ALC level DAC
-    /// (MW: ALC_LVL_DAC) is driven directly, the output level follows it (1/850 dB per bit) with a frequency response
-    /// error, and the step attenuator adds a small error per step. A preset gives the DACs back to the firmware.
+    /// frequency ripple that the "MW: MULT20 ..." arrays calibrate out; a new frequency or amplitude, or a preset, gives
+    /// these DACs back to the firmware. While the ALC level DAC (MW: ALC_LVL_DAC) is driven directly, the output shows the
+    /// microwave path's frequency response error and the step attenuator's error per step.
     /// </summary>
     public partial class SimulatedMxg
     {
@@ -37,10 +37,6 @@ namespace Agilent.Simulation
             foreach (Action<SimulatedMxg> a in ResetActions) a(this);
         }
 
-        /// <summary>A latch's value, or the given value when it was never set.</summary>
-        public double Latch(string name, double unset) => Latches.TryGetValue(name, out double v) ? v : unset;
-
-        private const string MwAlcDac = "MW: ALC_LVL_DAC";
         private static readonly string[] sMultLatches = { "MW: MULT20_ATTEN1", "MW: MULT20_ATTEN2", "MW: MULT20_GAIN_DAC", "MW: MULT20_SW", "MW: MULT20_SW3", "MW: MOD_OUT_OPEN_H" };
 
         /// <summary>The modulator / multiplier cal frequencies (kHz): 500 MHz, 1, 2 and 3.2 GHz, then every GHz from 4 to 40 GHz.</summary>
@@ -56,17 +52,13 @@ namespace Agilent.Simulation
             DefineArray("MW: MULT20 GAIN", ModIndex_kHz().Length, 2048) &&
             DefineArray("MW: RF CHAIN INDEX", ChainIndex_kHz()) &&
             DefineArray("MW: ALC REF DAC MIDV POWER", ChainIndex_kHz().Length, 10) &&
-            DefineArray("MW: ALC REF DAC MIDV ANALOG", ChainIndex_kHz().Length, 28000) &&
-            DefineArray("MW: ALC REF DAC MIDV AM", ChainIndex_kHz().Length, 28000) &&
+            DefineArray("MW: ALC REF DAC MIDV ANALOG", ChainIndex_kHz().Length, 40000) &&
+            DefineArray("MW: ALC REF DAC MIDV AM", ChainIndex_kHz().Length, 40000) &&
             DefineArray("MW: ALC AM MIDV DELTA", ChainIndex_kHz().Length, 0) &&
             DefineArray("MW: ATTEN 5DB", ChainIndex_kHz().Length, 0) &&
             DefineAbus("MW: MULT20_INP", 0, m => m.MultInputDetector_V()) &&
             DefineAbus("MW: MULT20_OUTP", 0, m => m.MultOutputDetector_V()) &&
-            OnReset(m =>
-            {
-                foreach (string l in sMultLatches) m.Latches.Remove(l);
-                m.Latches.Remove(MwAlcDac);
-            }) &&
+            OnNewSetting(m => { foreach (string l in sMultLatches) m.Latches.Remove(l); }) &&
             AddPowerTerm(m => m.UwaveLevelTerm_dB());
 
         /// <summary>The board's frequency ripple (ratio near 1) at the present frequency.</summary>
@@ -93,6 +85,9 @@ namespace Agilent.Simulation
             return -(mid + a2 + g);
         }
 
+        /// <summary>The microwave ALC modulator's gain (dB): -20 dB falling 0.3 dB per GHz.</summary>
+        private double UwaveModulatorGain_dB => -20 - 0.3 * Frequency_Hz / 1e9;
+
         /// <summary>The microwave leveling path's frequency response error (dB) at the present frequency.</summary>
         public double UwaveResponse_dB() => 0.6 * Math.Sin(Frequency_Hz / 2.7e9) - 0.04 * Frequency_Hz / 1e9;
 
@@ -108,15 +103,14 @@ namespace Agilent.Simulation
         }
 
         /// <summary>
-        /// While the ALC level DAC is driven directly: the level it gives (10 dBm at 28000, 1/850 dB per bit, plus the
-        /// path's response), less the attenuator and its error, in place of the set amplitude.
+        /// While the ALC level DAC is driven directly (the ALC loop model's reference override): the microwave path's
+        /// response error, an amplifier loss, the attenuator and its error, which the firmware otherwise compensates.
         /// </summary>
         private double UwaveLevelTerm_dB()
         {
-            if (!IsUwave || !Latches.TryGetValue(MwAlcDac, out double dac)) return 0;
+            if (!IsUwave || double.IsNaN(AlcRefOverride)) return 0;
             double atten = UwaveAtten_dB();
-            double level = 10 + (dac - 28000) / 850.0 + UwaveResponse_dB() - UwaveAmpLoss_dB - atten - UwaveAttenError_dB(atten);
-            return level - Amplitude_dBm;
+            return UwaveResponse_dB() - UwaveAmpLoss_dB - atten - UwaveAttenError_dB(atten);
         }
     }
 }

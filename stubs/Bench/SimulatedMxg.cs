@@ -111,15 +111,15 @@ namespace Agilent.Simulation
             foreach (var kv in DefaultLatches) Latches[kv.Key] = kv.Value;
 
             On("DIAGnostic:INFOrmation:OPTions", null, a => Options);
-            On("[SOURce]:FREQuency[:CW]", a => Frequency_Hz = Num(a), a => Fmt(a.ToUpperInvariant().StartsWith("MAX") ? MaxFrequency_Hz : a.ToUpperInvariant().StartsWith("MIN") ? MinFrequency_Hz : Frequency_Hz));
-            On("[SOURce]:POWer[:LEVel][:IMMediate][:AMPLitude]", a => Amplitude_dBm = Num(a), a => Fmt(Amplitude_dBm));
+            On("[SOURce]:FREQuency[:CW]", a => { Frequency_Hz = Num(a); NewSetting(); }, a => Fmt(a.ToUpperInvariant().StartsWith("MAX") ? MaxFrequency_Hz : a.ToUpperInvariant().StartsWith("MIN") ? MinFrequency_Hz : Frequency_Hz));
+            On("[SOURce]:POWer[:LEVel][:IMMediate][:AMPLitude]", a => { Amplitude_dBm = Num(a); NewSetting(); }, a => Fmt(Amplitude_dBm));
             On("OUTPut[:STATe]", a => RFState = Bool(a), a => RFState ? "1" : "0");
             On("OUTPut:MODulation[:STATe]", a => ModulationState = Bool(a), a => ModulationState ? "1" : "0");
             On("SYSTem:PRESet", a => Preset(), null);
             On("SYSTem:PON:TYPE", a => PowerOnType = a.ToUpperInvariant(), a => PowerOnType);
             On("SERVice:PRODuction:HPUP", a => PowerUp(), null);
             On("SERVice:PRODuction:PUP", a => PowerUp(), null);
-            On("DIAGnostic:LATCh", a => { var v = Args(a); Latches[v[0]] = Num(v[1]); }, a => Fmt(ReadLatch(Args(a)[0])));
+            On("DIAGnostic:LATCh", a => { var v = Args(a); Latches[v[0]] = Num(v[1]); LatchWritten(v[0]); }, a => Fmt(ReadLatch(Args(a)[0])));
             On("DIAGnostic:CALibration:ARRay", a => { var v = Args(a); WriteArray(v[0], v.Skip(1).Select(Num)); },
                 a => string.Join(",", GetArray(Args(a)[0]).Select(Fmt)));
             On("DIAGnostic:CALibration:ARRay:SIZE", a => { var v = Args(a); SetArraySize(v[0], (int)Num(v[1])); },
@@ -145,6 +145,7 @@ namespace Agilent.Simulation
         protected override void ResetState()
         {
             base.ResetState();
+            NewSetting();
             Frequency_Hz = MaxFrequency_Hz;
             Amplitude_dBm = -135;
             RFState = false;

@@ -32,7 +32,7 @@ namespace Agilent.Etms.MeasurementDrivers.Interfaces
         int TimeOut_ms { get; set; }
         string ModelNumber { get; }
         string FWRev { get; }
-        int OperationalStatusByte { get; }
+        string OperationalStatusByte { get; }
         void Preset();
         void InstrumentPreset();
         void Reset();
@@ -123,7 +123,7 @@ namespace Agilent.Etms.MeasurementDrivers.SS
         public int TimeOut_ms { get; set; } = 10000;
         public string ModelNumber => Query("*IDN?").Split(',')[1].Trim();
         public string FWRev => Query("*IDN?").Split(',')[3].Trim();
-        public int OperationalStatusByte => (int)Get("STAT:OPER:COND");
+        public string OperationalStatusByte => Query("STAT:OPER:COND?");
 
         public void Preset() => Write("SYST:PRES");
         public void InstrumentPreset() => Write("SYST:PRES");

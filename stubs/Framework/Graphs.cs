@@ -5,7 +5,7 @@ using System.Drawing;
 namespace Agilent.Gondor.Base
 {
     public enum LedgendPosition { Auto, Top, Bottom, Left, Right, bottom_right }
-    public enum SymbolType { None, NoSymbol, Square, SquareHollow, SQUARE, SquareLarge, Circle, CircleHollow, Triangle, TriangleHollow, EmptyTriangle, Diamond, DiamondHollow, Cross, XCross, XMark, Plus, PlusWithLineThrough, OPlus, Star, star, Star5 }
+    public enum SymbolType { None, Square, SquareHollow, Circle, CircleHollow, Triangle, TriangleHollow, Diamond, DiamondHollow, Cross, Plus, star, EmptyTriangle, OPlus, XMark, SQUARE, Star5, SquareLarge, Star, NoSymbol, XCross, PlusWithLineThrough }
 
     public interface IXYGraphProperties
     {
@@ -15,6 +15,10 @@ namespace Agilent.Gondor.Base
         string YAxisLabel { get; set; }
         double XAxisMin { get; set; }
         double XAxisMax { get; set; }
+        double YAxisMin { get; set; }
+        double YAxisMax { get; set; }
+        bool XAxisMaxAutoScale { get; set; }
+        bool XAxisMinAutoScale { get; set; }
         bool YAxisMaxAutoScale { get; set; }
         bool YAxisMinAutoScale { get; set; }
         bool CurveColorAutoMode { get; set; }
@@ -41,6 +45,10 @@ namespace Agilent.Gondor.Base
         public string YAxisLabel { get; set; }
         public double XAxisMin { get; set; }
         public double XAxisMax { get; set; }
+        public double YAxisMin { get; set; }
+        public double YAxisMax { get; set; }
+        public bool XAxisMaxAutoScale { get; set; }
+        public bool XAxisMinAutoScale { get; set; }
         public bool YAxisMaxAutoScale { get; set; }
         public bool YAxisMinAutoScale { get; set; }
         public bool CurveColorAutoMode { get; set; }
@@ -60,7 +68,7 @@ namespace Agilent.Gondor.Base
     }
 
     /// <summary>The graphing service an operation plots its data with.</summary>
-    public class GraphingService
+    public partial class GraphingService
     {
         public IXYGraphProperties GetGraphProperties() => new XYGraphProperties();
         public IXYCurveProperties GetCurveProperties() => new XYCurveProperties();

@@ -10,6 +10,21 @@ namespace Agilent.Apa.MfgTools.MfgUtils
     /// <summary>A setting that can be applied to hardware and read back, kept inside its limits and resolution.</summary>
     public abstract class Setting
     {
+        protected Setting()
+        {
+        }
+
+        /// <summary>A setting with its name, initial value, limits and resolution.</summary>
+        protected Setting(string name, double setting, double lowerLimit, double upperLimit, double resolution)
+        {
+            Name = name;
+            SettingInitialValue = setting;
+            CurrentSetting = setting;
+            SettingLowerLimit = lowerLimit;
+            SettingUpperLimit = upperLimit;
+            SettingResolution = resolution;
+        }
+
         public string Name { get; protected set; }
         public string SettingName { get => Name; set => Name = value; }
         public double SettingInitialValue { get; set; }
@@ -17,7 +32,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
         public double SettingUpperLimit { get; set; }
         public double SettingResolution { get; set; }
         public double CurrentSetting { get; protected set; }
-        public double SettingValue => CurrentSetting;
+        public double SettingValue { get => CurrentSetting; protected set => CurrentSetting = value; }
 
         /// <summary>The value clipped to the limits and rounded to the resolution.</summary>
         public double Legal(double value)
@@ -27,20 +42,20 @@ namespace Agilent.Apa.MfgTools.MfgUtils
             return MiscUtils.clip(v, SettingLowerLimit, SettingUpperLimit);
         }
 
-        public void ApplySetting(double value)
+        public virtual void ApplySetting(double value)
         {
             CurrentSetting = Legal(value);
             Write(CurrentSetting);
         }
 
-        public double ReadSetting()
+        public virtual double ReadSetting()
         {
             CurrentSetting = Read();
             return CurrentSetting;
         }
 
-        protected abstract void Write(double value);
-        protected abstract double Read();
+        protected virtual void Write(double value) { }
+        protected virtual double Read() => CurrentSetting;
     }
 
     /// <summary>A measurement that can be set up and made; MeasValue keeps the last result.</summary>
@@ -84,10 +99,10 @@ namespace Agilent.Apa.MfgTools.MfgUtils
         }
     }
 
-    public static class IterationRoutines
+    public static partial class IterationRoutines
     {
         /// <summary>
-        /// Secant search for the setting that makes the measurement zero. Converges when the measurement is within the
+        /// Secant search for the setting that makes the measurement equal DesiredMeas (zero unless set). Converges when the measurement is within the
         /// tolerance or when the next setting is one already tried (the setting's resolution is reached); the best setting
         /// found is applied. Returns false when it does not converge within the maximum iterations.
         /// </summary>
@@ -108,7 +123,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
                 if (tried.ContainsKey(x1))
                 {
                     ApplyBest(s, tried);
-                    it.LastMeas = tried[s.CurrentSetting];
+                    it.LastMeas = tried[s.CurrentSetting] + it.DesiredMeas;
                     it.Start = s.CurrentSetting;
                     return true;
                 }
@@ -121,12 +136,12 @@ namespace Agilent.Apa.MfgTools.MfgUtils
             }
             if (Math.Abs(m0) <= it.Tolerance)
             {
-                it.LastMeas = m0;
+                it.LastMeas = m0 + it.DesiredMeas;
                 it.Start = s.CurrentSetting;
                 return true;
             }
             ApplyBest(s, tried);
-            it.LastMeas = tried[s.CurrentSetting];
+            it.LastMeas = tried[s.CurrentSetting] + it.DesiredMeas;
             it.Start = s.CurrentSetting;
             return false;
         }

@@ -211,7 +211,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 {
                     Dut.WriteDevice(":DIAG:SYNT:FREQ " + targetF);
                     MiscUtils.sleep(100);
-                } while ((Dut.ReadLatch("RF: INT_CONDITION") & 0xF8) != 0xF8 && retries++ < 3);
+                } while (((int)Dut.ReadLatch("RF: INT_CONDITION") & 0xF8) != 0xF8 && retries++ < 3);
                 centerV = Dut.ReadAbus("RF: INT_SUM2", 1024, 20.0, 1.0);
 
                 if (AbortRequested)
@@ -227,7 +227,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     {
                         Dut.WriteDevice(":DIAG:SYNT:FREQ " + beforF);
                         MiscUtils.sleep(100);
-                    } while ((Dut.ReadLatch("RF: INT_CONDITION") & 0xF8) != 0xF8 && retries++ < 3);
+                    } while (((int)Dut.ReadLatch("RF: INT_CONDITION") & 0xF8) != 0xF8 && retries++ < 3);
                     beforeV = Dut.ReadAbus("RF: INT_SUM2", 1024, 20.0, 1.0);
                 }
 
@@ -244,7 +244,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     {
                         Dut.WriteDevice(":DIAG:SYNT:FREQ " + afterF);
                         MiscUtils.sleep(100);
-                    } while ((Dut.ReadLatch("RF: INT_CONDITION") & 0xF8) != 0xF8 && retries++ < 3);
+                    } while (((int)Dut.ReadLatch("RF: INT_CONDITION") & 0xF8) != 0xF8 && retries++ < 3);
                     afterV = Dut.ReadAbus("RF: INT_SUM2", 1024, 20.0, 1.0);
                 }
 

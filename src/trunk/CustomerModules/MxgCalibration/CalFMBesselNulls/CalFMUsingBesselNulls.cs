@@ -23,7 +23,7 @@ using System.Globalization;
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
     [DesignerCategory("Code")]
-    [CalTestAlgorithmAttribute(ModuleCommon.CalSetupAlgorithms.SynthFmWithBesselNullsCalSetup, "Synthesizer FM (Bessel) Calibration", Agilent.CalTest.ModuleCommon.OperationTypeEnum.Cal, Agilent.CalTest.ModuleCommon.OperationRecoverTypeEnum.None)]
+    [CalTestAlgorithmAttribute((int)MxgCalibrationEnums.MoabAlignmentsEnum.CalFmUsingBesselNulls, "Synthesizer FM (Bessel) Calibration", Agilent.CalTest.ModuleCommon.OperationTypeEnum.Cal, Agilent.CalTest.ModuleCommon.OperationRecoverTypeEnum.None)]
     public class CalFMUsingBesselNulls : MxgAdjustmentBase
     {
         public CalFMUsingBesselNulls(System.ComponentModel.IContainer container)
