@@ -37,7 +37,7 @@ namespace Agilent.Simulation
         private static readonly double[] sStepNominal_dB = { 5, 0, 0 };
         private static readonly double[] sRfBandsEdge_kHz = { 250e3, 500e3, 750e3, 1000e3, 1500e3, 2000e3, 3000e3, 4000e3, 5000e3, 6000e3 };
         private const double RfFlatnessStep_kHz = 10000;
-        private static readonly double[] sChainIndex_kHz = { 10e3, 250e3, 500e3, 1000e3, 1500e3, 2000e3, 2500e3, 3000e3, 4000e3, 5000e3, 6000e3 };
+        private static readonly double[] sChainIndex_kHz = { 100, 10e3, 250e3, 500e3, 1000e3, 1500e3, 2000e3, 2500e3, 3000e3, 4000e3, 5000e3, 6000e3 };
 
         private static double[] RfFlatnessIndex_kHz(int band)
         {
@@ -155,10 +155,11 @@ namespace Agilent.Simulation
         /// <summary>The Q channel's skew against I that remains after the skew correction (s).</summary>
         public double ResidualSkew_s => IqSkew_s - (ChannelCorrectionOn ? CalElement("BB: ASYMMETRIC IQ SKEW CORRECTION", 0, 0) * 1e-12 : 0);
 
-        private Complex ChannelI(double f) => BasebandRollOff(f) * AsymmetricCorrection("I", f);
+        private Complex ChannelI(double f) => BasebandRollOff(f) * AsymmetricCorrection("I", f) * SymmetricCorrection("I", f);
 
         private Complex ChannelQ(double f) =>
-            BasebandRollOff(f) * QGainImbalance(f) * Complex.FromPolarCoordinates(1, -2 * Math.PI * f * ResidualSkew_s) * AsymmetricCorrection("Q", f);
+            BasebandRollOff(f) * QGainImbalance(f) * Complex.FromPolarCoordinates(1, -2 * Math.PI * f * ResidualSkew_s) * AsymmetricCorrection("Q", f) *
+            SymmetricCorrection("Q", f);
 
         /// <summary>The output's components: offset from the carrier (Hz) and amplitude relative to the set level.</summary>
         public List<KeyValuePair<double, Complex>> ArbComponents()
@@ -222,7 +223,7 @@ namespace Agilent.Simulation
             string b = band.ToString(CultureInfo.InvariantCulture);
             List<double> index = GetArrayOrEmpty("BB: RF FLATNESS INDEX " + b);
             if (index.Count < 3) return 0;
-            double mag = InterpolateOnIndex(GetArrayOrEmpty("BB: RF FLATNESS " + AttenuatorSteps[step] + " MAGNITUDE " + b), index[0] * 1e3, index[2] * 1e3, frequency_Hz, 1.0);
+            double mag = InterpolateOnIndex(GetArrayOrEmpty(RfFlatnessMagnitudeArray(band, step)), index[0] * 1e3, index[2] * 1e3, frequency_Hz, 1.0);
             return 20 * Math.Log10(Math.Max(mag, 1e-6));
         }
 
