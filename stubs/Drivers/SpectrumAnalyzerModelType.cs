@@ -1,5 +1,5 @@
 // Stand-in for the Agilent.Etms measurement drivers' spectrum analyzer model families.
 namespace Agilent.Etms.MeasurementDrivers
 {
-    public enum SpecAnalyzerModelType { Unknown, NA, PSA, MXA, EXA, PXA }
+    public enum SpecAnalyzerModelType { Unknown, NA, PSA, MXA, EXA, PXA, ESA }
 }

@@ -38,6 +38,12 @@ namespace Agilent.CalTest.ModuleCommon
             RecoverType = recoverType;
         }
 
+        /// <summary>The form with named arguments: [CalTestAlgorithm(ID: n, Name: "...", Operation: ...)].</summary>
+        public CalTestAlgorithmAttribute(int ID, string Name, OperationTypeEnum Operation)
+            : this(ID, Name, Operation, OperationRecoverTypeEnum.Standard)
+        {
+        }
+
         public int OperationNumber { get; }
         public string OperationName { get; }
         public OperationTypeEnum OperationType { get; }

@@ -67,6 +67,9 @@ namespace Agilent.Apa.MfgTools.MfgUtils
         public virtual void SetupMeas() { }
 
         public abstract double MakeMeas();
+
+        /// <summary>Readings averaged per measurement.</summary>
+        public virtual int MeasNumAverages { get; set; } = 1;
     }
 
     /// <summary>
@@ -81,7 +84,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
         public double Step;
         public double LastMeas;
         public double Start;
-        public double Tolerance;
+        public double Tolerance { get; set; }
         public double End;
         public int MaxIterations;
 
@@ -125,6 +128,7 @@ namespace Agilent.Apa.MfgTools.MfgUtils
                     ApplyBest(s, tried);
                     it.LastMeas = tried[s.CurrentSetting] + it.DesiredMeas;
                     it.Start = s.CurrentSetting;
+                    it.NumIterations = numToConverge;
                     return true;
                 }
                 s.ApplySetting(x1);
@@ -138,11 +142,13 @@ namespace Agilent.Apa.MfgTools.MfgUtils
             {
                 it.LastMeas = m0 + it.DesiredMeas;
                 it.Start = s.CurrentSetting;
+                it.NumIterations = numToConverge;
                 return true;
             }
             ApplyBest(s, tried);
             it.LastMeas = tried[s.CurrentSetting] + it.DesiredMeas;
             it.Start = s.CurrentSetting;
+            it.NumIterations = numToConverge;
             return false;
         }
 

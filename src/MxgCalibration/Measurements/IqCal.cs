@@ -132,7 +132,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 }
                 else
                 {
-                    calExternIqOutputFlag = CalIqExternalOutputs_MinetiaMod();
+                    calExternIqOutputFlag = CalIqExternalOutputs_BroadcomMod();
                 }
                 endTime = DateTime.Now;
                 span = endTime - startTime;

@@ -22,7 +22,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
     "I/Q Skew Calibration",
     OperationTypeEnum.Measurement,
     OperationRecoverTypeEnum.UnknownAndResistiveShort)]
-    public class IQSkewCal : Agilent.CalTest.Modules.MxgCalibration.MxgAdjustmentBase
+    public class IQSkewCal : Agilent.CalTest.Modules.MxgCalibration.Measurements.MxgAdjustmentBase
     {
         #region Constants
 

@@ -21,7 +21,7 @@ using Util = Agilent.CalTest.ModuleCommon.Util;
 
 
 using AdjBit = Agilent.CalTest.Common.CommonTypes.AdjBit;
-using Super = Agilent.CalTest.ModuleCommon.MxgAdjustmentBase;
+using Super = Agilent.CalTest.Modules.MxgCalibration.Measurements.MxgAdjustmentBase;
 using AbusMeas = Agilent.CalTest.Common.CommonTypes.AbusMeas;
 using DacSetting = Agilent.CalTest.Common.CommonTypes.DacSetting;
 using Dac_Setting_Polarity = Agilent.CalTest.Common.CommonTypes.Dac_Setting_Polarity;
@@ -39,7 +39,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
     /// </summary>
     [CalTestAlgorithm(203, "I/Q Calibration", OperationTypeEnum.Normal)]
     [DesignerCategory("Code")]
-    public class IqCal : MxgAdjustmentBase
+    public partial class IqCal : MxgAdjustmentBase
     {
         public IqCal(IContainer container)
             : base(container)

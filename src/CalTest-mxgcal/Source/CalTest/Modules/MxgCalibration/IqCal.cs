@@ -10,9 +10,7 @@ using Agilent.Apa.MfgTools.MfgUtils;
 
 namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 {
-    [CalTestAlgorithmAttribute(203, "I/Q Calibration", OperationTypeEnum.AdjustInstrument,OperationRecoverTypeEnum.LastItem)]
-    [System.ComponentModel.DesignerCategory("Code")]
-    public class IqCal : MxgAdjustmentBase
+    public partial class IqCal : MxgAdjustmentBase
     {
         private static int mTestFreqs = 0;
         private static bool calGainDacFlag = false;

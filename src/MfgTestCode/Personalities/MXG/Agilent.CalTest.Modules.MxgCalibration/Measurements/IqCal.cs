@@ -635,7 +635,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
           }
           else
           {
-          calExternIqInputFlag = CalIqExternalInputs_BroadcomMod(minFreq, attenuator);
+          calExternIqInputFlag = CalIqExternalInputs_MinetiaMod(minFreq, attenuator);
           }
 
           iqRfStop = System.DateTime.Now;

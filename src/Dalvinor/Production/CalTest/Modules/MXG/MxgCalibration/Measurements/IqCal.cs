@@ -1,7 +1,7 @@
 using System;
 
-using Agilent.Dalvinor.MfgTools.MxgUtils;
-using Agilent.Dalvinor.MfgTools.MfgUtils;
+using Agilent.Apa.MfgTools.MxgUtils;
+using Agilent.Apa.MfgTools.MfgUtils;
 
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 
@@ -45,7 +45,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double modQuadSlopeLbound = -12.0;   // Lower bounds on the limit check of modulator quad dac slope
             double modQuadSlopeUbound = +12.0;   // Upper bounds on the limit check of modulator quad dac slope
 
-            long iLoop;
+            int iLoop;
 
             string calProps;
 
