@@ -12,12 +12,13 @@ namespace Agilent.Apa.MfgTools.MfgUtils
 
         /// <summary>
         /// The element of a cal array at an index value (e.g. a frequency), the index array ascending over its first
-        /// numElements entries: interpolated linearly between neighbours, or the element at the last index not above the
+        /// numElements entries (all when numElements is 0): interpolated linearly between neighbours, or the element at the last index not above the
         /// value when interpolate is false; outside the index range the end element holds.
         /// </summary>
         public static double getCalArrayElementUsingIndex(double indexValue, List<double> array, List<double> indexArray, int numElements, bool interpolate)
         {
-            int n = Math.Min(numElements, Math.Min(array.Count, indexArray.Count));
+            int n = Math.Min(array.Count, indexArray.Count);
+            if (numElements > 0) n = Math.Min(n, numElements);
             if (n == 0) return 0;
             if (indexValue <= indexArray[0]) return array[0];
             if (indexValue >= indexArray[n - 1]) return array[n - 1];
