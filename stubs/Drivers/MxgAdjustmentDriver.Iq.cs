@@ -6,7 +6,6 @@ namespace Agilent.Etms.MeasurementDrivers.Interfaces
 {
     public enum MxgRfSrcArbState { Off, On }
     public enum MxgRfSrcSpitfireIQModBias { isDisabled, isEnabled }
-    public enum MxgBoardNameEnum { SourceBoard, BBG, HWComponent }
 
     public partial interface IInstrument
     {
@@ -44,7 +43,7 @@ namespace Agilent.Etms.MeasurementDrivers.SS
     {
         public string GetError() => Query("SYST:ERR?");
 
-        public string ModuleHwid(MxgBoardNameEnum board) => Query("DIAG:HWID? " + board.ToString().ToUpperInvariant()).Trim();
+        public string ModuleHwid(MxgBoardNameEnum board) => ModuleOfRev(board);
 
         public int ReadOpc() => (int)QueryNumber("*OPC?");
 
@@ -83,22 +82,5 @@ namespace Agilent.Etms.MeasurementDrivers.SS
         public void LoadArbWaveform(string waveform) => WriteDevice("RAD:ARB:WAV '" + waveform + "'");
 
         public void BaseBandFreqOffsetPhaseReset() => WriteDevice("RAD:ARB:BAS:FREQ:OFFS:PHAS:RES");
-    }
-}
-
-namespace Agilent.Etms.MeasurementDrivers.Interfaces
-{
-    public partial interface ISourceAdjustment
-    {
-        /// <summary>Reads an ABUS node (V): one reading of numSamples samples.</summary>
-        double ReadAbus(string abusName, int numSamples);
-    }
-}
-
-namespace Agilent.Etms.MeasurementDrivers.SS
-{
-    public partial class MxgAdjustmentDriver
-    {
-        public double ReadAbus(string abusName, int numSamples) => ReadAbus(abusName, numSamples, 0, 1);
     }
 }

@@ -26,12 +26,6 @@ namespace Agilent.Apa.MfgTools.MfgUtils
 
     public partial class MinimizeOffsetIteration : Iteration
     {
-        /// <summary>The wait before each measurement of the search (the simulated bench settles at once).</summary>
-        public int MeasDelay_ms { get; set; }
-
-        public double SettingLowerLimit { get => Setting.SettingLowerLimit; set => Setting.SettingLowerLimit = value; }
-        public double SettingUpperLimit { get => Setting.SettingUpperLimit; set => Setting.SettingUpperLimit = value; }
-
         /// <summary>The measurement object the iteration reads.</summary>
         public Meas MeasObj => Meas;
 
