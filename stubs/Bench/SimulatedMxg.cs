@@ -184,6 +184,7 @@ namespace Agilent.Simulation
 
         public double ReadLatch(string name)
         {
+            if (LatchReaders.TryGetValue(name, out Func<SimulatedMxg, double> read)) return read(this);
             if (Latches.TryGetValue(name, out double v)) return v;
             AddError(-224, "Illegal parameter value;latch " + name);
             return 0;
@@ -220,7 +221,7 @@ namespace Agilent.Simulation
         {
             var tones = new List<KeyValuePair<double, double>>();
             if (!RFState) return tones;
-            tones.Add(new KeyValuePair<double, double>(Frequency_Hz, OutputPower_dBm()));
+            tones.Add(new KeyValuePair<double, double>(OutputFrequency_Hz(Frequency_Hz), OutputPower_dBm()));
             foreach (var source in ToneSources) tones.AddRange(source(this));
             return tones;
         }

@@ -13,9 +13,9 @@ namespace Agilent.Apa.MfgTools.MxgUtils
         /// <summary>Indicator value of a locked loop (both unlock indicators clear).</summary>
         public const int LOCKED = 3;
 
-        /// <summary>The factory synthesizer bandcross frequencies (Hz), one per band edge.</summary>
+        /// <summary>The factory synthesizer bandcross frequencies (kHz), one per band edge.</summary>
         public static readonly double[] CalDefaults_SynthBandcrossFreq =
-            { 250e6, 375e6, 500e6, 750e6, 1000e6, 1500e6, 2000e6, 3000e6, 4000e6, 5000e6, 6000e6, 1e6 };
+            { 62.5e3, 125e3, 187.5e3, 250e3, 375e3, 500e3, 750e3, 1000e3, 1500e3, 2000e3, 2250e3, 2500e3, 3700e3 };
 
         /// <summary>The offset loop's indicators: 1 or 2 while it is tuned below or above its target, 3 when locked.</summary>
         public static int GetOffsetIndicatorValue(ISourceAdjustment dut) => (int)dut.ReadLatch("RF: SYNTH_OFFSET_UNLOCK_IND");
@@ -23,7 +23,7 @@ namespace Agilent.Apa.MfgTools.MxgUtils
         /// <summary>The sum loop's indicators: 1 or 2 while it is tuned below or above its target, 3 when locked.</summary>
         public static int GetSumIndicatorValue(ISourceAdjustment dut) => (int)dut.ReadLatch("RF: SYNTH_SUM_UNLOCK_IND");
 
-        /// <summary>The fractional-N loop's indicators: 0 when locked, else which way it is off.</summary>
+        /// <summary>The fractional-N loop's lock indicator: 0 while unlocked.</summary>
         public static int GetFracnIndicatorValue(ISourceAdjustment dut) => (int)dut.ReadLatch("RF: SYNTH_FRACN_UNLOCK_IND");
 
         public static string IndicatorToString(int indicator)
