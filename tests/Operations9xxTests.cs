@@ -3,6 +3,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Agilent.CalTest.Common;
+using Agilent.Simulation;
+using MxgCalibration.Example;
 using Xunit;
 
 namespace MxgCalibration.Tests
@@ -66,6 +68,49 @@ namespace MxgCalibration.Tests
 
             Assert.Equal(CalTestStatusEnum.Error, s.Run(op));
             Assert.False(File.Exists(Path.Combine(s.Host.Configuration.WorkingDirectory, "TSlopeBULKR1000MHz.csv")));
+        }
+
+        private static double[][] KvRows(string log) =>
+            log.Split('\n').Select(l => l.Split(new[] { ' ', '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries))
+                .Where(w => w.Length == 3 && w.All(v => double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
+                .Select(w => w.Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToArray();
+
+        [Fact]
+        public void ReferenceKvProfileStepsTheReferenceAcrossTheLockRange()
+        {
+            var s = new Station();
+            double lowest = s.Dut.RefVcoFree_Hz - 10 * s.Dut.RefVcoKv_HzPerV, highest = s.Dut.RefVcoFree_Hz + 10 * s.Dut.RefVcoKv_HzPerV;
+
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(900));
+            double[][] rows = KvRows(s.Log.ToString());
+            Assert.Equal(Math.Ceiling(lowest / 10) * 10 + 10, rows.First()[0]);
+            Assert.Equal(Math.Floor(highest / 10) * 10, rows.Last()[0]);
+            Assert.All(rows, r => Assert.InRange(r[2], 0.98 * s.Dut.RefVcoKv_HzPerV, 1.0 * s.Dut.RefVcoKv_HzPerV));
+            Assert.False(s.Dut.ReferenceUnlocked);
+        }
+
+        /// <summary>A log that asks the running operation to stop once a given text is written.</summary>
+        private class AbortingLog : StringWriter
+        {
+            public Host Host;
+            public string AbortAt;
+
+            public override void WriteLine(string value)
+            {
+                base.WriteLine(value);
+                if (value != null && value.Contains(AbortAt)) Host.Running?.RequestAbort();
+            }
+        }
+
+        [Fact]
+        public void ReferenceKvProfileStopsWhenTheOperatorAborts()
+        {
+            var log = new AbortingLog { AbortAt = "99998000" };
+            log.Host = new Host(new SimulatedBench(), () => null, log);
+            log.Host.Configuration.Flags["FullAutomation"] = "ON";
+
+            Assert.Equal(CalTestStatusEnum.Aborted, log.Host.Run(new[] { 900 }).Single());
+            Assert.Equal(99998000, KvRows(log.ToString()).Last()[0]);
         }
     }
 }

@@ -133,6 +133,7 @@ namespace Agilent.Simulation
         public override void WriteDevice(string command)
         {
             if (DateTime.Now < mBootedAt) throw new TimeoutException("DUT does not answer while it boots");
+            CheckConditions(command);
             base.WriteDevice(command);
         }
 
