@@ -86,3 +86,61 @@ namespace MxgCalibration.Tests
         }
     }
 }
+
+namespace MxgCalibration.Tests
+{
+    public class ModuleFilterAndSettingsTests
+    {
+        [Theory]
+        [InlineData("N5182B", "B.01.05", new[] { 120, 124, 200, 204, 205, 207 }, new[] { 131, 211, 212, 213, 215, 402, 425 })]
+        [InlineData("N5182B", "B.01.10", new[] { 110, 116, 211, 212, 213, 215 }, new[] { 131, 204, 205, 207, 402 })]
+        [InlineData("N5183B", "B.01.10", new[] { 110, 402, 425 }, new[] { 120, 121, 122, 123, 124, 200, 203, 211 })]
+        [InlineData("N5172B", "B.01.10", new[] { 113, 115, 117, 203 }, new[] { 110, 111, 112, 114, 116, 402 })]
+        [InlineData("N5182B", "unknown", new[] { 204, 207 }, new[] { 211, 215 })]
+        public void OperationsAreFilteredByModelAndFirmware(string model, string firmware, int[] shown, int[] hidden)
+        {
+            var ids = new Station(model, firmware).Host.Module.GetOperationsIDs();
+
+            Assert.All(shown, op => Assert.Contains(op, ids));
+            Assert.All(hidden, op => Assert.DoesNotContain(op, ids));
+        }
+
+        private static object Property(object op, string name) => op.GetType().GetProperty(name).GetValue(op);
+
+        [Fact]
+        public void OperationPropertiesAreSetFromItsSerialFileWhenFirstMade()
+        {
+            var s = new Station();
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "mxgcal-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            s.Host.Configuration.WorkingDirectory = dir;
+            System.IO.File.WriteAllLines(System.IO.Path.Combine(dir, "Op901Serial.csv"), new[] { "StartFreqMhz,250.5", "RunName,Eval7" });
+            System.IO.File.WriteAllLines(System.IO.Path.Combine(dir, "Op203Serial.csv"), new[] { "IQCalType,caliqtype_dc" });
+
+            object eval = s.Host.Module.GetCalTestAlgorithm(901);
+            Assert.Equal(250.5, Property(eval, "StartFreqMhz"));
+            Assert.Equal("Eval7", Property(eval, "RunName"));
+            Assert.Equal("CALIQTYPE_DC", Property(s.Host.Module.GetCalTestAlgorithm(203), "IQCalType").ToString());
+
+            System.IO.File.WriteAllLines(System.IO.Path.Combine(dir, "Op901Serial.csv"), new[] { "StartFreqMhz,1" });
+            Assert.Same(eval, s.Host.Module.GetCalTestAlgorithm(901));
+            Assert.Equal(250.5, Property(eval, "StartFreqMhz"));
+        }
+
+        [Fact]
+        public void ABadLineInTheSerialFileStopsReadingAndLeavesTheOperationUsable()
+        {
+            var s = new Station();
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "mxgcal-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            s.Host.Configuration.WorkingDirectory = dir;
+            System.IO.File.WriteAllLines(System.IO.Path.Combine(dir, "Op901Serial.csv"), new[] { "RunName,First", "NoSuchProperty,1", "StartFreqMhz,250.5" });
+
+            object eval = s.Host.Module.GetCalTestAlgorithm(901);
+
+            Assert.Equal("First", Property(eval, "RunName"));
+            Assert.NotEqual(250.5, Property(eval, "StartFreqMhz"));
+            Assert.Equal(Agilent.CalTest.Common.CalTestStatusEnum.Passed, s.Run(901));
+        }
+    }
+}
