@@ -19,8 +19,9 @@ namespace Agilent.Simulation
     /// skew correction ("BB: ASYMMETRIC IQ SKEW CORRECTION"[0], ps) and the RF flatness correction of the band the
     /// carrier is in and the attenuator step the level uses ("BB: RF FLATNESS &lt;step&gt; MAGNITUDE &lt;band&gt;").
     /// The modulator's RF response across the I/Q bandwidth is a ripple relative to the carrier.
-    /// The ALC loop integrator ("RF: ALC_LOOP_INT") reads the offset of "RF: ALC_MOD_OFFSET_DAC" from the null of
-    /// the carrier frequency.
+    /// While the ARB plays, the ALC loop integrator ("RF: ALC_LOOP_INT") reads the offset of "RF: ALC_MOD_OFFSET_DAC"
+    /// from the null of the carrier frequency. A power search (":POW:ALC:SEAR ON|ONCE") with the ALC off holds the
+    /// drive that gives the set amplitude.
     /// </summary>
     public partial class SimulatedMxg
     {
@@ -37,7 +38,8 @@ namespace Agilent.Simulation
         private static readonly double[] sStepNominal_dB = { 5, 0, 0 };
         private static readonly double[] sRfBandsEdge_kHz = { 250e3, 500e3, 750e3, 1000e3, 1500e3, 2000e3, 3000e3, 4000e3, 5000e3, 6000e3 };
         private const double RfFlatnessStep_kHz = 10000;
-        private static readonly double[] sChainIndex_kHz = { 100, 10e3, 250e3, 500e3, 1000e3, 1500e3, 2000e3, 2500e3, 3000e3, 4000e3, 5000e3, 6000e3 };
+        /// <summary>The frequencies (kHz) of "RF: RF CHAIN INDEX" as the ALC model defines it; the power system arrays follow it.</summary>
+        private static readonly double[] sChainIndex_kHz = { 0, 250e3, 1e6, 2e6, 3.2e6, 4e6, 5e6 };
 
         private static double[] RfFlatnessIndex_kHz(int band)
         {
@@ -70,7 +72,6 @@ namespace Agilent.Simulation
 
         private static readonly bool sArbIqPath =
             // power system: chain index (kHz), mid-vernier power, digital path delta, attenuator steps' errors, ALC speed-up
-            DefineArray("RF: RF CHAIN INDEX", sChainIndex_kHz) &&
             DefineArray("RF: ALC REF DAC MIDV POWER", sChainIndex_kHz.Select(f => 2.0 - 0.1 * f / 1e6).ToArray()) &&
             DefineArray("RF: ALC DIGITAL MIDV DELTA", sChainIndex_kHz.Length, -1.5) &&
             DefineArray("RF: ATTEN BYPASS", sChainIndex_kHz.Select(f => -0.2 - 0.05 * f / 1e6).ToArray()) &&
@@ -89,6 +90,7 @@ namespace Agilent.Simulation
             DefineRfFlatnessArrays() &&
             DefineLatch("RF: ALC_MOD_OFFSET_DAC", 2048) &&
             AddPowerTerm(m => m.ArbCarrierTerm_dB()) &&
+            AddPowerTerm(m => m.AlcOn ? 0 : m.PowerSearchHold_dB) &&
             AddTones(m => m.ArbSidebandTones()) &&
             OnReset(m =>
             {
@@ -96,6 +98,7 @@ namespace Agilent.Simulation
                 m.ArbTones.Clear();
                 m.ArbFrequencyOffset_Hz = 0;
                 m.ChannelCorrectionOn = false;
+                m.PowerSearchHold_dB = 0;
             }) &&
             Extend(m =>
             {
@@ -103,6 +106,7 @@ namespace Agilent.Simulation
                 m.On("[SOURce]:RADio:ARB[:STATe]", a => m.ArbOn = Bool(a) && m.ArbTones.Count > 0, a => m.ArbOn ? "1" : "0");
                 m.On("[SOURce]:RADio:ARB:BASeband:FREQuency:OFFSet:NLIMit", a => m.ArbFrequencyOffset_Hz = Num(a), a => Fmt(m.ArbFrequencyOffset_Hz));
                 m.On("[SOURce]:DM:INTernal:CHANnel:CORRection[:STATe]", a => m.ChannelCorrectionOn = Bool(a), a => m.ChannelCorrectionOn ? "1" : "0");
+                m.On("[SOURce]:POWer:ALC:SEARch", a => { string v = a.Trim().ToUpperInvariant(); if (v == "ON" || v == "1" || v == "ONCE") m.PowerSearch(); }, null);
             });
 
         /// <summary>The key the DUT accepts for a multitone of the given spacing and number of tones.</summary>
@@ -261,6 +265,15 @@ namespace Agilent.Simulation
         }
 
         // ---------- ALC loop ----------
+
+        /// <summary>The drive correction (dB) the last power search left for the open loop (ALC off).</summary>
+        public double PowerSearchHold_dB;
+
+        /// <summary>A power search with the ALC off: the loop closes briefly and the drive that gives the set amplitude is held.</summary>
+        private void PowerSearch()
+        {
+            if (!AlcOn) PowerSearchHold_dB = Amplitude_dBm - AlcLevel_dBm;
+        }
 
         /// <summary>The ALC loop integrator (V): 4 mV per count of the modulator offset DAC away from the frequency's null.</summary>
         public double AlcLoopIntegrator_V()
