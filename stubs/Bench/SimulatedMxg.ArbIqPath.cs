@@ -38,8 +38,6 @@ namespace Agilent.Simulation
         private static readonly double[] sStepNominal_dB = { 5, 0, 0 };
         private static readonly double[] sRfBandsEdge_kHz = { 250e3, 500e3, 750e3, 1000e3, 1500e3, 2000e3, 3000e3, 4000e3, 5000e3, 6000e3 };
         private const double RfFlatnessStep_kHz = 10000;
-        /// <summary>The frequencies (kHz) of "RF: RF CHAIN INDEX" as the ALC model defines it; the power system arrays follow it.</summary>
-        private static readonly double[] sChainIndex_kHz = { 0, 250e3, 1e6, 2e6, 3.2e6, 4e6, 5e6 };
 
         private static double[] RfFlatnessIndex_kHz(int band)
         {
@@ -71,12 +69,7 @@ namespace Agilent.Simulation
         }
 
         private static readonly bool sArbIqPath =
-            // power system: chain index (kHz), mid-vernier power, digital path delta, attenuator steps' errors, ALC speed-up
-            DefineArray("RF: ALC REF DAC MIDV POWER", sChainIndex_kHz.Select(f => 2.0 - 0.1 * f / 1e6).ToArray()) &&
-            DefineArray("RF: ALC DIGITAL MIDV DELTA", sChainIndex_kHz.Length, -1.5) &&
-            DefineArray("RF: ATTEN BYPASS", sChainIndex_kHz.Select(f => -0.2 - 0.05 * f / 1e6).ToArray()) &&
-            DefineArray("RF: ATTEN 0DB", sChainIndex_kHz.Select(f => 0.6 + 0.1 * f / 1e6).ToArray()) &&
-            DefineArray("RF: ATTEN 5DB", sChainIndex_kHz.Select(f => 0.3 + 0.08 * f / 1e6).ToArray()) &&
+            // ALC speed-up frequency (kHz); the power system arrays follow "RF: RF CHAIN INDEX" (DefinePowerSystemArrays)
             DefineArray("RF: ALC SPEEDUP MIN FREQ", 1e6) &&
             // channel correction data: configuration (start kHz, stop kHz, date code, stage), asymmetric I/Q flatness, skew
             DefineArray("BB: RF FLATNESS CONFIG", 10e3, 6e6, 0, 1) &&
@@ -102,12 +95,35 @@ namespace Agilent.Simulation
             }) &&
             Extend(m =>
             {
+                m.DefinePowerSystemArrays();
                 m.On("[SOURce]:RADio:ARB:GPL:TTAB", a => m.LoadToneTable(a), null);
                 m.On("[SOURce]:RADio:ARB[:STATe]", a => m.ArbOn = Bool(a) && m.ArbTones.Count > 0, a => m.ArbOn ? "1" : "0");
                 m.On("[SOURce]:RADio:ARB:BASeband:FREQuency:OFFSet:NLIMit", a => m.ArbFrequencyOffset_Hz = Num(a), a => Fmt(m.ArbFrequencyOffset_Hz));
                 m.On("[SOURce]:DM:INTernal:CHANnel:CORRection[:STATe]", a => m.ChannelCorrectionOn = Bool(a), a => m.ChannelCorrectionOn ? "1" : "0");
                 m.On("[SOURce]:POWer:ALC:SEARch", a => { string v = a.Trim().ToUpperInvariant(); if (v == "ON" || v == "1" || v == "ONCE") m.PowerSearch(); }, null);
             });
+
+        /// <summary>
+        /// The power system arrays over the frequencies of "RF: RF CHAIN INDEX" (kHz), whatever its length: mid-vernier
+        /// power, digital path delta and the attenuator steps' errors (dB).
+        /// </summary>
+        private void DefinePowerSystemArrays()
+        {
+            List<double> index = GetArrayOrEmpty("RF: RF CHAIN INDEX");
+            var arrays = new Dictionary<string, Func<double, double>>
+            {
+                ["RF: ALC REF DAC MIDV POWER"] = f => 2.0 - 0.1 * f / 1e6,
+                ["RF: ALC DIGITAL MIDV DELTA"] = f => -1.5,
+                ["RF: ATTEN BYPASS"] = f => -0.2 - 0.05 * f / 1e6,
+                ["RF: ATTEN 0DB"] = f => 0.6 + 0.1 * f / 1e6,
+                ["RF: ATTEN 5DB"] = f => 0.3 + 0.08 * f / 1e6,
+            };
+            foreach (var a in arrays)
+            {
+                CalArrays[a.Key] = index.Select(a.Value).ToList();
+                StoredArrays[a.Key] = index.Select(a.Value).ToList();
+            }
+        }
 
         /// <summary>The key the DUT accepts for a multitone of the given spacing and number of tones.</summary>
         public static uint MultitoneKey(double spacing_Hz, int tones) =>
