@@ -25,11 +25,11 @@ namespace Agilent.Simulation
         /// <summary>The lowest settable frequency: 100 kHz on the microwave models, 9 kHz on the others.</summary>
         public double MinFrequency_Hz => ModelNumber.StartsWith("N5183") || ModelNumber.StartsWith("N5173") ? 100e3 : 9e3;
 
-        /// <summary>The output path's response at a frequency (dB): within +-0.2 dB up to 6 GHz.</summary>
+        /// <summary>The output path's response at a frequency (dB): within +-0.35 dB up to 40 GHz.</summary>
         public static double PathFlatness_dB(double frequency_Hz)
         {
             double f = frequency_Hz / 1e9;
-            return 0.15 * Math.Sin(2 * Math.PI * f / 1.7) - 0.01 * f;
+            return 0.15 * Math.Sin(2 * Math.PI * f / 1.7) - 0.005 * f;
         }
 
         private static readonly bool sUserFlatness =
