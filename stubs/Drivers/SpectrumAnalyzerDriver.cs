@@ -146,8 +146,8 @@ namespace Agilent.Etms.MeasurementDrivers.SS
 
         public double MarkerRead()
         {
-            if (mMarkerType.ToUpperInvariant() == "FREQUENCYCOUNT") return Get("CALC:MARK:FCO:X");
             Write("CALC:MARK:MAX");
+            if (mMarkerType.ToUpperInvariant() == "FREQUENCYCOUNT") return Get("CALC:MARK:FCO:X");
             return Get("CALC:MARK:Y");
         }
     }

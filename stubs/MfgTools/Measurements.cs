@@ -73,8 +73,9 @@ namespace Agilent.Apa.MfgTools.MfgUtils
     }
 
     /// <summary>
-    /// A search for the setting at which a measurement is zero: (name, setting, measurement, first step (0: 1/64 of the
-    /// setting's range), last measured value, start setting, tolerance on the measurement, reserved, maximum iterations).
+    /// A search for the setting at which a measurement reaches DesiredMeas: (name, setting, measurement, start setting,
+    /// last measured value, desired measurement, tolerance on the measurement, reserved, maximum iterations). The first
+    /// step is Step, or 1/64 of the setting's range while Step is 0.
     /// </summary>
     public partial class MinimizeOffsetIteration
     {
@@ -88,14 +89,14 @@ namespace Agilent.Apa.MfgTools.MfgUtils
         public double End;
         public int MaxIterations;
 
-        public MinimizeOffsetIteration(string name, Setting setting, Meas meas, double step, double lastMeas, double start, double tolerance, double end, int maxIterations)
+        public MinimizeOffsetIteration(string name, Setting setting, Meas meas, double settingValue, double lastMeas, double desiredMeas, double tolerance, double end, int maxIterations)
         {
             Name = name;
             Setting = setting;
             Meas = meas;
-            Step = step;
+            Start = settingValue;
             LastMeas = lastMeas;
-            Start = start;
+            DesiredMeas = desiredMeas;
             Tolerance = tolerance;
             End = end;
             MaxIterations = maxIterations;
