@@ -20,6 +20,11 @@ namespace MxgCalibration.Tests
             Assert.Contains("BB: ASYMMETRIC Q FLATNESS MAGNITUDE", s.Dut.WrittenArrays);
             Assert.Equal(0, s.Dut.CalArrays["BB: RF FLATNESS CONFIG"][3]);
             Assert.Contains("Exit criterion met for Iteration 2:  True", s.Log.ToString());
+
+            // a second run finds the skew corrected and ends at its first iteration
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(212));
+            Assert.Equal(23, s.Dut.CalArrays["BB: ASYMMETRIC IQ SKEW CORRECTION"][0]);
+            Assert.Contains("Exit criterion met for Iteration 1:  True", s.Log.ToString());
         }
 
         [Fact]
