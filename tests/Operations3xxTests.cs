@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Agilent.CalTest.Common;
 using Agilent.Simulation;
+using MxgCalibration.Example;
 using Xunit;
 
 namespace MxgCalibration.Tests
@@ -86,6 +87,18 @@ namespace MxgCalibration.Tests
             Assert.Contains("Insufficient power", s.Log.ToString());
             Assert.Contains(s.Dut.CommandLog, c => c.StartsWith("DIAG:ERR:REP '" + report + "'"));
             Assert.Equal(new[] { 1e9 }, s.Dut.CalArrays[SimulatedMxg.UserFlatnessFreqArray]);
+        }
+
+        [Fact]
+        public void PowerVerifyStopsAtTheNextPointWhenTheOperatorAborts()
+        {
+            var log = new AbortingLog { AbortAt = "Freq_MHz: 450 " };
+            log.Host = new Host(new SimulatedBench(), () => null, log);
+            log.Host.Configuration.Flags["FullAutomation"] = "ON";
+
+            Assert.Equal(CalTestStatusEnum.Aborted, log.Host.Run(new[] { 301 }).Single());
+            Assert.Contains("Freq_MHz: 450 ", log.ToString());
+            Assert.DoesNotContain("Freq_MHz: 550 ", log.ToString());
         }
     }
 }

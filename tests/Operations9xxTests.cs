@@ -9,6 +9,19 @@ using Xunit;
 
 namespace MxgCalibration.Tests
 {
+    /// <summary>A log that asks the running operation to stop once a given text is written.</summary>
+    internal class AbortingLog : StringWriter
+    {
+        public Host Host;
+        public string AbortAt;
+
+        public override void WriteLine(string value)
+        {
+            base.WriteLine(value);
+            if (value != null && value.Contains(AbortAt)) Host.Running?.RequestAbort();
+        }
+    }
+
     public class DiagnosticOperationTests
     {
         /// <summary>A station whose working directory holds a short ALC eval sweep for the given operation.</summary>
@@ -87,19 +100,6 @@ namespace MxgCalibration.Tests
             Assert.Equal(Math.Floor(highest / 10) * 10, rows.Last()[0]);
             Assert.All(rows, r => Assert.InRange(r[2], 0.98 * s.Dut.RefVcoKv_HzPerV, 1.0 * s.Dut.RefVcoKv_HzPerV));
             Assert.False(s.Dut.ReferenceUnlocked);
-        }
-
-        /// <summary>A log that asks the running operation to stop once a given text is written.</summary>
-        private class AbortingLog : StringWriter
-        {
-            public Host Host;
-            public string AbortAt;
-
-            public override void WriteLine(string value)
-            {
-                base.WriteLine(value);
-                if (value != null && value.Contains(AbortAt)) Host.Running?.RequestAbort();
-            }
         }
 
         [Fact]
