@@ -218,7 +218,10 @@ namespace MxgCalibration.Tests
             if (outcome == CalTestStatusEnum.Passed)
             {
                 Assert.Equal(3720e3, s.Dut.StoredArrays["RF: SYNTH BANDCROSS FREQ"][12]);
-                Assert.Equal(3720e3, s.Dut.StoredArrays["RF: RF CHAIN INDEX"][8]);
+                var chain = s.Dut.StoredArrays["RF: RF CHAIN INDEX"];
+                int i = chain.IndexOf(3720e3);
+                Assert.True(i > 0);
+                Assert.Equal(3720e3 - 1, chain[i - 1]);
             }
             else
                 Assert.Contains("FAIL", s.Log.ToString());

@@ -69,7 +69,6 @@ namespace Agilent.Simulation
             DefineArray("RF: SYNTH SUM GAIN", 12, 0.0) &&
             DefineArray("RF: SYNTH FRN LOOP GAIN", 8, 0.0) &&
             DefineArray("RF: SYNTH BANDCROSS FREQ", 62.5e3, 125e3, 187.5e3, 250e3, 375e3, 500e3, 750e3, 1000e3, 1500e3, 2000e3, 2250e3, 2500e3, 3700e3) &&
-            DefineArray("RF: RF CHAIN INDEX", 0, 250e3, 500e3, 1000e3, 2000e3, 3000e3, 3200e3, 3700e3, 3800e3, 4000e3, 6000e3) &&
             DefineLatch("RF: SYNTH_OFFSET_DAC", 2500) &&
             DefineLatch("RF: SYNTH_OFFSET_CTL", 0) &&
             DefineLatch("RF: SYNTH_OFFSET_PT_WIDE_BW_H", 0) &&
