@@ -13,8 +13,8 @@ namespace Agilent.Simulation
     /// opens it for pretuning towards f, "3183" closes it; closed, it locks when the pretuned VCO is within the capture
     /// range, and its fine tune voltage "RF: OFFSET_VCO_TUNE" is the remaining error over the fine Kv.
     /// Sum loop: pretune DAC "RF: SYNTH_SUM_PRETUNE_DAC" (12 bits over 24.9 V); open ("RF: SYNTH_SUM_OPEN_LOOP_L" 0) its
-    /// tune voltage ("RF: INT_SUM2" reads half of it) is the pretune voltage, closed it is the voltage that puts the VCO on the synthesizer
-    /// frequency. FracN loop: its VCO runs at 16 x (synthesizer frequency - divider), tune voltage "RF: FRACN_VCO_TUNE".
+    /// tune voltage is the pretune voltage, closed it is the voltage that puts the VCO on the synthesizer frequency;
+    /// "RF: INT_SUM2" reads half of it. FracN loop: its VCO runs at 16 x (synthesizer frequency - divider), tune voltage "RF: FRACN_VCO_TUNE".
     /// The lock indicators ("RF: SYNTH_*_UNLOCK_IND") read 1 while the VCO is below its target, 2 above, 3 locked.
     /// ":DIAG:SYNT:FREQ f" tunes the loops to f with the pretunes the working cal arrays give (nearest cal point).
     /// "3184,0,dB" sets the sum loop's LO attenuator that the detector "RF: DET_LO_MIXER_SUM_LOOP" follows. Below the
