@@ -31,7 +31,7 @@ namespace Agilent.Simulation
         public double SumVcoF0_Hz = 2.75e9, SumVcoK1 = 125e6, SumVcoK2 = -0.8e6, SumInvalidBelow_Hz = 2.9e9, SumCapture_V = 1.5;
         public double SumAtten_dB = 10, SumLoDrive_V = 1.45;
         // fracN loop
-        public double FrnVcoF0_Hz = 2.95e9, FrnVcoK1 = 200e6, FrnVcoK2 = -4.5e6, FrnDivider_Hz = 2.75e9;
+        public double FrnVcoF0_Hz = 0.85e9, FrnVcoK1 = 110e6, FrnVcoK2 = -1e6, FrnDivider_Hz = 2.9375e9;
         public double VcoTempSens_V = 0.25;
         // 0.75 subharmonic below the bandcross: level (dBc) at 3600 MHz and its rise per MHz
         public double SubharmonicAt3600_dBc = -100, SubharmonicSlope_dBPerMHz = 0.15;
@@ -40,7 +40,7 @@ namespace Agilent.Simulation
 
         private static readonly double[] sOfsFreq_kHz = Steps(4.0e6, 0.1e6, 12);
         private static readonly double[] sSumFreq_kHz = Steps(3.0e6, 0.2e6, 12);
-        private static readonly double[] sFrnFreq_kHz = Steps(3.2e6, 0.2e6, 8);
+        private static readonly double[] sFrnFreq_kHz = Steps(1.0e6, 0.125e6, 8);
 
         /// <summary>The factory pretune of a quadratic VCO design: the DAC code for a frequency.</summary>
         private static double DesignDac(double f_Hz, double f0, double k1, double k2, double fullScale_V, double codes)
@@ -78,8 +78,8 @@ namespace Agilent.Simulation
             DefineLatchReader("RF: SYNTH_SUM_UNLOCK_IND", m => m.SumIndicator()) &&
             DefineLatchReader("RF: SYNTH_FRACN_UNLOCK_IND", m => double.IsNaN(m.FracnTune_V()) ? 0 : 1) &&
             DefineAbus("RF: OFFSET_VCO_TUNE", 1, m => m.OffsetTune_V()) &&
-            DefineAbus("RF: INT_SUM2", 1, m => m.SumTune_V() / 2) &&
-            DefineAbus("RF: FRACN_VCO_TUNE", 1, m => double.IsNaN(m.FracnTune_V()) ? 10 : m.FracnTune_V()) &&
+            DefineAbus("RF: INT_SUM2", 1, m => m.SumTune_V() / 2 + m.SumFmShift_V()) &&
+            DefineAbus("RF: FRACN_VCO_TUNE", 1, m => double.IsNaN(m.FracnTune_V()) ? 10 : m.FracnTune_V() + m.FrnFmShift_V()) &&
             DefineAbus("RF: VCO_TEMPSENS", 1, m => m.VcoTempSens_V) &&
             DefineAbus("RF: DET_LO_MIXER_SUM_LOOP", 1, m => m.SumLoDetector_V()) &&
             AddTones(m => m.Subharmonics()) &&

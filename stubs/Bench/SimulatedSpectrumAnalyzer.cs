@@ -51,6 +51,7 @@ namespace Agilent.Simulation
             On("CALCulate:MARKer:MAXimum", a => MarkerX = PeakFrequency(), null);
             On("CALCulate:MARKer:Y", null, a => Fmt(MarkerY()));
             On("CALCulate:MARKer:FCOunt:X", null, a => Fmt(CountedFrequency()));
+            foreach (Action<SimulatedSpectrumAnalyzer> extend in Extensions) extend(this);
         }
 
         protected override void ResetState()

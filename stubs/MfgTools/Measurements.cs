@@ -215,7 +215,7 @@ namespace Agilent.CalTest.Common.CommonTypes
 
     /// <summary>
     /// A spectrum analyzer power reading at its centre frequency: (analyzer, name, offset subtracted, verbosity,
-    /// averages, preset first, marker function "Band"/"Off", marker type "Normal").
+    /// averages, single sweep (each reading triggers its own sweep), marker function "Band"/"Off", marker type "Normal").
     /// </summary>
     public class SpecAnalyzerMeas : Meas
     {
@@ -224,14 +224,13 @@ namespace Agilent.CalTest.Common.CommonTypes
         private readonly string mMarkerType;
         public double Offset { get; set; }
 
-        public SpecAnalyzerMeas(ISpectrumAnalyzer sa, string name, double offset, int verbosity, int numAverages, bool preset, string markerFunction, string markerType)
+        public SpecAnalyzerMeas(ISpectrumAnalyzer sa, string name, double offset, int verbosity, int numAverages, bool singleSweep, string markerFunction, string markerType)
         {
             mSA = sa;
             MeasName = name;
             Offset = offset;
             mMarkerFunction = markerFunction;
             mMarkerType = markerType;
-            if (preset) sa.Preset();
         }
 
         public override void SetupMeas()
