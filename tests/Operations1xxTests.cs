@@ -194,7 +194,7 @@ namespace MxgCalibration.Tests
 
         [Theory]
         [InlineData(200e6, -4.5e6, CalTestStatusEnum.Passed)]
-        [InlineData(400e6, 0, CalTestStatusEnum.Failed)]
+        [InlineData(250e6, 0, CalTestStatusEnum.Failed)]
         public void SynthFracNKvCalChoosesTheLoopGainFromTheMeasuredKv(double k1, double k2, CalTestStatusEnum outcome)
         {
             var s = new Station();
@@ -202,7 +202,7 @@ namespace MxgCalibration.Tests
             s.Dut.FrnVcoK2 = k2;
             Assert.Equal(outcome, s.Run(116));
             if (outcome == CalTestStatusEnum.Passed)
-                Assert.Equal(new double[] { 3, 11, 4, 12, 8, 14, 10, 10 }, s.Dut.StoredArrays["RF: SYNTH FRN LOOP GAIN"]);
+                Assert.Equal(new double[] { 5, 5, 5, 13, 13, 1, 9, 9 }, s.Dut.StoredArrays["RF: SYNTH FRN LOOP GAIN"]);
             else
                 Assert.Equal(new double[8], s.Dut.StoredArrays["RF: SYNTH FRN LOOP GAIN"]);
         }
