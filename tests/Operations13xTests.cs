@@ -80,5 +80,35 @@ namespace MxgCalibration.Tests
             Assert.Equal(expected, s.Run(133));
             if (expected == CalTestStatusEnum.Passed) Assert.Equal(-s.Dut.ExtOffsetError[1][1], s.Dut.StoredArrays["RF: EXT2 OFFSET"][1]);
         }
+
+
+        [Fact]
+        public void BesselFmCalPutsTheCarrierNullWhereTheOutOfBandGainsMatchTheLoops()
+        {
+            var s = new Station();
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(134));
+            var frn = s.Dut.StoredArrays["RF: SYNTH FRN FM OB GAIN"];
+            var sum = s.Dut.StoredArrays["RF: SYNTH SUM FM OB GAIN"];
+            var frnFreqs = s.Dut.StoredArrays["RF: SYNTH FRN FREQ"];
+            var sumFreqs = s.Dut.StoredArrays["RF: SYNTH SUM FREQ"];
+            double at300k = 1 - s.Dut.FmRateRolloff * 0.3, at2M5 = 1 - s.Dut.FmRateRolloff * 2.5;
+            for (int i = 0; i < frn.Count; i++)
+                Assert.InRange(frn[i] / (s.Dut.FmFrnSens(frnFreqs[i] * 1e3) / (at300k * at300k)), 0.995, 1.005);
+            for (int i = 0; i < sum.Count; i++)
+                Assert.InRange(sum[i] / (s.Dut.FmSumSens(sumFreqs[i] * 1e3) * at300k * at300k / (at2M5 * at2M5)), 0.995, 1.005);
+        }
+
+        [Theory]
+        [InlineData("fracN path out of limit", CalTestStatusEnum.Failed)]
+        [InlineData("no analyzer", CalTestStatusEnum.Error)]
+        public void BesselFmCalEndsAsItsChecksSay(string fault, CalTestStatusEnum expected)
+        {
+            var s = new Station();
+            if (fault == "no analyzer") s.Bench.Devices.Remove("SA");
+            else s.Dut.FmFrnSens = f => 2.0e-8;
+            Assert.Equal(expected, s.Run(134));
+            if (expected == CalTestStatusEnum.Error) Assert.Contains("has no instrument", s.Log.ToString());
+            else Assert.True(s.Dut.StoredArrays["RF: SYNTH FRN FM OB GAIN"][0] * 1e9 > 15);
+        }
     }
 }
