@@ -180,9 +180,6 @@ namespace Agilent.Simulation
             DefineArray("RF: ALC AM MOD GAIN", 0.2, 0.07, 0.2, 0.07) &&
             DefineArray("RF: ALC AM MOD OFFSET POST ALC GAIN", 4, 0.0) &&
             DefineArray("RF: ALC AM MOD OFFSET PRE ALC GAIN", 5, 0.0) &&
-            DefineArray("RF: ALC REF DAC MIDV POWER", 6.5, 6.0, 5.5, 5.0, 4.5, 4.0, 3.5) &&
-            DefineArray("RF: ALC AM MIDV DELTA", -2.0, -2.0, -2.1, -2.2, -2.3, -2.4, -2.5) &&
-            DefineArray("RF: ATTEN BYPASS", 0.4, 0.45, 0.5, 0.55, 0.6, 0.65, 0.7) &&
             DefineLatch("RF: AM1_PATH_SCALE", 32768) &&
             OnReset(m => { m.AmOn = false; m.AmType = "LIN"; m.Latches.Remove(AmLevLatch); }) &&
             AddPowerTerm(m => m.AmTerm_dB()) &&
@@ -223,6 +220,10 @@ namespace Agilent.Simulation
             DefineLatchReader("RF: EXT2_CAL_DATA", m => m.ExtCalData(2)) &&
             Extend(m =>
             {
+                // the AM mid-vernier delta (dB) over the frequencies of "RF: RF CHAIN INDEX" (kHz), whatever its length
+                List<double> index = m.CalArrays.TryGetValue("RF: RF CHAIN INDEX", out List<double> chain) ? chain : new List<double>();
+                m.CalArrays["RF: ALC AM MIDV DELTA"] = index.Select(f => -2.0 - 0.1 * f / 1e6).ToList();
+                m.StoredArrays["RF: ALC AM MIDV DELTA"] = index.Select(f => -2.0 - 0.1 * f / 1e6).ToList();
                 m.On("DIAGnostic:INFOrmation:BOARD:SERial", null, a => "\"" + m.RfBoardSerial + "\"");
                 m.On("DIAGnostic:INFOrmation:BOARD:REVision", null, a => m.RfBoardRevision.ToString(CultureInfo.InvariantCulture));
                 m.On("[SOURce]:AM[:STATe]", a => { m.AmOn = Bool(a); m.ApplyAmCals(); }, a => m.AmOn ? "1" : "0");
