@@ -9,12 +9,12 @@ namespace Agilent.Simulation
 {
     /// <summary>
     /// The modulation model.
-    /// <para>AM (RF models): with AM on, the ALC reference is scaled by the AM path:
+    /// <para>AM: with AM on, the ALC reference is scaled by the AM path:
     /// pre = x * s + offset / 32768 + AmPreError, where x is the DDS signal (DC: cos of DDS0_PHASE, scaled by
     /// AM1_PATH_SCALE / 32768 plus AM1_PATH_OFFSET / 32768, selected by AM1_PATH_SEL 4 with DDS0_FREQ 0), s the signed
     /// AM_CAL_SCALE / 32768 and offset the signed AM_CAL_OFFSET; then g = ALC_AM_INPUT_GAIN_DAC / 4096. Linear AM scales
     /// the leveled amplitude by 1 + K g pre + AmPostError; exponential AM adds 20 log(1 + AmPostError) + Kexp g pre dB.
-    /// The level DAC (ALC_REF_DAC) is the ALC loop's reference. Turning AM on or off, the firmware loads the level DAC
+    /// The level DAC (ALC_REF_DAC, on microwave models MW: ALC_LVL_DAC) is the ALC loop's reference. Turning AM on or off, the firmware loads the level DAC
     /// (the ALC reference for the set amplitude plus, with AM on, the post offset), the pre offset and the gain DACs from
     /// the AM cal arrays.</para>
     /// <para>FM: each synthesizer loop (fractional-N, sum) has an out-of-band gain register (DIAG:FMWR:TEST 3106 / 3107, kept
@@ -53,17 +53,15 @@ namespace Agilent.Simulation
         public double AmPreError = 0.0061, AmPostError = 0.0042;
         /// <summary>AM sensitivity at full gain: linear (fraction per unit), exponential (dB per unit).</summary>
         public double AmLinGain = 2.08, AmExpGain_dB = 41.2;
-        private const string AmLevLatch = "RF: ALC_REF_DAC";
 
         private int AmIndex => 2 * ((Frequency_Hz > 3.2e9 ? 2 : 1) - 1) + ((AmType == "EXP" ? 2 : 1) - 1);
 
         private void ApplyAmCals()
         {
-            if (IsUwave) return;
             int i = AmIndex;
             double level = Math.Round(AlcRefForPower(Amplitude_dBm));
             AlcRefOverride = AmOn ? level + CalElement("RF: ALC AM MOD OFFSET POST ALC GAIN", i, 0) : double.NaN;
-            Latches[AmLevLatch] = AmOn ? AlcRefOverride : level;
+            Latches[AlcRefLatch] = AmOn ? AlcRefOverride : level;
             double pre = CalElement("RF: ALC AM MOD OFFSET PRE ALC GAIN", i, 0);
             Latches["RF: AM_CAL_OFFSET"] = pre < 0 ? pre + 65536 : pre;
             double gain = CalElement("RF: ALC AM MOD GAIN", i, 0.2);
@@ -75,7 +73,7 @@ namespace Agilent.Simulation
         /// <summary>The AM term of the output level (dB); 0 with AM off.</summary>
         public double AmTerm_dB()
         {
-            if (!AmOn || !ModulationState || IsUwave) return 0;
+            if (!AmOn || !ModulationState) return 0;
             double x = 0;
             if (Latch("RF: AM1_PATH_SEL", 0) == 4 && Latch("RF: DDS0_OUT_SEL", 0) == 1 && Latch("RF: DDS0_FREQ", 0) == 0)
                 x = Math.Cos(2 * Math.PI * Latch("RF: DDS0_PHASE", 0) / 65536) * Latch("RF: AM1_PATH_SCALE", 32768) / 32768
@@ -181,7 +179,7 @@ namespace Agilent.Simulation
             DefineArray("RF: ALC AM MOD OFFSET POST ALC GAIN", 4, 0.0) &&
             DefineArray("RF: ALC AM MOD OFFSET PRE ALC GAIN", 5, 0.0) &&
             DefineLatch("RF: AM1_PATH_SCALE", 32768) &&
-            OnReset(m => { m.AmOn = false; m.AmType = "LIN"; m.Latches.Remove(AmLevLatch); }) &&
+            OnReset(m => { m.AmOn = false; m.AmType = "LIN"; m.Latches.Remove(m.AlcRefLatch); }) &&
             AddPowerTerm(m => m.AmTerm_dB()) &&
             // FM
             // one element per "RF: SYNTH SUM FREQ" (12) and "RF: SYNTH FRN FREQ" (8) point
@@ -224,6 +222,10 @@ namespace Agilent.Simulation
                 List<double> index = m.CalArrays.TryGetValue("RF: RF CHAIN INDEX", out List<double> chain) ? chain : new List<double>();
                 m.CalArrays["RF: ALC AM MIDV DELTA"] = index.Select(f => -2.0 - 0.1 * f / 1e6).ToList();
                 m.StoredArrays["RF: ALC AM MIDV DELTA"] = index.Select(f => -2.0 - 0.1 * f / 1e6).ToList();
+                // the microwave attenuator's 0 dB step error (dB) over "MW: RF CHAIN INDEX"
+                List<double> mwIndex = m.CalArrays.TryGetValue("MW: RF CHAIN INDEX", out List<double> mwChain) ? mwChain : new List<double>();
+                m.CalArrays["MW: ATTEN 0DB"] = mwIndex.Select(f => 0.3 + 0.02 * f / 1e6).ToList();
+                m.StoredArrays["MW: ATTEN 0DB"] = mwIndex.Select(f => 0.3 + 0.02 * f / 1e6).ToList();
                 m.On("DIAGnostic:INFOrmation:BOARD:SERial", null, a => "\"" + m.RfBoardSerial + "\"");
                 m.On("DIAGnostic:INFOrmation:BOARD:REVision", null, a => m.RfBoardRevision.ToString(CultureInfo.InvariantCulture));
                 m.On("[SOURce]:AM[:STATe]", a => { m.AmOn = Bool(a); m.ApplyAmCals(); }, a => m.AmOn ? "1" : "0");
