@@ -78,7 +78,7 @@ namespace Agilent.Simulation
             AddPowerTerm(m => m.AlcLevel_dBm - m.Amplitude_dBm) &&
             Extend(m => m.On("[SOURce]:POWer:ALC[:STATe]", a => m.AlcOn = Bool(a), a => m.AlcOn ? "1" : "0")) &&
             OnReset(m => m.AlcOn = true) &&
-            DefineAbus("RF: ALC_LOOP_INT", 0, m => m.ArbOn ? m.AlcLoopIntegrator_V() : m.AlcOn ? m.AlcDrive_V : 0) &&
+            DefineAbus("RF: ALC_LOOP_INT", 0, m => m.ArbOn ? m.AlcLoopIntegrator_V() : m.IqDcActive ? m.IqDcLoopIntegrator_V() : m.AlcOn ? m.AlcDrive_V : 0) &&
             DefineAbus("RF: ALC_DET", 0, m => -(m.AlcRefForPower(m.AlcLevel_dBm) - 28000) / 200000) &&
             DefineAbus("RF: ALC_MOD_I", 0, m => 2.5 + 0.5 * m.AlcDrive_V) &&
             DefineAbus("RF: ALC_MOD_DRIVE", 0, m => m.AlcDrive_V);

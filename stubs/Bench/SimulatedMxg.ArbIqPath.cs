@@ -173,7 +173,7 @@ namespace Agilent.Simulation
         }
 
         /// <summary>The Q channel's skew against I that remains after the skew correction (s).</summary>
-        public double ResidualSkew_s => IqSkew_s - (ChannelCorrectionOn ? CalElement("BB: ASYMMETRIC IQ SKEW CORRECTION", 0, 0) * 1e-12 : 0);
+        public double ResidualSkew_s => IqSkew_s - CalElement("BB: IQ SKEW CORRECTION", 0, 0) * 1e-12 - (ChannelCorrectionOn ? CalElement("BB: ASYMMETRIC IQ SKEW CORRECTION", 0, 0) * 1e-12 : 0);
 
         private Complex ChannelI(double f) => BasebandRollOff(f) * AsymmetricCorrection("I", f) * SymmetricCorrection("I", f);
 
