@@ -47,7 +47,7 @@ namespace Agilent.Simulation
         public double IqAdjustmentI_pct, IqAdjustmentQ_pct;
         public string CalIqType = "FULL";
         public string OptimizationPath = "RFO";
-        public double BbgGainRatio, BbgGainI = 1, BbgGainQ = 1;
+        public double BbgGainRatio, BbgGainI = 1, BbgGainQ = 1, BbgGainOverall = 1;
         public const double BbgRmsGain = 0.9;
         /// <summary>Factory copies of the calibration arrays (the NVRAM the factory restore reads).</summary>
         public readonly Dictionary<string, List<double>> FactoryArrays = new Dictionary<string, List<double>>(StringComparer.OrdinalIgnoreCase);
@@ -167,6 +167,7 @@ namespace Agilent.Simulation
                 case "RATIO": BbgGainRatio = x; break;
                 case "I": BbgGainI = x; break;
                 case "Q": BbgGainQ = x; break;
+                case "GAIN": BbgGainOverall = x; break;
                 default: AddError(-224, "Illegal parameter value;BBG gain " + v[0]); break;
             }
         }
@@ -178,6 +179,7 @@ namespace Agilent.Simulation
                 case "RATIO": return BbgGainRatio;
                 case "I": return BbgGainI;
                 case "Q": return BbgGainQ;
+                case "GAIN": return BbgGainOverall;
                 case "RMSG": return BbgRmsGain;
                 default:
                     AddError(-224, "Illegal parameter value;BBG gain " + which);
