@@ -69,16 +69,19 @@ namespace MxgCalibration.Tests
 
         [Theory]
         [InlineData("prototype board", CalTestStatusEnum.Passed)]
+        [InlineData("first board revision", CalTestStatusEnum.Passed)]
         [InlineData("low cal signal", CalTestStatusEnum.Failed)]
         [InlineData("input offset", CalTestStatusEnum.Failed)]
         public void ExtModInputsCalFollowsTheBoardAndItsLimits(string condition, CalTestStatusEnum expected)
         {
             var s = new Station();
             if (condition == "prototype board") s.Dut.RfBoardSerial = "MY10990001";
+            if (condition == "first board revision") s.Dut.RfBoardRevision = 0;
             if (condition == "low cal signal") s.Dut.ExtCalSignal_V = 0.9;
             if (condition == "input offset") s.Dut.ExtOffsetError[1][2] = 1200;
             Assert.Equal(expected, s.Run(133));
             if (expected == CalTestStatusEnum.Passed) Assert.Equal(-s.Dut.ExtOffsetError[1][1], s.Dut.StoredArrays["RF: EXT2 OFFSET"][1]);
+            if (condition == "first board revision") Assert.Contains("original MOAB.  The +1VP cal signal is actually being measured as 1.00", s.Log.ToString());
         }
 
 

@@ -214,6 +214,7 @@ namespace Agilent.Simulation
             DefineArray("RF: EXT1 GAIN", 3, 16384) &&
             DefineArray("RF: EXT2 GAIN", 3, 16384) &&
             DefineLatch("RF: SYNTH_PRESTO_00", 0x001B) &&
+            DefineAbus("RF: EXT_POS_1VP", 0, m => m.ExtCalSignal_V) &&
             DefineLatchReader("RF: EXT1_CAL_DATA", m => m.ExtCalData(1)) &&
             DefineLatchReader("RF: EXT2_CAL_DATA", m => m.ExtCalData(2)) &&
             Extend(m =>
