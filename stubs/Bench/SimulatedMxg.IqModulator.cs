@@ -49,6 +49,8 @@ namespace Agilent.Simulation
         public string OptimizationPath = "RFO";
         public double BbgGainRatio, BbgGainI = 1, BbgGainQ = 1, BbgGainOverall = 1;
         public const double BbgRmsGain = 0.9;
+        /// <summary>A fault for error-path runs: loss in the LO chain ahead of the modulator (dB); 0 on a healthy instrument.</summary>
+        public double LoChainLoss_dB;
         /// <summary>Factory copies of the calibration arrays (the NVRAM the factory restore reads).</summary>
         public readonly Dictionary<string, List<double>> FactoryArrays = new Dictionary<string, List<double>>(StringComparer.OrdinalIgnoreCase);
 
@@ -272,7 +274,7 @@ namespace Agilent.Simulation
         public double LoDrive()
         {
             if (Latch("RF: SYNTH_MULT_FILTER", 3) == 41) return 0;
-            return LoChainGain(Frequency_Hz) * Latch("BB: PRE_LEVEL_REF_DAC", 32767) / 32768;
+            return LoChainGain(Frequency_Hz) * Math.Pow(10, -LoChainLoss_dB / 20) * Latch("BB: PRE_LEVEL_REF_DAC", 32767) / 32768;
         }
 
         // ---------- VBLO ----------
