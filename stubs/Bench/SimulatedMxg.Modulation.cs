@@ -24,7 +24,7 @@ namespace Agilent.Simulation
     /// wide-FM bit 0x2000 of SYNTH_LOOP_GAIN is set). A loop's ratio r = applied / needed gain, falling by FmRateRolloff per
     /// MHz of modulation rate. DC FM (FM_CAL_OFFSET / 32767 of W) moves each loop's tune voltage ABUS node by Kv W (1 - r);
     /// internal FM (FM:STAT, rate FM:INT:FUNC1:FREQ) gives the output the deviation D = W_out r_frn r_sum, the carrier
-    /// line falls to |J0(D / rate)| and the sidebands n rate away carry |Jn|. Band select 10 puts the synthesizer on the output.</para>
+    /// line falls to |J0(D / rate)| and the sidebands n rate away carry |Jn|. Band select 10 (RF), 11 or 14 (microwave low band) puts the synthesizer on the output.</para>
     /// <para>LF output: the ABUS node "RF: LFOUT" reads LfOutFullScale_V * LfOutGainError * code / 32768 + LfOutOffsetError_V
     /// for the signed LFOUT_CAL_OFFSET code.</para>
     /// <para>External inputs: EXTn_CAL_DATA reads the input's ADC (counts): round((Vin 16384 / 1.1 G[z] + Off[z]) scale + offset)
@@ -189,7 +189,7 @@ namespace Agilent.Simulation
             DefineLatch("RF: SYNTH_LOOP_GAIN", 0x0005) &&
             DefineLatch("RF: INT_CONDITION", 0xF8) &&
             OnReset(m => m.FmOn = false) &&
-            OnLatchWrite((m, name) => { if (name.Equals("RF: RF_BAND_SEL", StringComparison.OrdinalIgnoreCase) && m.Latches[name] == 10) m.Frequency_Hz = m.SynthFreq_Hz; }) &&
+            OnLatchWrite((m, name) => { if (name.Equals("RF: RF_BAND_SEL", StringComparison.OrdinalIgnoreCase) && new[] { 10.0, 11.0, 14.0 }.Contains(m.Latches[name])) m.Frequency_Hz = m.SynthFreq_Hz; }) &&
             AddPowerTerm(m => m.FmActive ? Db(BesselJ(0, m.FmOutputDeviation_Hz() / m.FmRate_Hz)) : 0) &&
             AddTones(m =>
             {
