@@ -21,7 +21,6 @@ namespace Agilent.Etms.MeasurementDrivers.Interfaces
         bool OptionPresent(string option);
         double MinFrequency_MHz { get; }
         double MaxFrequency_MHz { get; }
-        double Amplitude_dBm { get; set; }
         bool AlcOpen { get; set; }
         bool AttenHoldState { get; set; }
         double AttenLevel_dB { get; set; }
