@@ -72,7 +72,7 @@ namespace Agilent.Simulation
             DefineIqChannelArrays() &&
             DefineLatch("RF: ALC_OPEN_LOOP_H", 0) &&
             DefineLatch("RF: ALC_RF_OFF_L", 0) &&
-            DefineLatch("BB: IQ_I_GAIN_DAC", 2048) &&
+            DefineLatch("BB: IQ_I_GAIN_DAC", 1023) &&
             DefineAbus("RF: ALC_LOG_DET", 2, m => m.AlcLogDetector_V()) &&
             AddPowerTerm(m => m.AlcOpenLoop ? m.OpenLoopTerm_dB() : 0) &&
             Extend(m =>

@@ -34,6 +34,9 @@ namespace Agilent.Simulation
     /// none while the synthesizer's multiplier filter is set to its null (latch value 41).
     /// </para>
     /// <para>
+    /// At a preset the firmware sets the baseband routing latches back to their defaults and the gain ratio to 0.
+    /// </para>
+    /// <para>
     /// VBLO: each tone the ARB plays makes distortion products at 2 and 3 times its offset on either side of the carrier,
     /// -88 dBc for a full-scale tone at the frequency's optimum VBLO DAC, growing with the square of the distance from
     /// it (2500 counts doubling them) and with the cube of the tone's share of the signal. The VBLO DAC is the latch
@@ -67,6 +70,13 @@ namespace Agilent.Simulation
 
         private static double GainDacLinearity(double code, double phase) => 1 + 0.010 * Math.Sin(Math.PI * code / 1023 + phase);
         private static double GainDac(double code, double phase) => (code + 384) / 1407 * GainDacLinearity(code, phase);
+
+        /// <summary>The baseband routing latches the firmware sets back to their defaults at a preset.</summary>
+        private static readonly string[] sBasebandRouting =
+        {
+            "BB: IQ_ARB_MOD_DISABLE", "BB: IQ_EXT_IN_MOD_DISABLE", "BB: IQ_EXT_IN_ENABLE", "BB: IQ_EXT_IN_STEP_ATTEN_I",
+            "BB: IQ_EXT_IN_STEP_ATTEN_Q", "BB: IQ_CM_DAC_FINE_ENABLE", "RF: SYNTH_MULT_FILTER"
+        };
 
         private static readonly bool sIqModulator =
             DefineArray("BB: ADC OFFSET", 2, -2.5) &&
@@ -114,7 +124,7 @@ namespace Agilent.Simulation
             DefineLatch("BB: IQ_I_OFFSET_POLARITY", 0) &&
             DefineLatch("BB: IQ_Q_OFFSET_POLARITY", 0) &&
             DefineLatch("BB: IQ_CM_DAC_FINE_ENABLE", 0) &&
-            DefineLatch("RF: ALC_REF_DAC", 32768) &&
+            DefineLatchReader("RF: ALC_REF_DAC", m => m.Latches.TryGetValue("RF: ALC_REF_DAC", out double v) ? v : Math.Round(m.AlcRefForPower(m.Amplitude_dBm))) &&
             DefineLatch("RF: ALC_MOD_GAIN_DAC", 2048) &&
             DefineLatch("RF: SYNTH_MULT_FILTER", 3) &&
             DefineAbus("BB: ACOM_IQ", 0, m => 2.5) &&
@@ -134,7 +144,9 @@ namespace Agilent.Simulation
                 m.IqAdjustmentOn = false;
                 m.IqAdjustmentI_pct = m.IqAdjustmentQ_pct = 0;
                 m.OptimizationPath = "RFO";
+                m.BbgGainRatio = 0;
                 m.Latches.Remove("BB: VBLO_DAC");
+                foreach (string routing in sBasebandRouting) m.Latches[routing] = DefaultLatches[routing];
             }) &&
             Extend(m =>
             {
