@@ -9,6 +9,24 @@ namespace MxgCalibration.Tests
         private static Station Uwave(string options = "520") => new Station("N5183B", options: options);
 
         [Fact]
+        public void UwaveAbusCalCorrectsTheMicrowaveAdcOffset()
+        {
+            var s = Uwave();
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(400));
+            Assert.Equal(0.011, s.Dut.StoredArrays["MW: ADC OFFSET"][0], 3);
+            Assert.Equal(0, s.Dut.ReadAbus("MW: ACOM_56"), 3);
+        }
+
+        [Fact]
+        public void UwaveAbusCalFailsAMicrowaveAdcOffsetOutOfTolerance()
+        {
+            var s = Uwave();
+            s.Dut.AdcOffsetError_V["MW:0"] = 0.09;
+            Assert.Equal(CalTestStatusEnum.Failed, s.Run(400));
+            Assert.Contains("RF and uW ABUS Cal --> FAILED", s.Log.ToString());
+        }
+
+        [Fact]
         public void MultPrelevelCalSetsTheMultiplierDacsToTheDetectorTargets()
         {
             var s = Uwave();

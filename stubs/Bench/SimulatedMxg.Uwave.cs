@@ -8,7 +8,8 @@ using System.Linq;
 namespace Agilent.Simulation
 {
     /// <summary>
-    /// The microwave model. The multiplier board's input detector (MW: MULT20_INP) follows its first attenuator DAC, its
+    /// The microwave model. The microwave board has one ABUS ADC (its ground and 2.5 V reference nodes read through it,
+    /// corrected by "MW: ADC OFFSET" / "MW: ADC GAIN"). The multiplier board's input detector (MW: MULT20_INP) follows its first attenuator DAC, its
     /// output detector (MW: MULT20_OUTP, a negative voltage) the second attenuator and the gain DAC, each with a small
     /// frequency ripple that the "MW: MULT20 ..." arrays calibrate out; a new frequency or amplitude, or a preset, gives
     /// these DACs back to the firmware. While the ALC level DAC (MW: ALC_LVL_DAC) is driven directly, the output shows the
@@ -56,6 +57,10 @@ namespace Agilent.Simulation
             DefineArray("MW: ALC REF DAC MIDV AM", ChainIndex_kHz().Length, 40000) &&
             DefineArray("MW: ALC AM MIDV DELTA", ChainIndex_kHz().Length, 0) &&
             DefineArray("MW: ATTEN 5DB", ChainIndex_kHz().Length, 0) &&
+            DefineArray("MW: ADC OFFSET", 1, 0.0) &&
+            DefineArray("MW: ADC GAIN", 1, 1.0) &&
+            DefineAbus("MW: ACOM_56", 0, m => 0) &&
+            DefineAbus("MW: +2.5V_REF_48", 0, m => 2.5) &&
             DefineAbus("MW: MULT20_INP", 0, m => m.MultInputDetector_V()) &&
             DefineAbus("MW: MULT20_OUTP", 0, m => m.MultOutputDetector_V()) &&
             OnNewSetting(m => { foreach (string l in sMultLatches) m.Latches.Remove(l); }) &&
