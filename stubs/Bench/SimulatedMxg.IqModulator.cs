@@ -49,6 +49,8 @@ namespace Agilent.Simulation
         public bool IqAdjustmentOn;
         public double IqAdjustmentI_pct, IqAdjustmentQ_pct;
         public string CalIqType = "FULL";
+        /// <summary>The user I/Q calibration's frequency range (Hz); NaN: the instrument's full range.</summary>
+        public double CalIqStart_Hz = double.NaN, CalIqStop_Hz = double.NaN;
         public string OptimizationPath = "RFO";
         public double BbgGainRatio, BbgGainI = 1, BbgGainQ = 1, BbgGainOverall = 1;
         public const double BbgRmsGain = 0.9;
@@ -157,6 +159,8 @@ namespace Agilent.Simulation
                 m.On("[SOURce]:DM:IQADjustment:QOFFset", a => m.SetIqAdjustment(m.IqAdjustmentI_pct, Num(a)), a => Fmt(m.IqAdjustmentQ_pct));
                 m.On("[SOURce]:DM:CORRection:OPTimization", a => m.OptimizationPath = a.Trim().ToUpperInvariant(), a => m.OptimizationPath);
                 m.On("CALibration:IQ:TYPE", a => m.CalIqType = a.Trim().ToUpperInvariant(), a => m.CalIqType);
+                m.On("CALibration:IQ:STARt", a => m.CalIqStart_Hz = Num(a), a => Fmt(double.IsNaN(m.CalIqStart_Hz) ? 10e6 : m.CalIqStart_Hz));
+                m.On("CALibration:IQ:STOP", a => m.CalIqStop_Hz = Num(a), a => Fmt(double.IsNaN(m.CalIqStop_Hz) ? m.MaxFrequency_Hz : m.CalIqStop_Hz));
                 m.On("DIAGnostic:BBG:CALibration:GAIN", a => m.SetBbgGain(Args(a)), a => Fmt(m.BbgGain(a.Trim().ToUpperInvariant())));
                 m.On("SERVice:PRODuction:CALibration:DEFault", a => m.RestoreFactoryArray(Args(a)[0]), null);
             });
