@@ -59,10 +59,13 @@ namespace MxgCalibration.Tests
             Assert.DoesNotContain("BB: IQ PRELEVEL REF", s.Dut.WrittenArrays);
         }
 
-        [Fact]
-        public void IqCalNullsQuadratureAndOffsetsAtEachFrequency()
+        [Theory]
+        [InlineData(1, "CalIqImpairmentScaling -> Begin")]
+        [InlineData(2, "CalIqImpairmentScaling() -> Begin")]
+        public void IqCalNullsQuadratureAndOffsetsAtEachFrequency(int boardRevision, string impairmentCal)
         {
             var s = new Station();
+            s.Dut.RfBoardRevision = boardRevision;
 
             Assert.Equal(CalTestStatusEnum.Passed, s.Run(203));
             double[] f = IqIndex_Hz(s);
@@ -72,6 +75,7 @@ namespace MxgCalibration.Tests
                 Assert.InRange(s.Dut.CalArrays["BB: IQ I OFFSET"][k] - (32768 - SimulatedMxg.IOffsetError(f[k]) / 1e-6), -400, 400);
                 Assert.InRange(s.Dut.CalArrays["BB: IQ Q OFFSET"][k] - (32768 - SimulatedMxg.QOffsetError(f[k]) / 1e-6), -400, 400);
             }
+            Assert.Contains(impairmentCal, s.Log.ToString());
             Assert.Contains("IQ Impairment Scaling Cal: PASS", s.Log.ToString());
         }
 
