@@ -69,7 +69,7 @@ namespace Agilent.Simulation
         }
 
         private static readonly bool sArbIqPath =
-            // ALC speed-up frequency (kHz); the power system arrays follow "RF: RF CHAIN INDEX" (DefinePowerSystemArrays)
+            // ALC speed-up frequency (kHz); the power system arrays are the RF path's (SimulatedMxg.RfPath.cs)
             DefineArray("RF: ALC SPEEDUP MIN FREQ", 1e6) &&
             // channel correction data: configuration (start kHz, stop kHz, date code, stage), asymmetric I/Q flatness, skew
             DefineArray("BB: RF FLATNESS CONFIG", 10e3, 6e6, 0, 1) &&
@@ -95,35 +95,12 @@ namespace Agilent.Simulation
             }) &&
             Extend(m =>
             {
-                m.DefinePowerSystemArrays();
                 m.On("[SOURce]:RADio:ARB:GPL:TTAB", a => m.LoadToneTable(a), null);
                 m.On("[SOURce]:RADio:ARB[:STATe]", a => m.ArbOn = Bool(a) && m.ArbTones.Count > 0, a => m.ArbOn ? "1" : "0");
                 m.On("[SOURce]:RADio:ARB:BASeband:FREQuency:OFFSet:NLIMit", a => m.ArbFrequencyOffset_Hz = Num(a), a => Fmt(m.ArbFrequencyOffset_Hz));
                 m.On("[SOURce]:DM:INTernal:CHANnel:CORRection[:STATe]", a => m.ChannelCorrectionOn = Bool(a), a => m.ChannelCorrectionOn ? "1" : "0");
                 m.On("[SOURce]:POWer:ALC:SEARch", a => { string v = a.Trim().ToUpperInvariant(); if (v == "ON" || v == "1" || v == "ONCE") m.PowerSearch(); }, null);
             });
-
-        /// <summary>
-        /// The power system arrays over the frequencies of "RF: RF CHAIN INDEX" (kHz), whatever its length: mid-vernier
-        /// power, digital path delta and the attenuator steps' errors (dB).
-        /// </summary>
-        private void DefinePowerSystemArrays()
-        {
-            List<double> index = GetArrayOrEmpty("RF: RF CHAIN INDEX");
-            var arrays = new Dictionary<string, Func<double, double>>
-            {
-                ["RF: ALC REF DAC MIDV POWER"] = f => 2.0 - 0.1 * f / 1e6,
-                ["RF: ALC DIGITAL MIDV DELTA"] = f => -1.5,
-                ["RF: ATTEN BYPASS"] = f => -0.2 - 0.05 * f / 1e6,
-                ["RF: ATTEN 0DB"] = f => 0.6 + 0.1 * f / 1e6,
-                ["RF: ATTEN 5DB"] = f => 0.3 + 0.08 * f / 1e6,
-            };
-            foreach (var a in arrays)
-            {
-                CalArrays[a.Key] = index.Select(a.Value).ToList();
-                StoredArrays[a.Key] = index.Select(a.Value).ToList();
-            }
-        }
 
         /// <summary>The key the DUT accepts for a multitone of the given spacing and number of tones.</summary>
         public static uint MultitoneKey(double spacing_Hz, int tones) =>

@@ -59,7 +59,7 @@ namespace Agilent.Simulation
         private void ApplyAmCals()
         {
             int i = AmIndex;
-            double level = Math.Round(AlcRefForPower(Amplitude_dBm));
+            double level = Math.Round(AlcRefForPower(AlcTarget_dBm));
             AlcRefOverride = AmOn ? level + CalElement("RF: ALC AM MOD OFFSET POST ALC GAIN", i, 0) : double.NaN;
             Latches[AlcRefLatch] = AmOn ? AlcRefOverride : level;
             double pre = CalElement("RF: ALC AM MOD OFFSET PRE ALC GAIN", i, 0);
@@ -175,7 +175,7 @@ namespace Agilent.Simulation
         // ---------- registration ----------
         private static readonly bool sModulation =
             // AM
-            DefineArray("RF: ALC AM MOD GAIN", 0.2, 0.07, 0.2, 0.07) &&
+            DefineArray("RF: ALC AM MOD GAIN", 0.2, 0.07, 0.2, 0.07, 1.0) &&
             DefineArray("RF: ALC AM MOD OFFSET POST ALC GAIN", 4, 0.0) &&
             DefineArray("RF: ALC AM MOD OFFSET PRE ALC GAIN", 5, 0.0) &&
             DefineLatch("RF: AM1_PATH_SCALE", 32768) &&

@@ -27,9 +27,15 @@ namespace Agilent.CalTest.Common.BaseTypes
             ApplyCalArrays();
         }
 
-        /// <summary>After a passing run: every array taken for writing goes to the DUT, is applied and stored.</summary>
-        private void CommitModifiedArrays()
+        private int mFailedResults;
+
+        /// <summary>
+        /// After the run: an outcome the operation left unknown is judged by its results (a result outside its limits
+        /// fails it); after a passing run every array taken for writing goes to the DUT, is applied and stored.
+        /// </summary>
+        private void FinishRun()
         {
+            if (Status == PrimaryOutcome.Unknown) Status = mFailedResults > 0 ? PrimaryOutcome.Fail : PrimaryOutcome.Pass;
             if (AbortRequested || CalTestStatus.From(Status) != CalTestStatusEnum.Passed || mModifiedArrays.Count == 0) return;
             foreach (string name in mModifiedArrays) WriteModifiedArrayToDut(name);
             ApplyCalArrays();

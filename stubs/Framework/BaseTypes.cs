@@ -74,6 +74,7 @@ namespace Agilent.CalTest.Common.BaseTypes
         {
             mArrayCache.Clear();
             mModifiedArrays.Clear();
+            mFailedResults = 0;
             ProgressTotalSteps = 0;
             ProgressStep = 0;
             UserSetup();
@@ -84,7 +85,7 @@ namespace Agilent.CalTest.Common.BaseTypes
         {
             State = TmComponentState.Running;
             Status = UserRun(vars ?? new object[0]);
-            CommitModifiedArrays();
+            FinishRun();
             return Status;
         }
 
@@ -153,6 +154,7 @@ namespace Agilent.CalTest.Common.BaseTypes
 
         private void PublishResult(string name, string indexName, double index, double value, string units, double uL, double lL)
         {
+            if (!(value <= uL && value >= lL)) mFailedResults++;
             IResultsService results = Results;
             if (results == null) return;
             results.Open(this, name, "Result", null);

@@ -7,8 +7,9 @@ namespace Agilent.Apa.MfgTools.MfgUtils
 {
     public static partial class MiscUtils
     {
-        public const double MegaHz = 1e6;
-        public const double GigaHz = 1e9;
+        /// <summary>Frequency units for values kept in MHz: 1 MHz, 1 GHz.</summary>
+        public const double MegaHz = 1;
+        public const double GigaHz = 1000;
 
         /// <summary>The value limited to [lower, upper].</summary>
         public static double clip(double value, double lower, double upper) => Math.Max(lower, Math.Min(upper, value));
