@@ -19,7 +19,6 @@ namespace Agilent.Simulation
     /// </summary>
     public partial class SimulatedMxg
     {
-        public bool DigitalModulationOn;
         /// <summary>True while the op-amp scale DAC was written directly (until the next frequency or amplitude setting).</summary>
         public bool OpAmpScaleOverride;
 
@@ -265,7 +264,6 @@ namespace Agilent.Simulation
             {
                 m.DefineRfPathArrays();
                 m.On("STATus:QUEStionable:POWer:CONDition", null, a => m.Unleveled ? "2" : "0");
-                m.On("[SOURce]:DM[:STATe]", a => m.DigitalModulationOn = Bool(a), a => m.DigitalModulationOn ? "1" : "0");
                 m.On("DIAGnostic:CALibration:ARRay:COLumn", null, a => m.ColumnLength(Args(a)[0]).ToString(CultureInfo.InvariantCulture));
                 if (m.Board != "RF") return;
                 m.On("[SOURce]:POWer:ATTenuation[:LEVel]", a =>
