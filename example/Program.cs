@@ -20,11 +20,11 @@ options:
   --options <list>       DUT option string (default 503,UNT,1EA,656)
   --workdir <folder>     working directory searched for Op<N>Serial.csv (default: the current folder)
   --flag <name>=<value>  a configuration flag, e.g. FullAutomation=ON, PADB=On, ""LF Channel=B""
-A line typed while an operation runs (Enter) asks it to abort.";
+Prompts take the number typed (also typed ahead); an empty line (Enter) asks the running operation to abort.";
 
         /// <summary>
-        /// The operator's console input: a line typed while a prompt waits answers it; a line typed while an
-        /// operation runs asks that operation to abort.
+        /// The operator's console input: a line typed while a prompt waits, or a number typed ahead, answers a prompt;
+        /// any other line typed while an operation runs (Enter) asks that operation to abort.
         /// </summary>
         private class OperatorInput
         {
@@ -45,7 +45,7 @@ A line typed while an operation runs (Enter) asks it to abort.";
                     string line;
                     while ((line = mReader.ReadLine()) != null)
                     {
-                        if (mPrompting) mAnswers.Add(line);
+                        if (mPrompting || int.TryParse(line.Trim(), out int _)) mAnswers.Add(line);
                         else LineWhileRunning?.Invoke();
                     }
                     mAnswers.CompleteAdding();

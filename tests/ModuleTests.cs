@@ -144,3 +144,23 @@ namespace MxgCalibration.Tests
         }
     }
 }
+
+namespace MxgCalibration.Tests
+{
+    public class OperatorPromptTests
+    {
+        [Theory]
+        [InlineData(true, null, Agilent.CalTest.Common.CalTestStatusEnum.Passed, 0)]
+        [InlineData(false, "1", Agilent.CalTest.Common.CalTestStatusEnum.Passed, 1)]
+        [InlineData(false, "2", Agilent.CalTest.Common.CalTestStatusEnum.Aborted, 1)]
+        public void ConnectionPromptIsAskedUnlessFullAutomationAndAbortEndsTheOperation(bool automation, string answer, Agilent.CalTest.Common.CalTestStatusEnum outcome, int prompts)
+        {
+            var s = new Station(automation: automation);
+            if (answer != null) s.Answers.Enqueue(answer);
+
+            Assert.Equal(outcome, s.Run(301));
+            Assert.Equal(prompts, s.Host.Sequence.Prompts.Count);
+            Assert.All(s.Host.Sequence.Prompts, p => Assert.Contains("Connect the Power Sensor to the MXG RF Out", p));
+        }
+    }
+}

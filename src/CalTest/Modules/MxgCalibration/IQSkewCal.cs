@@ -109,7 +109,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 "      the SA Reference Out.\n" +
                 "  3.  Connect the MXG to LAN.\n" +
                 "  4.  Connect the SA to LAN or GPIB.");
-            int msgResult = 0;
+            int msgResult = displayMessage(connectionInstructions);
 
             if (msgResult == 2)
             {

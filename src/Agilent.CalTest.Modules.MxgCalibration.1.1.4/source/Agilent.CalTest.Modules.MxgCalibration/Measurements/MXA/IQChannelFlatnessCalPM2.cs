@@ -121,6 +121,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     throw new Exception("Invalid ControlModeType case in " + mRunName);
             }
 
+            result = displayMessage(message);
             if (result == 2)
             {
                 mAbortRequested = true;

@@ -79,6 +79,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                    "     2.  Connect the MXG and Power Meter to LAN ... or\n" +
                    "         If using a USB sensor, connect to MXG USB port\n");
 
+            done = displayMessage(infoTxt);
             if (done == 2) // Prompt Result and user selection
             {
                 Status = PrimaryOutcome.Abort;
