@@ -19,6 +19,8 @@ namespace Agilent.Simulation
     /// </summary>
     public partial class SimulatedMxg
     {
+        /// <summary>The op-amp's gain against its design (1: healthy).</summary>
+        public double OpAmpGain = 1;
         /// <summary>True while the op-amp scale DAC was written directly (until the next frequency or amplitude setting).</summary>
         public bool OpAmpScaleOverride;
 
@@ -116,7 +118,7 @@ namespace Agilent.Simulation
         {
             get
             {
-                double v = OpAmpVolts16384(Frequency_Hz) * LatchOr("RF: OAB_SCALE", 0) / 16384;
+                double v = OpAmpGain * OpAmpVolts16384(Frequency_Hz) * LatchOr("RF: OAB_SCALE", 0) / 16384;
                 return v <= 0 ? -200 : 10 * Math.Log10(v * v / 2 / 50 * 1000);
             }
         }
