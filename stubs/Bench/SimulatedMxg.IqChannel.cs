@@ -26,15 +26,13 @@ namespace Agilent.Simulation
     /// each component stands at its absolute RF response. With the loop closed the ALC holds the level.
     /// </para>
     /// <para>
-    /// ABUS "RF: ALC_LOG_DET" (V) reads the ALC detector: 1.6 V + 0.02 V/GHz plus 0.0095 V/dB (rising 0.15 mV/dB per
-    /// GHz) times the total power in the loop: the set amplitude while the loop is closed, the sum of the components
+    /// ABUS "RF: ALC_LOG_DET" (V) reads the ALC detector: 1.6 V + 0.02 V/GHz plus 0.0095 V/dB (the slope, rising 0.15 mV/dB
+    /// per GHz) times the total power in the loop: the set amplitude while the loop is closed, the sum of the components
     /// while it is open; 0.2 V while the RF is off (output off and latch "RF: ALC_RF_OFF_L" = 0).
     /// </para>
     /// </summary>
     public partial class SimulatedMxg
     {
-        private const string AlcStateKey = "SIM:ALC:STATE";
-
         private static readonly double[] sIqIndex_kHz =
             { 10000, 250000, 500000, 1000000, 1500000, 2000000, 2500000, 3000000, 3500000, 4000000, 5000000, 6000000 };
 
@@ -79,8 +77,13 @@ namespace Agilent.Simulation
             {
                 m.On("[SOURce]:RADio:ARB:GPL:TONE", a => m.PlayBasebandTone(a), null);
                 m.On("MEMory:DELete[:NAME]", a => { m.ArbTones.Clear(); m.ArbOn = false; }, null);
-                m.On("[SOURce]:POWer:ALC[:STATe]", a => m.Settings[AlcStateKey] = Bool(a) ? "1" : "0", a => m.Settings.TryGetValue(AlcStateKey, out string v) ? v : "1");
+                m.On("CALibration:BBG:CHANnel:STARt", a => m.UserChannelCalStart_Hz = Num(a), a => Fmt(m.UserChannelCalStart_Hz));
+                m.On("CALibration:BBG:CHANnel:STOP", a => m.UserChannelCalStop_Hz = Num(a), a => Fmt(double.IsNaN(m.UserChannelCalStop_Hz) ? m.MaxFrequency_Hz : m.UserChannelCalStop_Hz));
             });
+
+        /// <summary>The carrier range a user channel correction calibration covers (stop NaN: the maximum frequency).</summary>
+        public double UserChannelCalStart_Hz = 10e6;
+        public double UserChannelCalStop_Hz = double.NaN;
 
         /// <summary>"I|Q, f": one real tone of frequency f on the I (cos) or Q (j cos) channel.</summary>
         private void PlayBasebandTone(string args)
@@ -100,9 +103,7 @@ namespace Agilent.Simulation
         }
 
         /// <summary>True while the ALC loop is open: the open-loop latch is set or the ALC is off.</summary>
-        public bool AlcOpenLoop =>
-            (Latches.TryGetValue("RF: ALC_OPEN_LOOP_H", out double h) && h != 0) ||
-            (Settings.TryGetValue(AlcStateKey, out string alc) && alc == "0");
+        public bool AlcOpenLoop => !AlcOn || (Latches.TryGetValue("RF: ALC_OPEN_LOOP_H", out double h) && h != 0);
 
         /// <summary>The symmetric baseband flatness correction of a channel ("I", "Q") at a baseband frequency, while on.</summary>
         private Complex SymmetricCorrection(string channel, double f)
@@ -158,12 +159,15 @@ namespace Agilent.Simulation
             return carrier - ArbCarrierTerm_dB() + 10 * Math.Log10(Math.Max(sum, 1e-20));
         }
 
+        /// <summary>The ALC log detector's slope at low frequencies (V/dB).</summary>
+        public double AlcDetectorSlope_VperdB = 0.0095;
+
         /// <summary>The ALC log detector's voltage (V); 0.2 V with the RF off.</summary>
         public double AlcLogDetector_V()
         {
             if (!AlcRfOn) return 0.2;
             double f = Frequency_Hz / 1e9;
-            return 1.6 + 0.02 * f + (0.0095 + 0.00015 * f) * AlcLoopLevel_dBm();
+            return 1.6 + 0.02 * f + (AlcDetectorSlope_VperdB + 0.00015 * f) * AlcLoopLevel_dBm();
         }
     }
 }
