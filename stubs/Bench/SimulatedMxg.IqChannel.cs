@@ -21,9 +21,10 @@ namespace Agilent.Simulation
     /// </para>
     /// <para>
     /// With the ALC loop open (latch "RF: ALC_OPEN_LOOP_H" = 1 or "POW:ALC OFF") nothing levels the output: every
-    /// component moves by the modulator's RF response at the carrier, the RF flatness correction at the carrier (while
-    /// the channel correction is on) and the open-loop drive (0.625 dB per volt on the ALC loop integrator), so that
-    /// each component stands at its absolute RF response. With the loop closed the ALC holds the level.
+    /// component moves by the modulator's RF response at the carrier and the RF flatness correction at the carrier (while
+    /// the channel correction is on), so that each component stands at its absolute RF response; with the latch the
+    /// drive adds 0.625 dB per volt on the ALC loop integrator (with the ALC off the ALC loop model, SimulatedMxg.Alc.cs,
+    /// and its power search set the drive). With the loop closed the ALC holds the level.
     /// </para>
     /// <para>
     /// ABUS "RF: ALC_LOG_DET" (V) reads the ALC detector: 1.6 V + 0.02 V/GHz plus 0.0095 V/dB (the slope, rising 0.15 mV/dB
@@ -135,11 +136,14 @@ namespace Agilent.Simulation
         /// <summary>The open-loop drive (dB): 0.625 dB per volt on the ALC loop integrator.</summary>
         public double OpenLoopDrive_dB() => 0.625 * AlcLoopIntegrator_V();
 
-        /// <summary>With the loop open: drive, the modulator's response and the RF flatness correction at the carrier (dB).</summary>
+        /// <summary>
+        /// With the loop open: the modulator's response and the RF flatness correction at the carrier (dB), and with the
+        /// loop opened by the latch (the ALC itself on) the drive; with the ALC off the ALC loop model sets the drive.
+        /// </summary>
         public double OpenLoopTerm_dB()
         {
             int step = AttenuatorStep();
-            double term = OpenLoopDrive_dB() + ModulatorResponse_dB(Frequency_Hz, step);
+            double term = (AlcOn ? OpenLoopDrive_dB() : 0) + ModulatorResponse_dB(Frequency_Hz, step);
             if (ChannelCorrectionOn) term += RfFlatnessCorrection_dB(Frequency_Hz, RfFlatnessBand(), step);
             return term;
         }
