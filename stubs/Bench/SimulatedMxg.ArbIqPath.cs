@@ -262,10 +262,10 @@ namespace Agilent.Simulation
         /// <summary>The drive correction (dB) the last power search left for the open loop (ALC off).</summary>
         public double PowerSearchHold_dB;
 
-        /// <summary>A power search with the ALC off: the loop closes briefly and the drive that gives the set amplitude is held.</summary>
+        /// <summary>A power search with the ALC off: the loop closes briefly and the drive that gives the set amplitude (the loop's target) is held.</summary>
         private void PowerSearch()
         {
-            if (!AlcOn) PowerSearchHold_dB = Amplitude_dBm - AlcLevel_dBm;
+            if (!AlcOn) PowerSearchHold_dB = AlcTarget_dBm - AlcLevel_dBm;
         }
 
         /// <summary>The ALC loop integrator (V): 4 mV per count of the modulator offset DAC away from the frequency's null.</summary>
