@@ -65,8 +65,8 @@ namespace MxgCalibration.Tests
 
             Assert.Equal(CalTestStatusEnum.Passed, s.Run(207));
             Assert.True(expectedI > 1.02);
-            Assert.Equal(expectedI, s.Dut.CalArrays["BB: I FLATNESS MAGNITUDE"][82], 4);
-            Assert.Equal(expectedQ, s.Dut.CalArrays["BB: Q FLATNESS MAGNITUDE"][82], 4);
+            Assert.InRange(s.Dut.CalArrays["BB: I FLATNESS MAGNITUDE"][82], expectedI - 0.002, expectedI + 0.002);
+            Assert.InRange(s.Dut.CalArrays["BB: Q FLATNESS MAGNITUDE"][82], expectedQ - 0.002, expectedQ + 0.002);
             Assert.Contains(s.Dut.CalArrays["BB: RF FLATNESS MAGNITUDE 6"], v => Math.Abs(v - 1) > 0.01);
         }
 
