@@ -88,8 +88,8 @@ namespace Agilent.Simulation
         }
 
         private static readonly bool sAlc =
-            DefineArray("RF: RF CHAIN INDEX", 100, 10e3, 250e3, 1e6, 2e6, 3e6, 3.2e6, 4e6, 5e6) &&
-            DefineArray("RF: ALC REF DAC MIDV DIGITAL", 9, 32000) &&
+            DefineArray("RF: RF CHAIN INDEX", 100, 10e3, 250e3, 1e6, 2e6, 3e6, 3.2e6, 4e6, 5e6, 6e6, 6e6) &&
+            DefineArray("RF: ALC REF DAC MIDV DIGITAL", 11, 32000) &&
             OnLatchWrite((m, name) => { if (name.Equals(m.AlcRefLatch, StringComparison.OrdinalIgnoreCase)) m.AlcRefOverride = m.Latches[name]; }) &&
             OnNewSetting(m => m.AlcRefOverride = double.NaN) &&
             AddPowerTerm(m => m.AlcLevel_dBm - m.Amplitude_dBm) &&
