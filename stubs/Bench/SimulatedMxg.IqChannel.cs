@@ -58,12 +58,12 @@ namespace Agilent.Simulation
 
             // The I/Q modulator's settings by carrier frequency (kHz index).
             DefineArray("BB: RF FREQ INDEX", sIqIndex_kHz);
-            DefineArray("BB: IQ QUAD", sIqIndex_kHz.Length, 2048.0);
+            DefineArray("BB: IQ QUAD", sIqIndex_kHz.Length, 32768.0);
             DefineArray("BB: IQ GAIN IMB", sIqIndex_kHz.Length, 0.0);
             DefineArray("BB: IQ I OFFSET", sIqIndex_kHz.Length, 32768.0);
             DefineArray("BB: IQ Q OFFSET", sIqIndex_kHz.Length, 32768.0);
-            DefineArray("BB: IQ PRELEVEL REF", sIqIndex_kHz.Length, 2000.0);
-            DefineArray("BB: IQ VBLO", sIqIndex_kHz.Length, 1500.0);
+            DefineArray("BB: IQ PRELEVEL REF", sIqIndex_kHz.Length, 32767.0);
+            DefineArray("BB: IQ VBLO", sIqIndex_kHz.Length, 42000.0);
             return true;
         }
 
