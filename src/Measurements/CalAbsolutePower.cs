@@ -271,7 +271,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 {
                     mMeasuredMIDVPowerDigital.Add(0.0);
                     mAttenBypass.Add(0.0);
-                    mDigitalDeltaArray.Add(0.0);
+                    if (mDigitalDeltaArray.Count < mFreqIndexCount) mDigitalDeltaArray.Add(0.0);
 
                 }
                 mNumAttenStepsToCal = 3;

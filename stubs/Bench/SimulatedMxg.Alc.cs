@@ -1,6 +1,7 @@
 // Stand-in for the MXG's ALC loop (detector, reference DAC, integrator, modulator) and its ABUS nodes, part of the simulated DUT.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Agilent.Simulation
 {
@@ -88,8 +89,9 @@ namespace Agilent.Simulation
         }
 
         private static readonly bool sAlc =
-            DefineArray("RF: RF CHAIN INDEX", 100, 10e3, 250e3, 1e6, 2e6, 3e6, 3.2e6, 4e6, 5e6, 6e6, 6e6) &&
-            DefineArray("RF: ALC REF DAC MIDV DIGITAL", 11, 32000) &&
+            // the chain index is padded with its last point to the firmware's 121 elements
+            DefineArray("RF: RF CHAIN INDEX", new double[] { 100, 10e3, 250e3, 1e6, 2e6, 3e6, 3.2e6, 4e6, 5e6 }.Concat(Enumerable.Repeat(6e6, 112)).ToArray()) &&
+            DefineArray("RF: ALC REF DAC MIDV DIGITAL", 121, 32000) &&
             OnLatchWrite((m, name) => { if (name.Equals(m.AlcRefLatch, StringComparison.OrdinalIgnoreCase)) m.AlcRefOverride = m.Latches[name]; }) &&
             OnNewSetting(m => m.AlcRefOverride = double.NaN) &&
             AddPowerTerm(m => m.AlcLevel_dBm - m.Amplitude_dBm) &&
