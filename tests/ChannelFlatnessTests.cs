@@ -119,6 +119,16 @@ namespace MxgCalibration.Tests
         }
 
         [Fact]
+        public void RfFlatness214RefusesFirmwareBefore110()
+        {
+            var s = new Station(firmware: "B.01.05");
+
+            Assert.Equal(CalTestStatusEnum.Failed, s.Run(214));
+            Assert.Contains("Invalid FW for this algorithm.", s.Log.ToString());
+            Assert.Empty(s.Dut.WrittenArrays);
+        }
+
+        [Fact]
         public void UserChannelFlatness250WritesTheUserRowsOverTheUserRange()
         {
             var s = new Station();
