@@ -74,6 +74,20 @@ namespace MxgCalibration.Tests
         }
 
         [Fact]
+        public void LowBandAbsolutePowerLevelsTheRefDacBelow50MHz()
+        {
+            var s = Uwave();
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(421));
+            var dac = s.Dut.StoredArrays["MW: ALC REF DAC MIDV ANALOG"];
+            Assert.NotEqual(40000, dac[0]);
+            Assert.Equal(40000, dac[1]);
+            s.Dut.Frequency_Hz = 10e6;
+            s.Dut.RFState = true;
+            s.Dut.WriteDevice("DIAG:LATCH 'MW: ALC_LVL_DAC'," + dac[0]);
+            Assert.InRange(s.Dut.OutputPower_dBm(), 9.985, 10.015);
+        }
+
+        [Fact]
         public void HighBandAbsolutePowerFailsARefDacOutOfItsLimits()
         {
             var s = Uwave();

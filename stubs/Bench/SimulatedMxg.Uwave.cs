@@ -56,6 +56,7 @@ namespace Agilent.Simulation
             DefineArray("MW: ALC REF DAC MIDV ANALOG", ChainIndex_kHz().Length, 40000) &&
             DefineArray("MW: ALC REF DAC MIDV AM", ChainIndex_kHz().Length, 40000) &&
             DefineArray("MW: ALC AM MIDV DELTA", ChainIndex_kHz().Length, 0) &&
+            DefineArray("MW: ATTEN 0DB", ChainIndex_kHz().Length, 0) &&
             DefineArray("MW: ATTEN 5DB", ChainIndex_kHz().Length, 0) &&
             DefineArray("MW: ADC OFFSET", 1, 0.0) &&
             DefineArray("MW: ADC GAIN", 1, 1.0) &&
