@@ -141,7 +141,7 @@ namespace Agilent.Simulation
         /// </summary>
         public double AlcTarget_dBm => Board == "RF"
             ? Amplitude_dBm + AttenuatorLoss_dB(AttenuatorStep_dB, Frequency_Hz) - DetectorResponse_dB(Frequency_Hz)
-            : Amplitude_dBm;
+            : Amplitude_dBm - UwavePathTerm_dB(false);
 
         /// <summary>The RF path's part of the output power (dB, relative to the ALC loop's level).</summary>
         private double RfPathTerm_dB()
@@ -202,7 +202,7 @@ namespace Agilent.Simulation
         /// </summary>
         private void DefineRfPathArrays()
         {
-            if (Board != "RF" || !CalArrays.TryGetValue("RF: RF CHAIN INDEX", out List<double> chain)) return;
+            if (!CalArrays.TryGetValue("RF: RF CHAIN INDEX", out List<double> chain)) return;
             double[] f = chain.Select(k => k * 1e3).ToArray();
             var arrays = new Dictionary<string, double[]>
             {
@@ -267,7 +267,6 @@ namespace Agilent.Simulation
                 m.DefineRfPathArrays();
                 m.On("STATus:QUEStionable:POWer:CONDition", null, a => m.Unleveled ? "2" : "0");
                 m.On("DIAGnostic:CALibration:ARRay:COLumn", null, a => m.ColumnLength(Args(a)[0]).ToString(CultureInfo.InvariantCulture));
-                if (m.Board != "RF") return;
                 m.On("[SOURce]:POWer:ATTenuation[:LEVel]", a =>
                 {
                     m.Settings["SIM:ATT:LEVEL"] = a;

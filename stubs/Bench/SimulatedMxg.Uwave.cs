@@ -12,8 +12,10 @@ namespace Agilent.Simulation
     /// corrected by "MW: ADC OFFSET" / "MW: ADC GAIN"). The multiplier board's input detector (MW: MULT20_INP) follows its first attenuator DAC, its
     /// output detector (MW: MULT20_OUTP, a negative voltage) the second attenuator and the gain DAC, each with a small
     /// frequency ripple that the "MW: MULT20 ..." arrays calibrate out; a new frequency or amplitude, or a preset, gives
-    /// these DACs back to the firmware. While the ALC level DAC (MW: ALC_LVL_DAC) is driven directly, the output shows the
-    /// microwave path's frequency response error and the step attenuator's error per step.
+    /// these DACs back to the firmware. After the ALC loop, the microwave path has a frequency response error and a
+    /// step attenuator (the RF path's attenuator latch table, its loss the step plus a small error), which the firmware
+    /// compensates when it levels to an amplitude; the ALC loop's integrator, detector and modulator current read on the
+    /// microwave board's ABUS.
     /// </summary>
     public partial class SimulatedMxg
     {
@@ -65,7 +67,11 @@ namespace Agilent.Simulation
             DefineAbus("MW: MULT20_INP", 0, m => m.MultInputDetector_V()) &&
             DefineAbus("MW: MULT20_OUTP", 0, m => m.MultOutputDetector_V()) &&
             OnNewSetting(m => { foreach (string l in sMultLatches) m.Latches.Remove(l); }) &&
-            AddPowerTerm(m => m.UwaveLevelTerm_dB());
+            AddPowerTerm(m => m.UwavePathTerm_dB(true)) &&
+            DefineAbus("MW: INT_OUT", 0, m => m.AlcOn && m.LatchOr("MW: ALC_OPEN_LOOP_H", 0) == 0 ? m.AlcDrive_V - m.ModDriverFeedForward_V : 0) &&
+            DefineAbus("MW: DET_LVL", 0, m => -(m.AlcRefForPower(m.AlcLevel_dBm) - 28000) / 200000) &&
+            DefineAbus("MW: MOD_CURRENT", 0, m => 2.5 + 0.5 * m.AlcDrive_V) &&
+            Extend(m => m.DefineUwavePathArrays());
 
         /// <summary>The board's frequency ripple (ratio near 1) at the present frequency.</summary>
         private double MultRipple() => 1 + 0.05 * Math.Sin(2 * Math.PI * Frequency_Hz / 7.3e9);
@@ -100,23 +106,49 @@ namespace Agilent.Simulation
         /// <summary>The step attenuator's error (dB) at a setting: 2 % of the attenuation plus a small ripple per 5 dB.</summary>
         public double UwaveAttenError_dB(double atten_dB) => 0.02 * atten_dB + 0.05 * Math.Sin(Frequency_Hz / 3.1e9) * atten_dB / 5;
 
-        /// <summary>The attenuator setting (dB) on the microwave path.</summary>
-        public double UwaveAtten_dB()
+        /// <summary>The microwave attenuator's loss (dB) at its step in use (the bypass and 0 dB: none).</summary>
+        public double UwaveAttenLoss_dB()
         {
-            string v;
-            if (Settings.TryGetValue("POW:ATT:BYP", out v) && Bool(v)) return 0;
-            return Settings.TryGetValue("POW:ATT", out v) ? Num(v) : 0;
+            double step = Math.Max(0, AttenuatorStep_dB);
+            return step + UwaveAttenError_dB(step);
         }
 
         /// <summary>
-        /// While the ALC level DAC is driven directly (the ALC loop model's reference override): the microwave path's
-        /// response error, an amplifier loss, the attenuator and its error, which the firmware otherwise compensates.
+        /// The microwave path after the ALC loop (dB): its response error less the attenuator's loss; with the amplifier
+        /// fault when the hardware is asked (the firmware, leveling to an amplitude, does not know of the fault).
         /// </summary>
-        private double UwaveLevelTerm_dB()
+        private double UwavePathTerm_dB(bool hardware)
         {
-            if (!IsUwave || double.IsNaN(AlcRefOverride)) return 0;
-            double atten = UwaveAtten_dB();
-            return UwaveResponse_dB() - UwaveAmpLoss_dB - atten - UwaveAttenError_dB(atten);
+            if (Board != "MW") return 0;
+            return UwaveResponse_dB() - UwaveAttenLoss_dB() - (hardware ? UwaveAmpLoss_dB : 0);
+        }
+
+        /// <summary>The factory microwave path arrays over "MW: RF CHAIN INDEX" and "MW: MOD INDEX" the DUT holds.</summary>
+        private void DefineUwavePathArrays()
+        {
+            if (Board != "MW") return;
+            int n = GetArray("MW: RF CHAIN INDEX").Count, mod = GetArray("MW: MOD INDEX").Count;
+            var arrays = new Dictionary<string, double[]>
+            {
+                ["MW: POWER SELECTION INDICES"] = new[] { -110.0, -20.0 },
+                ["MW: ALC SELECTION"] = Enumerable.Repeat(40000.0, 45 * n).ToArray(),
+                ["MW: ATTEN SELECTION"] = Enumerable.Repeat(0.0, 135 * n).ToArray(),
+                ["MW: ATTEN BYPASS"] = new double[n],
+            };
+            foreach (var a in new Dictionary<string, double> { ["MW: ALC REF UNLEVEL"] = 47900, ["MW: ALC REF UNLEVEL 1EA"] = 49500,
+                ["MW: ALC POWER LIMIT"] = 3480, ["MW: ALC POWER LIMIT 1EA"] = 3950, ["MW: ALC DET OFFSET"] = 2048, ["MW: ALC BULK_R"] = 2048,
+                ["MW: ALC LOG BREAKPT"] = 2048 })
+                arrays[a.Key] = Enumerable.Repeat(a.Value, n).ToArray();
+            foreach (var a in new Dictionary<string, double> { ["MW: ALC MOD GAIN"] = 128, ["MW: ALC MOD OFFSET ANALOG"] = 800, ["MW: ALC MOD LIN"] = 2300 })
+                arrays[a.Key] = Enumerable.Repeat(a.Value, mod).ToArray();
+            for (int step = 10; step <= 130; step += 5)
+                arrays["MW: ATTEN " + step + "DB"] = new double[n];
+            foreach (var a in arrays)
+            {
+                if (CalArrays.ContainsKey(a.Key)) continue;
+                CalArrays[a.Key] = a.Value.ToList();
+                StoredArrays[a.Key] = a.Value.ToList();
+            }
         }
     }
 }
