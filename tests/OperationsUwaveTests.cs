@@ -68,6 +68,7 @@ namespace MxgCalibration.Tests
             // index 10 is 12 GHz
             s.Dut.Frequency_Hz = 12e9;
             s.Dut.RFState = true;
+            s.Dut.WriteDevice("POW:ATT 0");
             s.Dut.WriteDevice("DIAG:LATCH 'MW: ALC_LVL_DAC'," + s.Dut.StoredArrays["MW: ALC REF DAC MIDV ANALOG"][10]);
             Assert.InRange(s.Dut.OutputPower_dBm(), 9.985, 10.015);
             Assert.Equal(s.Dut.UwaveAttenError_dB(5), s.Dut.StoredArrays["MW: ATTEN 5DB"][10], 2);
@@ -83,6 +84,7 @@ namespace MxgCalibration.Tests
             Assert.Equal(40000, dac[1]);
             s.Dut.Frequency_Hz = 10e6;
             s.Dut.RFState = true;
+            s.Dut.WriteDevice("POW:ATT 0");
             s.Dut.WriteDevice("DIAG:LATCH 'MW: ALC_LVL_DAC'," + dac[0]);
             Assert.InRange(s.Dut.OutputPower_dBm(), 9.985, 10.015);
         }
