@@ -106,6 +106,25 @@ namespace MxgCalibration.Tests
             Assert.Equal(CalTestStatusEnum.Error, s.Run(425));
         }
 
+        [Fact]
+        public void UwaveAttenCalMeasuresEachStepsExcessLoss()
+        {
+            var s = Uwave();
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(423));
+            // index 10 is 12 GHz; the steps are measured against the 5 dB reference step
+            s.Dut.Frequency_Hz = 12e9;
+            Assert.Equal(s.Dut.UwaveAttenError_dB(45) - s.Dut.UwaveAttenError_dB(5), s.Dut.StoredArrays["MW: ATTEN 45DB"][10], 2);
+        }
+
+        [Fact]
+        public void UwaveAttenCalWithoutTheSpectrumAnalyzerEndsInError()
+        {
+            var s = Uwave();
+            s.Bench.Devices.Remove("SA");
+            Assert.Equal(CalTestStatusEnum.Error, s.Run(423));
+            Assert.Empty(s.Dut.WrittenArrays);
+        }
+
         [Theory]
         [InlineData(402)]
         [InlineData(425)]

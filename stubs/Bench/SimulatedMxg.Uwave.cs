@@ -103,8 +103,8 @@ namespace Agilent.Simulation
         /// <summary>The microwave leveling path's frequency response error (dB) at the present frequency.</summary>
         public double UwaveResponse_dB() => 0.6 * Math.Sin(Frequency_Hz / 2.7e9) - 0.04 * Frequency_Hz / 1e9;
 
-        /// <summary>The step attenuator's error (dB) at a setting: 2 % of the attenuation plus a small ripple per 5 dB.</summary>
-        public double UwaveAttenError_dB(double atten_dB) => 0.02 * atten_dB + 0.05 * Math.Sin(Frequency_Hz / 3.1e9) * atten_dB / 5;
+        /// <summary>The step attenuator's error (dB) at a setting: 0.8 % of the attenuation plus a small ripple per 5 dB.</summary>
+        public double UwaveAttenError_dB(double atten_dB) => 0.008 * atten_dB + 0.02 * Math.Sin(Frequency_Hz / 3.1e9) * atten_dB / 5;
 
         /// <summary>The microwave attenuator's loss (dB) at its step in use (the bypass and 0 dB: none).</summary>
         public double UwaveAttenLoss_dB()
