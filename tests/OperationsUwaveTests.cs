@@ -125,6 +125,15 @@ namespace MxgCalibration.Tests
             Assert.Empty(s.Dut.WrittenArrays);
         }
 
+        [Fact]
+        public void UwaveAlcCalFindsThePowerLimitDacThatLimitsTheOutput()
+        {
+            var s = Uwave();
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(422));
+            Assert.Contains("MW: ALC POWER LIMIT", s.Dut.WrittenArrays);
+            Assert.NotEqual(3480, s.Dut.StoredArrays["MW: ALC POWER LIMIT"][10]);
+        }
+
         [Theory]
         [InlineData(402)]
         [InlineData(425)]

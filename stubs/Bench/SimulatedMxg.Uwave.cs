@@ -115,12 +115,16 @@ namespace Agilent.Simulation
 
         /// <summary>
         /// The microwave path after the ALC loop (dB): its response error less the attenuator's loss; with the amplifier
-        /// fault when the hardware is asked (the firmware, leveling to an amplitude, does not know of the fault).
+        /// fault and the power limiter (power limit DAC, as on the RF path) when the hardware is asked (the firmware, leveling
+        /// to an amplitude, leaves them out).
         /// </summary>
         private double UwavePathTerm_dB(bool hardware)
         {
             if (Board != "MW") return 0;
-            return UwaveResponse_dB() - UwaveAttenLoss_dB() - (hardware ? UwaveAmpLoss_dB : 0);
+            double path = UwaveResponse_dB() - UwaveAttenLoss_dB();
+            if (!hardware) return path;
+            double limit = PowerLimit_dBm(LatchOr("MW: POWER_LIMIT_DAC", 4095));
+            return path - UwaveAmpLoss_dB + Math.Min(0, limit - AlcLevel_dBm);
         }
 
         /// <summary>The factory microwave path arrays over "MW: RF CHAIN INDEX" and "MW: MOD INDEX" the DUT holds.</summary>
