@@ -31,17 +31,16 @@ namespace MxgCalibration.Tests
         {
             var s = Uwave();
             Assert.Equal(CalTestStatusEnum.Passed, s.Run(402));
-            // at 5 GHz (index 5) the input detector's target is 0.6133 V; at 15 GHz (index 15) the output detector's
-            // target with the stored gain DAC is -4.6153 V
+            // at 5 GHz (index 3) the input detector's target is 0.6133 V
             s.Dut.Frequency_Hz = 5e9;
-            s.Dut.Latches["MW: MULT20_ATTEN1"] = s.Dut.StoredArrays["MW: MULT20 ATTEN1"][5];
+            s.Dut.Latches["MW: MULT20_ATTEN1"] = s.Dut.StoredArrays["MW: MULT20 ATTEN1"][3];
             Assert.InRange(s.Dut.ReadAbus("MW: MULT20_INP") - 0.6133, -0.0085, 0.0085);
             Assert.Equal(new[] { "MW: MULT20 ATTEN1", "MW: MULT20 ATTEN2", "MW: MULT20 GAIN" }, s.Dut.WrittenArrays.OrderBy(n => n));
         }
 
         [Theory]
-        [InlineData("520", 21)]
-        [InlineData("540", 40)]
+        [InlineData("520", 19)]
+        [InlineData("540", 38)]
         public void MultPrelevelCalCoversTheDutsFrequencyRange(string option, int lastIndex)
         {
             var s = Uwave(option);
@@ -132,6 +131,18 @@ namespace MxgCalibration.Tests
             Assert.Equal(CalTestStatusEnum.Passed, s.Run(422));
             Assert.Contains("MW: ALC POWER LIMIT", s.Dut.WrittenArrays);
             Assert.NotEqual(3480, s.Dut.StoredArrays["MW: ALC POWER LIMIT"][10]);
+        }
+
+        [Fact]
+        public void UwaveOpenLoopCalSetsTheMicrowaveModulatorDriverAboveTheRfSection()
+        {
+            var s = Uwave();
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(424));
+            var offset = s.Dut.StoredArrays["MW: ALC MOD OFFSET ANALOG"];
+            // index 2 is 4 GHz, index 8 is 10 GHz: the driver's offset follows the microwave modulator's gain with frequency
+            Assert.NotEqual(800, offset[2]);
+            Assert.True(offset[2] > offset[8]);
+            Assert.Contains("RF: ALC MOD GAIN", s.Dut.WrittenArrays);
         }
 
         [Theory]

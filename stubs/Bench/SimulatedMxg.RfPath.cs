@@ -66,10 +66,10 @@ namespace Agilent.Simulation
             get
             {
                 double refDac = double.IsNaN(AlcRefOverride) ? AlcRefForPower(AlcTarget_dBm) : AlcRefOverride;
-                bool mw = Board == "MW";
-                double gain = mw ? (LatchOr("MW: ALC_MODGAIN", 128) - 128) * 16 : LatchOr("RF: ALC_MOD_GAIN_DAC", 2048) - 2048;
-                double offset = LatchOr(Board + ": ALC_MOD_OFFSET_DAC", 2048) - 2048;
-                double lin = LatchOr(Board + ": ALC_MOD_LIN_DAC", 2048) - 2048;
+                bool mw = UwaveModDriverInUse;
+                double gain = mw ? UwaveModDriverGain : LatchOr("RF: ALC_MOD_GAIN_DAC", 2048) - 2048;
+                double offset = LatchOr((mw ? "MW" : "RF") + ": ALC_MOD_OFFSET_DAC", 2048) - 2048;
+                double lin = LatchOr((mw ? "MW" : "RF") + ": ALC_MOD_LIN_DAC", 2048) - 2048;
                 double y = (refDac - 32768) / 8000;
                 return -((refDac - 32768) / 3276.8 * gain / 1024 + offset / 300 + 0.0003 * lin * y * y);
             }

@@ -42,8 +42,8 @@ namespace Agilent.Simulation
 
         private static readonly string[] sMultLatches = { "MW: MULT20_ATTEN1", "MW: MULT20_ATTEN2", "MW: MULT20_GAIN_DAC", "MW: MULT20_SW", "MW: MULT20_SW3", "MW: MOD_OUT_OPEN_H" };
 
-        /// <summary>The modulator / multiplier cal frequencies (kHz): 500 MHz, 1, 2 and 3.2 GHz, then every GHz from 4 to 40 GHz.</summary>
-        private static double[] ModIndex_kHz() => new double[] { 500e3, 1e6, 2e6, 3.2e6 }.Concat(Enumerable.Range(4, 37).Select(g => g * 1e6)).ToArray();
+        /// <summary>The modulator / multiplier cal frequencies (kHz): 1 and 2 GHz, then every GHz from 4 to 40 GHz.</summary>
+        private static double[] ModIndex_kHz() => new double[] { 1e6, 2e6 }.Concat(Enumerable.Range(4, 37).Select(g => g * 1e6)).ToArray();
 
         /// <summary>The leveling path cal frequencies (kHz): 10 MHz, 100 MHz, 500 MHz, 1, 2, 3.2 GHz, then every 2 GHz to 40 GHz.</summary>
         private static double[] ChainIndex_kHz() => new double[] { 10e3, 100e3, 500e3, 1e6, 2e6, 3.2e6 }.Concat(Enumerable.Range(2, 19).Select(g => g * 2e6)).ToArray();
@@ -100,6 +100,15 @@ namespace Agilent.Simulation
         /// <summary>The microwave ALC modulator's gain (dB): -20 dB falling 0.3 dB per GHz.</summary>
         private double UwaveModulatorGain_dB => -20 - 0.3 * Frequency_Hz / 1e9;
 
+        /// <summary>The microwave modulator driver feeds the ALC loop above 3.2 GHz; below, the RF section's driver does.</summary>
+        private bool UwaveModDriverInUse => Board == "MW" && Frequency_Hz > 3.2e9;
+
+        /// <summary>
+        /// The microwave modulator driver's feed forward gain (in the RF driver's counts about its mid-scale): -700 at
+        /// the gain DAC's mid-scale 128, 4 per step of "MW: ALC_MODGAIN".
+        /// </summary>
+        private double UwaveModDriverGain => -700 + (LatchOr("MW: ALC_MODGAIN", 128) - 128) * 4;
+
         /// <summary>The microwave leveling path's frequency response error (dB) at the present frequency.</summary>
         public double UwaveResponse_dB() => 0.6 * Math.Sin(Frequency_Hz / 2.7e9) - 0.04 * Frequency_Hz / 1e9;
 
@@ -131,6 +140,9 @@ namespace Agilent.Simulation
         private void DefineUwavePathArrays()
         {
             if (Board != "MW") return;
+            // the microwave models' RF section calibrates its open loop from 5 MHz (the second point of its chain)
+            foreach (var a in new[] { CalArrays, StoredArrays })
+                if (a.TryGetValue("RF: RF CHAIN INDEX", out List<double> chain) && chain.Count > 2 && chain[1] > 5e3) chain[1] = 5e3;
             int n = GetArray("MW: RF CHAIN INDEX").Count, mod = GetArray("MW: MOD INDEX").Count;
             var arrays = new Dictionary<string, double[]>
             {
