@@ -34,7 +34,7 @@ namespace Agilent.Simulation
 
         private double LatchOr(string name, double missing) => Latches.TryGetValue(name, out double v) ? v : missing;
 
-        private double BulkR => LatchOr(Board + ": ALC_BULK_R_DAC", 2048);
+        private double BulkR => Board == "MW" ? UwaveBulkR : LatchOr(Board + ": ALC_BULK_R_DAC", 2048);
         private double DetectorSlope => 1 + (BulkR - 2048) / 40960;
         private double DetectorOffset => 2 * (LatchOr(Board == "MW" ? "MW: DET_OFFSET_DAC" : "RF: ALC_DETECTOR_OFFSET_DAC", 2048) - 2048);
 
@@ -42,7 +42,7 @@ namespace Agilent.Simulation
         public double AlcRefForPower(double p)
         {
             double x = 10 * Math.Log10(Math.Max(1e-15, Math.Pow(10, p / 10) + DetectorOffsetPower_mW));
-            return 32000 + DetectorOffset + DetectorSlope * (800 * x + 2 * x * x) - 0.02 * (BulkR - 2050) * Math.Pow(Math.Max(0, x - 10), 2);
+            return 32000 + DetectorOffset + DetectorSlope * (800 * x + 2 * x * x) - 0.02 * (BulkR - 2050) * Math.Pow(Math.Max(0, x - 10), 2) - UwaveBreakpointCounts(x);
         }
 
         /// <summary>The power (dBm) the detector reads as the given reference DAC counts.</summary>

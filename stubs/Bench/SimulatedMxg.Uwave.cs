@@ -60,6 +60,10 @@ namespace Agilent.Simulation
             DefineArray("MW: ALC AM MIDV DELTA", ChainIndex_kHz().Length, 0) &&
             DefineArray("MW: ATTEN 0DB", ChainIndex_kHz().Length, 0) &&
             DefineArray("MW: ATTEN 5DB", ChainIndex_kHz().Length, 0) &&
+            DefineLatch("MW: ALC_BULK_R_DAC", 2048) &&
+            DefineLatch("MW: DET_OFFSET_DAC", 2048) &&
+            DefineLatch("MW: LOG_BREAKPT_DAC", 2048) &&
+            DefineLatch("MW: POWER_LIMIT_DAC", 4095) &&
             DefineArray("MW: ADC OFFSET", 1, 0.0) &&
             DefineArray("MW: ADC GAIN", 1, 1.0) &&
             DefineAbus("MW: ACOM_56", 0, m => 0) &&
@@ -97,8 +101,18 @@ namespace Agilent.Simulation
             return -(mid + a2 + g);
         }
 
-        /// <summary>The microwave ALC modulator's gain (dB): -20 dB falling 0.3 dB per GHz.</summary>
-        private double UwaveModulatorGain_dB => -20 - 0.3 * Frequency_Hz / 1e9;
+        /// <summary>The microwave ALC modulator's gain (dB): -15 dB falling 0.2 dB per GHz.</summary>
+        private double UwaveModulatorGain_dB => -15 - 0.2 * Frequency_Hz / 1e9;
+
+        /// <summary>
+        /// The microwave detector's log breakpoint: "MW: LOG_BREAKPT_DAC" bends the detector law between -2 and 14 dBm below 2 GHz,
+        /// between 6 and 14 dBm above (0.1 reference counts per dB and DAC count away from mid-scale).
+        /// </summary>
+        /// <summary>The microwave detector's bulk-R DAC works the other way round from the RF one's.</summary>
+        private double UwaveBulkR => 4096 - LatchOr("MW: ALC_BULK_R_DAC", 2048);
+
+        private double UwaveBreakpointCounts(double x) =>
+            Board == "MW" ? 0.1 * (LatchOr("MW: LOG_BREAKPT_DAC", 2048) - 2048) * Math.Max(0, Math.Min(Frequency_Hz < 2e9 ? 16 : 8, x - (Frequency_Hz < 2e9 ? -2 : 6))) : 0;
 
         /// <summary>The microwave modulator driver feeds the ALC loop above 3.2 GHz; below, the RF section's driver does.</summary>
         private bool UwaveModDriverInUse => Board == "MW" && Frequency_Hz > 3.2e9;
