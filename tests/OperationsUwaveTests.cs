@@ -98,14 +98,6 @@ namespace MxgCalibration.Tests
         }
 
         [Fact]
-        public void HighBandAbsolutePowerWithoutTheMmSensorEndsInError()
-        {
-            var s = Uwave();
-            s.Bench.Devices.Remove("MM");
-            Assert.Equal(CalTestStatusEnum.Error, s.Run(425));
-        }
-
-        [Fact]
         public void UwaveAttenCalMeasuresEachStepsExcessLoss()
         {
             var s = Uwave();
@@ -115,12 +107,17 @@ namespace MxgCalibration.Tests
             Assert.Equal(s.Dut.UwaveAttenError_dB(45) - s.Dut.UwaveAttenError_dB(5), s.Dut.StoredArrays["MW: ATTEN 45DB"][10], 2);
         }
 
-        [Fact]
-        public void UwaveAttenCalWithoutTheSpectrumAnalyzerEndsInError()
+        [Theory]
+        [InlineData(420, "SA")]
+        [InlineData(421, "LF")]
+        [InlineData(422, "SA")]
+        [InlineData(423, "SA")]
+        [InlineData(425, "MM")]
+        public void MicrowaveOperationWithoutItsInstrumentEndsInErrorWithoutWritingArrays(int op, string instrument)
         {
             var s = Uwave();
-            s.Bench.Devices.Remove("SA");
-            Assert.Equal(CalTestStatusEnum.Error, s.Run(423));
+            s.Bench.Devices.Remove(instrument);
+            Assert.Equal(CalTestStatusEnum.Error, s.Run(op));
             Assert.Empty(s.Dut.WrittenArrays);
         }
 
