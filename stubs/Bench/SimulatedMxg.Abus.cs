@@ -57,7 +57,6 @@ namespace Agilent.Simulation
             Extend(m => m.On("DIAGnostic:ABUS", null, a => Fmt(m.ReadAbus(Args(a)[0]))));
 
         /// <summary>The true voltage on an ABUS node (V), or NaN when the node does not exist.</summary>
-        public double AbusVoltage(string node) => AbusNodes.TryGetValue(node, out AbusNode n) ? n.Volts(this) : double.NaN;
 
         /// <summary>An ABUS node as the DUT's ADC reads it, with the board's ADC cal arrays applied.</summary>
         public double ReadAbus(string node)
