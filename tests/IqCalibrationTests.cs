@@ -37,6 +37,19 @@ namespace MxgCalibration.Tests
         }
 
         [Fact]
+        public void VbloCalFindsTheLeastDistortionDriveAtEachFrequency()
+        {
+            var s = new Station();
+
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(202));
+            double[] index = IqIndex_Hz(s);
+            var vblo = s.Dut.CalArrays["BB: IQ VBLO"];
+            var measured = Enumerable.Range(0, index.Length).Where(i => index[i] <= s.Dut.MaxFrequency_Hz && vblo[i] != 0).ToList();
+            Assert.NotEmpty(measured);
+            Assert.All(measured, i => Assert.InRange(vblo[i] - SimulatedMxg.VbloOptimum(index[i]), -1500, 1500));
+        }
+
+        [Fact]
         public void PrelevelCalSetsTheLoDriveAtTheReferenceFrequency()
         {
             var s = new Station();

@@ -27,6 +27,18 @@ namespace MxgCalibration.Tests
         }
 
         [Fact]
+        public void UwaveLinearityMovesTheMicrowaveDetectorDacsAndStoresThem()
+        {
+            var s = Uwave();
+
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(420));
+            foreach (string name in new[] { "MW: ALC DET OFFSET", "MW: ALC BULK_R", "MW: ALC LOG BREAKPT" })
+                Assert.Equal(s.Dut.CalArrays[name], s.Dut.StoredArrays[name]);
+            Assert.All(s.Dut.StoredArrays["MW: ALC BULK_R"], v => Assert.True(v < 1950));
+            Assert.All(s.Dut.StoredArrays["MW: ALC LOG BREAKPT"], v => Assert.True(v > 2300));
+        }
+
+        [Fact]
         public void MultPrelevelCalSetsTheMultiplierDacsToTheDetectorTargets()
         {
             var s = Uwave();
