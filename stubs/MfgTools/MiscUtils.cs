@@ -50,11 +50,14 @@ namespace Agilent.Apa.MfgTools.MfgUtils
             return y1 + (y2 - y1) * (x - x1) / (x2 - x1);
         }
 
-        /// <summary>The index of the last element not above the value in an ascending array (0 when all are above).</summary>
+        /// <summary>
+        /// The lower end of the interval of an ascending array that holds the value: the index of the last element not
+        /// above the value, at most the last but one (so that index + 1 is the interval's upper end; 0 when all are above).
+        /// </summary>
         public static int findIndexLowerBound(List<double> array, double value)
         {
             int index = 0;
-            for (int i = 0; i < array.Count; i++)
+            for (int i = 0; i < array.Count - 1; i++)
                 if (array[i] <= value) index = i;
             return index;
         }

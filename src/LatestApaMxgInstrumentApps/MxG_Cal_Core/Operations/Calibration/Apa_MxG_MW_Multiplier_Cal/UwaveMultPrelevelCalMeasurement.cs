@@ -434,7 +434,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             calStopIndex = MiscUtils.findIndexLowerBound(mCalArrayFreqIndex, switchFreq2);
             calStopIndex = calStopIndex + 1;
             calStartIndex = MiscUtils.clip(calStartIndex, 0, calStopIndex);
-            calStopIndex = MiscUtils.clip(calStopIndex, calStartIndex, tempArraySize - 1);
+            calStopIndex = MiscUtils.clip(calStopIndex, calStartIndex, tempArraySize);
 
 
             mDut.OperationComplete();
@@ -702,7 +702,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             calStopIndex = MiscUtils.findIndexLowerBound(mCalArrayFreqIndex, switchFreq2);
             calStopIndex = calStopIndex + 1;
             calStartIndex = MiscUtils.clip(calStartIndex, 0, calStopIndex);
-            calStopIndex = MiscUtils.clip(calStopIndex, calStartIndex, tempArraySize - 1);
+            calStopIndex = MiscUtils.clip(calStopIndex, calStartIndex, tempArraySize);
 
 
             mDut.OperationComplete();
@@ -967,7 +967,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             calStopIndex = MiscUtils.findIndexLowerBound(mCalArrayFreqIndex, switchFreq2);
             calStopIndex = calStopIndex + 1;
             calStartIndex = MiscUtils.clip(calStartIndex, 0, calStopIndex);
-            calStopIndex = MiscUtils.clip(calStopIndex, calStartIndex, tempArraySize - 1);
+            calStopIndex = MiscUtils.clip(calStopIndex, calStartIndex, tempArraySize);
 
 
             mDut.OperationComplete();
