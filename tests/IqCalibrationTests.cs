@@ -73,16 +73,16 @@ namespace MxgCalibration.Tests
         }
 
         [Theory]
-        [InlineData(1, "CalIqImpairmentScaling -> Begin")]
-        [InlineData(2, "CalIqImpairmentScaling() -> Begin")]
-        public void IqCalNullsQuadratureAndOffsetsAtEachFrequency(int boardRevision, string impairmentCal)
+        [InlineData(1, "CalIqImpairmentScaling -> Begin", "503,UNT,1EA,656")]
+        [InlineData(2, "CalIqImpairmentScaling() -> Begin", "506")] // a 6 GHz unit: up to the index's last point
+        public void IqCalNullsQuadratureAndOffsetsAtEachFrequency(int boardRevision, string impairmentCal, string options)
         {
-            var s = new Station();
+            var s = new Station(options: options);
             s.Dut.RfBoardRevision = boardRevision;
 
             Assert.Equal(CalTestStatusEnum.Passed, s.Run(203));
             double[] f = IqIndex_Hz(s);
-            for (int k = 0; k < f.Length && f[k] <= 3e9; k++)
+            for (int k = 0; k < f.Length && f[k] <= s.Dut.MaxFrequency_Hz; k++)
             {
                 Assert.InRange(s.Dut.CalArrays["BB: IQ QUAD"][k] - (32768 - SimulatedMxg.QuadError_rad(f[k]) / 2e-6), -700, 700);
                 Assert.InRange(s.Dut.CalArrays["BB: IQ I OFFSET"][k] - (32768 - SimulatedMxg.IOffsetError(f[k]) / 1e-6), -400, 400);

@@ -22,21 +22,23 @@ namespace MxgCalibration.Tests
             return s.Dut.OutputPower_dBm();
         }
 
-        [Fact]
-        public void LinearityFindsTheDetectorDacsThatMakeTheAlcLinear()
+        [Theory]
+        [InlineData("503,UNT,1EA,656", 1000, 49000)]
+        [InlineData("506", 6000, 47000)] // a 6 GHz unit, its points above 3 GHz topped at 47000
+        public void LinearityFindsTheDetectorDacsThatMakeTheAlcLinear(string options, double freq_MHz, double topRefDac)
         {
-            var s = new Station();
+            var s = new Station(options: options);
             // a unit close to linear needs one pass of five readings
             s.Dut.Latches["RF: ALC_DETECTOR_OFFSET_DAC"] = 2052;
             s.Dut.Latches["RF: ALC_BULK_R_DAC"] = 2375;
 
             Assert.Equal(CalTestStatusEnum.Passed, s.Run(120));
-            int i = ChainIndex(s, 1000);
+            int i = ChainIndex(s, freq_MHz);
             double det = s.Dut.StoredArrays["RF: ALC DET OFFSET"][i], bulkR = s.Dut.StoredArrays["RF: ALC BULK_R"][i];
             Assert.Equal(s.Dut.Latches["RF: ALC_DETECTOR_OFFSET_DAC"], det);
             Assert.Equal(s.Dut.Latches["RF: ALC_BULK_R_DAC"], bulkR);
-            double[] refs = { 11500, 19000, 27000, 38000, 49000 };
-            double[] p = refs.Select(r => OutputAtRefDac(s, 1000, r)).ToArray();
+            double[] refs = { 11500, 19000, 27000, 38000, topRefDac };
+            double[] p = refs.Select(r => OutputAtRefDac(s, freq_MHz, r)).ToArray();
             double[] slope = Enumerable.Range(0, 4).Select(k => (p[k + 1] - p[k]) / (refs[k + 1] - refs[k])).ToArray();
             Assert.InRange(Math.Abs(slope[1] - slope[0]) / slope[1], 0, 0.008);
             Assert.InRange(Math.Abs(slope[3] - slope[2]) / slope[2], 0, 0.004);

@@ -11,8 +11,9 @@ namespace Agilent.Simulation
     /// reference DAC counts ref(P) = 32000 + offset + k (800 x + 2 x^2) - 0.02 (BULK_R - 2050) max(0, x - 10)^2
     /// (about 800 counts per dB), where the bulk-R DAC sets the log slope k = 1 + (BULK_R - 2048) / 40960 and the
     /// compression of its top, and the detector offset DAC adds offset = 2 (DET_OFFSET - 2048) counts.
-    /// The modulator puts out P = G(f) + 6 dB/V * Vmod, G(f) = -25 dB - 1.5 dB/GHz * f (1.5 dB less through the I/Q
-    /// modulator while digital modulation is on), with its drive Vmod between -10 V and +8 V. Closed (ALC on), the
+    /// The modulator puts out P = G(f) + 6 dB/V * Vmod, G(f) = -25 dB - 1.5 dB/GHz * f, above the 3.2 GHz band cross
+    /// (6 GHz models' high band) G(f) = -26 dB - 0.5 dB/GHz * (f - 3.2 GHz) (1.5 dB less through the I/Q modulator while
+    /// digital modulation is on), with its drive Vmod between -10 V and +8 V. Closed (ALC on), the
     /// integrator drives the modulator so that the detector meets the reference; beyond the drive's rail the output stays
     /// at the rail's power. Open (ALC off), the reference DAC drives the modulator through the modulator gain and offset
     /// DACs: Vmod = (ref - 32768) / 3276.8 * GAIN / 2048 + (OFFSET - 2048) / 1024; with the open loop latch
@@ -57,7 +58,7 @@ namespace Agilent.Simulation
             return (lo + hi) / 2;
         }
 
-        private double ModulatorGain_dB => Board == "MW" ? UwaveModulatorGain_dB : -25 - 1.5 * Frequency_Hz / 1e9 - (DigitalPathOn ? 1.5 : 0);
+        private double ModulatorGain_dB => Board == "MW" ? UwaveModulatorGain_dB : (Frequency_Hz > 3.2e9 ? -26 - 0.5 * (Frequency_Hz / 1e9 - 3.2) : -25 - 1.5 * Frequency_Hz / 1e9) - (DigitalPathOn ? 1.5 : 0);
         private const double ModulatorSlope_dBperV = 6, DriveMin_V = -10, DriveMax_V = 8;
 
         /// <summary>The modulator drive (V) as the loop sets it.</summary>
