@@ -24,7 +24,8 @@ namespace Agilent.Simulation
     /// wide-FM bit 0x2000 of SYNTH_LOOP_GAIN is set). A loop's ratio r = applied / needed gain, falling by FmRateRolloff per
     /// MHz of modulation rate. DC FM (FM_CAL_OFFSET / 32767 of W) moves each loop's tune voltage ABUS node by Kv W (1 - r);
     /// internal FM (FM:STAT, rate FM:INT:FUNC1:FREQ) gives the output the deviation D = W_out r_frn r_sum, the carrier
-    /// line falls to |J0(D / rate)| and the sidebands n rate away carry |Jn|. Band select 10 (RF), 11 or 14 (microwave low band) puts the synthesizer on the output.</para>
+    /// line falls to |J0(D / rate)| and the sidebands n rate away carry |Jn|. A single-loop synthesizer (microwave, no UNX/UNY)
+    /// has no fractional-N loop in the FM path: D = W r_sum, W as in wide FM. Band select 10 (RF), 11 or 14 (microwave low band) puts the synthesizer on the output.</para>
     /// <para>LF output: the ABUS node "RF: LFOUT" reads LfOutFullScale_V * LfOutGainError * code / 32768 + LfOutOffsetError_V
     /// for the signed LFOUT_CAL_OFFSET code.</para>
     /// <para>External inputs: EXTn_CAL_DATA reads the input's ADC (counts): round((Vin 16384 / 1.1 G[z] + Off[z]) scale + offset)
@@ -104,7 +105,9 @@ namespace Agilent.Simulation
             Settings.TryGetValue("FMWR:" + code.ToString(CultureInfo.InvariantCulture), out string v) ? Num(v) : 0;
 
         private double FmReferenceDeviation => FmRegister(3105) * 2 * 2.4999808e7;
-        private bool WideFm => ((int)Latch("RF: SYNTH_LOOP_GAIN", 0) & 0x2000) != 0;
+        /// <summary>A single-loop synthesizer (microwave model without UNX/UNY): no fractional-N loop, the sum loop carries all of W.</summary>
+        private bool SingleLoop => IsUwave && !(Options ?? "").ToUpperInvariant().Split(',').Any(o => o == "UNX" || o == "UNY");
+        private bool WideFm => SingleLoop || ((int)Latch("RF: SYNTH_LOOP_GAIN", 0) & 0x2000) != 0;
 
         private double FmRatio(double applied, double sens, double w, double rate)
         {
@@ -119,7 +122,7 @@ namespace Agilent.Simulation
         public double FmOutputDeviation_Hz()
         {
             double w = WideFm ? FmReferenceDeviation : FmReferenceDeviation / 16;
-            return w * FrnRatio(FmRate_Hz) * SumRatio(FmRate_Hz);
+            return w * (SingleLoop ? 1 : FrnRatio(FmRate_Hz)) * SumRatio(FmRate_Hz);
         }
 
         private double DcFmFraction => Signed16(Latch("RF: FM_CAL_OFFSET", 0)) / 32767.0;
