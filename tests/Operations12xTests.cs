@@ -175,6 +175,17 @@ namespace MxgCalibration.Tests
             Assert.Equal(5000, s.Dut.StoredArrays["RF: RF BANDCROSS"][2]);
         }
 
+        [Fact]
+        public void OpAmpBandAttenuatorCalOnAMicrowaveUnitStepsTheMicrowaveAttenuator()
+        {
+            var s = new Station("N5183B", options: "520");
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(126));
+            s.Dut.Frequency_Hz = 1e6;
+            foreach (int step in new[] { 5, 40, 95 })
+                Assert.Equal(s.Dut.UwaveAttenError_dB(step), s.Dut.StoredArrays["RF: OPAMP ATTEN " + step + "DB"][3], 3);
+            Assert.All(s.Dut.StoredArrays["RF: OPAMP ATTEN SELECTION"].Take(12), v => Assert.InRange(v, 0, 31));
+        }
+
         [Theory]
         [InlineData(120)]
         [InlineData(122)]

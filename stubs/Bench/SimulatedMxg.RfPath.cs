@@ -8,12 +8,12 @@ using System.Linq;
 namespace Agilent.Simulation
 {
     /// <summary>
-    /// The RF path (RF models; the microwave path has its own model). While the reference DAC (or the op-amp scale DAC) is written directly, the output is the ALC loop's
+    /// The RF path (RF models; the microwave path has its own model, the op-amp band below excepted). While the reference DAC (or the op-amp scale DAC) is written directly, the output is the ALC loop's
     /// level, limited by the power limit DAC (-8.1 dBm + DAC / 120), shifted by the detector's frequency response
     /// (0.3 - 0.9 dB/GHz f + 0.1 sin(2.3 f)) and reduced by the step attenuator: bypass 0 dB, a step of n dB
     /// n + 5.2 + 0.9 dB/GHz f + 0.04 n / 5 + 0.12 sin(0.9 n / 5 + 1.3 f) dB. Below the op-amp band cross
     /// ("RF: RF BANDCROSS"[2], kHz) the op-amp puts out 1.02 V - 0.012 V/MHz f peak at scale DAC 16384 (into 50 ohm),
-    /// proportional to the scale DAC. Leveling to a set amplitude, the firmware corrects the path (the output is the amplitude). The attenuator follows the
+    /// proportional to the scale DAC (on the microwave models, too: the RF section's op-amp, through the microwave attenuator). Leveling to a set amplitude, the firmware corrects the path (the output is the amplitude). The attenuator follows the
     /// amplitude until it is held (POW:ATT, POW:ATT:AUTO OFF, or its latch written); a preset releases it.
     /// The op-amp band offset (ABUS "RF: OPAMP_BAND") is 6.2 mV less 0.1 mV per count of the signed AM_CAL_OFFSET DAC.
     /// </summary>
@@ -111,7 +111,7 @@ namespace Agilent.Simulation
             Latches[AttenLatchName] = AttenLatchFor(step_dB);
         }
 
-        private bool InOpAmpBand => Board == "RF" && Frequency_Hz < CalElement("RF: RF BANDCROSS", 2, 5000) * 1e3;
+        private bool InOpAmpBand => Frequency_Hz < CalElement("RF: RF BANDCROSS", 2, 5000) * 1e3;
 
         /// <summary>The op-amp band output (dBm) at the scale DAC written.</summary>
         public double OpAmpPower_dBm

@@ -14,7 +14,8 @@ namespace Agilent.Simulation
     /// frequency ripple that the "MW: MULT20 ..." arrays calibrate out; a new frequency or amplitude, or a preset, gives
     /// these DACs back to the firmware. After the ALC loop, the microwave path has a frequency response error and a
     /// step attenuator (the RF path's attenuator latch table, its loss the step plus a small error), which the firmware
-    /// compensates when it levels to an amplitude; the ALC loop's integrator, detector and modulator current read on the
+    /// compensates when it levels to an amplitude; in the op-amp band, with its scale DAC written, the RF section's op-amp
+    /// drives the output through that attenuator alone. The ALC loop's integrator, detector and modulator current read on the
     /// microwave board's ABUS.
     /// </summary>
     public partial class SimulatedMxg
@@ -139,13 +140,15 @@ namespace Agilent.Simulation
         /// <summary>
         /// The microwave path after the ALC loop (dB): its response error less the attenuator's loss; with the amplifier
         /// fault and the power limiter (power limit DAC, as on the RF path) when the hardware is asked (the firmware, leveling
-        /// to an amplitude, leaves them out).
+        /// to an amplitude, leaves them out). In the op-amp band, with the scale DAC written, the output is the RF section's
+        /// op-amp less the attenuator's loss.
         /// </summary>
         private double UwavePathTerm_dB(bool hardware)
         {
             if (Board != "MW") return 0;
             double path = UwaveResponse_dB() - UwaveAttenLoss_dB();
             if (!hardware) return path;
+            if (InOpAmpBand && OpAmpScaleOverride) return OpAmpPower_dBm - AlcLevel_dBm - UwaveAttenLoss_dB();
             double limit = PowerLimit_dBm(LatchOr("MW: POWER_LIMIT_DAC", 4095));
             return path - UwaveAmpLoss_dB + Math.Min(0, limit - AlcLevel_dBm);
         }

@@ -21,9 +21,9 @@ namespace Agilent.Apa.MfgTools.MxgUtils
         public static string getAttenArrayName(IMxgAdjustment dut, int step) =>
             Prefix(dut) + "ATTEN " + (5 * step).ToString(CultureInfo.InvariantCulture) + "DB";
 
-        /// <summary>The correction array of an attenuator step in the op-amp band, e.g. "RF: OPAMP ATTEN 10DB".</summary>
+        /// <summary>The correction array of an attenuator step in the op-amp band (the RF section's, on all models), e.g. "RF: OPAMP ATTEN 10DB".</summary>
         public static string getOpAmpAttenArrayName(IMxgAdjustment dut, int step) =>
-            Prefix(dut) + "OPAMP ATTEN " + (5 * step).ToString(CultureInfo.InvariantCulture) + "DB";
+            "RF: OPAMP ATTEN " + (5 * step).ToString(CultureInfo.InvariantCulture) + "DB";
 
         /// <summary>Sets the attenuator: -1 is the bypass, otherwise the attenuation in dB.</summary>
         public static void attenControl(IMxgAdjustment dut, double atten_dB) => dut.SetAtten(atten_dB);
