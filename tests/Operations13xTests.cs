@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Agilent.CalTest.Common;
 using Xunit;
 
@@ -99,6 +100,19 @@ namespace MxgCalibration.Tests
                 Assert.InRange(frn[i] / (s.Dut.FmFrnSens(frnFreqs[i] * 1e3) / (at300k * at300k)), 0.995, 1.005);
             for (int i = 0; i < sum.Count; i++)
                 Assert.InRange(sum[i] / (s.Dut.FmSumSens(sumFreqs[i] * 1e3) * at300k * at300k / (at2M5 * at2M5)), 0.995, 1.005);
+        }
+
+        [Fact]
+        public void BesselFmCalOnASingleLoopUnitNullsTheSumLoopAlone()
+        {
+            var s = new Station("N5183B", options: "520");
+            var frn = new List<double>(s.Dut.StoredArrays["RF: SYNTH FRN FM OB GAIN"]);
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(134));
+            var sum = s.Dut.StoredArrays["RF: SYNTH SUM FM OB GAIN"];
+            var sumFreqs = s.Dut.StoredArrays["RF: SYNTH SUM FREQ"];
+            for (int i = 0; i < sum.Count; i++)
+                Assert.InRange(sum[i] / (s.Dut.FmSumSens(sumFreqs[i] * 1e3) / (1 - s.Dut.FmRateRolloff)), 0.995, 1.005);
+            Assert.Equal(frn, s.Dut.StoredArrays["RF: SYNTH FRN FM OB GAIN"]);
         }
 
         [Theory]
