@@ -682,7 +682,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Setup to start at the idle dac
             refDacTarget = mUnleveledDacOpenLoop;
             mRefDac.ApplySetting(refDacTarget);
-            mDut.WriteLatch("RF: ALC_OPEN_LOOP_H", 1);
+            mDut.WriteLatch(mDut.IsuWave ? "MW: ALC_OPEN_LOOP_H" : "RF: ALC_OPEN_LOOP_H", 1);
 
             double damageLevel = getDamageLevel() + .75; // adding 0.75 based on worst SA accuracy Error
 
