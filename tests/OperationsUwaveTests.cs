@@ -140,6 +140,7 @@ namespace MxgCalibration.Tests
             Assert.Equal(CalTestStatusEnum.Passed, s.Run(422));
             Assert.Contains("MW: ALC POWER LIMIT", s.Dut.WrittenArrays);
             Assert.NotEqual(3480, s.Dut.StoredArrays["MW: ALC POWER LIMIT"][10]);
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(301)); // the unit is left inside the power verify's limits
         }
 
         [Fact]
