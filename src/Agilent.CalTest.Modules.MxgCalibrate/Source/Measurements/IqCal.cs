@@ -496,7 +496,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 measFlag = CalIqRfOutputSingleFreq(iqAlcModMinimizeOffsetIterationObj, iqQuadMinimizeOffsetIterationObj, iqGainMinimizeOffsetIterationObj,
                     iqIOffMinimizeOffsetIterationObj, iqQOffMinimizeOffsetIterationObj, tempValue, ref iSpitIOffsetValue, ref qSpitIOffsetValue,
-                    ref iSpitIQInputGainValue, ref qSpitIQInputGainValue, calFlag, iCalFlag, qCalFlag, offsetCalFlag, patchLoad, scaleFactor);
+                    ref iSpitIQInputGainValue, ref qSpitIQInputGainValue, calFlag, iCalFlag, qCalFlag, offsetCalFlag, patchLoad, scaleFactor) && measFlag;
 
                 //Write Cal I/Q Circle Points -  Incase the circle extends past the +8 dBm attenuation, we need to compensate.
                 mxgUtil.IqCirclePoint(mDut, 8, 1, 1.0);
