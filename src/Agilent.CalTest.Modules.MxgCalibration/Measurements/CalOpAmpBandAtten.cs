@@ -77,7 +77,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 		protected override void UserCleanup()
 		{
 			//Restore the bandcross
-			mDut.WriteCal("RF: RF BANDCROSS", 2, 5000d);
+			mDut.WriteCal("RF: RF BANDCROSS", 2, mOpampBand);
 			mDut.RefreshCals();
 			mDut.FlushCal();
 			mDut.Reset();
