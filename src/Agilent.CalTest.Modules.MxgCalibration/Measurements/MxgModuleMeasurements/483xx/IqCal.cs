@@ -344,6 +344,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqIOffsetMinimizeOffsetIterationObj.ApplySetting(spitIOffsetDac1);
                 iqQOffsetMinimizeOffsetIterationObj.ApplySetting(spitQOffsetDac1);
+                spitIOffsetDac1 = iqSpitIOffsetMinimizeOffsetIterationObj.SettingValue;
+                spitQOffsetDac1 = iqSpitQOffsetMinimizeOffsetIterationObj.SettingValue;
 
                 logMessage = "spitIOffsetDac1: " + spitIOffsetDac1.ToString();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, logMessage);
@@ -391,7 +393,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             #endregion I/Q Impairment Scaling cal functions
 
             #region load, verify, commit & end
-            isPassed = !MxgUtilities.checkInstErrors(mDut);
+            isPassed &= !MxgUtilities.checkInstErrors(mDut);
 
             if (AbortRequested)
             {
