@@ -1307,7 +1307,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 }//End if (midFreq <= maxFreq)
 
                 passStatus = !(MxgUtilities.checkInstErrors(mDut)) && passStatus;
-                if (passStatus)
+                if (passStatus && (midFreq <= maxFreq))
                 {
                     phaseApproximation(rfMagnitudeFlatnessRatio, numElements, rfPhaseFlatnessTemp);
 
@@ -1331,7 +1331,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                     mDut.WriteCalArray(rfPhaseFlatnessString, rfMagnitudeFlatness);
                 }
-                else
+                else if (!passStatus)
                 {
                     freqMHz = segFreq / 1.0e6;
                     logMessage = "Error During Fine RF Flatness Alignment Procedure at CW Freq: " + freqMHz.ToString() + " MHz";
