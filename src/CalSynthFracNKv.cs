@@ -174,7 +174,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                double fpFreq = 3.0e9 + ((actFreq / 16.0) - fracNOffset);
 
-               Dut.WriteDevice(String.Concat(":DIAG:SYNT:FREQ ", fpFreq));
+               Dut.WriteDevice(String.Concat(":DIAG:SYNT:FREQ ", fpFreq.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                Dut.WriteDevice(":DIAG:FMWR:TEST? 3101,0,0,''");
                double vHigh = Convert.ToDouble(Dut.ReadDevice(), System.Globalization.CultureInfo.InvariantCulture) + 0.0;
 
@@ -234,7 +234,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                double targetAttenR = (3.262 * estControlVoltage) / 1000.0;
 
                // Find closest target R
-               double closestR = 0.0;
+               double closestR = double.MaxValue;
                foreach (double key in controlVals.Keys)
                {
                   if (Math.Abs(closestR - targetAttenR) > Math.Abs(key - targetAttenR))
