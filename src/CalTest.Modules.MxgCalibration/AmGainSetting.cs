@@ -27,8 +27,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             settingValue = MiscUtils.clip(setting, this.SettingLowerLimit, this.SettingUpperLimit);
             settingValue = MiscUtils.applyResolution(settingValue, this.SettingResolution);
 
-            int alcLatchValue = (int)Math.Ceiling(4096 * setting);
-            Int32 calScaleLatchValue = 65536 - (Int32)Math.Round(32768 * (1.0 - ((((double)alcLatchValue) / 4096.0) - setting)));
+            int alcLatchValue = (int)Math.Ceiling(4096 * settingValue);
+            Int32 calScaleLatchValue = 65536 - (Int32)Math.Round(32768 * (1.0 - ((((double)alcLatchValue) / 4096.0) - settingValue)));
 
             mInstrument.WriteLatch(mAmAlcGainLatchName, alcLatchValue);
             mInstrument.WriteLatch(mAmCalScaleLatchName, calScaleLatchValue);
