@@ -207,11 +207,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             MiscUtils.sleep( 1000 );
 
             iqIOffMinimizeOffsetIterationObj.MeasValue = 0;
-            RetVal = IterationRoutines.minimizeOffset( iqIOffMinimizeOffsetIterationObj, out turningPoint, out dummyNumber );
+            RetVal = IterationRoutines.minimizeOffset( iqIOffMinimizeOffsetIterationObj, out turningPoint, out dummyNumber ) && RetVal;
             mCalArrayIOffExtOutCm[1] = iqIOffMinimizeOffsetIterationObj.SettingValue;
 
             iqQOffMinimizeOffsetIterationObj.MeasValue = 0;
-            RetVal = IterationRoutines.minimizeOffset( iqQOffMinimizeOffsetIterationObj, out turningPoint, out dummyNumber );
+            RetVal = IterationRoutines.minimizeOffset( iqQOffMinimizeOffsetIterationObj, out turningPoint, out dummyNumber ) && RetVal;
             mCalArrayQOffExtOutCm[1] = iqQOffMinimizeOffsetIterationObj.SettingValue;
 
             outputString = "DAC value to Null out the External I offset in Fine Mode: IOffExtOutCm[1]: " + mCalArrayIOffExtOutCm[1].ToString();
@@ -242,19 +242,19 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             LoggingUtils.WriteTextBasedOnVerbosity( LogVerbosityEnum.DEFAULT, outputString );
 
             iqIOffMinimizeOffsetIterationObj.MeasValue = 0;
-            RetVal = IterationRoutines.minimizeOffset( iqIOffMinimizeOffsetIterationObj, out turningPoint, out dummyNumber );
+            RetVal = IterationRoutines.minimizeOffset( iqIOffMinimizeOffsetIterationObj, out turningPoint, out dummyNumber ) && RetVal;
             mCalArrayIOffExtOutCm[0] = iqIOffMinimizeOffsetIterationObj.SettingValue;
 
             iqQOffMinimizeOffsetIterationObj.MeasValue = 0;
-            RetVal = IterationRoutines.minimizeOffset( iqQOffMinimizeOffsetIterationObj, out turningPoint, out dummyNumber );
+            RetVal = IterationRoutines.minimizeOffset( iqQOffMinimizeOffsetIterationObj, out turningPoint, out dummyNumber ) && RetVal;
             mCalArrayQOffExtOutCm[0] = iqQOffMinimizeOffsetIterationObj.SettingValue;
 
             iqIBarOffMinimizeOffsetIterationObj.MeasValue = 0;
-            RetVal = IterationRoutines.minimizeOffset( iqIBarOffMinimizeOffsetIterationObj, out turningPoint, out dummyNumber );
+            RetVal = IterationRoutines.minimizeOffset( iqIBarOffMinimizeOffsetIterationObj, out turningPoint, out dummyNumber ) && RetVal;
             mCalArrayIOffExtOutCm[2] = iqIBarOffMinimizeOffsetIterationObj.SettingValue;
 
             iqQBarOffMinimizeOffsetIterationObj.MeasValue = 0;
-            RetVal = IterationRoutines.minimizeOffset( iqQBarOffMinimizeOffsetIterationObj, out turningPoint, out dummyNumber );
+            RetVal = IterationRoutines.minimizeOffset( iqQBarOffMinimizeOffsetIterationObj, out turningPoint, out dummyNumber ) && RetVal;
             mCalArrayQOffExtOutCm[2] = iqQBarOffMinimizeOffsetIterationObj.SettingValue;
             
             outputString = "DAC value to Null out the External I offset in Coarse Mode: IOffExtOutCm[0]: " + mCalArrayIOffExtOutCm[0].ToString();
@@ -282,7 +282,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             iqGainMinimizeOffsetIterationObj.DesiredMeas = latchSetting;
             iqGainMinimizeOffsetIterationObj.MeasValue = 0;
-            RetVal = IterationRoutines.minimizeOffset( iqGainMinimizeOffsetIterationObj, out turningPoint, out dummyNumber );
+            RetVal = IterationRoutines.minimizeOffset( iqGainMinimizeOffsetIterationObj, out turningPoint, out dummyNumber ) && RetVal;
             latchSetting = iqGainMinimizeOffsetIterationObj.SettingValue;
             mCalArrayGainImbExtOut[0] = fieldsparGain - latchSetting;
 
