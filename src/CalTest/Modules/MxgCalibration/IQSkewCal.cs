@@ -433,6 +433,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, temp);
                 }
 
+                if (base.Status != PrimaryOutcome.Passed)
+                {
+                    this.mCalArrayIqSkewCorrection[0] = pretestCalValueHold;
+                    this.mDut.WriteCalArray("BB: IQ SKEW CORRECTION", this.mCalArrayIqSkewCorrection);
+                    this.mDut.WriteDevice("SERV:PROD:CAL:REFR");
+                }
+
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, "\n");
 
                 ////Clean-up -- must do here and not UserCleanup() because of invalid out putbuffer error to recreate waveform during other tests throughout a test executive service measuremen`t set execution
