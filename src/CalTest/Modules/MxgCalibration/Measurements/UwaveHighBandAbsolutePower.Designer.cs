@@ -328,6 +328,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				if (curfreq == lastfreq)
 				{
 					mMeasuredMIDVPowerAnalog[i] = mMeasuredMIDVPowerAnalog[i-1];
+					mAlcRefDacMIDVAnalogArray[i] = mAlcRefDacMIDVAnalogArray[i-1];
 				}
 				else if (curfreq <= mMaxFreq_MHz && curfreq > 50)
 				{
@@ -414,6 +415,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 					}
 					catch(Exception exc)
 					{
+						Status = PrimaryOutcome.Fail;
+						mPassStatus = false;
 						LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Mnemonic, exc.Message);
 					}
 				}
