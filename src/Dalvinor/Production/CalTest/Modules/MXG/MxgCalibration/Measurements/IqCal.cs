@@ -488,7 +488,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                                                       iqIOffMinimizeOffsetIterationObj, iqQOffMinimizeOffsetIterationObj,
                                                                       freqChangePause, ref calCycleAlcMod, ref calCycleIqQuad,
                                                                       ref calCycleIqGain, ref calCycleIqOffsetI, iqCal, iQuadCal,
-                                                                      iQuadRatCal, alcIntLoopGainCal, alcIntLoopRefCal, scaleFactor);
+                                                                      iQuadRatCal, alcIntLoopGainCal, alcIntLoopRefCal, scaleFactor) && ibbGainDacCalStatus;
 
                 //*********************************
                 // Measure the IQ circle
