@@ -169,10 +169,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             if (post1_31_fw)
             {
-                passIqCal = MinimizeDiffOffset(iqQQBarMinimizeDiffIterationObj, "BB: ADC_EXT_Q", "BB: ADC_EXT_Q_BAR",
+                passIqCal &= MinimizeDiffOffset(iqQQBarMinimizeDiffIterationObj, "BB: ADC_EXT_Q", "BB: ADC_EXT_Q_BAR",
                     scale, out step, out qqBarOffiFine);
 
-                passIqCal = MinimizeDiffOffset(iqIIBarMinimizeDiffIterationObj, "BB: ADC_EXT_I", "BB: ADC_EXT_I_BAR",
+                passIqCal &= MinimizeDiffOffset(iqIIBarMinimizeDiffIterationObj, "BB: ADC_EXT_I", "BB: ADC_EXT_I_BAR",
                     scale, out step, out iiBarOffiFine);
 
                 returnedMessage = "BB: IQ_Q_OFFSET_DAC value to null out the difference between Ext Q and Q Bar ABUS outputs: " + qqBarOffiFine.ToString();
@@ -191,13 +191,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         
             MiscUtils.sleep(1000);
             iqIOffMinimizeOffsetIterationObj.MeasValue = 0.0;
-            passIqCal = IterationRoutines.minimizeOffset(iqIOffMinimizeOffsetIterationObj, out step, out count);
+            passIqCal &= IterationRoutines.minimizeOffset(iqIOffMinimizeOffsetIterationObj, out step, out count);
             
             mCalArrayIOffExtOutCm[1] = iqIOffMinimizeOffsetIterationObj.SettingValue;
                         
 
             iqQOffMinimizeOffsetIterationObj.MeasValue = 0.0;
-            passIqCal = IterationRoutines.minimizeOffset(iqQOffMinimizeOffsetIterationObj, out step, out count);
+            passIqCal &= IterationRoutines.minimizeOffset(iqQOffMinimizeOffsetIterationObj, out step, out count);
 
             mCalArrayQOffExtOutCm[1] = iqQOffMinimizeOffsetIterationObj.SettingValue;
 
@@ -231,12 +231,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             }
 
             iqIOffMinimizeOffsetIterationObj.MeasValue = 0.0;
-            passIqCal = IterationRoutines.minimizeOffset(iqIOffMinimizeOffsetIterationObj, out step, out count);
+            passIqCal &= IterationRoutines.minimizeOffset(iqIOffMinimizeOffsetIterationObj, out step, out count);
 
             mCalArrayIOffExtOutCm[0] = iqIOffMinimizeOffsetIterationObj.SettingValue;
 
             iqQOffMinimizeOffsetIterationObj.MeasValue = 0.0;
-            passIqCal = IterationRoutines.minimizeOffset(iqQOffMinimizeOffsetIterationObj, out step, out count);
+            passIqCal &= IterationRoutines.minimizeOffset(iqQOffMinimizeOffsetIterationObj, out step, out count);
 
             mCalArrayQOffExtOutCm[0] = iqQOffMinimizeOffsetIterationObj.SettingValue;
 
@@ -254,7 +254,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             iqGainMinimizeOffsetIterationObj.DesiredMeas = abusMax; // set the ABUS target
 
             iqGainMinimizeOffsetIterationObj.MeasValue = 0.0;
-            passIqCal = IterationRoutines.minimizeOffset(iqGainMinimizeOffsetIterationObj, out step, out count);
+            passIqCal &= IterationRoutines.minimizeOffset(iqGainMinimizeOffsetIterationObj, out step, out count);
 
             abusMax = iqGainMinimizeOffsetIterationObj.SettingValue;
             mCalArrayGainImbExtOut[0] = (value - abusMax);
