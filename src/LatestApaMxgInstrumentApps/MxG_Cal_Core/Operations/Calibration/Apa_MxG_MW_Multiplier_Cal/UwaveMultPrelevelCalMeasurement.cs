@@ -532,19 +532,20 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         // Run the cal iteration
                         prelevelMinimizeOffsetIterationObj.MeasValue = 0.0;
 
-                        if (!IterationRoutines.minimizeOffset(prelevelMinimizeOffsetIterationObj, out returnResults, out decision)) flag = false;
+                        bool iterationPassed = IterationRoutines.minimizeOffset(prelevelMinimizeOffsetIterationObj, out returnResults, out decision);
 
                         // Special case, there is always a possibility that the minimize
                         // offset iteration can fail due to the measured power being too
                         // low.  If the iteration fails for this reason, a warning message
-                        // will be flashed to the terminal window and the boolean flag will
-                        // return a true value so the operation can continue.
-                        if ((flag == false) && (decision == 5))
+                        // will be flashed to the terminal window and this point will
+                        // be treated as passing so the operation can continue.
+                        if ((iterationPassed == false) && (decision == 5))
                         {
                             infoMsg = "Iteration failed for low power, but allowed to proceed. --> WARNING";
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MEDIUM, infoMsg);
-                            flag = true;
+                            iterationPassed = true;
                         }
+                        if (!iterationPassed) flag = false;
                     }
                     else
                     {
@@ -804,20 +805,21 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         // Run the cal iteration
                         prelevelMinimizeOffsetIterationObj.MeasValue = 0.0;
 
-                        if (!IterationRoutines.minimizeOffset(prelevelMinimizeOffsetIterationObj, out returnResults, out decision)) flag = false;
+                        bool iterationPassed = IterationRoutines.minimizeOffset(prelevelMinimizeOffsetIterationObj, out returnResults, out decision);
 
 
                         // Special case, there is always a possibility that the minimize
                         // offset iteration can fail due to the measured power being too
                         // low.  If the iteration fails for this reason, a warning message
-                        // will be flashed to the terminal window and the boolean flag will
-                        // return a true value so the operation can continue.
-                        if ((flag == false) && (decision == 5))
+                        // will be flashed to the terminal window and this point will
+                        // be treated as passing so the operation can continue.
+                        if ((iterationPassed == false) && (decision == 5))
                         {
                             infoMsg = "Iteration failed for low power, but allowed to proceed. --> WARNING";
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MEDIUM, infoMsg);
-                            flag = true;
+                            iterationPassed = true;
                         }
+                        if (!iterationPassed) flag = false;
                     }
                     else
                     {
@@ -1061,19 +1063,20 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         // Run the cal iteration
                         prelevelMinimizeOffsetIterationObj.MeasValue = 0.0;
 
-                        if (!IterationRoutines.minimizeOffset(prelevelMinimizeOffsetIterationObj, out returnResults, out decision)) flag = false;
+                        bool iterationPassed = IterationRoutines.minimizeOffset(prelevelMinimizeOffsetIterationObj, out returnResults, out decision);
 
                         // Special case, there is always a possibility that the minimize
                         // offset iteration can fail due to the measured power being too
                         // low.  If the iteration fails for this reason, a warning message
-                        // will be flashed to the terminal window and the boolean flag will
-                        // return a true value so the operation can continue.
-                        if ((flag == false) && (decision == 5))
+                        // will be flashed to the terminal window and this point will
+                        // be treated as passing so the operation can continue.
+                        if ((iterationPassed == false) && (decision == 5))
                         {
                             infoMsg = "Iteration failed for low power, but allowed to proceed. --> WARNING";
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MEDIUM, infoMsg);
-                            flag = true;
+                            iterationPassed = true;
                         }
+                        if (!iterationPassed) flag = false;
                     }
                     else
                     {
