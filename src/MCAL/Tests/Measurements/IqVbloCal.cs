@@ -531,9 +531,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			mDut.Reset();
 			mDut.ClearErrorQueue();
 
-            mDut.WriteCal("RF: RF BANDCROSS", 2, 5000);//It originally sets it to nominal 5k
-            mDut.RefreshCals();
-            mDut.FlushCal();
+            if (mConnectionSuccess)
+            {
+                mDut.WriteCal("RF: RF BANDCROSS", 2, mOpampBand);//Restore the value read in setup
+                mDut.RefreshCals();
+                mDut.FlushCal();
+            }
 
 			mSA.Preset();
             mSA.OperationComplete(3000);
