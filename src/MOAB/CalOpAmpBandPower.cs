@@ -56,7 +56,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
         protected override void UserCleanup()
         {
-            mDut.WriteCal("RF: RF BANDCROSS", 2, 5000.0);
+            mDut.WriteCal("RF: RF BANDCROSS", 2, mOpampBand);
             mDut.RefreshCals();
 
             mDut.FlushCal();
