@@ -323,7 +323,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.OperationComplete();
             mDut.Reset();
             mPowerSensor.Reset();
-            mDut.WriteCal("RF: RF BANDCROSS", 2, 5000);
+            mDut.WriteCal("RF: RF BANDCROSS", 2, mOpampBand);
             mDut.FlushCal();
             MiscUtils.sleep(2000);
             if (mDut.IsDigital)
@@ -457,6 +457,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                    }
                    catch (Exception e)
                    {
+                       Status = PrimaryOutcome.Fail;
+                       mPassStatus = false;
                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.TestSummaryOnly, e.Message);
                    }
                 }
@@ -593,6 +595,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                    }
                    catch (Exception e)
                    {
+                       Status = PrimaryOutcome.Fail;
+                       mPassStatus = false;
                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.TestSummaryOnly, e.Message);
                    }
                 }
