@@ -124,7 +124,7 @@ namespace MxgCalibration.Tests
             if (fault == "no analyzer") s.Bench.Devices.Remove("SA");
             else s.Dut.FmFrnSens = f => 2.0e-8;
             Assert.Equal(expected, s.Run(134));
-            if (expected == CalTestStatusEnum.Error) Assert.Contains("has no instrument", s.Log.ToString());
+            if (expected == CalTestStatusEnum.Error) Assert.Contains("could not find a match for SA", s.Log.ToString());
             else Assert.True(s.Dut.StoredArrays["RF: SYNTH FRN FM OB GAIN"][0] * 1e9 > 15);
         }
     }

@@ -51,7 +51,7 @@ namespace MxgCalibration.Tests
             var s = new Station();
             s.Bench.Devices.Remove("LF");
             Assert.Equal(CalTestStatusEnum.Error, s.Run(303));
-            Assert.Contains("The bench has no instrument for this driver", s.Log.ToString());
+            Assert.Contains("could not find a match for LF", s.Log.ToString());
         }
 
         [Theory]

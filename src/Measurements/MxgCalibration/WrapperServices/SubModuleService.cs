@@ -53,7 +53,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.WrapperServices
                     {
                         rm = (IDirectIO)mEquipmentService.GetDevice(moduleName, typeof(IDirectIO));
 
-                        if (type.IsAssignableFrom(typeof(IPowerSensor)))
+                        if (rm == null)
+                        {
+                            submodule = null;
+                        }
+                        else if (type.IsAssignableFrom(typeof(IPowerSensor)))
                         {
                             submodule = new PowerSensorWithEPM(rm);
                         }
