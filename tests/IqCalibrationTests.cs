@@ -97,6 +97,7 @@ namespace MxgCalibration.Tests
         {
             var s = new Station();
             s.Dut.OptimizationPath = "EXT";
+            s.Dut.CalIqType = "DC";
 
             Assert.Equal(CalTestStatusEnum.Failed, s.Run(203));
             Assert.Contains("Optimized RF Path MUST be set for RFO", s.Log.ToString());

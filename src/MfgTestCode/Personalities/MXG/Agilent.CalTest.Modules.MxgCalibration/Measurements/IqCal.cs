@@ -52,7 +52,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //         36753A, 36754A --> for option 653
             mDut.WriteDevice(":DM:CORR:OPT?");
             str = mDut.ReadDevice();
-            if (!str.Contains("RFO"))
+            mDut.WriteDevice("CAL:IQ:TYPE?");
+            if (mDut.ReadDevice().Contains("DC") && !str.Contains("RFO"))
             {
                 mDut.WriteDevice("DIAG:ERR:REP 'Err_Cal_IQ_Failure','Optimized RF Path MUST be set for RFO'");
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Standard, "Optimized RF Path MUST be set for RFO for DC IQ cal to work.");
@@ -364,6 +365,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
       
       mDut.WriteDevice(":DM:SOURCE?");
       digModSrc = mDut.ReadDevice();
+      int origExtInEnable = Convert.ToInt32(((ISourceAdjustment)mDut).ReadLatch("BB: IQ_EXT_IN_ENABLE"));
       
       if (arbOptionFound == true)
       {
@@ -495,7 +497,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
       ((ISourceAdjustment)mDut).WriteLatch("RF: ALC_OPEN_LOOP_H", open_loop_h);
       ((ISourceAdjustment)mDut).WriteLatch("BB: FILTER_SELECT", filter);
       // Put the External Input Back In Path
-      ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_ENABLE", iExtInEnable);
+      ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_ENABLE", origExtInEnable);
 
       //turn off bias flag
       mDut.WriteDevice("CAL:IQ:BIAS OFF");
