@@ -186,6 +186,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
         private void computeSumKvs()
         {
+            mSumKvs.Clear();
             mSumKvs.AddRange(new double[mCalArraySumFreq_kHz.Count]);
 
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.STANDARD,
