@@ -149,7 +149,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         protected override void UserCleanup()
         {
             this.mDut.OperationComplete();
-            this.mDut.WriteCal("RF: RF BANDCROSS", 2, 5000);
+            this.mDut.WriteCal("RF: RF BANDCROSS", 2, this.mOpampBand);
             this.mDut.FlushCal();
             this.mDut.RefreshCals();
             this.mDut.Reset();
