@@ -48,7 +48,7 @@ namespace MxgCalibration.Tests
 
             Assert.Equal(CalTestStatusEnum.Passed, s.Run(901));
             double[][] volts = Table(s, "TRawDataBULKR1000MHz.csv");
-            Assert.Equal(6, volts.Length);
+            Assert.Equal(7, volts.Length);
             for (int i = 1; i < volts.Length; i++)
                 Assert.All(new[] { 0, 1 }, c => Assert.InRange(volts[i][c] - volts[i - 1][c], 0.8, 1.4));
             Assert.True(volts[0][0] < volts[0][1]);
@@ -65,7 +65,7 @@ namespace MxgCalibration.Tests
             foreach (string freq in new[] { "1000", "2000" })
             {
                 double[][] slope = Table(s, "TSlopeBULKR" + freq + "MHz.csv");
-                Assert.Equal(5, slope.Length);
+                Assert.Equal(6, slope.Length);
                 Assert.All(slope, row => Assert.InRange(row[0], 650, 850));
                 Assert.All(slope, row => Assert.True(row[1] > row[0]));
             }

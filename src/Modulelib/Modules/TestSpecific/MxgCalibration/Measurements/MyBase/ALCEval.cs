@@ -446,9 +446,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         else if (args[1] == "PREDIST_LOW2") EvalDac = EvalDACName.PREDIST_LOW2;
                         else if (args[1] == "MOD_LIN") EvalDac = EvalDACName.MOD_LIN;
                         else if (args[1] == "ALC_LINEARITY") EvalDac = EvalDACName.ALC_LINEARITY;
+                        else if (args[1] == "DETVOLTS") EvalDac = EvalDACName.DETVOLTS;
+                        else if (args[1] == "DETVPOWER") EvalDac = EvalDACName.DETVPOWER;
+                        else if (args[1] == "MODI") EvalDac = EvalDACName.MODI;
                         else EvalDac = EvalDACName.OPENLOOP_LINEARITY;
                     }
                 } while (!textReader.EndOfStream);
+                textReader.Close();
             }
         }
 
@@ -795,7 +799,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             }
                             i++;
                     }while (i < 15 && (targetV / metric > 1 + delta || targetV / metric < 1 - delta));
-                    lastRefDacs[refDacCounter] = refDacV;
+                    if (refDacCounter < lastRefDacs.Count) lastRefDacs[refDacCounter] = refDacV;
+                    else lastRefDacs.Add(refDacV);
                     double power = MakeTheMeasurement();
                     readings.Add(power.ToString());
                     refDacStrings.Add(refDacV.ToString());
@@ -831,7 +836,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             String row = "DetV";
             string rawDataFileName = ConfigurationService.WorkingDirectory + "//" + RunName + "RawDataMHz.csv";
             StreamWriter writeFile = new StreamWriter(rawDataFileName);
-            for (int i = 0; i < mPowerCsvTable[0].Count-1; i++)
+            for (int i = 0; i < mPowerCsvTable[0].Count; i++)
             {
                 row = ""; 
                 for (int j = 0; j < mPowerCsvTable.Count; j++)
@@ -852,7 +857,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             string rawDataFileName = ConfigurationService.WorkingDirectory + "//" + RunName + "RawData" + EvalDac.ToString() + freq_mhz.ToString() + "MHz.csv";
             StreamWriter slopeWriteFile = new StreamWriter(slopeTableName);
             StreamWriter powerWriteFile = new StreamWriter(rawDataFileName);
-            for (int i = 0; i < mSlopeCsvTable[0].Count-1; i++)
+            for (int i = 0; i < mSlopeCsvTable[0].Count; i++)
             {
                 if (i == 0) row = "RefDac";
                 else
@@ -864,11 +869,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 slopeWriteFile.WriteLine(row);
             }
             slopeWriteFile.Close();
-            for (int i = 0; i < mPowerCsvTable[0].Count-1; i++)
+            for (int i = 0; i < mPowerCsvTable[0].Count; i++)
             {
                 if (i == 0) row = "RefDac";
                 else
-                    row = Convert.ToString(RefDacStart + i * RefDacStep);
+                    row = Convert.ToString(RefDacStart + (i - 1) * RefDacStep);
                 for (int j = 0; j < mPowerCsvTable.Count; j++)
                 {
                     row = row + "," + mPowerCsvTable[j][i];
