@@ -363,7 +363,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             double prevValue = 0;
 
-            Dut.WriteDevice(String.Format(tune, prevValue));
+            Dut.WriteDevice(String.Format(System.Globalization.CultureInfo.InvariantCulture, tune, prevValue));
             MiscUtils.sleep(100);
 
             string output;
@@ -382,7 +382,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             while (cnt++ <= 30)
             {
                 //write the current value
-                Dut.WriteDevice(String.Format(tune, currValue));
+                Dut.WriteDevice(String.Format(System.Globalization.CultureInfo.InvariantCulture, tune, currValue));
 
                 MiscUtils.sleep(100);
 
