@@ -213,7 +213,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, "Searching for lower lock frequency:  " + nextRefFreq + " Hz");
                     refCommand = string.Format("{0}{1,-12:f10}", "DIAG:REF:NF ", nf);
                     Dut.WriteDevice(refCommand);
-                } while (ReferenceUnlocked());
+                } while (ReferenceUnlocked() && !AbortRequested);
                 nextRefFreq += 10.0;
             }
             else
@@ -225,7 +225,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, "Searching for lower lock frequency:  " + nextRefFreq + " Hz");
                     refCommand = string.Format("{0}{1,-12:f10}", "DIAG:REF:NF ", nf);
                     Dut.WriteDevice(refCommand);
-                } while (!ReferenceUnlocked());
+                } while (!ReferenceUnlocked() && !AbortRequested);
                 nextRefFreq += 20.0;                    // 2 x 10, to take a couple of steps up since our approach is from below
             }
 
