@@ -69,6 +69,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements{
                 if (freq == lastFreq)
                 {
                     mMeasuredMIDVPowerAnalog[i] = mMeasuredMIDVPowerAnalog[i - 1];
+                    mAlcRefDacMIDVAnalogArray[i] = mAlcRefDacMIDVAnalogArray[i - 1];
                 }
                 else
                 {
@@ -148,6 +149,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements{
                         catch (Exception e)
                         {
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.CalTest_Cal_Low, e.Message);
+                            mPassStatus = false;
                         }
                     }
                 }
@@ -235,6 +237,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements{
                     {
                         this.Status = PrimaryOutcome.Fail;
                         bullList = valueStr + " attenuator step correction " + attenuatorStep[i] + " dB at " + freq + " MHz is out of bounds --> FAIL";
+                        mPassStatus = false;
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.CalTest_Cal_Low, bullList);
                         success = false;
                     }
