@@ -1316,7 +1316,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 }
                 successFlag = (MxgUtilities.checkInstErrors(this.mDut)) ? false : successFlag;
 
-                if (successFlag)
+                if (successFlag && segmentCenterFreq <= maxSpeedupFreq)
                 {
                     NormalizeToCenter(newMagnitudeVals, indexLocation);
 
@@ -1350,7 +1350,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                     this.mDut.OperationComplete();
                 }
-                else
+                else if (!successFlag)
                 {
                     highFrequency = tempFreq / 1e6;
                     resultString = "Error During Fine RF Flatness Alignment Procedure at CW Freq: " + highFrequency.ToString(System.Globalization.CultureInfo.InvariantCulture) + " MHz.";
