@@ -288,7 +288,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.OperationComplete();
             mDut.Reset();
             mSA.Preset();
-            mDut.WriteCal("RF: RF BANDCROSS", 2, 5000);
+            mDut.WriteCal("RF: RF BANDCROSS", 2, mOpampBand);
             mDut.FlushCal();
             CalibrationEnd();
 
@@ -783,6 +783,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     while (Math.Abs(refDacTargetCal - refDacMeas) > dacDeltaFineTarget && i < 20);
                     if (i == 20)
                         {
+                        Status = PrimaryOutcome.Failed;
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.BareMinimum, "**** Error: Unable to converge on 1EA power limit after 20 tries ... FAIL");
                         }
                     }
