@@ -721,7 +721,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 passStatus = (checkPmErrors(mPowerSensor) == true) ? false : passStatus;
 
                 //  If everything looks OK - do the regular flatness routine
-                if (passStatus == true)
+                if (passStatus == true && cwFreqByDiv <= (stepRange))
                 {
                     // Write down measured data
                     normalizeToCenter(iMagArray, numPts);
@@ -747,7 +747,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     qMagArray = iPhaseArray.GetRange(0, numPts);
                     mDut.WriteCalArray(imagPhaseArray, qMagArray);
                 }
-                else
+                else if (passStatus != true)
                 {
                     cwFreq = freqSet / 1e6;
                     showStr = "Error During Fine RF Flatness Alignment Procedure at CW Freq: " + cwFreq.ToString() + " MHz";
