@@ -535,6 +535,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double valAbus2 = 0;
             double difference = 0;
             int these2 = 0;
+            int innerIterations = 0;
             double desiredMeasurementDac = 0;
             numIterations = 0;
             iqDiffDac = 0;
@@ -550,7 +551,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 // Adjust
                 iqQQBarMinimizeDiffIterationObj.MeasValue = 0;
-                innerLoopSuccess = IterationRoutines.minimizeOffset(iterationObj, out numIterations,
+                innerLoopSuccess = IterationRoutines.minimizeOffset(iterationObj, out innerIterations,
                   out these2);
                 iqDiffDac = iterationObj.SettingValue;
 
