@@ -225,7 +225,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 iqExtIBarCmMinimizeOffsetIterationObj.DesiredMeas = 0;
                 iqExtIBarCmMinimizeOffsetIterationObj.MeasValue = 0;
 
-                statusOk = IterationRoutines.minimizeOffset(iqExtIBarCmMinimizeOffsetIterationObj, out settingDac, out passFailStatus);
+                statusOk = IterationRoutines.minimizeOffset(iqExtIBarCmMinimizeOffsetIterationObj, out settingDac, out passFailStatus) && statusOk;
                 vOutDC_IBarCM1 = iqExtIBarCmMinimizeOffsetIterationObj.SettingValue;
                 vOutDC_IMinus1 = iqExtIBarCmMinimizeOffsetIterationObj.MeasValue;
                 calSummaryString = "extIBarcmDac1: " + vOutDC_IBarCM1.ToString();
@@ -237,7 +237,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 iqExtQBarCmMinimizeOffsetIterationObj.DesiredMeas = 0;
                 iqExtQBarCmMinimizeOffsetIterationObj.MeasValue = 0;
 
-                statusOk = IterationRoutines.minimizeOffset(iqExtQBarCmMinimizeOffsetIterationObj, out settingDac, out passFailStatus);
+                statusOk = IterationRoutines.minimizeOffset(iqExtQBarCmMinimizeOffsetIterationObj, out settingDac, out passFailStatus) && statusOk;
                 vOutDC_QBarCM1 = iqExtQBarCmMinimizeOffsetIterationObj.SettingValue;
                 vOutDC_QMinus1 = iqExtQBarCmMinimizeOffsetIterationObj.MeasValue;
                 calSummaryString = "extQBarcmDac1: " + vOutDC_QBarCM1.ToString();
@@ -383,7 +383,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 vOutDC_QCM1 = iqQOffsetMinimizeOffsetIterationObj.SettingValue;
                 vOutDC_QPlus1 = iqQOffsetMinimizeOffsetIterationObj.MakeMeas();
-                statusOk = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out settingDac, out passFailStatus);
+                statusOk = IterationRoutines.minimizeOffset(iqQOffsetMinimizeOffsetIterationObj, out settingDac, out passFailStatus) && statusOk;
                 vOutDC_QCM2 = iqQOffsetMinimizeOffsetIterationObj.SettingValue;
                 vOutDC_QPlus2 = iqQOffsetMinimizeOffsetIterationObj.MeasValue;
                 calSummaryString = "qOffsetDac1: " + vOutDC_QCM1.ToString();
@@ -446,6 +446,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 iqIOffsetMinimizeOffsetIterationObj.ApplySetting(spitIOffsetDac1);
                 iqQOffsetMinimizeOffsetIterationObj.ApplySetting(spitQOffsetDac1);
+                spitIOffsetDac1 = iqSpitIOffsetMinimizeOffsetIterationObj.SettingValue;
+                spitQOffsetDac1 = iqSpitQOffsetMinimizeOffsetIterationObj.SettingValue;
 
                 calSummaryString = "spitIOffsetDac1: " + spitIOffsetDac1.ToString();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, calSummaryString);
@@ -499,7 +501,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // restore bypass mode
             mDut.WriteLatch("BB: IQ_EXT_OUT_ENABLE", extOutEnableFlag);
-            statusOk = !MxgUtilities.checkInstErrors(mDut);
+            statusOk = !MxgUtilities.checkInstErrors(mDut) && statusOk;
 
             if (AbortRequested)
             {
