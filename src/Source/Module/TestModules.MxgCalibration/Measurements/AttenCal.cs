@@ -47,6 +47,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         // that the attenuators are not switched due to changes in the opamp voltage
         private double mOpampBand = 0;
 
+        // Set once the calibration arrays of a passing run have been flushed to NVRAM
+        private bool mCalFlushed = false;
+
         #region Declarations
 
         /* Cal arrays that will be used to read data */
@@ -186,6 +189,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             /****************** Pre-Measurement Setup **********************************************/
 
+            mCalFlushed = false;
             Status = PrimaryOutcome.PASS;
             MaxFrequency_hz = mDut.MaxFrequency_MHz * 1e6;
             this.SetProgressBarTotalSteps(mTestFreqs);
@@ -282,6 +286,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 sMessage = "FLUSHing the calibration array from RAM to NVRAM.";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFO, sMessage);
                 mDut.FlushCal();
+                mCalFlushed = true;
 
                 sMessage = "REFRESHing the calibration arrays from RAM to FW.";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.INFO, sMessage);
@@ -316,7 +321,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // NOTE: Set the Opamp band crossing to its default value
             mDut.WriteCal("RF: RF BANDCROSS", 2, 5000.0);
-            mDut.FlushCal();
+            if (mCalFlushed)
+                mDut.FlushCal();
 
             CalibrationEnd ();
 
@@ -838,7 +844,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     lastIndex = freqIndex;
 
                 // Get the next frequency in the array
-                freqIndex = freqIndexArray[cc];
+                freqIndex = cc < numberOfArrayElements ? freqIndexArray[cc] : freqIndex;
 
             } while (Math.Abs(freqIndex - lastIndex) > 1.0e-3 && cc < numberOfArrayElements 
                  && freqIndex <= dutMaxFrequencyHz && !base.AbortRequested);
