@@ -29,7 +29,9 @@ namespace Agilent.Simulation
     /// step attenuator (1 dB per step), plus the fine DAC's 60 uV per count after it, halved), the external outputs
     /// "BB: ADC_EXT_I|Q" and their complements "_BAR" (1 V per full scale times the BBG channel gain, plus the
     /// common-mode DAC at 100 uV per count, 6.25 uV per count in fine mode, plus the polarity offset DAC at 200 uV
-    /// per count), and the LO detectors "BB: ABUS_PRE_LEVEL_DET" (1.25 V falling 0.55 V per unit LO drive) and
+    /// per count; the complements also move by the same step per count of their own common-mode DACs from 8192,
+    /// "BB: IQ_EXT_IN_IQ_CAL_DAC" for I bar and "BB: IQ_EXT_Q_BAR_CM_DAC" for Q bar), and the LO detectors
+    /// "BB: ABUS_PRE_LEVEL_DET" (1.25 V falling 0.55 V per unit LO drive) and
     /// "BB: ABUS_LO_DET" (0.4 V per unit LO drive); the LO drive is the prelevel DAC / 32768 times the LO chain's gain,
     /// none while the synthesizer's multiplier filter is set to its null (latch value 41).
     /// </para>
@@ -283,6 +285,7 @@ namespace Agilent.Simulation
             double perCount = Latch("BB: IQ_CM_DAC_FINE_ENABLE", 0) != 0 ? 6.25e-6 : 1e-4;
             double commonMode = perCount * (Latch("BB: IQ_EXT_" + c + "_CM_DAC", 32768) - 32768) + (iChannel ? ExtOutOffsetI_V : ExtOutOffsetQ_V);
             double offset = 2e-4 * Latch("BB: IQ_" + c + "_OFFSET_DAC", 0) * (Latch("BB: IQ_" + c + "_OFFSET_POLARITY", 0) != 0 ? -1 : 1);
+            if (complement) commonMode += perCount * (Latch(iChannel ? "BB: IQ_EXT_IN_IQ_CAL_DAC" : "BB: IQ_EXT_Q_BAR_CM_DAC", 8192) - 8192);
             return complement ? commonMode - signal - offset : commonMode + signal + offset;
         }
 
