@@ -40,6 +40,7 @@ namespace MxgCalibration.Tests
             Assert.True(s.Dut.CalArrays["BB: I FLATNESS MAGNITUDE"].Last() > 1.02);
             for (int row = 0; row < 7; row++)
                 Assert.Contains("BB: RF FLATNESS MAGNITUDE " + row, s.Dut.WrittenArrays);
+            Assert.DoesNotContain("BB: RF FLATNESS PHASE 7", s.Dut.WrittenArrays); // above the 3 GHz unit's range
             Assert.Contains(s.Dut.CalArrays["BB: RF FLATNESS MAGNITUDE 3"], v => Math.Abs(v - 1) > 0.01);
             Assert.Equal(s.Dut.CalArrays["BB: I FLATNESS MAGNITUDE"], s.Dut.StoredArrays["BB: I FLATNESS MAGNITUDE"]);
         }
@@ -105,6 +106,7 @@ namespace MxgCalibration.Tests
             Assert.NotEqual(before, s.Dut.CalArrays["BB: RF FLATNESS 0DB MAGNITUDE 2"]);
             Assert.Equal(1, s.Dut.CalArrays["BB: RF FLATNESS CONFIG"][3]);
             Assert.DoesNotContain("Segment Crossover Correction magnitude violation.", s.Log.ToString());
+            Assert.DoesNotContain("BB: RF FLATNESS 0DB PHASE 7", s.Dut.WrittenArrays); // above the 3 GHz unit's range
         }
 
         [Fact]

@@ -168,11 +168,12 @@ namespace MxgCalibration.Tests
         public void OpAmpBandAttenuatorCalMeasuresEachStepAgainstTheZeroDbStep()
         {
             var s = new Station();
+            s.Dut.CalArrays["RF: RF BANDCROSS"][2] = 4000; // the unit's own op-amp band, not the nominal 5 MHz
             Assert.Equal(CalTestStatusEnum.Passed, s.Run(126));
             foreach (int step in new[] { 5, 40, 95 })
                 Assert.Equal(SimulatedMxg.AttenuatorLoss_dB(step, 1e6) - step - SimulatedMxg.AttenuatorLoss_dB(0, 1e6),
                     s.Dut.StoredArrays["RF: OPAMP ATTEN " + step + "DB"][3], 3);
-            Assert.Equal(5000, s.Dut.StoredArrays["RF: RF BANDCROSS"][2]);
+            Assert.Equal(4000, s.Dut.StoredArrays["RF: RF BANDCROSS"][2]);
         }
 
         [Fact]
