@@ -81,13 +81,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
         protected override void UserSetup()
         {
-            bool AttributionBandChating;
+            bool isDigital;
             double dFreq;
 
             base.UserSetup();
             CalibrationBegin();
 
-            var hwRevs = new List<double>();
+            var zeroArray = new List<double>();
 
             //
             // Test measurement
@@ -119,8 +119,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //
             // "Disable" digital mod flags
             //
-            AttributionBandChating = mDut.IsDigital;
-            if (AttributionBandChating)
+            isDigital = mDut.IsDigital;
+            if (isDigital)
             {
                 mDut.DigModState = false;
             }
@@ -165,13 +165,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Build a zero filled array with one element per frequency
             for (int i = 0; i < mFreqIndexArray.Count; i++)
             {
-                hwRevs.Add(0);
+                zeroArray.Add(0);
             }
 
             // Fill in the rest...
             for (int i = 0; i <= ATTEN_STEP_MAX; i++)
             {
-                mAttenCorrections.Add(new List<double>(hwRevs.ToArray()));
+                mAttenCorrections.Add(new List<double>(zeroArray.ToArray()));
             }
             mAttenCorrections[0] = GetCalArrayForRead("RF: ATTEN 0DB");
             mAttenCorrections[1] = GetCalArrayForRead("RF: ATTEN 5DB");
@@ -348,7 +348,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int iSAAttenuation_dB = 20;
 
             int iSANumAverages = 0;
-            int iSASweepNumPointsd = 8192;
+            int iSASweepNumPoints = 8192;
 
             sIdn = mSA.FWRev;
 
@@ -364,7 +364,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 mSA.ResolutionBandwidth_MHz = dSAResolutionBandwidth_MHz;
                 mSA.Attenuation_dB = iSAAttenuation_dB;
                 mSA.SweepTime_s = dSASweepTime_s;
-                mSA.SweepNumPoints = iSASweepNumPointsd;
+                mSA.SweepNumPoints = iSASweepNumPoints;
                 mSA.NumAverages = iSANumAverages;
 
                 mSA.PreampOnState = bSAPreampOnState;
@@ -431,7 +431,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double SA_powerDelta;
             double highXcalValue = 0;
               double lowXcalValueScalar = 0;
-            double freq_hz = 0;
+            double freq_MHz = 0;
 
             double attenError = 0;
 
@@ -558,10 +558,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 SA_power_array = SA_power + staticAttenuation + refAtten_dBCorrection[cc];
 
-                freq_hz = freqIndex / 1e6;
+                freq_MHz = freqIndex / 1e6;
                 string displayString = "\nIndex: " + cc;
                 displayString += string.Format ("\tFreq: {0:f3} MHz\tRef Dac: {1:d}\t    PM meas: {2:f3}",
-                    freq_hz, (int) refDAC_midV_analog[cc], refDAC_midV_power[cc] - staticAttenuation - refAtten_dBCorrection[cc]);
+                    freq_MHz, (int) refDAC_midV_analog[cc], refDAC_midV_power[cc] - staticAttenuation - refAtten_dBCorrection[cc]);
                 LoggingUtils.WriteTextBasedOnVerbosity (LogVerbosityEnum.INFO, displayString);
 
                 displayString = string.Format ("Measured Sa Power: {0:f3}\tRef Atten: {1:d}\tReference correction: {2:f3}",
@@ -1218,7 +1218,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double atten_65dB_Power = 0;
             double diff_v = 0;
 
-            List<double> refDAC_midV_analog = new List<double>();
+            List<double> refDAC_midV_power = new List<double>();
             List<double> attenSelections = new List<double>();
             List<double> refAtten_dBCorrection = new List<double>();
             int reference = 0;
@@ -1264,7 +1264,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // MW: ATTEN SELECTION[ATTEN_SELECTION_INDEXES * MW: RF CHAIN INDEX] cal array
             int workable_array_size = mDut.GetCalArraySize("MW: RF CHAIN INDEX");
             int attendSelectArraySize = mDut.GetCalArraySize("MW: ATTEN SELECTION");
-            refDAC_midV_analog = base.GetCalArrayForRead("MW: ALC REF DAC MIDV POWER");
+            refDAC_midV_power = base.GetCalArrayForRead("MW: ALC REF DAC MIDV POWER");
             attenSelections = base.GetCalArrayForRead("MW: POWER SELECTION INDICES");
             double ii = attenSelections[0];
 
@@ -1287,7 +1287,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 for (cnt_atten1 = 0; cnt_atten1 < workable_array_size; cnt_atten1++)
                 {
                     // determine the max power for current power selection index
-                    tc_max_power = refDAC_midV_analog[cnt_atten1] - refAtten_dBCorrection[cnt_atten1];
+                    tc_max_power = refDAC_midV_power[cnt_atten1] - refAtten_dBCorrection[cnt_atten1];
                     diff_v = tc_max_power - i_2ndep;
 
                     if (diff_v < 0) // This means that the ref atten is best
