@@ -617,7 +617,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         mSA.Attenuation_dB = 10;
 
                         // Read the Ref DAC value
-                        lastSA_power_array = refDAC_midV_power[cc] - (double) tcMaxV;
+                        lastSA_power_array = refDAC_midV_power[cc] - tcMaxV;
 
                         // Set the reference level and attenuation
                         mSA.ReferenceLevel_dBm = lastSA_power_array + 2;
@@ -629,7 +629,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         // Measure the SA
                         SA_power = SpecAnalyzer_MeasObj.MakeMeas ();
 
-                        attenError = SA_power_array - (double) tcMaxV - SA_power;
+                        attenError = SA_power_array - tcMaxV - SA_power;
                     }
                     else
                     {
@@ -679,7 +679,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             LoggingUtils.WriteTextBasedOnVerbosity (LogVerbosityEnum.INFO, displayString);
                         }
 
-                        lastSA_power_array = refDAC_midV_power[cc] - (double) tcMaxV - lowXcalData[cc];
+                        lastSA_power_array = refDAC_midV_power[cc] - tcMaxV - lowXcalData[cc];
                         mSA.ReferenceLevel_dBm = lastSA_power_array + CROSSCAL_ATTEN_STEP;
                         mSA.ResolutionBandwidth_MHz = (mDut.IsSingleLoop && mDut.IsuWave ? 0.00003D : 0.00001D);
 
@@ -707,7 +707,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         mSA.OperationComplete ();
                         SA_power = SpecAnalyzer_MeasObj.MakeMeas ();
 
-                        attenError = SA_power_array - (double) tcMaxV - (SA_power + lowXcalData [cc]);
+                        attenError = SA_power_array - tcMaxV - (SA_power + lowXcalData [cc]);
                     }
 
                     // Write to the calibration array
