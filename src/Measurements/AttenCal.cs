@@ -909,7 +909,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     break;
                 case 9 : latch = 169; index=17; 
                     break;
-                case 10: latch = 41;  index=NUM_CRITICAL_ATTEN_COMBOS_UNDER_5_5GHZ; 
+                case 10: latch = 41;  index=18; 
                     break;
                 case 11: latch = 217; index=19; 
                     break;
@@ -917,7 +917,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     break;
                 case 13: latch = 153; index=25; 
                     break;
-                case 14: latch = 25;  index=ATTEN_STEP_MAX; 
+                case 14: latch = 25;  index=26; 
                     break;
                 case 15: latch = 201; index=27; 
                     break;
@@ -925,11 +925,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     break;
                 case 17: latch = 137; index=21; 
                     break;
-                case 18: latch = 9;   index=NUM_CRITICAL_ATTEN_COMBOS; 
+                case 18: latch = 9;   index=22; 
                     break;
-                case 19: latch = 209; index=MW_ATTEN_STEP_MAX; 
+                case 19: latch = 209; index=23; 
                     break;
-                case 20: latch = 81;  index=NUM_ATTEN_COMBOS; 
+                case 20: latch = 81;  index=28; 
                     break;
                 case 21: latch = 145; index=29; 
                     break;
