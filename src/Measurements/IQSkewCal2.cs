@@ -169,7 +169,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             bool keep_array_cache = false;
             bool better_cal = true;
             string s = "";
-            string cal_step = "";
+            string scpi_cmd = "";
          
             int iterations = 25;
             int meas_n = 0;
@@ -183,8 +183,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double rf_level_dbm = -10;
             double tone_step_freq = 8e6;
             double saFlatness = 0;
-            double blend_frequency_min_hz = -1000;
-            double blend_frequency_max_hz = 1000;
+            double iq_skew_min_limit_ps = -1000;
+            double iq_skew_max_limit_ps = 1000;
 
             double carrier_freq_start_orig=0;
             double carrier_freq_stop_orig=0;
@@ -198,9 +198,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double[] saTrueFreqHz = new double[NUMBER_OF_TONES];
             double[] saFlatnessCorrection = new double[NUMBER_OF_TONES];
 
-            int attenuation = 10;
+            int sa_verbosity = 10;
             int sa_attenuation = 20;
-            int satotonumaverages = 8192;
+            int sa_sweep_points = 8192;
             int sa_averages = 0;
             double sa_timeout = 2.0;
             double sa_sweeptime = 0.020;
@@ -211,8 +211,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double amplitude_cal_limit_db = rf_level_dbm - 20;
             double amplitude_cal_limit_low_db = amplitude_cal_limit_db - 20;
 			
-            int flatness_banks = 6;
-            double[] pPolyBG = new double[flatness_banks + 1];
+            int poly_order = 6;
+            double[] pPolyBG = new double[poly_order + 1];
 			
 		
             bool criterion_met = false;
@@ -338,33 +338,33 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             if (userInputHold)
             {
-                cal_step = "CAL:IQ:START?";
-                mDut.QueryDevice(cal_step, out carrier_freq_start_orig);
-                cal_step = "CAL:IQ:STOP?";
-                mDut.QueryDevice(cal_step, out carrier_freq_stop_orig);
+                scpi_cmd = "CAL:IQ:START?";
+                mDut.QueryDevice(scpi_cmd, out carrier_freq_start_orig);
+                scpi_cmd = "CAL:IQ:STOP?";
+                mDut.QueryDevice(scpi_cmd, out carrier_freq_stop_orig);
 
-                cal_step = "CAL:IQ:START "+tone_center_freq.ToString(CultureInfo.InvariantCulture);
-                mDut.WriteDevice(cal_step);
-                cal_step = "CAL:IQ:STOP "+tone_center_freq.ToString(CultureInfo.InvariantCulture);
-                mDut.WriteDevice(cal_step);
+                scpi_cmd = "CAL:IQ:START "+tone_center_freq.ToString(CultureInfo.InvariantCulture);
+                mDut.WriteDevice(scpi_cmd);
+                scpi_cmd = "CAL:IQ:STOP "+tone_center_freq.ToString(CultureInfo.InvariantCulture);
+                mDut.WriteDevice(scpi_cmd);
                 // User control is intended to fix the CORRECTION CENTER FREQ
-                cal_step = "CAL:IQ:USER";
-                mDut.WriteDevice(cal_step);
+                scpi_cmd = "CAL:IQ:USER";
+                mDut.WriteDevice(scpi_cmd);
                 System.Threading.Thread.Sleep(5000);
-                cal_step = "CAL:IQ:START "+carrier_freq_start_orig.ToString(CultureInfo.InvariantCulture);
-                mDut.WriteDevice(cal_step);
-                cal_step = "CAL:IQ:STOP "+carrier_freq_stop_orig.ToString(CultureInfo.InvariantCulture);
-                mDut.WriteDevice(cal_step);
+                scpi_cmd = "CAL:IQ:START "+carrier_freq_start_orig.ToString(CultureInfo.InvariantCulture);
+                mDut.WriteDevice(scpi_cmd);
+                scpi_cmd = "CAL:IQ:STOP "+carrier_freq_stop_orig.ToString(CultureInfo.InvariantCulture);
+                mDut.WriteDevice(scpi_cmd);
             }
             IncrementProgress();
 
             better_cal = !CreateDcIqArbFile() ? false : better_cal;
 
             // We need a 100Hz offset to force the DWARP off.
-            cal_step = string.Format(":RAD:ARB:BAS:FREQ:OFFS:NLIM 100.0");
-            mDut.WriteDevice(cal_step);
-            cal_step = string.Format(":RAD:ARB:BAS:FREQ:OFFS:NLIM 0.0");
-            mDut.WriteDevice(cal_step);
+            scpi_cmd = string.Format(":RAD:ARB:BAS:FREQ:OFFS:NLIM 100.0");
+            mDut.WriteDevice(scpi_cmd);
+            scpi_cmd = string.Format(":RAD:ARB:BAS:FREQ:OFFS:NLIM 0.0");
+            mDut.WriteDevice(scpi_cmd);
 
 			
             mDut.Frequency_MHz = (double)tone_center_freq / 1.0e6;
@@ -375,7 +375,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.OperationComplete();
 
 			
-            mSAMeas = new SpecAnalyzerMeas(mSA, "SA IQ Skew Measurement", saFlatness, attenuation, sa_averages, false, "Off", "Normal");
+            mSAMeas = new SpecAnalyzerMeas(mSA, "SA IQ Skew Measurement", saFlatness, sa_verbosity, sa_averages, false, "Off", "Normal");
             mSA.Frequency_MHz = (double)tone_center_freq / 1.0e6;
             mSA.FrequencySpan_MHz = sa_span;
             mSA.ReferenceLevel_dBm = sa_ref_level;
@@ -383,7 +383,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mSA.InternalReferenceOutState = true;
             mSA.ResolutionBandwidth_MHz = sa_rbw / 1.0e6;
             mSA.SweepTime_s = sa_sweeptime;
-            mSA.SweepNumPoints = satotonumaverages;
+            mSA.SweepNumPoints = sa_sweep_points;
             mSA.MarkerType = "Normal";
             mSA.MarkerFunction = "Band";
             mSA.Attenuation_dB = sa_attenuation;
@@ -570,7 +570,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 better_cal = MxgUtilities.checkInstErrors(mDut) ? false : better_cal;
                 if ((!criterion_met) && (cycle_count <= iterations) && (!AbortRequested) && (better_cal))
                 {
-                    if ((iq_skew_ps < blend_frequency_min_hz) || (iq_skew_ps > blend_frequency_max_hz))
+                    if ((iq_skew_ps < iq_skew_min_limit_ps) || (iq_skew_ps > iq_skew_max_limit_ps))
                     {
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Error, s);
                         Status = PrimaryOutcome.TestError;
@@ -609,12 +609,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             magnitudeQ2[k] = magnitudeQ2[NUMBER_OF_TONES - k - 1];
                         }
 
-                        better_cal = !MfgUtils.MiscUtils.polynomialCurvefit(saTrueFreqHz, magnitudeQ2, flatness_banks, out pPolyBG) ? false : better_cal;
+                        better_cal = !MfgUtils.MiscUtils.polynomialCurvefit(saTrueFreqHz, magnitudeQ2, poly_order, out pPolyBG) ? false : better_cal;
 
                         meas_n = 0;
                         for (dNormBase = pCalArrTemp3[0]; dNormBase <= pCalArrTemp3[1]; dNormBase = dNormBase + pCalArrTemp3[2])
                         {
-                            poly_dbl = 1.0 / MfgUtils.MiscUtils.evaluatePolynomial(pPolyBG, Math.Abs(dNormBase + tone_center_freq), flatness_banks);
+                            poly_dbl = 1.0 / MfgUtils.MiscUtils.evaluatePolynomial(pPolyBG, Math.Abs(dNormBase + tone_center_freq), poly_order);
                             pCalArr_iMagFlat[meas_n] = pCalArr_iMagFlat[meas_n] * poly_dbl;
                             pCalArr_qMagFlat[meas_n] = pCalArr_qMagFlat[meas_n] * poly_dbl;
                             meas_n++;
@@ -630,12 +630,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         {
                             magnitudeQ2[k] = Math.Sqrt(magnitudeI1[k] * magnitudeQ1[k]);
                         }
-                        better_cal = !MfgUtils.MiscUtils.polynomialCurvefit(saTrueFreqHz, magnitudeQ2, flatness_banks, out pPolyBG) ? false : better_cal;
+                        better_cal = !MfgUtils.MiscUtils.polynomialCurvefit(saTrueFreqHz, magnitudeQ2, poly_order, out pPolyBG) ? false : better_cal;
 
                         meas_n = 0;
                         for (dNormBase = pCalArrTemp3[0]; dNormBase <= pCalArrTemp3[1]; dNormBase = dNormBase + pCalArrTemp3[2])
                         {
-                            poly_dbl = 1.0 / MfgUtils.MiscUtils.evaluatePolynomial(pPolyBG, dNormBase + tone_center_freq, flatness_banks);
+                            poly_dbl = 1.0 / MfgUtils.MiscUtils.evaluatePolynomial(pPolyBG, dNormBase + tone_center_freq, poly_order);
                             pCalArr_iMagFlat[meas_n] = pCalArr_iMagFlat[meas_n] * poly_dbl;
                             pCalArr_qMagFlat[meas_n] = pCalArr_qMagFlat[meas_n] * poly_dbl;
                             meas_n++;
@@ -646,12 +646,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     s = String.Format("\nRemoving the Asymmeteric baseband Gain imbalance.\n");
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Minimum, s);
 
-                    better_cal = !MfgUtils.MiscUtils.polynomialCurvefit(saTrueFreqHz, magnitudeIQ2, flatness_banks, out pPolyBG) ? false : better_cal;
+                    better_cal = !MfgUtils.MiscUtils.polynomialCurvefit(saTrueFreqHz, magnitudeIQ2, poly_order, out pPolyBG) ? false : better_cal;
 
                     meas_n = 0;
                     for (dNormBase = pCalArrTemp3[0]; dNormBase <= pCalArrTemp3[1]; dNormBase = dNormBase + pCalArrTemp3[2])
                     {
-                        poly_dbl = Math.Sqrt(MfgUtils.MiscUtils.evaluatePolynomial(pPolyBG, dNormBase + tone_center_freq, flatness_banks));
+                        poly_dbl = Math.Sqrt(MfgUtils.MiscUtils.evaluatePolynomial(pPolyBG, dNormBase + tone_center_freq, poly_order));
                         pCalArr_iMagFlat[meas_n] = pCalArr_iMagFlat[meas_n] * poly_dbl;
                         pCalArr_qMagFlat[meas_n] = pCalArr_qMagFlat[meas_n] * 1.0 / poly_dbl;
                         meas_n++;
@@ -662,12 +662,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     s = String.Format("\nRemoving the Asymmeteric baseband Phase imbalance.\n");
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Minimum, s);
 
-                    better_cal = !MfgUtils.MiscUtils.polynomialCurvefit(saTrueFreqHz, magnitudeI2, flatness_banks, out pPolyBG) ? false : better_cal;
+                    better_cal = !MfgUtils.MiscUtils.polynomialCurvefit(saTrueFreqHz, magnitudeI2, poly_order, out pPolyBG) ? false : better_cal;
 
                     meas_n = 0;
                     for (dNormBase = pCalArrTemp3[0]; dNormBase <= pCalArrTemp3[1]; dNormBase = dNormBase + pCalArrTemp3[2])
                     {
-                        poly_dbl = MfgUtils.MiscUtils.evaluatePolynomial(pPolyBG, dNormBase + tone_center_freq, flatness_banks) / 2.0;
+                        poly_dbl = MfgUtils.MiscUtils.evaluatePolynomial(pPolyBG, dNormBase + tone_center_freq, poly_order) / 2.0;
                         pCalArr_iPhaseFlat[meas_n] = pCalArr_iPhaseFlat[meas_n] + poly_dbl;
                         pCalArr_qPhaseFlat[meas_n] = pCalArr_qPhaseFlat[meas_n] - poly_dbl;
                         meas_n++;
