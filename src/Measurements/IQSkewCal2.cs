@@ -367,7 +367,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.WriteDevice(scpi_cmd);
 
 			
-            mDut.Frequency_MHz = (double)tone_center_freq / 1.0e6;
+            mDut.Frequency_MHz = tone_center_freq / 1.0e6;
             rf_level_dbm = MxgUtilities.interpolateArray(tone_center_freq, mRfChainIndex, mMidVernierPowerTotal, mNumRfChainElements);
             mDut.Amplitude_dBm = rf_level_dbm;
 
@@ -376,7 +376,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 			
             mSAMeas = new SpecAnalyzerMeas(mSA, "SA IQ Skew Measurement", saFlatness, sa_verbosity, sa_averages, false, "Off", "Normal");
-            mSA.Frequency_MHz = (double)tone_center_freq / 1.0e6;
+            mSA.Frequency_MHz = tone_center_freq / 1.0e6;
             mSA.FrequencySpan_MHz = sa_span;
             mSA.ReferenceLevel_dBm = sa_ref_level;
             mSA.InternalReferenceState = true;
@@ -418,7 +418,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     }
                 }
             }
-            mDut.Frequency_MHz = (double)tone_center_freq / 1.0e6;
+            mDut.Frequency_MHz = tone_center_freq / 1.0e6;
 
             mDut.AlcOpen = true;
             mDut.PowerSearchMode(true);
@@ -430,7 +430,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 //--------------------------------------------------------------------
                 //---         Re-initialize state
                 //--------------------------------------------------------------------
-                mDut.Frequency_MHz = (double)tone_center_freq / 1.0e6;
+                mDut.Frequency_MHz = tone_center_freq / 1.0e6;
                 mDut.Amplitude_dBm = rf_level_dbm;
 
                 //--------------------------------------------------------------------
@@ -803,7 +803,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 pCalArrTemp[0] = mMinIqFreq_MHz * 1000;
                 pCalArrTemp[1] = mMaxIqFreq_MHz * 1000;
-                pCalArrTemp[2] = (double)GetDateCode();
+                pCalArrTemp[2] = GetDateCode();
                 pCalArrTemp[3] = 0.0;
                 mDut.WriteCalArray("BB: RF FLATNESS CONFIG", pCalArrTemp);
 
