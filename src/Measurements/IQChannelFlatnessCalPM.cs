@@ -370,22 +370,22 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double segMaxFreq = 0.0;
             double spanTarget = 0.0;
             double freqSet = 1e9;
-            double targetPower = 0.0;
+            double measFreq = 0.0;
             double cwFreq = 0.0;
             double cwPower = 0.0;
-            double segCalAmpl = 0.0;
+            double refFreq = 0.0;
 
             // Loop control variables (coarse -> fine)
             double segCalPower = 0;
-            double prevCalPower = 0;
+            double noCorrectionFreq = 0;
             double powerMeterMeas = 0.0;
-            double crossoverCorrection = 0.0;
+            double fineCorrection = 0.0;
             double freqOffset = 0.0;
-            double segFineAdjust = 0.0;
+            double crossoverCorrection = 0.0;
             double segFineAdjustMin = 0.0;
             double segFineAdjustMax = 0.0;
             double freqStep = 80e6;
-            double crossoverGuardBand = 0.0;
+            double coarseCorrection = 0.0;
             double segCalLevel = -20.0;
 
             // Temporary variables
@@ -489,8 +489,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detail, showStr);
 
                 double cwFreqByDiv = flatInfo[0] + MiscUtils.pround((flatInfo[1] - flatInfo[0]) / 2 / flatInfo[2], 0) * flatInfo[2];
-                double stepRange = MxgUtilities.getMaxFreq(mDut);
-                if (cwFreqByDiv <= (stepRange))
+                double maxFreq = MxgUtilities.getMaxFreq(mDut);
+                if (cwFreqByDiv <= (maxFreq))
                 {
                     // Setup flat frequencies - take into consideration of cross-over region
 
@@ -518,7 +518,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     crossoverDone = false;
                     numPts = 0;
                     crossoverCount = 0;
-                    crossoverCorrection = 0.0;
+                    fineCorrection = 0.0;
                     first_count = false;
 
                     // Segment calibration
@@ -533,12 +533,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                             if (freqSet == segMaxFreq)
                             {
-                                prevCalPower = segMaxFreq;
+                                noCorrectionFreq = segMaxFreq;
                                 done = true;
                             }
                             else if (freqSet == segMinFreq)
                             {
-                                prevCalPower = 0.0;
+                                noCorrectionFreq = 0.0;
                                 topSeg = true;
                             }
 
@@ -556,7 +556,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                             if (spanTarget > freqSet + freqStep)
                             {
-                                prevCalPower = freqSet + freqStep;
+                                noCorrectionFreq = freqSet + freqStep;
                                 freqSet = MiscUtils.clip(freqSet + 2 * freqStep, segMinFreq, segMaxFreq);
 
                                 while (Math.Abs(freqSet - (spanTarget - flatInfo[2])) > freqStep)
@@ -599,17 +599,17 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         {
                             if (topSeg == true)                        // Section frequency range
                             {
-                                segCalAmpl = MiscUtils.clip(freqSet + freqStep, segMinFreq, segMaxFreq);
-                                cwPower = segCalAmpl - freqSet;
+                                refFreq = MiscUtils.clip(freqSet + freqStep, segMinFreq, segMaxFreq);
+                                cwPower = refFreq - freqSet;
                                 openStr = ":RAD:ARB:BAS:FREQ:OFFS:NLIM " + cwPower.ToString();
-                                segFineAdjust = 0.0;
+                                crossoverCorrection = 0.0;
                             }
                             else                                    // rest of frequency range
                             {
-                                segCalAmpl = MiscUtils.clip(spanTarget - flatInfo[2], segMinFreq, segMaxFreq);
-                                cwPower = segCalAmpl - freqSet;
+                                refFreq = MiscUtils.clip(spanTarget - flatInfo[2], segMinFreq, segMaxFreq);
+                                cwPower = refFreq - freqSet;
                                 openStr = string.Format(":RAD:ARB:BAS:FREQ:OFFS:NLIM " + cwPower.ToString());
-                                segFineAdjust = crossoverCorrection;
+                                crossoverCorrection = fineCorrection;
                                 crossoverDone = true;
                             }
                             // ready to start
@@ -627,9 +627,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             segFineAdjustMin = 100000.0;
                             segFineAdjustMax = -100000.0;
 
-                            powerMeterMeas = measPowerPmDbm(segCalAmpl);
+                            powerMeterMeas = measPowerPmDbm(refFreq);
 
-                            cwPower = segCalAmpl / 1e6;
+                            cwPower = refFreq / 1e6;
                             showStr = "Segment Reference Frequency: " + cwPower.ToString() + " MHz";
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detail, showStr);
 
@@ -652,12 +652,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         mDut.OperationComplete();
                         MiscUtils.sleep(50);
 
-                        targetPower = MiscUtils.clip(spanTarget, segMinFreq, segMaxFreq);
-                        cwPower = measPowerPmDbm(targetPower);
+                        measFreq = MiscUtils.clip(spanTarget, segMinFreq, segMaxFreq);
+                        cwPower = measPowerPmDbm(measFreq);
 
                         if (crossoverDone == true)
                         {
-                            if (Math.Abs(crossoverCorrection - (powerMeterMeas - cwPower + segFineAdjust)) > 0.4)
+                            if (Math.Abs(fineCorrection - (powerMeterMeas - cwPower + crossoverCorrection)) > 0.4)
                             {
                                 showStr = "Segment Crossover Correction magnitude violation.";
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Summary, showStr);
@@ -666,23 +666,23 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             crossoverDone = false;
                         }
 
-                        crossoverCorrection = powerMeterMeas - cwPower + segFineAdjust;
+                        fineCorrection = powerMeterMeas - cwPower + crossoverCorrection;
 
-                        if (crossoverCorrection < segFineAdjustMin)
+                        if (fineCorrection < segFineAdjustMin)
                         {
-                            segFineAdjustMin = crossoverCorrection;
+                            segFineAdjustMin = fineCorrection;
                         }
 
-                        if (crossoverCorrection > segFineAdjustMax)
+                        if (fineCorrection > segFineAdjustMax)
                         {
-                            segFineAdjustMax = crossoverCorrection;
+                            segFineAdjustMax = fineCorrection;
                         }
 
-                        crossoverGuardBand = MiscUtils.linearToDb(iMagArray[numPts], false);
+                        coarseCorrection = MiscUtils.linearToDb(iMagArray[numPts], false);
 
-                        if (spanTarget != prevCalPower)
+                        if (spanTarget != noCorrectionFreq)
                         {
-                            iMagArray[numPts] = MiscUtils.dbToLinear(crossoverGuardBand + crossoverCorrection, false);
+                            iMagArray[numPts] = MiscUtils.dbToLinear(coarseCorrection + fineCorrection, false);
                         }
 
                         // If we just left the crossover region, we need to back up and set
@@ -703,7 +703,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             iMagArray[numPts] = iMagArray[numPts - 1] - (iMagArray[numPts - 2] - iMagArray[numPts - 1]);
                         }
 
-                        showStr = string.Format("{0,-4:g4}\t, {1,-7:f4}\t,{2,-7:f4}\t,{3,-7:f4}\t,{4,-7:f4}\t,{5,-7:f4}\t,{6,-7:f4}", numPts, spanTarget / 1e6, cwPower, crossoverGuardBand, crossoverCorrection, crossoverGuardBand + crossoverCorrection, segFineAdjust);
+                        showStr = string.Format("{0,-4:g4}\t, {1,-7:f4}\t,{2,-7:f4}\t,{3,-7:f4}\t,{4,-7:f4}\t,{5,-7:f4}\t,{6,-7:f4}", numPts, spanTarget / 1e6, cwPower, coarseCorrection, fineCorrection, coarseCorrection + fineCorrection, crossoverCorrection);
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Normal, showStr);
 
                         numPts += 1;
@@ -721,7 +721,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 passStatus = (checkPmErrors(mPowerSensor) == true) ? false : passStatus;
 
                 //  If everything looks OK - do the regular flatness routine
-                if (passStatus == true && cwFreqByDiv <= (stepRange))
+                if (passStatus == true && cwFreqByDiv <= (maxFreq))
                 {
                     // Write down measured data
                     normalizeToCenter(iMagArray, numPts);
