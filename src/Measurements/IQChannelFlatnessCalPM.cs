@@ -1284,46 +1284,46 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int polyFitBegin = 0;
 
             double extrapRatio = 1.2;
-            double polyExtrapRatio = 0.0;
-            double minValue = 0.0;
+            double numPolyExtrapPts = 0.0;
+            double maxMag = 0.0;
             double offsetVal = 0.0;
             double freqSpan = 0.0;
 
             // Local variables
             double[] coefPoly = new double[polyFitOrder + 1];
-            double[] phaseMemory = new double[clipElement * 3 * numElements];
-            double[] magAbruptness = new double[clipElement * 3 * numElements];
+            double[] freqExt = new double[clipElement * 3 * numElements];
+            double[] magExt = new double[clipElement * 3 * numElements];
 
             // Local arrays
             double[] xArray = new double[numElements];
             double[] yArray = new double[numElements];
             double[] freqPoz = new double[numElements];
-            double[] magNeg = new double[clipElement * 3 * numElements];
+            double[] phaseExt = new double[clipElement * 3 * numElements];
             double[] phaseElem = new double[numElements];
 
             showStr = "\n******* Phase Flatness *******";
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detail, showStr);
 
             // initialize vars
-            MxgUtilities.initArray(phaseMemory, clipElement * 3 * numElements);
-            MxgUtilities.initArray(magNeg, clipElement * 3 * numElements);
-            MxgUtilities.initArray(magAbruptness, clipElement * 3 * numElements);
+            MxgUtilities.initArray(freqExt, clipElement * 3 * numElements);
+            MxgUtilities.initArray(phaseExt, clipElement * 3 * numElements);
+            MxgUtilities.initArray(magExt, clipElement * 3 * numElements);
             MxgUtilities.initArray(coefPoly, 2);
 
             // Throw everything in here
             for (int index = 0; index < numElements; index++)
             {
-                magAbruptness[numElements + index] = magnitudeFlatness[index];
+                magExt[numElements + index] = magnitudeFlatness[index];
 
                 // if first time and firstTime is not active, then go.
                 if (firstTime == true)
                 {
-                    phaseMemory[numElements + index] = freqIndex[index];  // creates 0 as frequency if firstTime is false.
+                    freqExt[numElements + index] = freqIndex[index];  // creates 0 as frequency if firstTime is false.
                 }
             }
 
             numAddPts = 3 * numElements;
-            polyExtrapRatio = (int)(numElements / extrapRatio);
+            numPolyExtrapPts = (int)(numElements / extrapRatio);
 
             // Take care of extra region - BEGINNING OF ARRAY TO END OF ARRAY
             if (autoScale == true)
@@ -1332,20 +1332,20 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 {
                     for (int index = 0; index < numAddPts; index++)
                     {
-                        phaseMemory[index] = index;
+                        freqExt[index] = index;
                     }
                 }
 
                 for (int index = 0; index < numSlopeDataPts; index++)
                 {
-                    xArray[index] = phaseMemory[2 * numElements - numSlopeDataPts + index];
-                    yArray[index] = magAbruptness[2 * numElements - numSlopeDataPts + index];
+                    xArray[index] = freqExt[2 * numElements - numSlopeDataPts + index];
+                    yArray[index] = magExt[2 * numElements - numSlopeDataPts + index];
                 }
 
                 // perform algorithm
                 MiscUtils.polynomialCurvefit(xArray, yArray, numSlopeDataPts, polyFitOrder, out coefPoly);
-                extrapRatio = MiscUtils.evaluatePolynomial(coefPoly, phaseMemory[2 * numElements - 1], polyFitOrder) / 
-                              MiscUtils.evaluatePolynomial(coefPoly, phaseMemory[2 * numElements - 2], polyFitOrder);
+                extrapRatio = MiscUtils.evaluatePolynomial(coefPoly, freqExt[2 * numElements - 1], polyFitOrder) / 
+                              MiscUtils.evaluatePolynomial(coefPoly, freqExt[2 * numElements - 2], polyFitOrder);
             }
             else
             {
@@ -1359,17 +1359,17 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 if (firstTime == true)
                 {
-                    phaseMemory[2 * numElements + index] = phaseMemory[2 * numElements + index - 1] + freqSpan;
+                    freqExt[2 * numElements + index] = freqExt[2 * numElements + index - 1] + freqSpan;
                 }
 
-                if (index < polyExtrapRatio)
+                if (index < numPolyExtrapPts)
                 {
-                    magAbruptness[2 * numElements + index] = MiscUtils.evaluatePolynomial(coefPoly, phaseMemory[2 * numElements + index], polyFitOrder);
-                    extrapRatio = magAbruptness[2 * numElements + index] / magAbruptness[2 * numElements + index - 1];
+                    magExt[2 * numElements + index] = MiscUtils.evaluatePolynomial(coefPoly, freqExt[2 * numElements + index], polyFitOrder);
+                    extrapRatio = magExt[2 * numElements + index] / magExt[2 * numElements + index - 1];
                 }
                 else
                 {
-                    magAbruptness[2 * numElements + index] = magAbruptness[2 * numElements + index - 1] * (1 + ((extrapRatio - 1) / (index - polyExtrapRatio + 1)));
+                    magExt[2 * numElements + index] = magExt[2 * numElements + index - 1] * (1 + ((extrapRatio - 1) / (index - numPolyExtrapPts + 1)));
                 }
             }
 
@@ -1378,13 +1378,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 for (int index = 0; index < numSlopeDataPts; index++)
                 {
-                    xArray[index] = phaseMemory[numElements + index];
-                    yArray[index] = magAbruptness[numElements + index];
+                    xArray[index] = freqExt[numElements + index];
+                    yArray[index] = magExt[numElements + index];
                 }
                 MiscUtils.polynomialCurvefit(xArray, yArray, numSlopeDataPts, polyFitOrder, out coefPoly);
                 
-                extrapRatio = MiscUtils.evaluatePolynomial(coefPoly, phaseMemory[numElements], polyFitOrder) / 
-                              MiscUtils.evaluatePolynomial(coefPoly, phaseMemory[numElements + 1], polyFitOrder);
+                extrapRatio = MiscUtils.evaluatePolynomial(coefPoly, freqExt[numElements], polyFitOrder) / 
+                              MiscUtils.evaluatePolynomial(coefPoly, freqExt[numElements + 1], polyFitOrder);
             }
             else
             {
@@ -1397,38 +1397,38 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 if (firstTime == true)
                 {
-                    phaseMemory[numElements - index - 1] = phaseMemory[numElements - index] - freqSpan;
+                    freqExt[numElements - index - 1] = freqExt[numElements - index] - freqSpan;
                 }
 
-                if (index < polyExtrapRatio)
+                if (index < numPolyExtrapPts)
                 {
-                    magAbruptness[numElements - index - 1] = MiscUtils.evaluatePolynomial(coefPoly, phaseMemory[numElements - index - 1], polyFitOrder);
-                    extrapRatio = magAbruptness[numElements - index - 1] / magAbruptness[numElements - index];
+                    magExt[numElements - index - 1] = MiscUtils.evaluatePolynomial(coefPoly, freqExt[numElements - index - 1], polyFitOrder);
+                    extrapRatio = magExt[numElements - index - 1] / magExt[numElements - index];
                 }
                 else
                 {
-                    magAbruptness[numElements - index - 1] = magAbruptness[numElements - index] * (1 + ((extrapRatio - 1) / (index - polyExtrapRatio + 1)));
+                    magExt[numElements - index - 1] = magExt[numElements - index] * (1 + ((extrapRatio - 1) / (index - numPolyExtrapPts + 1)));
                 }
             }
 
             for (int index = 0; index < numAddPts; index++)
             {
                 // check for zero and set equal to some min
-                if (magAbruptness[index] < 0.0001)
+                if (magExt[index] < 0.0001)
                 {
-                    magAbruptness[index] = 0.0001;
+                    magExt[index] = 0.0001;
                 }
 
                 // check for ridiculous levels
-                if (magAbruptness[index] > 10000.0)
+                if (magExt[index] > 10000.0)
                 {
-                    magAbruptness[index] = 10000.0;
+                    magExt[index] = 10000.0;
                 }
 
                 // avoid negative frequencies
-                if (phaseMemory[index] < 0.0)
+                if (freqExt[index] < 0.0)
                 {
-                    phaseMemory[index] = 0.0;
+                    freqExt[index] = 0.0;
                 }
             }
 
@@ -1436,37 +1436,37 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 for (int index = numAddPts - 1; index >= 0; index--)
                 {
-                    phaseMemory[clipElement * index] = phaseMemory[index];
-                    magAbruptness[clipElement * index] = magAbruptness[index];
+                    freqExt[clipElement * index] = freqExt[index];
+                    magExt[clipElement * index] = magExt[index];
 
                     // Add additional element in between the data points
                     if (index > 0)
                     {
-                        phaseMemory[clipElement * index - 1] = phaseMemory[index] + (phaseMemory[index - 1] - phaseMemory[index]) / clipElement;
-                        magAbruptness[clipElement * index - 1] = magAbruptness[index] + (magAbruptness[index - 1] - magAbruptness[index]) / clipElement;
+                        freqExt[clipElement * index - 1] = freqExt[index] + (freqExt[index - 1] - freqExt[index]) / clipElement;
+                        magExt[clipElement * index - 1] = magExt[index] + (magExt[index - 1] - magExt[index]) / clipElement;
                     }
                 }
             }
 
             // Normalize to max magnitude abruptness
-            minValue = MiscUtils.maxValue(magAbruptness);
+            maxMag = MiscUtils.maxValue(magExt);
             for (int index = 0; index < numAddPts; index++)
             {
                 // Normalize the Magnitude
-                magAbruptness[index] = magAbruptness[index] / minValue;
+                magExt[index] = magExt[index] / maxMag;
             }
 
             /* Normalize with respect to mag */
             for (int index = 0; index < numAddPts; index++)
             {
-                magAbruptness[index] = Math.Log(magAbruptness[index]);
-                phaseMemory[index] = 2 * Math.PI * phaseMemory[index];
+                magExt[index] = Math.Log(magExt[index]);
+                freqExt[index] = 2 * Math.PI * freqExt[index];
             }
 
-            // Call the hilbert transform when it supports phaseMemory granularity
+            // Call the hilbert transform when it supports freqExt granularity
             if (doLinHilbert == true)
             {
-                linHilbert(magAbruptness, numAddPts, magNeg);
+                linHilbert(magExt, numAddPts, phaseExt);
             }
             else
             {
@@ -1474,47 +1474,47 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // at the those locations, magneg
                 // pointer to the variable holding
                 // data length
-                pwlaPhaseApproximation(phaseMemory, magAbruptness, numAddPts, magNeg);
+                pwlaPhaseApproximation(freqExt, magExt, numAddPts, phaseExt);
             }
 
             if (clipElement == 2)
             {
                 for (int index = 0; index < numAddPts; index++)
                 {
-                    phaseMemory[index] = phaseMemory[clipElement * index];
-                    phaseMemory[clipElement * index] = 0.0;
-                    magAbruptness[index] = magAbruptness[clipElement * index];
-                    magAbruptness[clipElement * index] = 0.0;
-                    magNeg[index] = magNeg[clipElement * index];
-                    magNeg[clipElement * index] = 0.0;
+                    freqExt[index] = freqExt[clipElement * index];
+                    freqExt[clipElement * index] = 0.0;
+                    magExt[index] = magExt[clipElement * index];
+                    magExt[clipElement * index] = 0.0;
+                    phaseExt[index] = phaseExt[clipElement * index];
+                    phaseExt[clipElement * index] = 0.0;
 
                     if (index > 1)
                     {
-                        phaseMemory[clipElement * index - 1] = 0.0;
-                        magAbruptness[clipElement * index - 1] = 0.0;
-                        magNeg[clipElement * index - 1] = 0.0;
+                        freqExt[clipElement * index - 1] = 0.0;
+                        magExt[clipElement * index - 1] = 0.0;
+                        phaseExt[clipElement * index - 1] = 0.0;
                     }
                 }
             }
 
             for (int index = 0; index < numElements; index++)
             {
-                magNeg[index] = magNeg[numElements + index];
-                phaseMemory[index] = phaseMemory[numElements + index] - offsetVal;
+                phaseExt[index] = phaseExt[numElements + index];
+                freqExt[index] = freqExt[numElements + index] - offsetVal;
             }
 
             for (int index = 0; index < 2 * numElements; index++)
             {
-                magNeg[numElements + index] = 0.0;
-                phaseMemory[numElements + index] = 0.0;
+                phaseExt[numElements + index] = 0.0;
+                freqExt[numElements + index] = 0.0;
             }
 
             if (doPolyFit == true)
             {
                 for (int index = polyFitBegin; index < numElements - polyFitBegin; index++)
                 {
-                    freqPoz[index - polyFitBegin] = phaseMemory[index];
-                    phaseElem[index - polyFitBegin] = magNeg[index];
+                    freqPoz[index - polyFitBegin] = freqExt[index];
+                    phaseElem[index - polyFitBegin] = phaseExt[index];
                 }
 
                 polyFitOrder = 1;
@@ -1533,12 +1533,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 if (doPolyFit == true)
                 {
-                    phaseFlatness[index] = magNeg[index] - MiscUtils.evaluatePolynomial(coefPoly, phaseMemory[index], 1);
+                    phaseFlatness[index] = phaseExt[index] - MiscUtils.evaluatePolynomial(coefPoly, freqExt[index], 1);
                 }
                 // Without the polynomial fit, the phase vector is taken as is.
                 else 
                 {
-                    phaseFlatness[index] = magNeg[index];
+                    phaseFlatness[index] = phaseExt[index];
                 }
 
                 showStr = string.Format("{0:d}\t, {1,-6:f4}\t, {2,-6:f4}\t, {3,-6:f4}\t, {4,-6:f4}", index, magnitudeFlatness[index], phaseFlatness[index], 20 * Math.Log10(magnitudeFlatness[index]), 180 * phaseFlatness[index] / Math.PI);
