@@ -181,7 +181,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int local_AbusMeas_lvl = 16;
 
             double localFreq_Hz = 1e9;
-            double PM_FrequencyNew = -15.0;
+            double pwrLevel_Dbm = -15.0;
             double init_val = 0.0;
 			double local_MDIO_Old_Offset = 0.0;
 			double local_AbusMeasOffset = 0.0;
@@ -190,7 +190,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			double local_AbusMeasDac_delta = 1;
 			double local_AbusMeasDac_minOffset = 0;
 			double local_delta_limit = 0.05;
-            double requiredPowerLevel = PM_FrequencyNew - 15.0;
+            double requiredPowerLevel = pwrLevel_Dbm - 15.0;
 
             //Insufficient power may cause the Sensor to be unstable and output
             //bad data; therefore a power level check is performed.
@@ -304,9 +304,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                     mDut.Frequency_MHz = mMinCalFreq_MHz;
                     localFreq_Hz = mMinCalFreq_MHz * 1e6;
-					PM_FrequencyNew = MxgUtilities.interpolateArray(localFreq_Hz, this.mRfChainIndex,
+					pwrLevel_Dbm = MxgUtilities.interpolateArray(localFreq_Hz, this.mRfChainIndex,
 										this.mMidVernierPowerTotal, mNumRfChainElements);
-                    mDut.Amplitude_dBm = PM_FrequencyNew;
+                    mDut.Amplitude_dBm = pwrLevel_Dbm;
                     init_val = MeasPowerDbm(localFreq_Hz);
                     if (init_val < requiredPowerLevel)
                     {
@@ -317,9 +317,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     }
 
                     localFreq_Hz = mMaxCalFreq_MHz * 1e6;
-					PM_FrequencyNew = MxgUtilities.interpolateArray(localFreq_Hz, this.mRfChainIndex,
+					pwrLevel_Dbm = MxgUtilities.interpolateArray(localFreq_Hz, this.mRfChainIndex,
 										this.mMidVernierPowerTotal, mNumRfChainElements);
-                    mDut.Amplitude_dBm = PM_FrequencyNew;
+                    mDut.Amplitude_dBm = pwrLevel_Dbm;
                     init_val = MeasPowerDbm(localFreq_Hz);
                     if (init_val < requiredPowerLevel)
                     {
@@ -450,12 +450,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			bool retVal = true;
 			bool flagLow = true;
 			bool flagHigh = true;
-			bool flagHighModified = false;
-			bool flagPhaseChangeWarning = false;
-			bool flagPhaseChangeWarningOK = false;
-			bool flagNeighbor = false;
+			bool flagCheckCrossover = false;
+			bool flagFixSegStart = false;
+			bool flagOffsetClipped = false;
+			bool flagSegEnd = false;
 
-			string errorMessage = "MeasRfFlatnessFinePM";
+			string sectionName = "MeasRfFlatnessFinePM";
 			string message = "";
 			string arrayFreqName = "";
 			string arrayName_RfFlatCorrectionMag = "";
@@ -464,7 +464,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			int indexOffset_tn = 3;
 			int freqCent_i = 0;
 			int newIndex = 0;
-			double freqPhase_Hz = 0.0;
+			double freqIq_Hz = 0.0;
 			double pwrRefMeas_Dbm = 0.0;
 			double pwrMeas_Dbm = 0.0;
 			double pwrRef_IQ = -20.0;
@@ -482,12 +482,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			double beginBandCor = 0.0;
 			double endBandCor = 0.0;
 
-			double corrCoarsePhase = 0.0;
+			double corrCoarse = 0.0;
 			double corrCrossover = 0.0;
-			double corrFinePhaseMaxLim = 0.0;
-			double corrFinePhaseMinLim = 0.0;
+			double corrFineMax = 0.0;
+			double freqNoCorr_Hz = 0.0;
 			double corrFine = 0.0;
-			double corrRollOffMin_Dbm = 0.0;
+			double corrFineMin = 0.0;
 
 			List<double> arrayFloRegionFreqs_Hz = new List<double>();
 			List<double> localArray = new List<double>();
@@ -495,7 +495,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			List<double> correctionArray_RfFlatnessPhase = new List<double>();
 			List<double> writeArray = new List<double>();
 
-			LogSectionDelimeter(errorMessage, "Begin");
+			LogSectionDelimeter(sectionName, "Begin");
 			MxgUtilities.initArray(localArray, indexOffset_tn, 0.0);
 			MxgUtilities.initArray(correctionArray_RfFlatnessMag, NUM_RF_FLATNESS_COLS, 0.0);
 			MxgUtilities.initArray(correctionArray_RfFlatnessPhase, NUM_RF_FLATNESS_COLS, 0.0);
@@ -581,74 +581,74 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     }
 
 					flagLow = false;
-					flagNeighbor = false;
+					flagSegEnd = false;
 					flagHigh = true;
-					flagHighModified = false;
+					flagCheckCrossover = false;
 					corrFine = 0.0;
 					freqCent_i = 0;
 					newIndex = 0;
-					flagPhaseChangeWarning = false;
+					flagFixSegStart = false;
 
-					for (freqPhase_Hz = localArray[0];
-						((freqPhase_Hz <= localArray[1]) && !AbortRequested);
-						freqPhase_Hz = freqPhase_Hz + localArray[2])
+					for (freqIq_Hz = localArray[0];
+						((freqIq_Hz <= localArray[1]) && !AbortRequested);
+						freqIq_Hz = freqIq_Hz + localArray[2])
 					{
-						arrayFloRegionFreqs_Hz[freqCent_i] = freqPhase_Hz;
+						arrayFloRegionFreqs_Hz[freqCent_i] = freqIq_Hz;
 
-						if ((freqPhase_Hz < beginBandCor) || ((freqPhase_Hz > endBandCor)))
+						if ((freqIq_Hz < beginBandCor) || ((freqIq_Hz > endBandCor)))
 						{
-							freqCw_Hz = MiscUtils.clip(freqPhase_Hz, beginBandCor, endBandCor);
+							freqCw_Hz = MiscUtils.clip(freqIq_Hz, beginBandCor, endBandCor);
 
 							if (freqCw_Hz == endBandCor)
 							{
-								corrFinePhaseMinLim = endBandCor;
-								flagNeighbor = true;
+								freqNoCorr_Hz = endBandCor;
+								flagSegEnd = true;
 							}
 							else if (freqCw_Hz == beginBandCor)
 							{
-								corrFinePhaseMinLim = 0.0;
+								freqNoCorr_Hz = 0.0;
 								flagLow = true;
 							}
 
-							flagPhaseChangeWarningOK = ((freqPhase_Hz - freqCw_Hz) != MiscUtils.clip(freqPhase_Hz - freqCw_Hz,
+							flagOffsetClipped = ((freqIq_Hz - freqCw_Hz) != MiscUtils.clip(freqIq_Hz - freqCw_Hz,
 								-freqBdwIQ_Hz, freqBdwIQ_Hz));
-							if (flagPhaseChangeWarningOK)
+							if (flagOffsetClipped)
 							{
 								newIndex = freqCent_i;
 							}
 
-							freqOffset_Hz = MiscUtils.clip(freqPhase_Hz - freqCw_Hz, -freqBdwIQ_Hz,
+							freqOffset_Hz = MiscUtils.clip(freqIq_Hz - freqCw_Hz, -freqBdwIQ_Hz,
 															freqBdwIQ_Hz);
 						}
 						else
 						{
 							flagLow = false;
-							flagNeighbor = false;
+							flagSegEnd = false;
 
-							if (freqPhase_Hz > (freqCw_Hz + freqBdwIQ_Hz))
+							if (freqIq_Hz > (freqCw_Hz + freqBdwIQ_Hz))
 							{
-								corrFinePhaseMinLim = freqCw_Hz + freqBdwIQ_Hz;
+								freqNoCorr_Hz = freqCw_Hz + freqBdwIQ_Hz;
 								freqCw_Hz = MiscUtils.clip(freqCw_Hz + 2 * freqBdwIQ_Hz, beginBandCor, endBandCor);
-								while (Math.Abs(freqCw_Hz - (freqPhase_Hz - localArray[2])) > freqBdwIQ_Hz)
+								while (Math.Abs(freqCw_Hz - (freqIq_Hz - localArray[2])) > freqBdwIQ_Hz)
 								{
 									freqCw_Hz = freqCw_Hz - localArray[2];
 								}
 
-								message = string.Format("Segment Fine Correction Min: {0,-7:f4}", corrRollOffMin_Dbm);
+								message = string.Format("Segment Fine Correction Min: {0,-7:f4}", corrFineMin);
 								LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.RequiredInfo, message);
-								message = string.Format("Segment Fine Correction Max: {0,-7:f4}", corrFinePhaseMaxLim);
+								message = string.Format("Segment Fine Correction Max: {0,-7:f4}", corrFineMax);
 								LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.RequiredInfo, message);
 							}
 
-							flagPhaseChangeWarningOK = ((freqPhase_Hz - freqCw_Hz) != MiscUtils.clip(freqPhase_Hz - freqCw_Hz,
+							flagOffsetClipped = ((freqIq_Hz - freqCw_Hz) != MiscUtils.clip(freqIq_Hz - freqCw_Hz,
 								-freqBdwIQ_Hz, freqBdwIQ_Hz));
-							freqOffset_Hz = MiscUtils.clip(freqPhase_Hz - freqCw_Hz, -freqBdwIQ_Hz,
+							freqOffset_Hz = MiscUtils.clip(freqIq_Hz - freqCw_Hz, -freqBdwIQ_Hz,
 															freqBdwIQ_Hz);
 						}
 
-						if (flagLow && flagPhaseChangeWarningOK)
+						if (flagLow && flagOffsetClipped)
 						{
-							flagPhaseChangeWarning = true;
+							flagFixSegStart = true;
 						}
 
 						if (freqCw_Hz != freqTemp_Hz)
@@ -676,14 +676,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 							}
 							else
 							{
-								freqStart_Hz = MiscUtils.clip(freqPhase_Hz - localArray[2], beginBandCor, endBandCor);
+								freqStart_Hz = MiscUtils.clip(freqIq_Hz - localArray[2], beginBandCor, endBandCor);
 								freqRef_Hz = freqStart_Hz - freqCw_Hz;
 								message = string.Format(":RAD:ARB:BAS:FREQ:OFFS:NLIM " + freqRef_Hz.ToString(CultureInfo.InvariantCulture));
 								corrCrossover = corrFine;
 
-								if (!flagNeighbor)
+								if (!flagSegEnd)
 								{
-									flagHighModified = false;
+									flagCheckCrossover = false;
 								}
 							}
 
@@ -696,8 +696,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 							MiscUtils.sleep(50);
 						
 							// Initialize limits.
-							corrRollOffMin_Dbm = 100000;
-							corrFinePhaseMaxLim = -100000;
+							corrFineMin = 100000;
+							corrFineMax = -100000;
 	
 							// Measure the initial reference power.
                             pwrRefMeas_Dbm = MeasPowerDbm(freqStart_Hz);
@@ -720,12 +720,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 						mDut.OperationComplete();
 
 						MiscUtils.sleep(50);
-						freqPower_Hz = MiscUtils.clip(freqPhase_Hz, beginBandCor, endBandCor);
+						freqPower_Hz = MiscUtils.clip(freqIq_Hz, beginBandCor, endBandCor);
 	
 						//Measure the power level at this frequency.
-                        pwrMeas_Dbm = MeasPowerDbm(freqPhase_Hz);
+                        pwrMeas_Dbm = MeasPowerDbm(freqIq_Hz);
 						
-						if (flagHighModified)
+						if (flagCheckCrossover)
 						{
 							if (Math.Abs(corrFine - (pwrRefMeas_Dbm - pwrMeas_Dbm + corrCrossover)) > 0.4)
 							{
@@ -733,7 +733,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 								LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.RequiredInfo, message);
 								retVal = false;
 							}
-							flagHighModified = false;
+							flagCheckCrossover = false;
 						}
 
 						//Calculate the difference between the reference power level 
@@ -741,33 +741,33 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         //correction to normalize.
 						corrFine = pwrRefMeas_Dbm - pwrMeas_Dbm + corrCrossover;
 
-						if (corrFine < corrRollOffMin_Dbm)
+						if (corrFine < corrFineMin)
 						{
-							corrRollOffMin_Dbm = corrFine;
+							corrFineMin = corrFine;
 						}
 
-						if (corrFine > corrFinePhaseMaxLim)
+						if (corrFine > corrFineMax)
 						{
-							corrFinePhaseMaxLim = corrFine;
+							corrFineMax = corrFine;
 						}
 
-						corrCoarsePhase = MiscUtils.linearToDb(correctionArray_RfFlatnessMag[freqCent_i], false);
+						corrCoarse = MiscUtils.linearToDb(correctionArray_RfFlatnessMag[freqCent_i], false);
 
-						if (freqPhase_Hz != corrFinePhaseMinLim)
+						if (freqIq_Hz != freqNoCorr_Hz)
 						{
 							//Add coarse difference to fine difference.
 						    correctionArray_RfFlatnessMag[freqCent_i] = MiscUtils.dbToLinear(
-                                corrCoarsePhase + corrFine, false);
+                                corrCoarse + corrFine, false);
 						}
 
-						if (flagNeighbor && flagPhaseChangeWarningOK)
+						if (flagSegEnd && flagOffsetClipped)
 						{
 							correctionArray_RfFlatnessMag[freqCent_i] =
 								correctionArray_RfFlatnessMag[freqCent_i - 1] - (correctionArray_RfFlatnessMag[freqCent_i - 2] -
 								correctionArray_RfFlatnessMag[freqCent_i - 1]);
 						}
 												
-						if (flagPhaseChangeWarning && !flagPhaseChangeWarningOK && (newIndex == freqCent_i - 2))
+						if (flagFixSegStart && !flagOffsetClipped && (newIndex == freqCent_i - 2))
 						{
 							for (int backIndex = freqCent_i - 2; backIndex >= 0; backIndex--)
 							{
@@ -775,20 +775,20 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 									correctionArray_RfFlatnessMag[backIndex + 1] - (correctionArray_RfFlatnessMag[backIndex +
 									2] - correctionArray_RfFlatnessMag[backIndex + 1]);
 							}
-							flagPhaseChangeWarning = false;
+							flagFixSegStart = false;
 						}
 
 						message = string.Format("{0,-4:g4}\t, {1,-7:f4}\t,{2,-7:f4}\t,{3,-7:f4}\t,{4,-7:f4}\t,{5,-7:f4}\t,{6,-7:f4}",
-							freqCent_i, freqPhase_Hz / 1e6, pwrMeas_Dbm, corrCoarsePhase, corrFine,
-							corrCoarsePhase + corrFine, corrCrossover);
+							freqCent_i, freqIq_Hz / 1e6, pwrMeas_Dbm, corrCoarse, corrFine,
+							corrCoarse + corrFine, corrCrossover);
 						LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Silent, message);
 
 						// increment frequency index.
 						freqCent_i++;
 					}// End of for loop
-					message = string.Format("Segment Fine Correction Min: {0,-7:f4}", corrRollOffMin_Dbm);
+					message = string.Format("Segment Fine Correction Min: {0,-7:f4}", corrFineMin);
 					LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.RequiredInfo, message);
-					message = string.Format("Segment Fine Correction Max: {0,-7:f4}", corrFinePhaseMaxLim);
+					message = string.Format("Segment Fine Correction Max: {0,-7:f4}", corrFineMax);
 					LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.RequiredInfo, message);
 				}
 
@@ -848,8 +848,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				mDut.OperationComplete();
 			}
 
-			LogSectionStatus(errorMessage, retVal);
-			LogSectionDelimeter(errorMessage, "End");
+			LogSectionStatus(sectionName, retVal);
+			LogSectionDelimeter(sectionName, "End");
 			IncrementProgress();
 			return retVal;
 		}
