@@ -808,7 +808,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 					for (int i = 0; i < freqCent_i; i++)
 					{
-						dummy = (double)(i);
+						dummy = i;
 						GraphingService.AddPointToCurve(graphPropertiesMagnitude, rfFlatnessCurvesMagnitude[bandI], dummy, correctionArray_RfFlatnessMag[i]);
 						GraphingService.AddPointToCurve(graphPropertiesPhase, rfFlatnessCurvesPhase[bandI], dummy, correctionArray_RfFlatnessPhase[i]);
 					}
