@@ -529,19 +529,19 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
             bool outerLoopSuccess1 = false;
             bool innerLoopSuccess = false;
-            bool keepgoing = false;
+            bool done = false;
             double toleranceDB = 0.001;  // dB
             double valAbus1 = 0;
             double valAbus2 = 0;
             double difference = 0;
-            int these2 = 0;
+            int numToConverge = 0;
             int innerIterations = 0;
             double desiredMeasurementDac = 0;
             numIterations = 0;
             iqDiffDac = 0;
 
             // Run Iteration
-            while (!keepgoing)
+            while (!done)
             {
                 valAbus1 = mDut.ReadAbus(abusNode1, measNumAverages, 0, 0.1);
                 valAbus2 = mDut.ReadAbus(abusNode2, measNumAverages, 0, 0.1);
@@ -552,7 +552,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // Adjust
                 iqQQBarMinimizeDiffIterationObj.MeasValue = 0;
                 innerLoopSuccess = IterationRoutines.minimizeOffset(iterationObj, out innerIterations,
-                  out these2);
+                  out numToConverge);
                 iqDiffDac = iterationObj.SettingValue;
 
                 // Outer loop check
@@ -562,7 +562,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 difference = Math.Abs(valAbus1 - valAbus2);
                 if (difference <= toleranceDB)
                 {
-                    keepgoing = true;
+                    done = true;
                     iqDiffDac = iterationObj.SettingValue;
                     outerLoopSuccess1 = true;
                 }
@@ -575,7 +575,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // Check for exiting
                 if (numIterations > 10)
                 {
-                    keepgoing = true;
+                    done = true;
                     outerLoopSuccess1 = false;
                 }
             }
