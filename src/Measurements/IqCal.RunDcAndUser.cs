@@ -39,7 +39,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             string str;
             string strMessage = "";
             string strOptions = "";
-            int hwIndex = 0;            
+            int totalSteps = 0;            
             
             base.Status = PrimaryOutcome.Failure;  
 
@@ -173,8 +173,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                   }               
                 }
               }
-              hwIndex = mTestFreqs + 19; 
-              SetProgressBarTotalSteps(hwIndex);
+              totalSteps = mTestFreqs + 19; 
+              SetProgressBarTotalSteps(totalSteps);
               
               iqCalType = CalIqTypeEnum.CALIQTYPE_FULL;
               if (AbortRequested)
@@ -551,7 +551,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
       double minFreq = 5e+8;
       double maxFreqHz = 6e+9;
       double minFreqHz = 5e+6;
-      double progressBarIndicator = 99.99;
+      double iqScalePercent = 99.99;
       int bbOption = 0;
       int rfOffsetOption = 0;
       String str = "";
@@ -587,7 +587,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
       
       mDut.WriteDevice(":RAD:ARB:BAS:FREQ:OFFS 0");
 
-	  MxgUtilities.iqDcBiasSetup(mDut, true, progressBarIndicator); // true: removes the PLL relook and optional ALC relook
+	  MxgUtilities.iqDcBiasSetup(mDut, true, iqScalePercent); // true: removes the PLL relook and optional ALC relook
       ((ISourceAdjustment)mDut).WriteLatch("RF: ALC_RF_OFF_L", 1);
       ((ISourceAdjustment)mDut).WriteLatch("RF: RF_PULSE_MOD_MUX", 1);
       ((ISourceAdjustment)mDut).Amplitude_dBm = pwr;
