@@ -47,7 +47,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             int iLoop;
 
-            string calProps;
+            string rowFormat;
 
             double adcIntIMeasVdc = 0.0;
             double adcIntQMeasVdc = 0.0;
@@ -66,7 +66,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double corInit = 0.0;
 
             const int extIqCalOutEnableReset = 0;        // native state = disable
-            int alcRestoreState = 1;                     // native state = enable
+            int extOutEnableState = 1;                   // native state = enable
 
             int freqChangePause = 0;
             int iqAlcSettleTime = 1;
@@ -76,7 +76,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int maxIqMeasTime = 16;
             int numCalIterations = 35;                   // iteration cap of binary search
             int numSamples = 1;                          // 1 is our preferred val - no sampling needed
-            int iqCal2 = 0;
+            int numErrors = 0;
             int totalIterations = 0;
             
             string tmpStr = "";
@@ -221,7 +221,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //********************************
             //  Save State
             //********************************
-            alcRestoreState = Convert.ToInt32(((ISourceAdjustment)mDut).ReadLatch("BB: IQ_EXT_OUT_ENABLE"));
+            extOutEnableState = Convert.ToInt32(((ISourceAdjustment)mDut).ReadLatch("BB: IQ_EXT_OUT_ENABLE"));
 
             //**********************************
             // Disable External IQ Output
@@ -255,10 +255,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_ARB_MOD_DISABLE", 1);
 
             iqIOffExtInMinimizeOffsetIterationObj.MeasValue = 0;
-            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqIOffExtInMinimizeOffsetIterationObj, out iqCal2, out totalIterations) == false) ? false : ibbGainDacCalStatus;
+            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqIOffExtInMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
 
             iqQOffExtInMinimizeOffsetIterationObj.MeasValue = 0;
-            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqQOffExtInMinimizeOffsetIterationObj, out iqCal2, out totalIterations) == false) ? false : ibbGainDacCalStatus;
+            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqQOffExtInMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
 
             ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_IQ_CAL_DAC", 8192);
             ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_I", 0);
@@ -283,10 +283,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             iqQOffExtInMinimizeOffsetIterationObj.ApplySetting(32768);
 
             iqIOffExtInMinimizeOffsetIterationObj.MeasValue = 0;
-            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqIOffExtInMinimizeOffsetIterationObj, out iqCal2, out totalIterations) == false) ? false : ibbGainDacCalStatus;
+            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqIOffExtInMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
 
             iqQOffExtInMinimizeOffsetIterationObj.MeasValue = 0;
-            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqQOffExtInMinimizeOffsetIterationObj, out iqCal2, out totalIterations) == false) ? false : ibbGainDacCalStatus;
+            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqQOffExtInMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
 
             //***************************************************************
             // Unlock external DAC - we also should wiggle DAC inputs #3
@@ -302,7 +302,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             dacExtIFineAdjMinimizeOffsetIterationObj.DesiredMeas = -dacExtIFineAdjMinimizeOffsetIterationObj.MakeMeas();
             dacExtIFineAdjMinimizeOffsetIterationObj.ApplySetting((Math.Pow(2, 12)) + (Math.Pow(2, 12) / 2));
             dacExtIFineAdjMinimizeOffsetIterationObj.MeasValue = 0;
-            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(dacExtIFineAdjMinimizeOffsetIterationObj, out iqCal2, out totalIterations) == false) ? false : ibbGainDacCalStatus;
+            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(dacExtIFineAdjMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
             mCalArrayExtInFineDacZero[0] = Math.Round((dacExtIFineAdjMinimizeOffsetIterationObj.SettingValue + Math.Pow(2, 12)) / 2);
             tmpStr = "IQ External I In Fine DAC Zero: " + mCalArrayExtInFineDacZero[0].ToString() + "\n";
             LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
@@ -312,7 +312,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             dacExtIFineAdjMinimizeOffsetIterationObj.DesiredMeas = ((dacExtIFineAdjMinimizeOffsetIterationObj.MakeMeas() * 1) / 7);
             ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_I", 0);
             dacExtIFineAdjMinimizeOffsetIterationObj.MeasValue = 0;
-            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(dacExtIFineAdjMinimizeOffsetIterationObj, out iqCal2, out totalIterations) == false) ? false : ibbGainDacCalStatus;
+            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(dacExtIFineAdjMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
             mCalArrayExtInFineDacSens[0] = (dacExtIFineAdjMinimizeOffsetIterationObj.SettingValue - mCalArrayExtInFineDacZero[0]) * 7;
             tmpStr = "IQ External I In Fine DAC Sensitivity: " + mCalArrayExtInFineDacSens[0].ToString() + " DAC counts/Fs\n";
             LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
@@ -325,7 +325,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             dacExtQFineAdjMinimizeOffsetIterationObj.DesiredMeas = -dacExtQFineAdjMinimizeOffsetIterationObj.MakeMeas();
             dacExtQFineAdjMinimizeOffsetIterationObj.ApplySetting((Math.Pow(2, 12)) + (Math.Pow(2, 12) / 2));
             dacExtQFineAdjMinimizeOffsetIterationObj.MeasValue = 0;
-            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(dacExtQFineAdjMinimizeOffsetIterationObj, out iqCal2, out totalIterations) == false) ? false : ibbGainDacCalStatus;
+            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(dacExtQFineAdjMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
             mCalArrayExtInFineDacZero[1] = Math.Round((dacExtQFineAdjMinimizeOffsetIterationObj.SettingValue + Math.Pow(2, 12)) / 2);
             tmpStr = "IQ External Q In Fine DAC Zero: " + mCalArrayExtInFineDacZero[1].ToString() + "\n";
             LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
@@ -335,7 +335,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             dacExtQFineAdjMinimizeOffsetIterationObj.DesiredMeas = ((dacExtQFineAdjMinimizeOffsetIterationObj.MakeMeas() * 1) / 7);
             ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_Q", 0);
             dacExtQFineAdjMinimizeOffsetIterationObj.MeasValue = 0;
-            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(dacExtQFineAdjMinimizeOffsetIterationObj, out iqCal2, out totalIterations) == false) ? false : ibbGainDacCalStatus;
+            ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(dacExtQFineAdjMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
             mCalArrayExtInFineDacSens[1] = (dacExtQFineAdjMinimizeOffsetIterationObj.SettingValue - mCalArrayExtInFineDacZero[1]) * 7;
             tmpStr = "IQ External Q In Fine DAC Sensitivity: " + mCalArrayExtInFineDacSens[1].ToString() + " DAC counts/Fs\n";
             LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
@@ -370,8 +370,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 mCalArrayExtInIAttenGain[iLoop] = adcIntIMeasVdc;
                 mCalArrayExtInQAttenGain[iLoop] = adcIntQMeasVdc;
 
-                calProps = "{0,-8:g4},{1,-9:g7},{2,-14:g7},{3,-14:g7}";
-                tmpStr = string.Format(calProps, iLoop, iLoop, mCalArrayExtInIAttenGain[iLoop], mCalArrayExtInQAttenGain[iLoop]);
+                rowFormat = "{0,-8:g4},{1,-9:g7},{2,-14:g7},{3,-14:g7}";
+                tmpStr = string.Format(rowFormat, iLoop, iLoop, mCalArrayExtInIAttenGain[iLoop], mCalArrayExtInQAttenGain[iLoop]);
                 LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
 
                 if (AbortRequested) break;
@@ -406,8 +406,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 mCalArrayExtInIAttenGain[iLoop] = mCalArrayExtInIAttenGain[iLoop] / mCalArrayExtInIAttenGain[8];
                 mCalArrayExtInQAttenGain[iLoop] = mCalArrayExtInQAttenGain[iLoop] / mCalArrayExtInQAttenGain[8];
 
-                calProps = "{0,-8:g4},{1,-9:g7},{2,-14:g7},{3,-14:g7}";
-                tmpStr = string.Format(calProps, iLoop, iLoop, mCalArrayExtInIAttenGain[iLoop], mCalArrayExtInQAttenGain[iLoop]);
+                rowFormat = "{0,-8:g4},{1,-9:g7},{2,-14:g7},{3,-14:g7}";
+                tmpStr = string.Format(rowFormat, iLoop, iLoop, mCalArrayExtInIAttenGain[iLoop], mCalArrayExtInQAttenGain[iLoop]);
                 LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
             }
 
@@ -520,10 +520,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_Q", (double)iLoop);
 
                 iqIOffExtInMinimizeOffsetIterationObj.MeasValue = 0;
-                ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqIOffExtInMinimizeOffsetIterationObj, out iqCal2, out totalIterations) == false) ? false : ibbGainDacCalStatus;
+                ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqIOffExtInMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
 
                 iqQOffExtInMinimizeOffsetIterationObj.MeasValue = 0;
-                ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqQOffExtInMinimizeOffsetIterationObj, out iqCal2, out totalIterations) == false) ? false : ibbGainDacCalStatus;
+                ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqQOffExtInMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
 
                 iqIOffExtInMinimizeOffsetIterationObj.MeasValue = 0;
                 iqOffsetISum += iqIOffMinimizeOffsetIterationObj.SettingValue;
@@ -592,11 +592,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_Q", (double)iLoop);
 
                     iqIOffExtInMinimizeOffsetIterationObj.MeasValue = 0;
-                    ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqIOffExtInMinimizeOffsetIterationObj, out iqCal2,
+                    ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqIOffExtInMinimizeOffsetIterationObj, out numErrors,
                        out totalIterations) == false) ? false : ibbGainDacCalStatus;
 
                     iqQOffExtInMinimizeOffsetIterationObj.MeasValue = 0;
-                    ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqQOffExtInMinimizeOffsetIterationObj, out iqCal2,
+                    ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(iqQOffExtInMinimizeOffsetIterationObj, out numErrors,
                        out totalIterations) == false) ? false : ibbGainDacCalStatus;
 
                     iqIOffExtInMinimizeOffsetIterationObj.MeasValue = 0;
@@ -640,7 +640,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //****************************
             // Recover from DPT effects
             //****************************
-            ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_OUT_ENABLE", alcRestoreState);
+            ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_OUT_ENABLE", extOutEnableState);
 
             ibbGainDacCalStatus = (MxgUtilities.checkInstErrors(mDut) == true) ? false : ibbGainDacCalStatus;
 
