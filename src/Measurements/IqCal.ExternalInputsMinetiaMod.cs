@@ -340,8 +340,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             tmpStr = "IQ External Q In Fine DAC Sensitivity: " + mCalArrayExtInFineDacSens[1].ToString() + " DAC counts/Fs\n";
             LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
 
-            ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_I_FINE_ADJ_DAC", (double)mCalArrayExtInFineDacZero[0]);
-            ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_Q_FINE_ADJ_DAC", (double)mCalArrayExtInFineDacZero[1]);
+            ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_I_FINE_ADJ_DAC", mCalArrayExtInFineDacZero[0]);
+            ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_Q_FINE_ADJ_DAC", mCalArrayExtInFineDacZero[1]);
 
             //***************************************************************
             // I and Q read back of external ADC normalized by nominal ADC
@@ -464,8 +464,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // Set DACs to a midscale to center binary search
                 //**************************************
                 ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_IQ_CAL_DAC", 8192);
-                ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_I_FINE_ADJ_DAC", (double)mCalArrayExtInFineDacZero[0]);
-                ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_Q_FINE_ADJ_DAC", (double)mCalArrayExtInFineDacZero[1]);
+                ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_I_FINE_ADJ_DAC", mCalArrayExtInFineDacZero[0]);
+                ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_Q_FINE_ADJ_DAC", mCalArrayExtInFineDacZero[1]);
                 ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_I", 0);
                 ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_Q", 0);
 

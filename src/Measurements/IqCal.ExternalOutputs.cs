@@ -101,9 +101,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             iqGainMinimizeOffsetIterationObj = new MinimizeOffsetIteration("MinimizeOffset_Iteration - Ext Out Gain", iqGainFeldsparSettingObj,
             iqExtQAbusMeasObj, value, dValue, offsetMeas, offsetMax, offsetMin, stepCountMax);
 
-            max = ((double)Math.Pow(2, 15.0));
+            max = (Math.Pow(2, 15.0));
             min = 0.0;
-            gainMax = ((double)Math.Pow(2, 16.0)) - 1.0;
+            gainMax = (Math.Pow(2, 16.0)) - 1.0;
             gainStep = 1.0;
 
             iqIOffDacSettingObj = new DacSetting(mDut, "BB: IQ_EXT_I_CM_DAC", max, min, gainMax, gainStep);
@@ -113,8 +113,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             iqQOffDacSettingObj.ApplySetting(max);
 
             max = 0.0;
-            min = -1.0 *(((double)Math.Pow(2, 10.0))-1);
-            gainMax = ((double)Math.Pow(2, 10.0))- 1.0;
+            min = -1.0 *((Math.Pow(2, 10.0))-1);
+            gainMax = (Math.Pow(2, 10.0))- 1.0;
             gainStep = 1.0;
 
             iqIOffsetDacSettingPolarityObj = new Dac_Setting_Polarity(mDut, "BB: IQ_I_OFFSET_DAC", "BB: IQ_I_OFFSET_POLARITY", max, min,  gainMax, gainStep);

@@ -317,8 +317,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.verbosityVerbose, "\niFullScale:   " + iFullScale.ToString());
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.verbosityVerbose, "qFullScale:   " + qFullScale.ToString());
 
-            if ((Math.Abs(iFullScale - (double)fullScaleError * (double)scaleFactor * (double)runtimeScaling / 100) > maxStepError) ||
-                (Math.Abs(qFullScale - (double)fullScaleError * (double)scaleFactor * (double)runtimeScaling / 100) > maxStepError))
+            if ((Math.Abs(iFullScale - fullScaleError * scaleFactor * runtimeScaling / 100) > maxStepError) ||
+                (Math.Abs(qFullScale - fullScaleError * scaleFactor * runtimeScaling / 100) > maxStepError))
             {
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.verbosityDebug, "IQ Signal Level out of expected range.");
                 errorFlag = false;

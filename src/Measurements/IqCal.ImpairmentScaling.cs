@@ -178,8 +178,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 logMessage = "extQcmMeas2: " + extQcmMeas2.ToString() + "\n";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, logMessage);
 
-                mCalArrayImpairmentScaling[9] = 2 * ((double)extICmDac2 - (double)extICmDac1) / ((double)extIcmMeas2 - (double)extICmMeas1);
-                mCalArrayImpairmentScaling[10] = 2 * ((double)extQcmDac2 - (double)extQCmDac1) / ((double)extQcmMeas2 - (double)extQcmMeas1);
+                mCalArrayImpairmentScaling[9] = 2 * (extICmDac2 - extICmDac1) / (extIcmMeas2 - extICmMeas1);
+                mCalArrayImpairmentScaling[10] = 2 * (extQcmDac2 - extQCmDac1) / (extQcmMeas2 - extQcmMeas1);
 
                 logMessage = "extICmDacSens: " + mCalArrayImpairmentScaling[9].ToString();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, logMessage);
@@ -219,8 +219,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 logMessage = "extQCmMeas2Fine: " + extQcmMeas2.ToString() + "\n";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, logMessage);
 
-                mCalArrayExtOutFineOffsetGain[0] = 2 * ((double)extICmDac2 - (double)extICmDac1) / (((double)extIcmMeas2 - (double)extICmMeas1) * mCalArrayImpairmentScaling[9]);
-                mCalArrayExtOutFineOffsetGain[1] = 2 * ((double)extQcmDac2 - (double)extQCmDac1) / (((double)extQcmMeas2 - (double)extQcmMeas1) * mCalArrayImpairmentScaling[10]);
+                mCalArrayExtOutFineOffsetGain[0] = 2 * (extICmDac2 - extICmDac1) / ((extIcmMeas2 - extICmMeas1) * mCalArrayImpairmentScaling[9]);
+                mCalArrayExtOutFineOffsetGain[1] = 2 * (extQcmDac2 - extQCmDac1) / ((extQcmMeas2 - extQcmMeas1) * mCalArrayImpairmentScaling[10]);
                 logMessage = "extICmDacSensFine: " + mCalArrayExtOutFineOffsetGain[0].ToString();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, logMessage);
                 logMessage = "extQCmDacSensFine: " + mCalArrayExtOutFineOffsetGain[1].ToString();
@@ -289,8 +289,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 logMessage = "qOffsetMeas2: " + extQMeas2.ToString() + "\n";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, logMessage);
 
-                mCalArrayImpairmentScaling[11] = 2 * ((double)extIDac2 - (double)extIDac1) / ((double)extIMeas2 - (double)extIMeas1);
-                mCalArrayImpairmentScaling[12] = 2 * ((double)extQDac2 - (double)extQDac1) / ((double)extQMeas2 - (double)extQMeas1);
+                mCalArrayImpairmentScaling[11] = 2 * (extIDac2 - extIDac1) / (extIMeas2 - extIMeas1);
+                mCalArrayImpairmentScaling[12] = 2 * (extQDac2 - extQDac1) / (extQMeas2 - extQMeas1);
                 logMessage = "extIOffsetDiffSens: " + mCalArrayImpairmentScaling[11].ToString();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, logMessage);
                 logMessage = "extQOffsetDiffSens: " + mCalArrayImpairmentScaling[12].ToString() + "\n";
@@ -304,8 +304,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 extICmMeas1 = iqIOffsetMinimizeOffsetIterationObj.MakeMeas();
                 extQcmMeas1 = iqQOffsetMinimizeOffsetIterationObj.MakeMeas();
 
-                mCalArrayImpairmentScaling[0] = 0.5 * (double)mCalArrayImpairmentScaling[11] * ((double)extICmMeas1 - (double)extIMeas1) / (100.0);
-                mCalArrayImpairmentScaling[1] = 0.5 * (double)mCalArrayImpairmentScaling[12] * ((double)extQcmMeas1 - (double)extQMeas1) / (100.0);
+                mCalArrayImpairmentScaling[0] = 0.5 * mCalArrayImpairmentScaling[11] * (extICmMeas1 - extIMeas1) / (100.0);
+                mCalArrayImpairmentScaling[1] = 0.5 * mCalArrayImpairmentScaling[12] * (extQcmMeas1 - extQMeas1) / (100.0);
                 logMessage = "iOffsetDacFS: " + extICmMeas1.ToString();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, logMessage);
                 logMessage = "qOffsetDacFS: " + extQcmMeas1.ToString() + "\n";
@@ -366,8 +366,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, logMessage);
 
 
-                mCalArrayISpitfireExtOfstSens[0] = 2 * (spitIOffsetDac2 - spitIOffsetDac1) / ((double)extIMeas2 - (double)extIMeas1);
-                mCalArrayQSpitfireExtOfstSens[0] = 2 * (spitQOffsetDac2 - spitQOffsetDac1) / ((double)extQMeas2 - (double)extQMeas1);
+                mCalArrayISpitfireExtOfstSens[0] = 2 * (spitIOffsetDac2 - spitIOffsetDac1) / (extIMeas2 - extIMeas1);
+                mCalArrayQSpitfireExtOfstSens[0] = 2 * (spitQOffsetDac2 - spitQOffsetDac1) / (extQMeas2 - extQMeas1);
                 logMessage = "spitIOffsetDacSens: " + mCalArrayISpitfireExtOfstSens[0].ToString();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, logMessage);
                 logMessage = "spitQOffsetDacSens: " + mCalArrayQSpitfireExtOfstSens[0].ToString() + "\n\n";
