@@ -295,8 +295,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             dacExtIFineAdjMinimizeOffsetIterationObj.ApplySetting(mCalArrayExtInFineDacZero[0]);
             mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_I", 7);
-            double fineAdjMeas = dacExtIFineAdjMinimizeOffsetIterationObj.MakeMeas();
-            dacExtIFineAdjMinimizeOffsetIterationObj.DesiredMeas = (fineAdjMeas * 1) / 7;
+            dacExtIFineAdjMinimizeOffsetIterationObj.DesiredMeas = (dacExtIFineAdjMinimizeOffsetIterationObj.MakeMeas() * 1) / 7;
             mDut.WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_I", 0);
 
             dacExtIFineAdjMinimizeOffsetIterationObj.MeasValue = 0.0;
