@@ -185,7 +185,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double freqDisplacement = 1e6;  // On SA, distance between the carrier and the adjacent tones
             double myFreq = 2.14e9;               // Input, but probably will be hardcoded, the frequency at which the optimal vblo must be found
             double SignalMaxPower = -9;       // The carrier power. It was -25, but the value clips the measurement
-            double distance = 0;
+            double carrierPower = 0;
             double distortionPowerMinSignal = SignalMaxPower - 20; // Minimum carrier level expected at the SA
 
             /* Some Arbitrary parameters */
@@ -256,9 +256,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mSA.TakeSweep();
             System.Threading.Thread.Sleep(100);
             mSA.OperationComplete();
-            distance = mSA.MarkerRead();
+            carrierPower = mSA.MarkerRead();
 
-            if (distance < distortionPowerMinSignal) {
+            if (carrierPower < distortionPowerMinSignal) {
                 ErrStr = "Minimum RF Level not detected -> Check RF Connection from DUT to SA ";
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.main_status, ErrStr);
                 mDut.WriteDevice("DIAG:ERR:REP 'Err_Cal_IQ_Failure'");
@@ -339,9 +339,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     if (adjacentTone != 1) meas_done_bool = true;
                     System.Threading.Thread.Sleep(100);
                 }
-                distance = adjacentTone;
+                carrierPower = adjacentTone;
 
-                ErrStr = "\nCarrier Power: " + distance.ToString();
+                ErrStr = "\nCarrier Power: " + carrierPower.ToString();
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.main_status, ErrStr);
 
                 for (int x = 0; x < numDacIterations && passedStatus != false && !AbortRequested; x++) {
@@ -369,7 +369,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         }
 
                         // Subtract leakeage power 
-                        adjacentTone = adjacentTone - distance;
+                        adjacentTone = adjacentTone - carrierPower;
                         ErrStr = "Tone " +  multiplierSign.ToString() + "x Value: " + adjacentTone.ToString();
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.main_status, ErrStr);
 
