@@ -190,7 +190,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             /* Some Arbitrary parameters */
             double maxFreqGHz =  6e9;           // The maximum frequency for any SigGen
-            int searchDirection = -1;
+            int SA_atten = -1;
             int specSweepLength = 601;
             double SA_span = 0;                          // Zero span
             double SA_RefLevel = SignalMaxPower + 1;     // Define with respect to the SignalMaxPower 
@@ -250,7 +250,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mSA.SweepNumPoints = specSweepLength;
             mSA.MarkerType = "Normal";
             mSA.MarkerFunction = "Band";
-            mSA.Attenuation_dB = searchDirection;
+            mSA.Attenuation_dB = SA_atten;
             mSA.OperationComplete();
             System.Threading.Thread.Sleep(100);
             mSA.TakeSweep();
