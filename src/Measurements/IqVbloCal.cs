@@ -157,7 +157,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             string command;
             string ErrStr;
             // Define calibration parameters
-            int PowerFactor = 14;							// Number of power measurements to be taken (usually 14)
+            int NumPowerMeas = 14;							// Number of power measurements to be taken (usually 14)
             int dacIncr = 1000;	                            // Size of increment, in DAC bits, between power measurements (should be 1000)
 
             int minDacValue = MIN_VBLO_DAC_VALUE;           // Define lower limit in the VBLO DAC
@@ -203,7 +203,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                                     1.5e9, 2e9, 2.5e9, 3e9, 3.5e9,
                                                     4e9, 4.5e9, 5e9, 5.5e9, 6e9};
 
-            List<Double> gCalVbloDac = new List<Double>(new double[PowerFactor]);
+            List<Double> gCalVbloDac = new List<Double>(new double[NumPowerMeas]);
             List<int> gDistSignalMultiplier = new List<int>(){-3, -2, 2, 3};
 
             if (AbortRequested || mAbortRequested) {
@@ -221,7 +221,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 mDut.WriteDevice("DIAG:ERR:REP 'Err_Cal_IQ_Failure'");
                 return Status;
             }
-            SetProgressBarTotalSteps(PowerFactor*2 + 5);
+            SetProgressBarTotalSteps(NumPowerMeas*2 + 5);
 
             // Fill up the cal arrays with zeros.
             int localNumFreqPts = 0;
@@ -472,13 +472,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     // Check if we exceed the maximum frequency point array.
                     if (mCalArrayFreqIndex[k] < 250e6)
                     {
-                        tmpVbloVal = MiscUtils.getCalArrayElementUsingIndex(mCalArrayFreqIndex[k] + 1e9, gCalVbloDac, gFreqBand, PowerFactor, true);
+                        tmpVbloVal = MiscUtils.getCalArrayElementUsingIndex(mCalArrayFreqIndex[k] + 1e9, gCalVbloDac, gFreqBand, NumPowerMeas, true);
                         mCalArrayVbloDac[k] = Math.Round(tmpVbloVal);
 
                     }
                     else
                     {
-                        tmpVbloVal = MiscUtils.getCalArrayElementUsingIndex(mCalArrayFreqIndex[k], gCalVbloDac, gFreqBand, PowerFactor, true);
+                        tmpVbloVal = MiscUtils.getCalArrayElementUsingIndex(mCalArrayFreqIndex[k], gCalVbloDac, gFreqBand, NumPowerMeas, true);
                         mCalArrayVbloDac[k] = Math.Round(tmpVbloVal);
                     }
 
