@@ -374,7 +374,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.main_status, ErrStr);
 
                         // Sum the value in linear  form
-                        totalHarmonicsPower += Math.Pow(10.0, ((double)adjacentTone) / 10.0);
+                        totalHarmonicsPower += Math.Pow(10.0, adjacentTone / 10.0);
                         
                         if (AbortRequested) break;
                     }
