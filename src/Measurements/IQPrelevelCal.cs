@@ -535,7 +535,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Wait for all the pending operations to complete to avoid an instrument exception.
             this.mDut.OperationComplete();
             
-            // Add to Fix T111672 
             this.mDut.WriteCal("RF: RF BANDCROSS", 2, 5000);    
             this.mDut.RefreshCals();
             this.mDut.FlushCal();
