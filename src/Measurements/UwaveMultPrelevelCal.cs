@@ -128,7 +128,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             //wait 2 sec or 2000 milli-sec for module calibration to recover make sure all
             //of them are ready to be contacted
-            MiscUtils.sleep(MAX_MOD_CAL_ELEMENTS);
+            MiscUtils.sleep(2000);
 
             //
             //1. Check for Instrument Error
