@@ -203,7 +203,6 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // local variables
             String infoMsg = "";
             int totalProgressIncrements = 0;
-            double numericMeasValue = CAL_START_FREQUENCY;
 
 
             // estimate the progress bar total steps
@@ -218,7 +217,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //Setup the instrument....
             //
             Status = Agilent.TMFramework.ComponentModel.PrimaryOutcome.Success;
-            mDut.Frequency_MHz = numericMeasValue / 1.0e6;
+            mDut.Frequency_MHz = CAL_START_FREQUENCY / 1.0e6;
             mDut.Amplitude_dBm = 0.0;
 
 
