@@ -431,14 +431,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         }
         private double RefDacSanity(int i)
         {
-            double slopeLiin;
+            double deltaRefdac;
             double extrapolatedPowerValue;
 
-            slopeLiin = mAlcRefDacMIDVAnalogArray[i] - mAlcRefDacMIDVAnalogArray[i - 1];
-            if (slopeLiin == 0)
+            deltaRefdac = mAlcRefDacMIDVAnalogArray[i] - mAlcRefDacMIDVAnalogArray[i - 1];
+            if (deltaRefdac == 0)
                 extrapolatedPowerValue = mMeasuredMIDVPowerAnalog[i - 1];
             else
-                extrapolatedPowerValue = mMeasuredMIDVPowerAnalog[i - 1] + (slopeLiin) / 800;
+                extrapolatedPowerValue = mMeasuredMIDVPowerAnalog[i - 1] + (deltaRefdac) / 800;
             return extrapolatedPowerValue;
         }
         
