@@ -100,8 +100,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             bool retCodeRfGain = false;
             bool retCodeRfOffset = false;
             bool testPass = true;
-            const double gainErrorPercent = (double)0.07;
-            const double offsetErrorPercent = (double)0.07;
+            const double gainErrorPercent = 0.07;
+            const double offsetErrorPercent = 0.07;
             double rfOffsetGndLvl = 0;
             double synOffsetGndLvl = 0;
             double refOffsetGndLvl = 0;
@@ -224,7 +224,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                     gainCorrDecimal = 1 + gainErrorPercent;
                     // in Decimal  
-                    lowerLimit = ((double)1 - gainErrorPercent);
+                    lowerLimit = (1 - gainErrorPercent);
                     if (!(retCodeRfGain =
                         MiscUtils.CheckLimits(mCalArrayGain[i], lowerLimit, gainCorrDecimal)))
                     {
@@ -254,7 +254,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                     gainCorrDecimal = 1 + gainErrorPercent;
                     // in Decimal  
-                    lowerLimit = ((double)1 - gainErrorPercent);
+                    lowerLimit = (1 - gainErrorPercent);
                     if (!(retCodeRfGain =
                         MiscUtils.CheckLimits(mCalArrayMwGain[i], lowerLimit, gainCorrDecimal)))
                     {
