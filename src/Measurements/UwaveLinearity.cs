@@ -139,7 +139,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double bulkRSlope = -0.0000005,
                 detOfsSlope = -0.0000008,
                 bkptSlope = 0.0000004,
-                alcSlopeGuess = .001, alcSlopeSpan = .0015;
+                alcSlopeMin = .001, alcSlopeMax = .0015;
 
             //setup test iteration variables
             lastBulkRVal = 0.0;
@@ -252,7 +252,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     LoggingUtils.logErrorMessage("Linearity.PerformLinearityAdjust", string.Format("Unalbe to linearize alc after {0} adjustments!!", iterations));
                 }
                 //check alc gain
-                if ((alcSlopes[1] < alcSlopeGuess) || (alcSlopes[1] > alcSlopeSpan))
+                if ((alcSlopes[1] < alcSlopeMin) || (alcSlopes[1] > alcSlopeMax))
                 {
                     if (!mBadOpAmpBandSwitch)
                     {
