@@ -342,7 +342,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
             double freqMHz = 0.0;
             double lastfreqMHz = 0.0;
-            double rear = 0.0;
+            double indx = 0.0;
             double prevmidVpower_dB = 0.0;
             double UpperLimit = 15;
             double LowerLimit = -15;
@@ -430,14 +430,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     if (i > 0)
                     {
                         prevmidVpower_dB = mMeasuredMIDVPowerAnalog[i] - mMeasuredMIDVPowerAnalog[i - 1];
-                        rear = mRfChainIndexArray[i] - mRfChainIndexArray[i - 1];
-                        if (Math.Abs(prevmidVpower_dB) > 3.0 && rear > 1.0)
+                        indx = mRfChainIndexArray[i] - mRfChainIndexArray[i - 1];
+                        if (Math.Abs(prevmidVpower_dB) > 3.0 && indx > 1.0)
                         {
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.TestSummaryOnly, string.Format(@"Power Delta from last ({0})freq > 3 dB", mMeasuredMIDVPowerAnalog[i] - mMeasuredMIDVPowerAnalog[i - 1]));
                             tempPassStatus = false;
                         }
                         prevmidVpower_dB = RefDacSanity(i);
-                        rear = mMeasuredMIDVPowerAnalog[i];
+                        indx = mMeasuredMIDVPowerAnalog[i];
                     }
                     
                     GraphingService.AddPointToCurve(graph, curveAbsMidv, freqMHz, mMeasuredMIDVPowerAnalog[i], tempPassStatus);
