@@ -122,7 +122,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             Boolean isDigital = false;
             string resultStr = "";
             double freqMHz = 0.0;
-            int refDcBiasSamples = 0;
+            int totalCalSteps = 0;
             mDut.Amplitude_dBm = 10.0;
             mDut.RFState = false;
             mDut.Frequency_MHz =1000.0 ;
@@ -150,9 +150,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             }
             if (isDigital)
                 mNumAttenStepsToCal++;
-            refDcBiasSamples = numSteps * mNumAttenStepsToCal;
+            totalCalSteps = numSteps * mNumAttenStepsToCal;
            
-            SetProgressBarTotalSteps(refDcBiasSamples);
+            SetProgressBarTotalSteps(totalCalSteps);
 
             DefaultALCSelection();
             returnvalue = FillRefPathNomVPowerArray(mRefAtten);
