@@ -127,7 +127,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mDut.RFState = false;
             mDut.Frequency_MHz =1000.0 ;
             mDut.AlcOpen = false;
-            mDut.SetAtten(mDut.IsuWave ? 0: REFATTEN);
+            mDut.SetAtten(mDut.IsuWave ? MWREFATTEN: REFATTEN);
             mDut.AttenHoldState = true;
 
             isDigital = mDut.IsDigital;
