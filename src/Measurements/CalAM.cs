@@ -93,7 +93,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double sweepTime = 0.001;
             string detectorVar = "Normal";
             string scaleVar = "Band";
-            string glitcsh = "";
+            string logMessage = "";
             bool internalRef = true;
             bool internalRefOut = true;
             bool validModel = false;
@@ -108,8 +108,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 if (!validModel)
                 {
-                    glitcsh = ("PXA is not ready to communicate.  Either locked up or busy");
-                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MESSAGE_LEVEL_1, glitcsh);
+                    logMessage = ("PXA is not ready to communicate.  Either locked up or busy");
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MESSAGE_LEVEL_1, logMessage);
                     mConnectionSuccess = false;
                     return;                    
                 }
@@ -119,15 +119,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 modelNumber = mSpecAnalyzer.ModelNumber;
 
-                glitcsh = ("AM Calibration using SA: " + modelNumber);
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MESSAGE_LEVEL_1, glitcsh);
+                logMessage = ("AM Calibration using SA: " + modelNumber);
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MESSAGE_LEVEL_1, logMessage);
 
 
             }
             catch
             {
-                glitcsh = ("Can not communicate w/ SA - ABORTING");
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MESSAGE_LEVEL_1, glitcsh);
+                logMessage = ("Can not communicate w/ SA - ABORTING");
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MESSAGE_LEVEL_1, logMessage);
                 mConnectionSuccess = false;
                 return;
             }
@@ -194,8 +194,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             if (!commActive)
             {
-                glitcsh = "DUT did not sense the external 10 MHz reference.  Make sure the DUT has a stable 10 MHz reference connected to the Ext Ref In port.";
-                throw new Exception(glitcsh);
+                logMessage = "DUT did not sense the external 10 MHz reference.  Make sure the DUT has a stable 10 MHz reference connected to the Ext Ref In port.";
+                throw new Exception(logMessage);
             }
 
 
