@@ -411,7 +411,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             string levDacName = "RF: ALC_REF_DAC";             // For RF
             if (mIsMw)
             {
-                levDacName = (string)"MW: ALC_LVL_DAC";        // For MW
+                levDacName = "MW: ALC_LVL_DAC";        // For MW
             }
             string levDacNameTemp = levDacName;                 //Use for PN9 (BBG workaround)
 
@@ -419,7 +419,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double newLevDacSetting = 0;
             double initalAmOffset = 0;
             double newAmOffset = 0;
-            double MaxFreq_MHz = (double)(MxgUtilities.getMaxFreq(Dut) / 1e6);
+            double MaxFreq_MHz = MxgUtilities.getMaxFreq(Dut) / 1e6;
             double valPost = 0;
             double valPre = 0;
             double cwPow = 0;
@@ -446,7 +446,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // PN9 specific mods to calibration
             if (mIsMw)
             {
-                levDacNameTemp = (string)"MW: ALC_LVL_DAC";
+                levDacNameTemp = "MW: ALC_LVL_DAC";
             }
 
 
@@ -618,13 +618,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                         //-----------------------------
                         // Update Canidate cal Arrays and Write Offsets to the DUT
-                        int calArrayIndex = ((int)((int)2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1)));
-                        int cal_array_index = ((int)((int)2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1)));
-                        offsetPostArray[((int)((int)2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1)))] = valPost;
-                        offsetPreArray[((int)((int)2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1)))] = valPre;
+                        int calArrayIndex = ((int)(2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1)));
+                        int cal_array_index = ((int)(2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1)));
+                        offsetPostArray[((int)(2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1)))] = valPost;
+                        offsetPreArray[((int)(2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1)))] = valPre;
 
-                        UpdateIndexedResult(mAmOffsetPostArrayName, ((int)((int)2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1))), valPost, "", 500, -500);
-                        UpdateIndexedResult(mAmOffsetPreArrayName, ((int)((int)2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1))), valPre, "", 500, -500);
+                        UpdateIndexedResult(mAmOffsetPostArrayName, ((int)(2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1))), valPost, "", 500, -500);
+                        UpdateIndexedResult(mAmOffsetPreArrayName, ((int)(2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1))), valPre, "", 500, -500);
 
                         IncrementProgress();
 
@@ -680,7 +680,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             string methodName = "CalAM.performGainAdjustment";
             string iterationName = "";
 
-            double MaxFreq_MHz = (double)(MxgUtilities.getMaxFreq(Dut) / 1e6);
+            double MaxFreq_MHz = MxgUtilities.getMaxFreq(Dut) / 1e6;
             int val = 0;          //dummy variable for the Min offset routine
             double valLow = 0;    //dummy variable for the Min offset routine
             double valHigh = 0;   //dummy variable for the Min offset routine
@@ -773,7 +773,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                         //-------------------
                         // Set AM GAIN SETTING
-                        amGainSetting.ApplySetting(gainArray[((int)((int)2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1)))]);
+                        amGainSetting.ApplySetting(gainArray[((int)(2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1)))]);
                         cwDegrade = saMeasObj.MakeMeas();
                         if (j == 0)
                         {
@@ -859,7 +859,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                         //-----------------------------
                         // Update Cal Arrays
-                        gainArray[((int)((int)2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1)))] = valLow;
+                        gainArray[((int)(2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1)))] = valLow;
 
                         
 
@@ -868,7 +868,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         // scale the MAS knob to a max of 120% or some such....
 
                         // As things are, These are what MPN has configured for AM Gain hard and soft limits
-                        UpdateIndexedResult(mAmGainArrayName, ((int)((int)2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1))), valLow, "", (j == 0 ? 0.625 : 0.75), 0);
+                        UpdateIndexedResult(mAmGainArrayName, ((int)(2 * (Math.Pow(2, i) - 1) + (Math.Pow(2, j) - 1))), valLow, "", (j == 0 ? 0.625 : 0.75), 0);
 
                         IncrementProgress();
 
