@@ -89,7 +89,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
           // TURN OFF all outputs and modulation stuff
           mDut.WriteDevice("OUTput:MODulation:STATe OFF");
 
-          bool isDigital = (bool)mDut.IsDigital;
+          bool isDigital = mDut.IsDigital;
           if (isDigital)
             {
             mDut.DigModState = false;
@@ -1094,7 +1094,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 curves[i] = GraphingService.GetCurveProperties();
                 curves[i].Color = colorList[i % mCurvesPerGraph];
                 curves[i].SymbolType = SymbolType.Circle;
-                curves[i].Label = ((int)i + (int)mAlcBase).ToString() + " dB";
+                curves[i].Label = (i + (int)mAlcBase).ToString() + " dB";
                 }
 
             for (int i = 0; i <= curves.Length / mCurvesPerGraph; i++)
