@@ -163,7 +163,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				if (!AbortRequested)
 				{
 					MxgUtilities.writeArrayToFile("RF: OPAMP CHAIN INDEX", "LOW XCAL DATA", mFreqIndexArray, mLowXcalData, true);
-					int progressMaxIncrement = (int)numCalValues / mFreqIndexArray.Count;
+					int progressMaxIncrement = numCalValues / mFreqIndexArray.Count;
 					SetProgressBarStepsForPercentage(progressMaxIncrement + 1, 10);
 					calculateAndStoreAttenCalValues(mFreqIndexArray,
 													opAmpBandAttenCorrOffsetHz,
@@ -605,8 +605,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				{
 					for (attenInc = 0; attenInc < numAttenSteps; attenInc++)
 					{
-						double atten1 = getAtten((int)attenuationValue[attenInc] / 5, freqArrayIndex - 1);
-						double atten2 = getAtten((int)attenuationValue[attenInc] / 5, freqArrayIndex - 2);
+						double atten1 = getAtten(attenuationValue[attenInc] / 5, freqArrayIndex - 1);
+						double atten2 = getAtten(attenuationValue[attenInc] / 5, freqArrayIndex - 2);
 
 						diff = Math.Abs(atten1 - atten2);
 						if (diff > 2)
@@ -641,7 +641,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 		private void writeAtten(int arrayNum, double value, int index)
 		{
-			mDut.WriteCal(MxgUtilities.getOpAmpAttenArrayName(mDut, arrayNum), index, (double)value);
+			mDut.WriteCal(MxgUtilities.getOpAmpAttenArrayName(mDut, arrayNum), index, value);
 		}
 
 		private double getAtten(int arrayNum, int index)
@@ -920,7 +920,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 			if (numCalValues > 1)
 			{
-				attenIncValue = (int)(numCalValues2 / numCalValues);
+				attenIncValue = numCalValues2 / numCalValues;
 			}
 			else
 			{
