@@ -516,7 +516,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 					errorStr = string.Format(tmpstr, attenInc, attenuationSetting, meas, errorSa);
 					LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VeryVerbose, errorStr);
 
-					this.GraphingService.AddPointToCurve(graphs[attenInc / 8],
+					this.GraphingService.AddPointToCurve(graphs[attenInc / CURVES_PER_GRAPH],
 						curves[attenInc],
 						actualFreq,
 						errorSa);
@@ -1073,11 +1073,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			for (int i = 0; i < attenValues.Length; i++)
 			{
 				curves[i] = GraphingService.GetCurveProperties();
-				curves[i].Color = colors[i % 8];
+				curves[i].Color = colors[i % CURVES_PER_GRAPH];
 				curves[i].SymbolType = SymbolType.Cross;
 				curves[i].Label = "Atten " + attenValues[i] + " dB";
 			}
-			for (int i = 0; i <= attenValues.Length / 8; i++)
+			for (int i = 0; i <= attenValues.Length / CURVES_PER_GRAPH; i++)
 			{
 				graphs[i] = GraphingService.GetGraphProperties();
 				graphs[i].Name = OperationName + " " + (i + 1);
@@ -1092,7 +1092,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				graphs[i].SymbolTypeAutoMode = false;
 			}
 			for(int i = 0; i < attenValues.Length; i++)
-				GraphingService.PlotCurveOnGraph(graphs[i / 8], curves[i]);
+				GraphingService.PlotCurveOnGraph(graphs[i / CURVES_PER_GRAPH], curves[i]);
 		}
 	}
 }
