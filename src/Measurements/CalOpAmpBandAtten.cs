@@ -246,19 +246,19 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 		private int fillAttenArray(int[] attenuationValue)
 		{
 			int index = 0;
-			int padding = 0;
+			int numAttenSteps = 0;
 
 			//critical values
 			for (index = 0; index < NUM_CRITICAL_ATTEN_COMBOS; index++)
 			{
 				attenuationValue[index] = 5 + index * 5;
-				padding++;
+				numAttenSteps++;
 			}
 
 			//manual adjustment of end point
 			attenuationValue[index - 1] = 95;
 
-			return padding;
+			return numAttenSteps;
 		}
 
 		/// <summary>
