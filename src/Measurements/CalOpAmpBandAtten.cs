@@ -202,14 +202,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 		{
 			const bool isSaSetup = true;
 			const double startFreq = 1000;
-			const double stopFreqHigh = 10;
-			const double stopFreqLow = 0;
+			const double freqSpan = 10;
+			const double refLevel = 0;
 			const double resolutionBw = 0.3 / 1000;
 			const double sweepTimeSec = 0.01;
 			const int attenValSa = 20;
 			const int numAvg = 0;
 			const int pointsPerSweep = 8192;
-			const bool signalTrackOn = false;
+			const bool preampOn = false;
 			const bool internalReferenceOn = true;
 			const bool internalReferenceOutputOn = true;
 
@@ -221,15 +221,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				mSA.Align("OFF");
 				mSA.OperationComplete();
 				mSA.Frequency_MHz = startFreq;
-				mSA.FrequencySpan_MHz = stopFreqHigh;
-				mSA.ReferenceLevel_dBm = stopFreqLow;
+				mSA.FrequencySpan_MHz = freqSpan;
+				mSA.ReferenceLevel_dBm = refLevel;
 				mSA.ResolutionBandwidth_MHz = resolutionBw;
 				mSA.Attenuation_dB = attenValSa;
 				mSA.SweepType = "SWE";
 				mSA.SweepTime_s = sweepTimeSec;
 				mSA.SweepNumPoints = pointsPerSweep;
 				mSA.NumAverages = numAvg;
-				mSA.PreampOnState = signalTrackOn;
+				mSA.PreampOnState = preampOn;
 				mSA.InternalReferenceState = internalReferenceOn;
 				mSA.InternalReferenceOutState = internalReferenceOutputOn;
 				((Meas)mSAMeas).SetupMeas();
