@@ -358,8 +358,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 				powerLevel = 5;
 
 				double scaleVolts = oabScale[freqArrayIndex] / 16384.0 * 32768;
-				double power = 10.0 * Math.Log10(scaleVolts * scaleVolts / 2.0 / 50.0 * 1000.0);
-				powerLevel = power;
+				powerLevel = 10.0 * Math.Log10(scaleVolts * scaleVolts / 2.0 / 50.0 * 1000.0);
 
 
 				var dValue = powerLevel;
