@@ -286,7 +286,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             foreach (double frn_kHz in this.mFracNFreqs_kHz)
             {
-                double fpFreq_kHz = (double)frn_kHz;
+                double fpFreq_kHz = frn_kHz;
                 double frnFreq = fpFreq_kHz * 1e3;
 
                 double guess = 3e9 + (frnFreq / 16.0 - actFreq);
@@ -380,7 +380,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             foreach (double sum_kHz in this.mSumFreqs_kHz)
             {
-                double fpFreq_kHz = (double)sum_kHz;
+                double fpFreq_kHz = sum_kHz;
                 sumFreqs.Add(fpFreq_kHz * 1e3);
             }
 
@@ -583,7 +583,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 fmGains[idx] = val;
 
                 // Graph the value.
-                this.GraphingService.AddPointToCurve(graph, curve, (double)vcoFreqs[idx] / 1e6, (double)val);
+                this.GraphingService.AddPointToCurve(graph, curve, vcoFreqs[idx] / 1e6, val);
 
                 calSuccess &= success;
 
@@ -707,7 +707,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             foreach (double frn_kHz in this.mFracNFreqs_kHz)
             {
-                double fpFreq_kHz = (double)frn_kHz;
+                double fpFreq_kHz = frn_kHz;
                 double frnFreq = fpFreq_kHz * 1e3;
 
                 double guess = 3e9 + (frnFreq / 16.0 - actFreq);
@@ -784,7 +784,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             foreach (double sum_kHz in this.mSumFreqs_kHz)
             {
-                double fpFreq_kHz = (double)sum_kHz;
+                double fpFreq_kHz = sum_kHz;
                 sumFreqs.Add(fpFreq_kHz * 1e3);
             }
 
@@ -887,7 +887,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 fmGains[idx] = val;
 
                 // Graph the value.
-                this.GraphingService.AddPointToCurve(graph, curve, (double)vcoFreqs[idx] / 1e6, (double)val);
+                this.GraphingService.AddPointToCurve(graph, curve, vcoFreqs[idx] / 1e6, val);
 
                 calSuccess &= success;
 
