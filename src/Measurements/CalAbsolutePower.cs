@@ -380,7 +380,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 {
                     mMeasuredMIDVPowerAnalog[i] = mMeasuredMIDVPowerAnalog[i - 1];
                 }
-                else if (freqMHz <= mMaxFreq_MHz && freqMHz >= 3.0)
+                else if (freqMHz <= mMaxFreq_MHz && freqMHz >= MINRFCALFREQMHZ)
                 {
                    try
                    {
@@ -527,7 +527,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 {
                     mMeasuredMIDVPowerDigital[i] = mMeasuredMIDVPowerDigital[i - 1];
                 }
-                else if (freqMHz <= mMaxFreq_MHz && freqMHz >= 3)
+                else if (freqMHz <= mMaxFreq_MHz && freqMHz >= MINRFCALFREQMHZ)
                 {
                    try
                    {
@@ -655,7 +655,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 {
                     attenuatorStep[i] = attenuatorStep[i - 1];
                 }
-                else if (freqMHz <= mMaxFreq_MHz && freqMHz >= 3.0)
+                else if (freqMHz <= mMaxFreq_MHz && freqMHz >= MINRFCALFREQMHZ)
                 {
                     mDut.Frequency_MHz = freqMHz;
                         mPowerSensor.Frequency_MHz = freqMHz;
