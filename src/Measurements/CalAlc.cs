@@ -221,7 +221,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             CreateGraphs(graphs, curves);
 
             mFreqIndex = 0;
-            while (mRFChainIndexArray[mFreqIndex] < 3)
+            while (mRFChainIndexArray[mFreqIndex] < MINRFCALFREQMHZ)
                 {
                 mFreqIndex++;
                 }
