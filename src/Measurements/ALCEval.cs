@@ -533,9 +533,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         freqs.Add(freq.ToString());
                         RefDac.ApplySetting(midV);
                         MiscUtils.sleep(10);
-                        double lowdetV = mDetVAbus.MakeMeas() / 5;
-                        double lowmodI = mModIAbus.MakeMeas() / 50;
-                        midVtable.Add(midV.ToString() + "," + lowdetV.ToString() + "," + lowmodI.ToString());
+                        double middetV = mDetVAbus.MakeMeas() / 5;
+                        double midmodI = mModIAbus.MakeMeas() / 50;
+                        midVtable.Add(midV.ToString() + "," + middetV.ToString() + "," + midmodI.ToString());
                         RefDac.ApplySetting(midV + attenEqualsDetV);
                         MiscUtils.sleep(10);
                         double Hidetv = mDetVAbus.MakeMeas() / 5;
@@ -546,7 +546,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         double lowdetv = mDetVAbus.MakeMeas() / 5;
                         double lowmodi = mModIAbus.MakeMeas() / 50;
                         lowerVtable.Add((midV - attenEqualsDetV).ToString() + "," + lowdetv.ToString() + "," + lowmodi.ToString());
-                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.None, string.Format("{0}    {1}     {2}       {3}",freq,lowdetv,lowdetV,Hidetv));
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.None, string.Format("{0}    {1}     {2}       {3}",freq,lowdetv,middetV,Hidetv));
                     }
                     else
                     {
