@@ -81,7 +81,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
             mSA.TraceDetector = "AVER";
             mSA.ReferenceLevel_dBm = +30; // this may change per frequency
             mSA.Align("OFF");
-            ((ISourceAdjustment)this.mDut).RFState = true;
+            this.mDut.RFState = true;
             
         }
 
@@ -99,7 +99,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
         /// </summary>
         protected override double MakeTheMeasurement()
         {
-            return ((Meas)mSAMeas).MakeMeas();
+            return mSAMeas.MakeMeas();
         }
 
         /// <summary>
