@@ -65,8 +65,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration
         /// <returns></returns>
         protected override double MakeTheMeasurement()
         {
-            double pow = mPMMeas.MakeMeas();
-            return pow;
+            return mPMMeas.MakeMeas();
         }
 
         protected override double GetPlotValue(double measValue, double lastMeasValue)
