@@ -272,8 +272,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // Check to make sure the SA is not locked to the DUT.
             double measFreqLoDAC = -999.0;
-            double measFreqMinDAC = -999.0;
-            double measFreqMinDAC2 = double.MaxValue;
+            double measFreqHiDAC = -999.0;
+            double measFreqMinDAC = double.MaxValue;
             double measFreqmaxDAC = double.MinValue;
 
             if (AbortRequested == false)
@@ -291,7 +291,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     mSpecAnalyzer.MarkerType = "Normal";
                     measFreqLoDAC = mSpecAnalyzerMeasObjCoarse.MakeMeas();
                     mSpecAnalyzer.MarkerType = "FrequencyCount";
-                    measFreqMinDAC2 = mSpecAnalyzerMeasObjCoarse.MakeMeas();
+                    measFreqMinDAC = mSpecAnalyzerMeasObjCoarse.MakeMeas();
                 }
 
                 // Check at DAC value higher than reference frequency.
@@ -303,14 +303,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     MiscUtils.sleep(250);
 
                     mSpecAnalyzer.MarkerType = "Normal";
-                    measFreqMinDAC = mSpecAnalyzerMeasObjCoarse.MakeMeas();
+                    measFreqHiDAC = mSpecAnalyzerMeasObjCoarse.MakeMeas();
                     mSpecAnalyzer.MarkerType = "FrequencyCount";
                     measFreqmaxDAC = mSpecAnalyzerMeasObjCoarse.MakeMeas();
                 }
 
                 if (AbortRequested == false)
                 {
-                    if ((measFreqLoDAC < amplitudeRangeLim) || (measFreqMinDAC < amplitudeRangeLim))
+                    if ((measFreqLoDAC < amplitudeRangeLim) || (measFreqHiDAC < amplitudeRangeLim))
                     {
                         passedOverall = false;
                         result = -1;
@@ -320,7 +320,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         throw new Exception(failureString);
                     }
 
-                    if ((Math.Abs(measFreqmaxDAC - measFreqMinDAC2) < 3) && (Math.Abs(measFreqmaxDAC - 1e9) < 3) && (Math.Abs(measFreqMinDAC2 - 1e9) < 3))
+                    if ((Math.Abs(measFreqmaxDAC - measFreqMinDAC) < 3) && (Math.Abs(measFreqmaxDAC - 1e9) < 3) && (Math.Abs(measFreqMinDAC - 1e9) < 3))
                     {
                         passedOverall = false;
                         result = -1;
