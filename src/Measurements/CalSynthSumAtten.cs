@@ -172,8 +172,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int i = 0;
             foreach (double freqKhz in mCalArraySumFreqKhz)
             {
-                double freq_khz = (double)freqKhz;                
-                double freq = freq_khz * 1000;
+                double freq = freqKhz * 1000;
                 double targetDetV = mTargetSumDetV[i];                
 
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, string.Format("SA{0}: {1} {2} {3}", i, i, freq, targetDetV));
@@ -184,14 +183,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 MiscUtils.sleep(100);
                 MxgUtilities.ReportSynthLockState(Dut);
 
-                if (MxgUtilities.GetOffsetIndicatorValue(Dut) != 3)
+                if (MxgUtilities.GetOffsetIndicatorValue(Dut) != MxgUtilities.LOCKED)
                 {
                     allPassed = false;
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Error,
                         "ERROR:  Offset loop not locked!");
                 }
 
-                if (MxgUtilities.GetSumIndicatorValue(Dut) != 3)
+                if (MxgUtilities.GetSumIndicatorValue(Dut) != MxgUtilities.LOCKED)
                 {
                     allPassed = false;
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Error,
@@ -223,7 +222,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     detErr));
 
                 mCalArraySumAtten[i] = attenTwoDigits / mAttenStepdB;
-                GraphingService.AddPointToCurve(labGraph, labCurve, freq_khz / 1000, attenTwoDigits);
+                GraphingService.AddPointToCurve(labGraph, labCurve, freqKhz / 1000, attenTwoDigits);
 				
                 if (Math.Abs(detErr) > (targetDetV * 0.1))
                 {
