@@ -202,7 +202,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     {
                         minPretune = (int)LinearInterpolate(
                             calArraySumFreq_kHz[idxFreq + 1], calArraySumFreq_kHz[idxFreq - 1],
-                            (double)calArraySumPretune[idxFreq - 1], calArraySumFreq_kHz[idxFreq], calArraySumPretune[idxFreq]);
+                            calArraySumPretune[idxFreq - 1], calArraySumFreq_kHz[idxFreq], calArraySumPretune[idxFreq]);
                     }
                 }
                 else
