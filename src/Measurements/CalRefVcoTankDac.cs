@@ -68,7 +68,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             }
 
             mIntEnable = (Int32)Dut.ReadLatch("RF: INT_ENABLE");
-            mDut.WriteLatch("RF: INT_ENABLE", (double)(mIntEnable & 0x1FFF907));
+            mDut.WriteLatch("RF: INT_ENABLE", mIntEnable & 0x1FFF907);
         }
 
         //----------------------------------------------------------------
@@ -81,7 +81,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             restartSynthesizer();
 
-            mDut.WriteLatch("RF: INT_ENABLE", (double)mIntEnable);
+            mDut.WriteLatch("RF: INT_ENABLE", mIntEnable);
 
             base.UserCleanup();
             Dut.RefreshCals();
