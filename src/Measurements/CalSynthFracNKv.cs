@@ -71,8 +71,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
          // Save orig FracN loop gain values
          foreach (double val in mCalArrayFracNGain)
          {
-            double value = val;
-            mCalArrayFracNGainOrig.Add(value);
+            mCalArrayFracNGainOrig.Add(val);
          }
       }
       
@@ -116,40 +115,36 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
          foreach (double key in controlVals.Keys)
          {
-            double value = (double)key;
-            targetR.Add(value);
+            targetR.Add(key);
          }
          LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose,"");
          foreach (double key in targetR)
          {
-            double value = (double)key;
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, String.Format("{0} {1}",value,controlVals[value]));
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, String.Format("{0} {1}",key,controlVals[key]));
             // If path not available then remove (even numbers are not valid paths)
-            if (((int)controlVals[value] & 1) == 0)
+            if (((int)controlVals[key] & 1) == 0)
             {
-               LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, String.Format("removing {0} {1}", value, controlVals[value]));
-               controlVals.Remove(value);
+               LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, String.Format("removing {0} {1}", key, controlVals[key]));
+               controlVals.Remove(key);
             }
             else
             {
                // Otherwise add invert relays, 0-7 -> 5,4,7,6,1,0,3,2
-               controlVals[value] = ((int)controlVals[value]) >> 1 ^ 5;
-               LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, String.Format("corrected {0} {1}", value, controlVals[value]));
+               controlVals[key] = ((int)controlVals[key]) >> 1 ^ 5;
+               LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, String.Format("corrected {0} {1}", key, controlVals[key]));
             }
          }
          targetR.Clear();
 
          foreach (object key in controlVals.Keys)
          {
-            double key2 = (double)key;
-            targetR.Add(key2);
+            targetR.Add((double)key);
          }
          targetR.Sort();
          LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose,"");
          foreach (double val in targetR)
          {
-            double key = (double)val;
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, String.Format("{0} {1}", key, controlVals[key]));
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, String.Format("{0} {1}", val, controlVals[val]));
          }
          IncrementProgress();
 
@@ -169,7 +164,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Info, "F: frnFreq,actFreq,fpFreq,vtune");
             foreach (double val in mCalArrayFracNFreq_kHz)
             {
-               double frnFreq = (double)val;
+               double frnFreq = val;
                double actFreq = frnFreq * 1e3;
 
                double fpFreq = 3.0e9 + ((actFreq / 16.0) - fracNOffset);
@@ -225,7 +220,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             foreach (double val in mCalArrayFracNFreq_kHz)
             {
-               double frnFreq = (double)val;
+               double frnFreq = val;
                double actFreq = frnFreq * 1e3;
                double vLow = measVoltages[cnt];
                double kvAtAct = computedKvs[cnt] * 1e3;
