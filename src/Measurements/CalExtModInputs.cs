@@ -253,7 +253,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 // Measure the position +1 V cal signal (From a different DAC than the one to which we are calibrating).  This will be our reference measurement.
                 sigGenAmp = Dut.ReadAbus("RF: EXT_POS_1VP", 1024, 20, 10) / adcGain;
 
-                // See MOAB LSF defect 26554 for a description of what is going on.  This is known to occur on MOAB version 0 and 1.
+                // This is known to occur on MOAB version 0 and 1.
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.CALLOG_LEVEL_LESS_VERBOSE, "This is original MOAB.  The +1VP cal signal is actually being measured as " + sigGenAmp);
             }
 
