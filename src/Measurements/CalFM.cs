@@ -142,7 +142,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
             bool retVal = true;
 
-            String tuneCommand = "RF: FRACN_VCO_TUNE";
+            String vtuneAbus = "RF: FRACN_VCO_TUNE";
 
             String vtuneWriteCommand = ":DIAG:FMWR:TEST 3106,0,{0:e},''";
 
@@ -204,7 +204,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // make the calls with this instrument...
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, String.Format("{0,15}   {1,10}   {2,10}   {3,15}", "Frn Freq (MHz)", "Vtune CW", "Vtune FM", "Cal Value"));
-            retVal = CalMod(fpFreqs, vcoFreqs, mFracNFmCalArray, tuneCommand, vtuneWriteCommand, (deviation > 2.5e6 ? deviation : deviation * 16), graphProperties, curveProperties);
+            retVal = CalMod(fpFreqs, vcoFreqs, mFracNFmCalArray, vtuneAbus, vtuneWriteCommand, (deviation > 2.5e6 ? deviation : deviation * 16), graphProperties, curveProperties);
 
             for (int i = 0; i < mFracNFmCalArray.Count; i++)
             {
@@ -236,7 +236,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
             bool retVal = true;
 
-            String tuneCommand = "RF: INT_SUM2";
+            String vtuneAbus = "RF: INT_SUM2";
             String vtuneWriteCommand = ":DIAG:FMWR:TEST 3107,0,{0:e},''";
             double deviation = 1e7; //10MHz peak is the value that the MXG appears to use, but we need to be consistent.
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, String.Format("Calibrating the Sum OOB FM with a deviation of {0} kHz", deviation / 1000));
@@ -275,7 +275,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             // make the calls with this instrument...
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, String.Format("{0,15}   {1,10}   {2,10}   {3,15}", "Sum Freq (MHz)", "Vtune CW", "Vtune FM", "Cal Value"));
-            retVal = CalMod(vcoFreqs, vcoFreqs, mSumFmCalArray, tuneCommand, vtuneWriteCommand, deviation, graphProperties, curveProperties);
+            retVal = CalMod(vcoFreqs, vcoFreqs, mSumFmCalArray, vtuneAbus, vtuneWriteCommand, deviation, graphProperties, curveProperties);
 
             for (int i = 0; i < mSumFmCalArray.Count; i++)
             {
