@@ -202,9 +202,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             PowerMeterMeas myPwrPeakMeas;
             double numAvgs = 10.00;
-            bool lfCount = false;
+            bool useCorrection = false;
 
-            myPwrPeakMeas = new PowerMeterMeas(mPowerSensor, "Default meas Setup", -99, lfCount, (int)numAvgs);
+            myPwrPeakMeas = new PowerMeterMeas(mPowerSensor, "Default meas Setup", -99, useCorrection, (int)numAvgs);
 
            
             //Select last index for progress bar reasons
