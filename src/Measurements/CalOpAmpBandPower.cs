@@ -186,7 +186,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             List<double> opampChainIndexMhz = GetCalArrayForRead("RF: OPAMP CHAIN INDEX");
             MiscUtils.Scale(opampChainIndexMhz, 0.001);
 
-            List<double> measuredVotls = new List<double>();
+            List<double> measuredVolts = new List<double>();
 
             double minimumPowerDbm = 2.0;
 
@@ -225,7 +225,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 if (tempFrequency == lastFreq)
                 {
-                    measuredVotls.Add(lastVolts);
+                    measuredVolts.Add(lastVolts);
                     continue;
                 }
 
@@ -262,7 +262,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.CALLOG_LEVEL_NORMAL, theLogResult);
 
-                measuredVotls.Add(lastVolts);
+                measuredVolts.Add(lastVolts);
                 lastFreq = tempFrequency;
 
                 base.IncrementProgress();
@@ -273,9 +273,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.CALLOG_LEVEL_NORMAL, "");
 
             // Write the values to the log
-            for (int i = 0; i < measuredVotls.Count; i++)
+            for (int i = 0; i < measuredVolts.Count; i++)
             {
-                UpdateFrequencyIndexedResult("RF: OPAMP 16384DAC VOLTS", opampChainIndexMhz[i], measuredVotls[i], "V", Double.PositiveInfinity, voltageThreshold);
+                UpdateFrequencyIndexedResult("RF: OPAMP 16384DAC VOLTS", opampChainIndexMhz[i], measuredVolts[i], "V", Double.PositiveInfinity, voltageThreshold);
             }
 
             base.IncrementProgress();
@@ -283,7 +283,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 if (result)
                 {
-                    Dut.WriteCalArray("RF: OPAMP 16384DAC VOLTS", measuredVotls);
+                    Dut.WriteCalArray("RF: OPAMP 16384DAC VOLTS", measuredVolts);
                     Dut.RefreshCals();
                 }
                 else
