@@ -221,7 +221,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double tempFrequency;
             foreach (double opampFrequency in opampChainIndexMhz)
             {
-                tempFrequency = (double)opampFrequency;
+                tempFrequency = opampFrequency;
 
                 if (tempFrequency == lastFreq)
                 {
