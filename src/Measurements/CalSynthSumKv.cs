@@ -72,9 +72,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             SetProgressBarTotalSteps(mCalArraySumFreq_kHz.Count + 3);
 
             bool pass = true;
-            double centerfreq = 130.0e6;
-            double lowFreq = 100.0e6;
-            double highFreq = 400.0e6;
+            double kvTarget = 130.0e6;
+            double kvMin = 100.0e6;
+            double kvMax = 400.0e6;
             int vi = 0;
 
             // Measure Sum Kv
@@ -106,7 +106,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     double neededAtten;
                     if (mTripleLoop)
                     {
-                        neededAtten = centerfreq / kv;
+                        neededAtten = kvTarget / kv;
                     }
                     else
                     {
@@ -133,7 +133,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             bestIndex
                     );
 
-                    if (kv < lowFreq || kv > highFreq)
+                    if (kv < kvMin || kv > kvMax)
                     {
                         line += "    FAIL";
                         pass = false;
@@ -159,7 +159,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 for (int i = 0; i < vi; i++)
                 {
                     //avoid the code in write cal and do the following 
-                    UpdateFrequencyIndexedResult("RF: SYNTH SUM GAIN", mCalArraySumFreq_kHz[i] / 1000.0, mSumKvs[i] / 1.0e6, "MHz/V", highFreq / 1.0e6, lowFreq / 1.0e6);
+                    UpdateFrequencyIndexedResult("RF: SYNTH SUM GAIN", mCalArraySumFreq_kHz[i] / 1000.0, mSumKvs[i] / 1.0e6, "MHz/V", kvMax / 1.0e6, kvMin / 1.0e6);
                 }
             }
 
