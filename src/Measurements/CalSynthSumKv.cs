@@ -201,7 +201,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 double afterV = 24.0;
                 double centerV = 12.0;
 
-                double beforF = mCalArraySumFreq_kHz[freqIndx] * 1000.0 - 10.0e6;
+                double beforeF = mCalArraySumFreq_kHz[freqIndx] * 1000.0 - 10.0e6;
                 double targetF = mCalArraySumFreq_kHz[freqIndx] * 1000.0;
                 double afterF = mCalArraySumFreq_kHz[freqIndx] * 1000.0 + 10.0e6;
 
@@ -226,7 +226,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     retries = 0;
                     do
                     {
-                        Dut.WriteDevice(":DIAG:SYNT:FREQ " + beforF);
+                        Dut.WriteDevice(":DIAG:SYNT:FREQ " + beforeF);
                         MiscUtils.sleep(100);
                     } while (((int)Dut.ReadLatch("RF: INT_CONDITION") & 0xF8) != 0xF8 && retries++ < 3);
                     beforeV = Dut.ReadAbus("RF: INT_SUM2", 1024, 20.0, 1.0);
@@ -255,7 +255,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 }
 
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LOW, string.Format("Measuring Sum tune voltages at {0} MHz", targetF/1.0e6));
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LOW, string.Format("   {0:g} MHz  --->  {1} V", beforF / 1.0e6, beforeV));
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LOW, string.Format("   {0:g} MHz  --->  {1} V", beforeF / 1.0e6, beforeV));
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LOW, string.Format("   {0:g} MHz  --->  {1} V", targetF / 1.0e6, centerV));
                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.LOW, string.Format("   {0:g} MHz  --->  {1} V", afterF / 1.0e6, afterV));
 
@@ -264,7 +264,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 //
 
                 //uses the actual spacing so unevenly spaced points are handled
-                double kvBefore = (targetF - beforF) / (centerV - beforeV);
+                double kvBefore = (targetF - beforeF) / (centerV - beforeV);
                 double kvAfter = (afterF - targetF) / (afterV - centerV);
 
                 double kvCenterAlt = (kvBefore + kvAfter) / 2.0;
