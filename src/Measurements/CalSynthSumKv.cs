@@ -102,7 +102,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 vi = 0;
                 foreach (double sumkv in mSumKvs)
                 {
-                    double kv = (double)sumkv;
+                    double kv = sumkv;
                     double neededAtten;
                     if (mTripleLoop)
                     {
