@@ -66,16 +66,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Create list of offsetPretunes sorted in order of increasing offsetFreq
             foreach (double freq in mCalArrayOffsetFreq_kHz)
             {
-                double f = (double)freq;
-                if (!mOffsetFreqSorted_kHz.Contains(f))
-                    mOffsetFreqSorted_kHz.Add(f);
+                if (!mOffsetFreqSorted_kHz.Contains(freq))
+                    mOffsetFreqSorted_kHz.Add(freq);
             }
             mOffsetFreqSorted_kHz.Sort();
 
             foreach (double freq in mOffsetFreqSorted_kHz)
             {
-                double f = (double)freq;
-                mOffsetPretuneSorted.Add( mCalArrayOffsetPretune[mCalArrayOffsetFreq_kHz.IndexOf(f)] );
+                mOffsetPretuneSorted.Add( mCalArrayOffsetPretune[mCalArrayOffsetFreq_kHz.IndexOf(freq)] );
             }
 		}
 
