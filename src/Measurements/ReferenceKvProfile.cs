@@ -129,7 +129,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             string refCommand = string.Format("{0}{1,-12:f10}", "DIAG:REF:NF ", nf);
             Dut.WriteDevice(refCommand);
 
-            measuredMuatTuneVoltage = (double)mMuatTuneVolt.MakeMeas();
+            measuredMuatTuneVoltage = mMuatTuneVolt.MakeMeas();
 
             prevMuatTuneVoltage = measuredMuatTuneVoltage - 1.0;
 
@@ -148,7 +148,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 nf = 40.0 * nextRefFreq / 1.0e8;
                 refCommand = string.Format("{0}{1,-12:f10}", "DIAG:REF:NF ", nf);
                 Dut.WriteDevice(refCommand);
-                measuredMuatTuneVoltage = (double)mMuatTuneVolt.MakeMeas(); // read muat tune volt
+                measuredMuatTuneVoltage = mMuatTuneVolt.MakeMeas(); // read muat tune volt
                 unlock = ReferenceUnlocked();
                 
                 double k1 = (refFreq - prevRefFreq) / (tuneVoltage - prevMuatTuneVoltage); // kv = freq/V = Hz/V
@@ -195,7 +195,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         private double FindLowerLockFrequency()
         {
             double muatVtoHz = Dut.ReadCal("RF: REF MISC", 2);
-            double measuredMuatTuneVoltage = (double)mMuatTuneVolt.MakeMeas();
+            double measuredMuatTuneVoltage = mMuatTuneVolt.MakeMeas();
             double nextRefFreq = 1.0e8 - (measuredMuatTuneVoltage + 11.5) * muatVtoHz;
             nextRefFreq = Math.Round(nextRefFreq / 1.0e1) * 1.0e1;  // adjust f to granularity of 10 Hz
 
