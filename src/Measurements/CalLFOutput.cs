@@ -169,9 +169,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 			//write the OFFS to 0x0000
             Dut.WriteLatch("RF: LFOUT_CAL_OFFSET",0);  //EXEC: OFFS 3
 			MiscUtils.sleep(250);
-            double offsetFor0x0001 = Dut.ReadAbus("RF: LFOUT", 0x100, 20, 0) / 2;
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, "\"RF: LFOUT_CAL_OFFSET\" at 0x0000:  " + offsetFor0x0001);
-            double dOffsTerm = -offsetFor0x0001;
+            double offsetFor0x0000 = Dut.ReadAbus("RF: LFOUT", 0x100, 20, 0) / 2;
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, "\"RF: LFOUT_CAL_OFFSET\" at 0x0000:  " + offsetFor0x0000);
+            double dOffsTerm = -offsetFor0x0000;
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.High, "Calculated offset term is " + dOffsTerm);
             UpdateIndexedResult("RF: LFOUT OFFSET", 0, dOffsTerm, "", offsetTermMax, offsetTermMin);
             if (dOffsTerm > offsetTermMax || dOffsTerm < offsetTermMin)
