@@ -84,7 +84,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mSpecAnalyzer.Preset();
             mSpecAnalyzer.OperationComplete();
 
-            // BugFix# 147455 - SA lock issues when cals run with SA using HSC as reference standard
+            // SA lock issues when cals run with SA using HSC as reference standard
             if (IsHouseStdConnectedToSA)
                 mSpecAnalyzer.InternalReferenceState = false;
             else
@@ -94,7 +94,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             MiscUtils.sleep(1000);
 
-            // BugFix# 147455 - SA lock issues when cals run with SA using HSC as reference standard
+            // SA lock issues when cals run with SA using HSC as reference standard
             if (!mSpecAnalyzer.ReferenceFrequencyLocked)
                 throw new Exception("SA frequency reference is unlocked.  If SA is set to use a 10MHz house standard, make sure this signal is present on the Ext Ref port.");
 
