@@ -105,14 +105,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             DateTime endTime;
             endTime = DateTime.Now.Add(new TimeSpan(0, 0, 5));
 
-            bool internalLocked;
+            bool externalSensed;
             do
             {
-                internalLocked = !((ISourceAdjustment)Dut).InternalFrequencyReference;
+                externalSensed = !((ISourceAdjustment)Dut).InternalFrequencyReference;
             }
-            while (!internalLocked && (DateTime.Now.CompareTo(endTime) < 0));
+            while (!externalSensed && (DateTime.Now.CompareTo(endTime) < 0));
 
-            if (!internalLocked)
+            if (!externalSensed)
             {
                 throw new Exception("DUT did not sense the external 10 MHz reference.  Make sure the DUT has a stable 10 MHz reference connected to the Ext Ref In port.");
             }
