@@ -188,12 +188,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             }
             else
             {
-                bool tuningStuck;
+                bool pretuneSucceeded;
                 int pretune=0;
                 foreach (double freq in mOffsetFreqSorted_kHz)
                 {
-                    pretune = CalOffsetPretuneForFreq(freq, startPretune, out tuningStuck);
-                    if (!tuningStuck)
+                    pretune = CalOffsetPretuneForFreq(freq, startPretune, out pretuneSucceeded);
+                    if (!pretuneSucceeded)
                     {
                         batchSucceeded = false;
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.FAILURE, "Offset pretune failed at " + freq / 1000 + " MHz.");
