@@ -34,8 +34,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             object[] attributes = this.GetType().GetCustomAttributes(typeof(CalTestAlgorithmAttribute), true);
             if (attributes.Length > 0)
             {
-                CalTestAlgorithmAttribute attr = (CalTestAlgorithmAttribute)attributes[0];
-                this.mCalTestAttribute = attr;
+                this.mCalTestAttribute = (CalTestAlgorithmAttribute)attributes[0];
             }
         }
 
@@ -45,8 +44,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             object[] attributes = this.GetType().GetCustomAttributes(typeof(CalTestAlgorithmAttribute), true);
             if (attributes.Length > 0)
             {
-                CalTestAlgorithmAttribute attr = (CalTestAlgorithmAttribute)attributes[0];
-                this.mCalTestAttribute = attr;
+                this.mCalTestAttribute = (CalTestAlgorithmAttribute)attributes[0];
             }
         }
 
