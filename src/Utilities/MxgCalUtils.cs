@@ -26,8 +26,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Utilities
         /// <returns>true</returns>
         public static bool writeLogfileHeader(MxgAdjustmentBase measurement)
         {
-            bool result = true;
-            return result;
+            return true;
         }//end method
 
 
@@ -42,9 +41,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Utilities
         /// <returns>true</returns>
         public static bool writeLogfileFooter(MxgAdjustmentBase measurement, PrimaryOutcome passStatus)
         {
-            bool result = true;
-
-            return result;
+            return true;
         }//end method
 
 
