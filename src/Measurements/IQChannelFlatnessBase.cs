@@ -482,15 +482,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double newSetting = 0.0;
             double dacOffsetDac = 50;
             double loopIntAbus = 0.0;
-            double aDensFreq = 0.0;
+            double currentFreq = 0.0;
             string logvString = "";
 
             measuredValue = Math.Abs(alcModMinimizeOffsetIterationObj.MakeMeas());
             if (measuredValue > setting)
             {
-                aDensFreq = this.mDut.Frequency_MHz;
+                currentFreq = this.mDut.Frequency_MHz;
                 // determine if we need to use alc speedup
-                if (aDensFreq > this.mSpeedupFreq_MHz)
+                if (currentFreq > this.mSpeedupFreq_MHz)
                 {
                     this.mDut.SetALCSpeedUp(true);
                 }
