@@ -477,7 +477,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int loopCount = 0;
             int exitCode = 0;
             double measuredValue = 0.0;
-            double setting = (0.5 - 0.15) / 1;
+            double pwrLimit = (0.5 - 0.15) / 1;
             double oldSetting = 0.0;
             double newSetting = 0.0;
             double dacOffsetDac = 50;
@@ -486,7 +486,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             string logvString = "";
 
             measuredValue = Math.Abs(alcModMinimizeOffsetIterationObj.MakeMeas());
-            if (measuredValue > setting)
+            if (measuredValue > pwrLimit)
             {
                 currentFreq = this.mDut.Frequency_MHz;
                 // determine if we need to use alc speedup
@@ -516,14 +516,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 passed = Apa.MfgTools.MfgUtils.IterationRoutines.minimizeOffset(alcModMinimizeOffsetIterationObj, out loopCount, out exitCode);
                 measuredValue = Math.Abs(alcModMinimizeOffsetIterationObj.MeasValue);
 
-                if (!passed || measuredValue > setting)
+                if (!passed || measuredValue > pwrLimit)
                 {
                     alcModMinimizeOffsetIterationObj.SettingValue = newSetting;
                     alcModMinimizeOffsetIterationObj.MeasValue = 0.0;
                     passed = Apa.MfgTools.MfgUtils.IterationRoutines.minimizeOffset(alcModMinimizeOffsetIterationObj, out loopCount, out exitCode);
                     measuredValue = Math.Abs(alcModMinimizeOffsetIterationObj.MeasValue);
 
-                    if (!passed || measuredValue > setting)
+                    if (!passed || measuredValue > pwrLimit)
                     {
                         logvString = "alcModDacOffsetDac: " + dacOffsetDac.ToString(CultureInfo.InvariantCulture) + "    alcLoopIntAbus: " + loopIntAbus.ToString(CultureInfo.InvariantCulture);
                         Apa.MfgTools.MfgUtils.LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.DETAILED, logvString);
@@ -540,7 +540,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             dacOffsetDac = dacOffsetDac + 50.0;
                             measuredValue = Math.Abs(alcModMinimizeOffsetIterationObj.MeasValue);
                         }
-                        while ((dacOffsetDac < 4095.0) && measuredValue > 6 * setting);
+                        while ((dacOffsetDac < 4095.0) && measuredValue > 6 * pwrLimit);
 
                         if (dacOffsetDac < 4095.0)
                         {
@@ -551,7 +551,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                         measuredValue = Math.Abs(alcModMinimizeOffsetIterationObj.MeasValue);
 
-                        if ((!passed) && measuredValue > setting || dacOffsetDac > 4095.0)
+                        if ((!passed) && measuredValue > pwrLimit || dacOffsetDac > 4095.0)
                         {
                             logvString = "The ALC Adjustment failed at the current RF frequency.\nThis is usually caused by low RF power in digital mode\nwith the ALC off. Frequency: " + this.mDut.Frequency_MHz.ToString(CultureInfo.InvariantCulture);
                             Apa.MfgTools.MfgUtils.LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.DETAILED, logvString);
