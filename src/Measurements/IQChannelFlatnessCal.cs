@@ -145,8 +145,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double alcLoopIntAbusMeas_minVindex_mV = 0;
             double alcModOffsetDac_minSetting = 0;
             double iqAlcModMinimizeOffsetIterationObj_tolerance = 0.05;
-            double xMiddle = 1000000000;
-            double tempC = 10;
+            double initFreq_Hz = 1000000000;
+            double initRfAmpl_dBm = 10;
 
 
             Status = default(PrimaryOutcome);
@@ -238,8 +238,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 midVernierPower[i] = midVernierPower[i]+midVernierDigitalDelta[i]-midVernier5db[i]-5.0;
             }
 
-            mDut.Frequency_MHz=(xMiddle/1e6);
-            mDut.Amplitude_dBm=(tempC);
+            mDut.Frequency_MHz=(initFreq_Hz/1e6);
+            mDut.Amplitude_dBm=(initRfAmpl_dBm);
 
             mDut.WriteDevice("POW:ATT:AUTO OFF");
 
