@@ -389,8 +389,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double cwPowerHi = 0;
             double cwPowerLo = 0;
             double lastFreqChange = 0;
-            double sensitivityMin = 0.012;
-            double sensitivityMax = 0.004;
+            double sensitivityMax = 0.012;
+            double sensitivityMin = 0.004;
             double carrierFreq_mHz_low = 5000000;
             double carrierFreq_mHz_hi = mDut.MaxFrequency_MHz * 1000000; // MHz to Hz
 
@@ -479,7 +479,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
 
                         // Check for limits
-                        if ((sensitivity[i] > sensitivityMin) || (sensitivity[i] < sensitivityMax))
+                        if ((sensitivity[i] > sensitivityMax) || (sensitivity[i] < sensitivityMin))
                         {
                             logMessage = "ALC Log Det Sensitivity out of allowable range.";
                             LoggingUtils.logErrorMessage("measAbusSensitivity()", logMessage);
