@@ -589,23 +589,23 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double lastFreqChange = 0;
 
             List<double> midFreqIndex = new List<double>();
-            List<double> logMagnitudeFlatnessRatioTemp = new List<double>();
+            List<double> bandFreqs = new List<double>();
             List<double> rfMagnitudeFlatnessRatio = new List<double>();
             List<double> rfPhaseFlatnessTemp = new List<double>();
             List<double> rfMagnitudeFlatness = new List<double>();
 
             // Initialize arrays
             MxgUtilities.initArray(midFreqIndex, rfIndexSize, 0.0);
-            MxgUtilities.initArray(logMagnitudeFlatnessRatioTemp, NUM_RF_FLATNESS_ROWS, 0.0);
+            MxgUtilities.initArray(bandFreqs, NUM_RF_FLATNESS_ROWS, 0.0);
             MxgUtilities.initArray(rfMagnitudeFlatnessRatio, NUM_RF_FLATNESS_COLS, 0.0);
             MxgUtilities.initArray(rfPhaseFlatnessTemp, NUM_RF_FLATNESS_COLS, 0.0);
             MxgUtilities.initArray(rfMagnitudeFlatness, NUM_RF_FLATNESS_COLS, 0.0);
 
             //Read the midpoints of the bands
-            logMagnitudeFlatnessRatioTemp = GetCalArrayForRead("BB: RF FLATNESS BANDS FREQ KHZ");
+            bandFreqs = GetCalArrayForRead("BB: RF FLATNESS BANDS FREQ KHZ");
 
             // Convert the frequency to Hz
-            MiscUtils.convertFreqArrayToHz(logMagnitudeFlatnessRatioTemp, NUM_RF_FLATNESS_ROWS);
+            MiscUtils.convertFreqArrayToHz(bandFreqs, NUM_RF_FLATNESS_ROWS);
 
             // Create ARB file
             passStatus = createDcIqArbFile() && passStatus;
@@ -716,17 +716,17 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     else
                     {
                         doSmallCorrection = false;
-                        segStart = MiscUtils.maxValue(midFreqIndex[0], logMagnitudeFlatnessRatioTemp[j - 1]);
+                        segStart = MiscUtils.maxValue(midFreqIndex[0], bandFreqs[j - 1]);
                     }
 
                     // For the last segment, end at the band edge; otherwise end 1 kHz before the band edge.
                     if (j == NUM_RF_FLATNESS_ROWS - 1)
                     {
-                        segEnd = MiscUtils.minValue(midFreqIndex[1], logMagnitudeFlatnessRatioTemp[j]);
+                        segEnd = MiscUtils.minValue(midFreqIndex[1], bandFreqs[j]);
                     }
                     else
                     {
-                        segEnd = MiscUtils.minValue(midFreqIndex[1], logMagnitudeFlatnessRatioTemp[j] - 1.0e3);
+                        segEnd = MiscUtils.minValue(midFreqIndex[1], bandFreqs[j] - 1.0e3);
                     }
 
                     numElements = 0;
@@ -985,23 +985,23 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double fineCorrectionDb = 0, coarseCorrectionDb = 0, minCorrectionDb = 0, maxCorrectionDb = 0;
             double refFreq = 0, refOffset = 0, freqMHz = 0;
             List<double> midFreqIndex = new List<double>();
-            List<double> logMagnitudeFlatnessRatioTemp = new List<double>();
+            List<double> bandFreqs = new List<double>();
             List<double> rfMagnitudeFlatnessRatio = new List<double>();
             List<double> rfPhaseFlatnessTemp = new List<double>();
             List<double> rfMagnitudeFlatness = new List<double>();
 
             // Initialize arrays
             MxgUtilities.initArray(midFreqIndex, rfIndexSize, 0.0);
-            MxgUtilities.initArray(logMagnitudeFlatnessRatioTemp, NUM_RF_FLATNESS_ROWS, 0.0);
+            MxgUtilities.initArray(bandFreqs, NUM_RF_FLATNESS_ROWS, 0.0);
             MxgUtilities.initArray(rfMagnitudeFlatnessRatio, NUM_RF_FLATNESS_COLS, 0.0);
             MxgUtilities.initArray(rfPhaseFlatnessTemp, NUM_RF_FLATNESS_COLS, 0.0);
             MxgUtilities.initArray(rfMagnitudeFlatness, NUM_RF_FLATNESS_COLS, 0.0);
 
             //Read the midpoints of the bands
-            logMagnitudeFlatnessRatioTemp = GetCalArrayForRead("BB: RF FLATNESS BANDS FREQ KHZ");
+            bandFreqs = GetCalArrayForRead("BB: RF FLATNESS BANDS FREQ KHZ");
 
             // Convert the frequency to Hz
-            MiscUtils.convertFreqArrayToHz(logMagnitudeFlatnessRatioTemp, NUM_RF_FLATNESS_ROWS);
+            MiscUtils.convertFreqArrayToHz(bandFreqs, NUM_RF_FLATNESS_ROWS);
 
             // Create ARB file
             passStatus = createDcIqArbFile() && passStatus;
@@ -1063,16 +1063,16 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     }
                     else
                     {
-                        segStart = MiscUtils.maxValue(midFreqIndex[0], logMagnitudeFlatnessRatioTemp[j - 1]);
+                        segStart = MiscUtils.maxValue(midFreqIndex[0], bandFreqs[j - 1]);
                     }
 
                     if (j == (NUM_RF_FLATNESS_ROWS - 1))
                     {
-                        segEnd = MiscUtils.minValue(midFreqIndex[1], logMagnitudeFlatnessRatioTemp[j]);
+                        segEnd = MiscUtils.minValue(midFreqIndex[1], bandFreqs[j]);
                     }
                     else
                     {
-                        segEnd = MiscUtils.minValue(midFreqIndex[1], logMagnitudeFlatnessRatioTemp[j] - 1.0e3);
+                        segEnd = MiscUtils.minValue(midFreqIndex[1], bandFreqs[j] - 1.0e3);
                     }
 
                     //Initialize segment state
