@@ -584,7 +584,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double midFreq = 0, midPower = 0, midPowerRef = 0;
             double segStart = 0, segEnd = 0, iqFreq = 0, segFreq = 0;
             double powerDb = 0, powerCorrectionDb = 0;
-            double carrierFreq_hz = 0, awgOffset = 0, lastAwgOffset = 0;
+            double carrierFreq_MHz = 0, awgOffset = 0, lastAwgOffset = 0;
             double maxAwgOffsetPositive = 8.0e7; /* max AWG offset range*/
             double lastFreqChange = 0;
 
@@ -685,8 +685,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                     if (!passStatus)
                     {
-                        carrierFreq_hz = midFreq / 1000000;
-                        logMessage = "Error During Coarse RF Flatness Alignment Procedure at Midband Freq: " + carrierFreq_hz.ToString() + " MHz\n Power Search --> FAILED";
+                        carrierFreq_MHz = midFreq / 1000000;
+                        logMessage = "Error During Coarse RF Flatness Alignment Procedure at Midband Freq: " + carrierFreq_MHz.ToString() + " MHz\n Power Search --> FAILED";
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.RawData, logMessage);
                     }
 
@@ -917,8 +917,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     }
                     else
                     {
-                        carrierFreq_hz = iqFreq / 1e6;
-                        logMessage = "Error During Coarse RF Flatness Alignment Procedure at Midband Freq: " + carrierFreq_hz.ToString() + " MHz";
+                        carrierFreq_MHz = iqFreq / 1e6;
+                        logMessage = "Error During Coarse RF Flatness Alignment Procedure at Midband Freq: " + carrierFreq_MHz.ToString() + " MHz";
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.RawData, logMessage);
 
                         // Increment main progress bar after each row of cal
