@@ -789,8 +789,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         rfMagnitudeFlatnessRatio[numElements] = Math.Pow(10d, powerCorrectionDb / 20d);
 
                         // Log status
-                        string corrData = "{0,-6:f2}\t\t, {1,-6:f4}\t\t, {2,-6:f4}\t\t,{3,-6:f4}";
-                        logMessage = string.Format(corrData, iqFreq / 1e6, powerDb, powerCorrectionDb, rfMagnitudeFlatnessRatio[numElements]);
+                        logMessage = string.Format("{0,-6:f2}\t\t, {1,-6:f4}\t\t, {2,-6:f4}\t\t,{3,-6:f4}", iqFreq / 1e6, powerDb, powerCorrectionDb, rfMagnitudeFlatnessRatio[numElements]);
 
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.RawData, logMessage);
 
@@ -853,8 +852,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                         powerCorrectionDb = midPowerRef - powerDb;
 
-                        string corrData = "{0,-6:f2}\t\t, {1,-6:f4}\t\t, {2,-6:f4}\t\t,{3,-6:f4}";
-                        logMessage = string.Format(corrData, iqFreq / 1e6, powerDb, powerCorrectionDb, rfMagnitudeFlatnessRatio[k]);
+                        logMessage = string.Format("{0,-6:f2}\t\t, {1,-6:f4}\t\t, {2,-6:f4}\t\t,{3,-6:f4}", iqFreq / 1e6, powerDb, powerCorrectionDb, rfMagnitudeFlatnessRatio[k]);
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.RawData, logMessage);
 
                         if (iqFreq == midFreq)
