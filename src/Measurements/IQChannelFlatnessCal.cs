@@ -1410,7 +1410,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             List<double> iiFlatnessPhase = new List<double>();
             List<double> Qmetric = new List<double>();
             List<double> qqFlatnessPhase = new List<double>();
-            List<double> temporary3 = new List<double>();
+            List<double> correctionValues = new List<double>();
 
             // Initialize arrays
             MxgUtilities.initArray(iqIndexMidBand, rfIndexSize, 0.0);
@@ -1418,7 +1418,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             MxgUtilities.initArray(iiFlatnessPhase, NUM_BB_FLATNESS_COLS, 0.0);
             MxgUtilities.initArray(Qmetric, NUM_BB_FLATNESS_COLS, 0.0);
             MxgUtilities.initArray(qqFlatnessPhase, NUM_BB_FLATNESS_COLS, 0.0);
-            MxgUtilities.initArray(temporary3, NUM_BB_FLATNESS_COLS, 0.0);
+            MxgUtilities.initArray(correctionValues, NUM_BB_FLATNESS_COLS, 0.0);
 
             iqIndexMidBand = GetCalArrayForRead("BB: IQ FLATNESS INDEX");
 
@@ -1590,21 +1590,21 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Finish populating the arrays
             if ((passStatus) && (!aborted))
             {
-                MxgUtilities.initList(temporary3, iCorNegStart, 0.0);
-                temporary3 = Imetric.GetRange(0, iCorNegStart);
-                mDut.WriteCalArray("BB: I FLATNESS MAGNITUDE", temporary3);
+                MxgUtilities.initList(correctionValues, iCorNegStart, 0.0);
+                correctionValues = Imetric.GetRange(0, iCorNegStart);
+                mDut.WriteCalArray("BB: I FLATNESS MAGNITUDE", correctionValues);
 
-                MxgUtilities.initList(temporary3, iCorNegStart, 0.0);
-                temporary3 = iiFlatnessPhase.GetRange(0, iCorNegStart);
-                mDut.WriteCalArray("BB: I FLATNESS PHASE", temporary3);
+                MxgUtilities.initList(correctionValues, iCorNegStart, 0.0);
+                correctionValues = iiFlatnessPhase.GetRange(0, iCorNegStart);
+                mDut.WriteCalArray("BB: I FLATNESS PHASE", correctionValues);
 
-                MxgUtilities.initList(temporary3, iCorNegStart, 0.0);
-                temporary3 = Qmetric.GetRange(0, iCorNegStart);
-                mDut.WriteCalArray("BB: Q FLATNESS MAGNITUDE", temporary3);
+                MxgUtilities.initList(correctionValues, iCorNegStart, 0.0);
+                correctionValues = Qmetric.GetRange(0, iCorNegStart);
+                mDut.WriteCalArray("BB: Q FLATNESS MAGNITUDE", correctionValues);
 
-                MxgUtilities.initList(temporary3, iCorNegStart, 0.0);
-                temporary3 = qqFlatnessPhase.GetRange(0, iCorNegStart);
-                mDut.WriteCalArray("BB: Q FLATNESS PHASE", temporary3);
+                MxgUtilities.initList(correctionValues, iCorNegStart, 0.0);
+                correctionValues = qqFlatnessPhase.GetRange(0, iCorNegStart);
+                mDut.WriteCalArray("BB: Q FLATNESS PHASE", correctionValues);
             }
 
             // Ensure no errors during this process
@@ -1771,13 +1771,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             if ((passStatus) && (!aborted))
             {
-                MxgUtilities.initList(temporary3, iCorNegStart, 0.0);
-                temporary3 = Imetric.GetRange(0, iCorNegStart);
-                mDut.WriteCalArray("BB: I FLATNESS MAGNITUDE", temporary3);
+                MxgUtilities.initList(correctionValues, iCorNegStart, 0.0);
+                correctionValues = Imetric.GetRange(0, iCorNegStart);
+                mDut.WriteCalArray("BB: I FLATNESS MAGNITUDE", correctionValues);
 
-                MxgUtilities.initList(temporary3, iCorNegStart, 0.0);
-                temporary3 = Qmetric.GetRange(0, iCorNegStart);
-                mDut.WriteCalArray("BB: Q FLATNESS MAGNITUDE", temporary3);
+                MxgUtilities.initList(correctionValues, iCorNegStart, 0.0);
+                correctionValues = Qmetric.GetRange(0, iCorNegStart);
+                mDut.WriteCalArray("BB: Q FLATNESS MAGNITUDE", correctionValues);
             }
 
             mDut.WriteLatch("RF: ALC_OPEN_LOOP_H", 0);
