@@ -1823,7 +1823,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         {
             bool passStatus = false;
             string command;
-            string gplDescription="";
+            string logMessage="";
             uint filename = 0, payload = 0, storageRequired = 0, temporary1 = 0;
             double period = 3, toneFreq = 5e6, midAmplitudeDbMax = 45;
             double gplEndPoint = 0;
@@ -1840,8 +1840,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             passStatus = !(MxgUtilities.checkInstErrors(mDut));
             if (!passStatus)
             {
-                gplDescription = "ARB file creation failed and generated an error message.";
-                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ErrorsOnly, gplDescription);
+                logMessage = "ARB file creation failed and generated an error message.";
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ErrorsOnly, logMessage);
             }
 
             return passStatus;
