@@ -2030,7 +2030,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double[] x = new double[(3 * numElements)];
             double[] y = new double[(3 * numElements)];
             double[] hilbert = new double[(3 * numElements)];
-            int polyOrder = 4, flatElements = 2;
+            int numFitPoints = 4, fitOrder = 2;
             double[] xx = new double[numElements];
             double[] yy = new double[numElements];
             double[] yyPhase = new double[numElements];
@@ -2061,15 +2061,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     hilbert[k] = k;
                 }
 
-                for (k = 0; k < polyOrder; k++)
+                for (k = 0; k < numFitPoints; k++)
                 {
-                    xx[k] = hilbert[2 * numElements - polyOrder + k];
-                    yy[k] = x[2 * numElements - polyOrder + k];
+                    xx[k] = hilbert[2 * numElements - numFitPoints + k];
+                    yy[k] = x[2 * numElements - numFitPoints + k];
                 }
 
-                MiscUtils.polynomialCurvefit(xx, yy, polyOrder, flatElements, out kTemp);
+                MiscUtils.polynomialCurvefit(xx, yy, numFitPoints, fitOrder, out kTemp);
 
-                freqmag = MiscUtils.evaluatePolynomial(kTemp, hilbert[2 * numElements - 1], flatElements) / MiscUtils.evaluatePolynomial(kTemp, hilbert[2 * numElements - 2], flatElements);
+                freqmag = MiscUtils.evaluatePolynomial(kTemp, hilbert[2 * numElements - 1], fitOrder) / MiscUtils.evaluatePolynomial(kTemp, hilbert[2 * numElements - 2], fitOrder);
             }
             else
             {
@@ -2092,15 +2092,15 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // 3) Fit the start of the magnitude spectrum
             if (passStatus)
             {
-                for (k = 0; k < polyOrder; k++)
+                for (k = 0; k < numFitPoints; k++)
                 {
                     xx[k] = hilbert[numElements + k];
                     yy[k] = x[numElements + k];
                 }
 
-                MiscUtils.polynomialCurvefit(xx, yy, polyOrder, flatElements, out kTemp);
+                MiscUtils.polynomialCurvefit(xx, yy, numFitPoints, fitOrder, out kTemp);
 
-                freqmag = MiscUtils.evaluatePolynomial(kTemp, hilbert[numElements], flatElements) / MiscUtils.evaluatePolynomial(kTemp, hilbert[numElements + 1], flatElements);
+                freqmag = MiscUtils.evaluatePolynomial(kTemp, hilbert[numElements], fitOrder) / MiscUtils.evaluatePolynomial(kTemp, hilbert[numElements + 1], fitOrder);
             }
             else
             {
@@ -2176,9 +2176,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     yyPhase[k - revSlopeFit] = y[k];
                 }
 
-                flatElements = 1;
-                polyOrder = numElements - 2 * revSlopeFit;
-                MiscUtils.polynomialCurvefit(xx, yyPhase, polyOrder, flatElements, out kTemp);
+                fitOrder = 1;
+                numFitPoints = numElements - 2 * revSlopeFit;
+                MiscUtils.polynomialCurvefit(xx, yyPhase, numFitPoints, fitOrder, out kTemp);
             }
 
             logMessage = string.Format("\nMagnitude and Phase");
