@@ -2029,7 +2029,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double[] kTemp = new double[3];
             double[] x = new double[(3 * numElements)];
             double[] y = new double[(3 * numElements)];
-            double[] hilbert = new double[(3 * numElements)];
+            double[] pointIndex = new double[(3 * numElements)];
             int numFitPoints = 4, fitOrder = 2;
             double[] xx = new double[numElements];
             double[] yy = new double[numElements];
@@ -2039,7 +2039,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             logMessage = "\n******* Phase Flatness *******";
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.RawData, logMessage);
 
-            MxgUtilities.initArray(hilbert, (3 * numElements), 0.0);
+            MxgUtilities.initArray(pointIndex, (3 * numElements), 0.0);
             MxgUtilities.initArray(y, (3 * numElements), 0.0);
             MxgUtilities.initArray(x, (3 * numElements), 0.0);
             MxgUtilities.initArray(kTemp, 2, 0.0);
@@ -2058,18 +2058,18 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 for (k = 0; k < numPoints; k++)
                 {
-                    hilbert[k] = k;
+                    pointIndex[k] = k;
                 }
 
                 for (k = 0; k < numFitPoints; k++)
                 {
-                    xx[k] = hilbert[2 * numElements - numFitPoints + k];
+                    xx[k] = pointIndex[2 * numElements - numFitPoints + k];
                     yy[k] = x[2 * numElements - numFitPoints + k];
                 }
 
                 MiscUtils.polynomialCurvefit(xx, yy, numFitPoints, fitOrder, out kTemp);
 
-                freqmag = MiscUtils.evaluatePolynomial(kTemp, hilbert[2 * numElements - 1], fitOrder) / MiscUtils.evaluatePolynomial(kTemp, hilbert[2 * numElements - 2], fitOrder);
+                freqmag = MiscUtils.evaluatePolynomial(kTemp, pointIndex[2 * numElements - 1], fitOrder) / MiscUtils.evaluatePolynomial(kTemp, pointIndex[2 * numElements - 2], fitOrder);
             }
             else
             {
@@ -2094,13 +2094,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 for (k = 0; k < numFitPoints; k++)
                 {
-                    xx[k] = hilbert[numElements + k];
+                    xx[k] = pointIndex[numElements + k];
                     yy[k] = x[numElements + k];
                 }
 
                 MiscUtils.polynomialCurvefit(xx, yy, numFitPoints, fitOrder, out kTemp);
 
-                freqmag = MiscUtils.evaluatePolynomial(kTemp, hilbert[numElements], fitOrder) / MiscUtils.evaluatePolynomial(kTemp, hilbert[numElements + 1], fitOrder);
+                freqmag = MiscUtils.evaluatePolynomial(kTemp, pointIndex[numElements], fitOrder) / MiscUtils.evaluatePolynomial(kTemp, pointIndex[numElements + 1], fitOrder);
             }
             else
             {
@@ -2159,7 +2159,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             for (k = 0; k < numElements; k++)
             {
                 y[k] = y[numElements + k];
-                hilbert[k] = k;
+                pointIndex[k] = k;
             }
 
             for (k = 0; k < 2 * numElements; k++)
@@ -2172,7 +2172,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             {
                 for (k = revSlopeFit; k < (numElements - revSlopeFit); k++)
                 {
-                    xx[k - revSlopeFit] = hilbert[k];
+                    xx[k - revSlopeFit] = pointIndex[k];
                     yyPhase[k - revSlopeFit] = y[k];
                 }
 
