@@ -431,7 +431,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             double lastFreq = 0;
 
-            double energyFreq = this.mMinIqFreq_MHz * 1e6;
+            double eminFreq = this.mMinIqFreq_MHz * 1e6;
             double emaxFreq = this.mMaxIqFreq_MHz * 1e6;
 
             LogSectionDelimeter(runTitle, "Begin");
@@ -467,7 +467,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             index = 1;
             for (; index < numRfChainElements && successFlag != false && !this.AbortRequested; index++)
             {
-                if (rfChainIndex[index] >= energyFreq && rfChainIndex[index] <= emaxFreq)
+                if (rfChainIndex[index] >= eminFreq && rfChainIndex[index] <= emaxFreq)
                 {
                     if (rfChainIndex[index] == lastFreq)
                     {
