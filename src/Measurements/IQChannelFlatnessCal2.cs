@@ -484,13 +484,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         this.mDut.Amplitude_dBm = midVernierPower[index];
                         this.mDut.WriteDevice("POW:ATT:AUTO OFF");
                         this.mDut.OperationComplete();
-                        midVernierVolts[index] = (double)logAbusNodeMeasObj.MakeMeas();
+                        midVernierVolts[index] = logAbusNodeMeasObj.MakeMeas();
                         this.mDut.Amplitude_dBm = midVernierPower[index] + PWR_SENSE_ATTEN;
                         this.mDut.OperationComplete();
-                        tempMax = (double)logAbusNodeMeasObj.MakeMeas();
+                        tempMax = logAbusNodeMeasObj.MakeMeas();
                         this.mDut.Amplitude_dBm = midVernierPower[index] - PWR_SENSE_ATTEN;
                         this.mDut.OperationComplete();
-                        tempMin = (double)logAbusNodeMeasObj.MakeMeas();
+                        tempMin = logAbusNodeMeasObj.MakeMeas();
                         sensitivity[index] = (tempMax - tempMin) / (2 * PWR_SENSE_ATTEN);
                         if (sensitivity[index] > SENSITIVITY_MAX_WARN || sensitivity[index] < SENSITIVITY_MIN_WARN)
                         {
@@ -1801,7 +1801,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             sensitivityValue = MxgUtilities.interpolateArray(freq, rfChainIndex, sensitivity, numRfChainElements);
             midRc_Volts = MxgUtilities.interpolateArray(freq, rfChainIndex, midVernierVolts, numRfChainElements);
 
-            measuredVolts = (double)logAbusNodeMeasObj.MakeMeas();
+            measuredVolts = logAbusNodeMeasObj.MakeMeas();
             measuredPower = basePower + ((measuredVolts - midRc_Volts) / sensitivityValue);
             return measuredPower;
         }
