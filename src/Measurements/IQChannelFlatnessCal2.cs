@@ -591,7 +591,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double segmentCenterFreq = 0;
             double midBandFreq = this.mMaxIqFreq_MHz * 1e6;
             double alcMidVernierVolts = 0;
-            double zeroRefatencePower = 0;
+            double zeroReferencePower = 0;
             double lowerBoundFreq = 0;
             double upperBoundFreq = 0;
             double highFrequency = 0;
@@ -693,8 +693,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     this.MeasPowerDbm(logAbusNodeMeasObj, segmentCenterFreq, rfChainIndex, midVernierPower, midVernierVolts, sensitivity, numRfChainElements);
                     MiscUtils.sleep(1500);
 
-                    zeroRefatencePower = this.MeasPowerDbm(logAbusNodeMeasObj, segmentCenterFreq, rfChainIndex, midVernierPower, midVernierVolts, sensitivity, numRfChainElements);
-                    resultString = string.Format("MidBandFreq: {0,-4:f3} MHz,  midVernPower: {1,-7:f3}dBm,  RefPower: {2,-7:f3}dBm", segmentCenterFreq / 1e6, alcMidVernierVolts, zeroRefatencePower);
+                    zeroReferencePower = this.MeasPowerDbm(logAbusNodeMeasObj, segmentCenterFreq, rfChainIndex, midVernierPower, midVernierVolts, sensitivity, numRfChainElements);
+                    resultString = string.Format("MidBandFreq: {0,-4:f3} MHz,  midVernPower: {1,-7:f3}dBm,  RefPower: {2,-7:f3}dBm", segmentCenterFreq / 1e6, alcMidVernierVolts, zeroReferencePower);
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, resultString);
 
                     resultString = string.Format("\nFreq (MHz)\tMeasPower (dB)\tCorrection (dB)\tCorrection (Mag)");
@@ -764,7 +764,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             actualFrequency = highFrequency;
                         }
                         measuredPower = this.MeasPowerDbm(logAbusNodeMeasObj, tempFreq, rfChainIndex, midVernierPower, midVernierVolts, sensitivity, numRfChainElements);
-                        correction = zeroRefatencePower - measuredPower;
+                        correction = zeroReferencePower - measuredPower;
                         newMagnitudeVals[indexLocation] = Math.Pow(10, (correction / 20));
 
                         resultString = string.Format("{0,-6:f2}\t\t, {1,-6:f4}\t\t, {2,-6:f4}\t\t,{3,-6:f4}",
@@ -830,7 +830,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         }
 
                         measuredPower = this.MeasPowerDbm(logAbusNodeMeasObj, tempFreq, rfChainIndex, midVernierPower, midVernierVolts, sensitivity, numRfChainElements);
-                        correction = zeroRefatencePower - measuredPower;
+                        correction = zeroReferencePower - measuredPower;
 
                         resultString = string.Format("{0,-6:f2}\t\t, {1,-6:f4}\t\t, {2,-6:f4}\t\t,{3,-6:f4}",
                                                         highFrequency / 1e6,
@@ -969,7 +969,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             double highFrequency = 0;
             double segmentPower = 0;
-            double zeroRefatencePower = 0;
+            double zeroReferencePower = 0;
             double segmentCenterFreq = 0;
             double maxSpeedupFreq = 0;
             double lowerBoundFreq = 0;
@@ -1210,11 +1210,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             fineMinimum = 100000;
                             fineMaximum = -100000;
 
-                            zeroRefatencePower = MeasPowerDbm(logAbusNodeMeasObj, actualFrequency, rfChainIndex, midVernierPower, midVernierVolts, sensitivity, numRfChainElements);
+                            zeroReferencePower = MeasPowerDbm(logAbusNodeMeasObj, actualFrequency, rfChainIndex, midVernierPower, midVernierVolts, sensitivity, numRfChainElements);
                             seg_synth_freq_cw = actualFrequency / 1e6;
                             resultString = "Segment Reference Frequency: " + seg_synth_freq_cw.ToString(System.Globalization.CultureInfo.InvariantCulture) + " MHz";
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, resultString);
-                            resultString = string.Format("Segment Reference Power: {0,-7:f4}", zeroRefatencePower) + " dBm";
+                            resultString = string.Format("Segment Reference Power: {0,-7:f4}", zeroReferencePower) + " dBm";
                             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.VERBOSE, resultString);
 
                             resultString = "Index\t   Freq\t\tMeas Power\t" +
@@ -1254,7 +1254,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                         if (overlappedkValue)
                         {
-                            if (Math.Abs(cTemp - (zeroRefatencePower - measuredPower + coarseCorrMag)) > 0.8)
+                            if (Math.Abs(cTemp - (zeroReferencePower - measuredPower + coarseCorrMag)) > 0.8)
                             {
                                 resultString = "Segment Crossover Correction magnitude violation.";
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ERROR_VERBOSE, resultString);
@@ -1263,7 +1263,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             overlappedkValue = false;
                         }
 
-                        cTemp = zeroRefatencePower - measuredPower + coarseCorrMag;
+                        cTemp = zeroReferencePower - measuredPower + coarseCorrMag;
 
                         if (cTemp < fineMinimum)
                         {
