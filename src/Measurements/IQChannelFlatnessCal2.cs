@@ -589,7 +589,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             int i = 0;
 
             double segmentCenterFreq = 0;
-            double midBandFreq = this.mMaxIqFreq_MHz * 1e6;
+            double maxFreq = this.mMaxIqFreq_MHz * 1e6;
             double alcMidVernierVolts = 0;
             double zeroReferencePower = 0;
             double lowerBoundFreq = 0;
@@ -659,7 +659,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 segmentCenterFreq = segmentIndexArray[0] + MiscUtils.pround((segmentIndexArray[1] - segmentIndexArray[0]) / 2 / (segmentIndexArray[2]), 0) * segmentIndexArray[2];
 
-                if (segmentCenterFreq <= midBandFreq)
+                if (segmentCenterFreq <= maxFreq)
                 {
                     alcMidVernierVolts = MxgUtilities.interpolateArray(segmentCenterFreq, rfChainIndex, midVernierPower, numRfChainElements);
                     this.PreFreqChange();
@@ -971,7 +971,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double segmentPower = 0;
             double zeroReferencePower = 0;
             double segmentCenterFreq = 0;
-            double maxSpeedupFreq = 0;
+            double maxFreq = 0;
             double lowerBoundFreq = 0;
             double upperBoundFreq = 0;
             double tempFreqCW = 0;
@@ -1061,9 +1061,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 // Getting the segment center frequency
                 segmentCenterFreq = segmentIndexArray[0] + MiscUtils.pround((segmentIndexArray[1] - segmentIndexArray[0]) / 2 / (segmentIndexArray[2]), 0) * segmentIndexArray[2];
-                maxSpeedupFreq = MxgUtilities.getMaxFreq(this.mDut);
+                maxFreq = MxgUtilities.getMaxFreq(this.mDut);
 
-                if (segmentCenterFreq <= maxSpeedupFreq)
+                if (segmentCenterFreq <= maxFreq)
                 {
                     if (segmentIndex == 0)
                     {
@@ -1316,7 +1316,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 }
                 successFlag = (MxgUtilities.checkInstErrors(this.mDut)) ? false : successFlag;
 
-                if (successFlag && segmentCenterFreq <= maxSpeedupFreq)
+                if (successFlag && segmentCenterFreq <= maxFreq)
                 {
                     NormalizeToCenter(newMagnitudeVals, indexLocation);
 
