@@ -590,7 +590,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
             double segmentCenterFreq = 0;
             double maxFreq = this.mMaxIqFreq_MHz * 1e6;
-            double alcMidVernierVolts = 0;
+            double alcMidVernierPower = 0;
             double zeroReferencePower = 0;
             double lowerBoundFreq = 0;
             double upperBoundFreq = 0;
@@ -661,12 +661,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 if (segmentCenterFreq <= maxFreq)
                 {
-                    alcMidVernierVolts = MxgUtilities.interpolateArray(segmentCenterFreq, rfChainIndex, midVernierPower, numRfChainElements);
+                    alcMidVernierPower = MxgUtilities.interpolateArray(segmentCenterFreq, rfChainIndex, midVernierPower, numRfChainElements);
                     this.PreFreqChange();
                     this.mDut.Frequency_MHz = segmentCenterFreq / 1e6;
                     this.PostFreqChange();
                     this.mDut.WriteDevice("POW:ATT:AUTO ON");
-                    this.mDut.Amplitude_dBm = alcMidVernierVolts;
+                    this.mDut.Amplitude_dBm = alcMidVernierPower;
                     this.mDut.WriteDevice("POW:ATT:AUTO OFF");
                     resultString = string.Format(":RAD:ARB:BAS:FREQ:OFFS:NLIM 100.0");
                     this.mDut.WriteDevice(resultString);
@@ -694,7 +694,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     MiscUtils.sleep(1500);
 
                     zeroReferencePower = this.MeasPowerDbm(logAbusNodeMeasObj, segmentCenterFreq, rfChainIndex, midVernierPower, midVernierVolts, sensitivity, numRfChainElements);
-                    resultString = string.Format("MidBandFreq: {0,-4:f3} MHz,  midVernPower: {1,-7:f3}dBm,  RefPower: {2,-7:f3}dBm", segmentCenterFreq / 1e6, alcMidVernierVolts, zeroReferencePower);
+                    resultString = string.Format("MidBandFreq: {0,-4:f3} MHz,  midVernPower: {1,-7:f3}dBm,  RefPower: {2,-7:f3}dBm", segmentCenterFreq / 1e6, alcMidVernierPower, zeroReferencePower);
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, resultString);
 
                     resultString = string.Format("\nFreq (MHz)\tMeasPower (dB)\tCorrection (dB)\tCorrection (Mag)");
