@@ -983,7 +983,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double computedFrequency = 0;
             double crossoverRegionFreq = 8e+07;
             double cTemp = 0;
-            double normalizeZeroreFreqPower = 0;
+            double coarseCorrectionDb = 0;
             double fineMinimum = 0;
             double fineMaximum = 0;
             double actualFrequency = 0;
@@ -1273,11 +1273,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         {
                             fineMaximum = cTemp;
                         }
-                        normalizeZeroreFreqPower = MiscUtils.linearToDb(newMagnitudeVals[indexLocation], false);
+                        coarseCorrectionDb = MiscUtils.linearToDb(newMagnitudeVals[indexLocation], false);
 
                         if (!(highFrequency == coarseLoF))
                         {
-                            newMagnitudeVals[indexLocation] = MiscUtils.dbToLinear(normalizeZeroreFreqPower + cTemp, false);
+                            newMagnitudeVals[indexLocation] = MiscUtils.dbToLinear(coarseCorrectionDb + cTemp, false);
                         }
 
                         if (crossoverFlag && !crossoverExceededFlag && xoverStart == (indexLocation - 2))
@@ -1299,8 +1299,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                         resultString = string.Format("{0,-4:g4}\t, {1,-7:f4}\t,{2,-7:f4}\t,{3,-7:f4}\t,{4,-7:f4}\t,{5,-7:f4}\t,{6,-7:f4}", 
                                                     indexLocation,
                                                     highFrequency / 1e6,
-                                                    measuredPower, normalizeZeroreFreqPower, cTemp,
-                                                    normalizeZeroreFreqPower + cTemp,
+                                                    measuredPower, coarseCorrectionDb, cTemp,
+                                                    coarseCorrectionDb + cTemp,
                                                     coarseCorrMag);
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, resultString);
 
