@@ -979,7 +979,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             double tempFreq = 1e+09;
             double freqOffsetMag = 0;
             double coarseLoF = 0;
-            double coarseCorrMag = 0;
+            double crossoverCorrection = 0;
             double computedFrequency = 0;
             double crossoverRegionFreq = 8e+07;
             double cTemp = 0;
@@ -1177,14 +1177,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                 actualFrequency = MiscUtils.clip(tempFreq + crossoverRegionFreq, lowerBoundFreq, upperBoundFreq);
                                 seg_synth_freq_cw = actualFrequency - tempFreq;
                                 resultString = ":RAD:ARB:BAS:FREQ:OFFS:NLIM " + seg_synth_freq_cw.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                                coarseCorrMag = 0;
+                                crossoverCorrection = 0;
                             }
                             else
                             {
                                 actualFrequency = MiscUtils.clip(highFrequency - segmentIndexArray[2], lowerBoundFreq, upperBoundFreq);
                                 seg_synth_freq_cw = actualFrequency - tempFreq;
                                 resultString = string.Format(":RAD:ARB:BAS:FREQ:OFFS:NLIM " + seg_synth_freq_cw.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                                coarseCorrMag = cTemp;
+                                crossoverCorrection = cTemp;
                                 if (!finalSegmentFlag)
                                 {
                                     overlappedkValue = false;
@@ -1254,7 +1254,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                         if (overlappedkValue)
                         {
-                            if (Math.Abs(cTemp - (zeroReferencePower - measuredPower + coarseCorrMag)) > 0.8)
+                            if (Math.Abs(cTemp - (zeroReferencePower - measuredPower + crossoverCorrection)) > 0.8)
                             {
                                 resultString = "Segment Crossover Correction magnitude violation.";
                                 LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.ERROR_VERBOSE, resultString);
@@ -1263,7 +1263,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                             overlappedkValue = false;
                         }
 
-                        cTemp = zeroReferencePower - measuredPower + coarseCorrMag;
+                        cTemp = zeroReferencePower - measuredPower + crossoverCorrection;
 
                         if (cTemp < fineMinimum)
                         {
@@ -1301,7 +1301,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                                                     highFrequency / 1e6,
                                                     measuredPower, coarseCorrectionDb, cTemp,
                                                     coarseCorrectionDb + cTemp,
-                                                    coarseCorrMag);
+                                                    crossoverCorrection);
                         LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.NORMAL, resultString);
 
                         indexLocation = indexLocation + 1;
