@@ -85,9 +85,9 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             //*********************************
             // Header for Ext I/Q Input Cal
             //*********************************
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "***********************************************************************");
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "*    IQ External Input Calibration: CalIqExternalInputs() -> Begin    *");
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "***********************************************************************");
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "***********************************************************************");
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "*    IQ External Input Calibration: CalIqExternalInputs() -> Begin    *");
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "***********************************************************************");
 
             calExternIqInputFlag = false;
             instErrorsFound = MxgUtilities.checkInstErrors(mDut);
@@ -246,7 +246,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_Q_RMS_ON", 1);
 
             tmpStr = "\n\n************** IQ External Input Offset Calibration ****************";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
 
             //**********************************
             // Disable internal and ARB modes
@@ -268,7 +268,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Fine I and Q cal at ext I/Q input coarse cal eq 1
             //******************************************************
             tmpStr = "\n\n*************** IQ External Input Offset Calibration ****************";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
 
             //**********************************
             // Enable external IQ input and disable ARB mode
@@ -305,7 +305,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(dacExtIFineAdjMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
             mCalArrayExtInFineDacZero[0] = Math.Round((dacExtIFineAdjMinimizeOffsetIterationObj.SettingValue + Math.Pow(2, 12)) / 2);
             tmpStr = "IQ External I In Fine DAC Zero: " + mCalArrayExtInFineDacZero[0].ToString() + "\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
 
             dacExtIFineAdjMinimizeOffsetIterationObj.ApplySetting(mCalArrayExtInFineDacZero[0]);
             ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_I", 7);
@@ -315,7 +315,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(dacExtIFineAdjMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
             mCalArrayExtInFineDacSens[0] = (dacExtIFineAdjMinimizeOffsetIterationObj.SettingValue - mCalArrayExtInFineDacZero[0]) * 7;
             tmpStr = "IQ External I In Fine DAC Sensitivity: " + mCalArrayExtInFineDacSens[0].ToString() + " DAC counts/Fs\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
 
             //*************************************************************
             // Q channel fine adjust cal
@@ -328,7 +328,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(dacExtQFineAdjMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
             mCalArrayExtInFineDacZero[1] = Math.Round((dacExtQFineAdjMinimizeOffsetIterationObj.SettingValue + Math.Pow(2, 12)) / 2);
             tmpStr = "IQ External Q In Fine DAC Zero: " + mCalArrayExtInFineDacZero[1].ToString() + "\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
 
             dacExtQFineAdjMinimizeOffsetIterationObj.ApplySetting(mCalArrayExtInFineDacZero[1]);
             ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_STEP_ATTEN_Q", 7);
@@ -338,7 +338,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             ibbGainDacCalStatus = (IterationRoutines.minimizeOffset(dacExtQFineAdjMinimizeOffsetIterationObj, out numErrors, out totalIterations) == false) ? false : ibbGainDacCalStatus;
             mCalArrayExtInFineDacSens[1] = (dacExtQFineAdjMinimizeOffsetIterationObj.SettingValue - mCalArrayExtInFineDacZero[1]) * 7;
             tmpStr = "IQ External Q In Fine DAC Sensitivity: " + mCalArrayExtInFineDacSens[1].ToString() + " DAC counts/Fs\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
 
             ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_I_FINE_ADJ_DAC", mCalArrayExtInFineDacZero[0]);
             ((ISourceAdjustment)mDut).WriteLatch("BB: IQ_EXT_IN_Q_FINE_ADJ_DAC", mCalArrayExtInFineDacZero[1]);
@@ -351,11 +351,11 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // should configure hw to INTERNAL-BB mode for debug sanity
             //***************************************************************
             tmpStr = "\n\nADC INT I and Q voltages vs External IQ Input Attenuator Settings";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
             tmpStr = "#\tExt Input\tBB: ADC_INT_I\tBB: ADC_INT_Q";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
             tmpStr = " \t Atten   \t    (VDC)    \t     (VDC)";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
 
             for (iLoop = 0; iLoop <= 7; iLoop++)
             {
@@ -372,7 +372,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 rowFormat = "{0,-8:g4},{1,-9:g7},{2,-14:g7},{3,-14:g7}";
                 tmpStr = string.Format(rowFormat, iLoop, iLoop, mCalArrayExtInIAttenGain[iLoop], mCalArrayExtInQAttenGain[iLoop]);
-                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
 
                 if (AbortRequested) break;
             }
@@ -392,14 +392,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             mCalArrayExtInQAttenGain[8] = mCalArrayExtInQAttenGain[7];
             mCalArrayExtInGainImb[0] = (1 - (mCalArrayExtInIAttenGain[7] / mCalArrayExtInQAttenGain[7])) / (1 + (mCalArrayExtInIAttenGain[7] / mCalArrayExtInQAttenGain[7]));
             tmpStr = "\nIQ External In Gain Imbalance: " + mCalArrayExtInGainImb[0].ToString() + " Unitless\n";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
 
             tmpStr = "\n\nComputed Ext I and Q Gain Cal Terms vs External IQ Input Attenuator Settings";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
             tmpStr = "#\tExt Input\tExt I Gain\t   Ext Q Gain";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
             tmpStr = "\t  Atten   \t Cal Term\t    Cal Term";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
 
             for (iLoop = 0; iLoop <= 8; iLoop++)
             {
@@ -408,10 +408,10 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
 
                 rowFormat = "{0,-8:g4},{1,-9:g7},{2,-14:g7},{3,-14:g7}";
                 tmpStr = string.Format(rowFormat, iLoop, iLoop, mCalArrayExtInIAttenGain[iLoop], mCalArrayExtInQAttenGain[iLoop]);
-                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
+                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Detail, tmpStr);
             }
 
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Detail, "\n");
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Detail, "\n");
             if (AbortRequested)
             {
                 Status = PrimaryOutcome.Aborted;
@@ -431,14 +431,14 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 CommitModifiedArrayToDut(true, "BB: IQ EXT IN FINE DAC ZERO");
                 CommitModifiedArrayToDut(true, "BB: IQ EXT IN ATTEN FS CORR");
                 CommitModifiedArrayToDut(true, "BB: IQ EXT IN GAIN IMB");
-                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "\n I/Q External Input Attenuator calibration Arrays Stored\n");
-                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "\n I/Q External Input Attenuator calibration --> PASSED\n");
+                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "\n I/Q External Input Attenuator calibration Arrays Stored\n");
+                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "\n I/Q External Input Attenuator calibration --> PASSED\n");
             }
             else
             {
                 calExternIqInputFlag = false;
-                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "\n I/Q External Input Attenuator calibration Arrays NOT Stored\n");
-                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "\n I/Q External Input Attenuator calibration --> FAILED\n");
+                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "\n I/Q External Input Attenuator calibration Arrays NOT Stored\n");
+                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "\n I/Q External Input Attenuator calibration --> FAILED\n");
             }
 
             mDut.ClearErrorQueue();
@@ -456,7 +456,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Calculate external IQ offset cal, and disable /FEC corrections
             //*********************************
             tmpStr = "\n\n************** IQ External Input Offset Calibration ****************";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
 
             if (AbortRequested == false)
             {
@@ -536,13 +536,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                 }
 
                 tmpStr = "IQ_EXT_IN_STEP_ATTEN: " + iLoop.ToString();
-                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
 
                 tmpStr = "IqIOffExtIn: " + iqIOffMinimizeOffsetIterationObj.SettingValue.ToString();
-                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
 
                 tmpStr = "IqQOffExtIn: " + iqQOffMinimizeOffsetIterationObj.SettingValue.ToString();
-                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
                 if (AbortRequested) break;
             }
             if (AbortRequested)
@@ -575,7 +575,7 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Finally calibrate external IQ Input path in "sum mode"
             //******************************************************
             tmpStr = "\n***** IQ Offset/Gain in Internal/External SUM mode Calibration *****";
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
 
             //***************************************************
             // I/Q offset cal for 'sum mode' - internal IQ LB circuit enabled
@@ -609,13 +609,13 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
                     }
 
                     tmpStr = "IQ_EXT_IN_STEP_ATTEN: " + iLoop.ToString();
-                    LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+                    LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
 
                     tmpStr = "IqIOffSum: " + iqIOffMinimizeOffsetIterationObj.SettingValue.ToString();
-                    LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+                    LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
 
                     tmpStr = "IqQOffSum: " + iqQOffMinimizeOffsetIterationObj.SettingValue.ToString();
-                    LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
+                    LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Diagnostic1, tmpStr);
                 }
 
                 //**********************************
@@ -657,17 +657,17 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
             // Gracefully exit cal with arrays commited to PADB memory
             if (ibbGainDacCalStatus == true && AbortRequested == false)
             {
-                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "External Input Calibration: CalIqExternalInputs() -> PASSED");
+                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "External Input Calibration: CalIqExternalInputs() -> PASSED");
             }
             else
             {
-                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "External Input Calibration: CalIqExternalInputs() -> FAILED");
+                LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "External Input Calibration: CalIqExternalInputs() -> FAILED");
             }
 
             IncrementProgress();
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "***********************************************************************");
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "*   IQ External Input Calibration: CalIqExternalInputs() -> Complete  *");
-            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Dalvinor.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "***********************************************************************");
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "***********************************************************************");
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "*   IQ External Input Calibration: CalIqExternalInputs() -> Complete  *");
+            LoggingUtils.WriteTextBasedOnVerbosity(Agilent.Apa.MfgTools.MfgUtils.LogVerbosityEnum.Normal, "***********************************************************************");
 
             return ibbGainDacCalStatus;
         }
