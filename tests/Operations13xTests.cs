@@ -22,13 +22,16 @@ namespace MxgCalibration.Tests
         [Theory]
         [InlineData("weak AM path", CalTestStatusEnum.Failed)]
         [InlineData("no analyzer", CalTestStatusEnum.Error)]
+        [InlineData("silent analyzer", CalTestStatusEnum.Error)]
         public void AmCalEndsAsItsChecksSay(string fault, CalTestStatusEnum expected)
         {
             var s = new Station();
             if (fault == "weak AM path") s.Dut.AmLinGain = 0.7;
+            else if (fault == "silent analyzer") s.Bench.Devices["SA"].Connected = false;
             else s.Bench.Devices.Remove("SA");
             Assert.Equal(expected, s.Run(130));
             Assert.Equal(0.2, s.Dut.StoredArrays["RF: ALC AM MOD GAIN"][0]);
+            Assert.Equal(fault == "weak AM path", s.Dut.WrittenArrays.Contains("RF: ALC AM MOD GAIN"));
         }
 
         [Fact]

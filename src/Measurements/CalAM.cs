@@ -215,6 +215,12 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         public override PrimaryOutcome UserRun(object[] vars)
         {
             bool pass = true;
+            if (!mConnectionSuccess)
+            {
+                LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MESSAGE_LEVEL_1, "AM Calibration Failure. Spectrum Analyzer Not Detected Or The Detected Model Is Not Supported.");
+                Status = PrimaryOutcome.Error;
+                return Status;
+            }
             #region init
             //-------------------
             // AM Gain/Offset Adjustment
