@@ -105,6 +105,19 @@ namespace MxgCalibration.Tests
         }
 
         [Fact]
+        public void DcIqCalGivesBackTheExternalModulationSource()
+        {
+            var s = new Station();
+            s.Dut.CalIqType = "DC";
+            s.Dut.DigitalModulationOn = true;
+            s.Dut.WriteDevice(":DM:SOURCE EXT");
+
+            Assert.Equal(CalTestStatusEnum.Passed, s.Run(203));
+            Assert.Contains(":DM:SOURCE SUM", s.Dut.CommandLog);
+            Assert.Equal("EXT", s.Dut.Query(":DM:SOURCE?"));
+        }
+
+        [Fact]
         public void SkewCalWritesTheMeasuredQChannelDelay()
         {
             var s = new Station(firmware: "B.01.05");

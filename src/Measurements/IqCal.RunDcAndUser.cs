@@ -510,6 +510,8 @@ namespace Agilent.CalTest.Modules.MxgCalibration.Measurements
         str = ":RADIO:CURR:IQ:MOD:ATTEN:AUTO " + modAttenAutoStr;
         mDut.WriteDevice(str);
         mDut.WriteDevice(":DIAG:FMWR:TEST 3203,1,0");
+        // Restore the Modulation Source
+        mDut.WriteDevice(":DM:SOURCE " + digModSrc);
       }
       // Return ALC To Original Settings
       ((ISourceAdjustment)mDut).Amplitude_dBm = origPower;
